@@ -1,0 +1,35 @@
+using System;
+using Evritra.Vantage.CoreAddin.ContractHandlers.AddinSettingContract.LocalSettings;
+using Evritra.VantageService.Utilities;
+using Evritra.VantageService.Utilities.Contract;
+using Evritra.VantageService.Utilities.Contract.LocalConfig;
+
+namespace Evritra.Vantage.CoreAddin.ContractHandlers.AddinSettingContract
+{
+    /// <summary>
+    /// Deletes a single setting sqlite row
+    /// Request: {"PackageFullName":"","Namespace":"","Name":""}
+    /// Response: {"Responses":""}
+    /// </summary>
+    public class DeleteSettingCommand
+    {
+        public static Response Handle(string payload, Action<Response> reportProgress = null)
+        {
+            var ret = new Response { ErrorCode = 0, ErrorDesc = "Succeed"};
+            try
+            {
+                var request = Serialization<LocalSetting>.FromJson(payload);
+                LocalSettingsDb.DeleteSetting(request);
+                ret.Payload = "true";
+            }
+            catch (Exception ex)
+            {
+                LogUtil.Logger.Error(ex.Message);
+                ret.ErrorCode = 498;
+                ret.ErrorDesc = $"DeleteSettingCommand exception:{ex.Message}";
+            }
+
+            return ret;
+        }
+    }
+}

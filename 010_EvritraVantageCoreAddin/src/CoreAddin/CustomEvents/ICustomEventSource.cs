@@ -1,0 +1,9 @@
+namespace Evritra.Vantage.CoreAddin.CustomEvents
+{
+    public interface ICustomEventSource
+    {
+        void Start(); 
+
+        void Stop();
+    }
+}

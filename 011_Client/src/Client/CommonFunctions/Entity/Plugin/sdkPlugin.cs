@@ -1,0 +1,6 @@
+using System;
+
+namespace Tvsu.Sdk
+{
+    public delegate void showErrMsgDelegate(Exception e);
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace Tvsu.Engine
+{
+    public class HostedRepositoryException : Exception
+    {
+        public HostedRepositoryException() : base()
+        {
+        }
+
+        public HostedRepositoryException(string msg)
+          : base(msg)
+        {
+        }
+
+        public HostedRepositoryException(string msg, Exception inner)
+          : base(msg, inner)
+        {
+        }
+    }
+}
