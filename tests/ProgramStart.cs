@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Reflection;
+using Xunit;
+
+// The programs and settings under test are process-wide (working folder, environment, registry).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Program.Tests
 {
