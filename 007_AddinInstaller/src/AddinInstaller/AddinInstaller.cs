@@ -6,7 +6,6 @@ using System.Linq;
 using Evritra.Vantage.Addin;
 using Evritra.VantageService.Utilities;
 using Vanara.PInvoke;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace Evritra.Vantage.Installer
 {

@@ -1,0 +1,78 @@
+// Stand-in for the Vantage service SDK's event hub (Evritra.VantageService.Utilities.EventHub): keeps the
+// add-ins' event subscriptions in this process and hands custom events to whoever hosts the add-ins.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using Evritra.VantageService.Utilities.EventHub.Subscription;
+using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
+using Newtonsoft.Json;
+
+namespace Evritra.VantageService.Utilities.EventHub
+{
+    public enum KnownEvents
+    {
+        ScheduleEvent,
+        RegistryChange,
+        NetworkEvent
+    }
+
+    public class EventSubscription
+    {
+        public string Name { get; set; }
+        public string SubscriptionArgsJson { get; set; }
+    }
+
+    public static class EventHelper
+    {
+        private static readonly List<EventSubscription> Subscriptions = new List<EventSubscription>();
+
+        /// <summary>Raised for each custom event an add-in fires; the host hands it to the add-ins.</summary>
+        public static event Action<Event> CustomEventFired;
+
+        public static int RegisterEvent(ScheduleSubscription subscription)
+        {
+            UnRegisterScheduleEvent(subscription.TaskName);
+            return Add(KnownEvents.ScheduleEvent, new ScheduleSubArgs { Schedules = new[] { subscription } });
+        }
+
+        public static int UnRegisterEvent(ScheduleSubArgs args)
+        {
+            foreach (ScheduleSubscription schedule in args?.Schedules ?? new ScheduleSubscription[0])
+                UnRegisterScheduleEvent(schedule.TaskName);
+            return 0;
+        }
+
+        public static int UnRegisterEvent(NetworkEventSubArgs args) => Remove(KnownEvents.NetworkEvent, JsonConvert.SerializeObject(args));
+
+        public static int UnRegisterScheduleEvent(string taskName)
+        {
+            lock (Subscriptions)
+                Subscriptions.RemoveAll(s => s.Name == KnownEvents.ScheduleEvent.ToString() &&
+                    JsonConvert.DeserializeObject<ScheduleSubArgs>(s.SubscriptionArgsJson).Schedules.Any(t => t.TaskName == taskName));
+            return 0;
+        }
+
+        public static EventSubscription[] GetEventSubscription()
+        {
+            lock (Subscriptions)
+                return Subscriptions.ToArray();
+        }
+
+        public static void FireCustomEvent(Event e) => CustomEventFired?.Invoke(e);
+
+        private static int Add(KnownEvents name, object args)
+        {
+            lock (Subscriptions)
+                Subscriptions.Add(new EventSubscription { Name = name.ToString(), SubscriptionArgsJson = JsonConvert.SerializeObject(args) });
+            return 0;
+        }
+
+        private static int Remove(KnownEvents name, string argsJson)
+        {
+            lock (Subscriptions)
+                Subscriptions.RemoveAll(s => s.Name == name.ToString() && s.SubscriptionArgsJson == argsJson);
+            return 0;
+        }
+    }
+}

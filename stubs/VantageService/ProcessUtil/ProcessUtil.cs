@@ -1,0 +1,68 @@
+// Stand-in for the Vantage service SDK's process helpers (Evritra.VantageService.Utilities.ProcessUtil).
+// The service runs as SYSTEM and starts processes in the user's session; the example host runs as the user,
+// so the processes are started as its own children (System.Diagnostics.Process).
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+
+namespace Evritra.VantageService.Utilities.ProcessUtil
+{
+    public sealed class ProcessLauncher : IDisposable
+    {
+        private readonly List<Process> _launched = new List<Process>();
+
+        public Process LaunchProcess(string fileName, string arguments, bool visible)
+        {
+            var process = Process.Start(new ProcessStartInfo(fileName, arguments ?? string.Empty)
+            {
+                UseShellExecute = false,
+                CreateNoWindow = !visible
+            });
+            _launched.Add(process);
+            return process;
+        }
+
+        /// <summary>Starts a process in the user's session; elevated asks for the user's full (admin) token.</summary>
+        public Process LaunchUserProcess(string fileName, string arguments, string workingDirectory, bool visible, bool elevated)
+        {
+            var process = Process.Start(new ProcessStartInfo(fileName, arguments ?? string.Empty)
+            {
+                UseShellExecute = false,
+                CreateNoWindow = !visible,
+                WorkingDirectory = workingDirectory ?? string.Empty
+            });
+            _launched.Add(process);
+            return process;
+        }
+
+        public void Dispose()
+        {
+            foreach (Process process in _launched)
+                process.Dispose();
+            _launched.Clear();
+        }
+    }
+
+    public static class ProcessHelper
+    {
+        public static string GetProcessFullPath(int pid)
+        {
+            using (Process process = Process.GetProcessById(pid))
+                return process.MainModule?.FileName;
+        }
+    }
+
+    public static class ProcPrivilegeHelper
+    {
+        /// <summary>
+        /// Enables or disables a privilege (SeXxxPrivilege) of the service's token. Mono has no token privileges:
+        /// the call reports whether the process runs with the rights such a privilege stands for (root).
+        /// </summary>
+        public static bool SetProcessPrivilege(string privilege, bool enable)
+        {
+            bool admin = Environment.UserName == "root";
+            LogUtil.Logger.Trace($"SetProcessPrivilege {privilege} {enable}: {admin}");
+            return admin;
+        }
+    }
+}

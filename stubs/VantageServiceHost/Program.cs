@@ -1,0 +1,140 @@
+// The example host: stands in for the Vantage service, which loads the add-ins and hands them requests and
+// events. It composes the add-ins (IAddin) and install hooks (IAddinInstallation) exported from Program.dll
+// through MEF, reads lines from stdin and prints what comes back:
+//   Contract Command [payload]         a Request to the add-in owning Contract (its RequestDispatcher's maps)
+//   schedule TaskName                  the scheduled task TaskName ran
+//   session logon|unlock               a user logged on / unlocked the session
+//   power Trigger                      a power event (PowerTrigger: ApmSuspend, ApmResumeAutomatic, ...)
+//   registry KeyPath [ValueName]       a watched registry value changed
+//   device arrival|removal DeviceName  a device came or went
+//   install [previousVersion]          the add-ins are installed (over previousVersion)
+//   uninstall                          the add-ins are removed
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel.Composition.Hosting;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Evritra.Vantage.Addin;
+using Evritra.VantageService.Utilities.Contract;
+using Evritra.VantageService.Utilities.EventHub;
+using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using Newtonsoft.Json;
+
+namespace VantageServiceHost
+{
+    public class Host
+    {
+        public const string ClientId = "VantageServiceHost";
+
+        private readonly List<IAddin> _addins;
+        private readonly List<IAddinInstallation> _installations;
+        private readonly Dictionary<string, IAddin> _owners = new Dictionary<string, IAddin>();
+        private readonly TextWriter _output;
+
+        public Host(string addinAssembly, TextWriter output)
+        {
+            _output = output;
+            var container = new CompositionContainer(new AssemblyCatalog(Assembly.LoadFrom(addinAssembly)));
+            _addins = container.GetExportedValues<IAddin>().ToList();
+            _installations = container.GetExportedValues<IAddinInstallation>().ToList();
+            foreach (IAddin addin in _addins)
+                foreach (string contract in ContractsOf(addin))
+                    _owners[contract] = addin;
+            EventHelper.CustomEventFired += e => _addins.ForEach(a => a.OnCustomEvents(e));
+            Evritra.Vantage.RpcClient.RpcClient.Server = (server, request, progress) =>
+                JsonConvert.SerializeObject(Send(JsonConvert.DeserializeObject<Request>(request), r => progress?.Invoke(JsonConvert.SerializeObject(r))));
+            _output.WriteLine($"loaded {addinAssembly}: add-ins [{string.Join(", ", _addins.Select(a => a.Name))}], " +
+                              $"install hooks [{string.Join(", ", _installations.Select(i => i.GetType().FullName))}]");
+        }
+
+        /// <summary>The contracts an add-in serves: the keys of its RequestDispatcher's contract handler maps.</summary>
+        private static IEnumerable<string> ContractsOf(IAddin addin)
+        {
+            Type dispatcher = addin.GetType().Assembly.GetType(addin.GetType().Namespace + ".RequestDispatcher");
+            return (dispatcher?.GetFields(BindingFlags.Public | BindingFlags.Static) ?? new FieldInfo[0])
+                .Where(f => f.Name.EndsWith("ContractHandlerMap") && f.GetValue(null) is IDictionary)
+                .SelectMany(f => ((IDictionary)f.GetValue(null)).Keys.Cast<string>());
+        }
+
+        public Response Send(Request request, Action<Response> progress)
+        {
+            if (request?.Contract == null || !_owners.TryGetValue(request.Contract, out IAddin addin))
+                return new Response { ErrorCode = 404, ErrorDesc = $"No add-in owns contract {request?.Contract}", Type = ResponseType.Failure };
+            return addin.HandleRequest(request, progress);
+        }
+
+        public void Run(TextReader input)
+        {
+            string line;
+            while ((line = input.ReadLine()) != null)
+            {
+                if (line.Trim().Length > 0)
+                    Execute(line.Trim());
+            }
+            _addins.ForEach(a => a.OnExiting());
+        }
+
+        public void Execute(string line)
+        {
+            string[] words = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+            string arg = words.Length > 1 ? words[1] : null;
+            try
+            {
+                switch (words[0].ToLowerInvariant())
+                {
+                    case "schedule":
+                        _addins.ForEach(a => a.OnSchedulerEvent(new ScheduleEventArgs { TaskName = arg }));
+                        break;
+                    case "session":
+                        var session = (SessionChangeTrigger)Enum.Parse(typeof(SessionChangeTrigger), "Session" + arg, true);
+                        _addins.ForEach(a => a.OnSessionChange(new SessionChangeEventArgs { Trigger = session }));
+                        break;
+                    case "power":
+                        var power = (PowerTrigger)Enum.Parse(typeof(PowerTrigger), arg, true);
+                        _addins.ForEach(a => a.OnPowerEvent(new PowerEventArgs { Trigger = power }));
+                        break;
+                    case "registry":
+                        _addins.ForEach(a => a.OnRegistryChange(new RegistryChangeEventArgs { KeyPath = arg, ValueName = words.Length > 2 ? words[2] : string.Empty }));
+                        break;
+                    case "device":
+                        var device = (DeviceChangeTrigger)Enum.Parse(typeof(DeviceChangeTrigger), arg, true);
+                        _addins.ForEach(a => a.OnDeviceChange(new DeviceChangeEventArgs { Trigger = device, DeviceName = words.Length > 2 ? words[2] : null }));
+                        break;
+                    case "install":
+                        _installations.ForEach(i => i.Install(arg));
+                        break;
+                    case "uninstall":
+                        _installations.ForEach(i => i.Uninstall());
+                        break;
+                    default:
+                        var request = new Request
+                        {
+                            Contract = words[0],
+                            Command = arg,
+                            Payload = words.Length > 2 ? words[2] : null,
+                            CallerPid = (uint)Process.GetCurrentProcess().Id,
+                            ClientId = ClientId
+                        };
+                        Response response = Send(request, r => _output.WriteLine("progress: " + JsonConvert.SerializeObject(r)));
+                        _output.WriteLine(JsonConvert.SerializeObject(response));
+                        return;
+                }
+                _output.WriteLine("done: " + line);
+            }
+            catch (Exception e)
+            {
+                _output.WriteLine($"error: {line}: {e.Message}");
+            }
+        }
+
+        public static int Main(string[] args)
+        {
+            string addinAssembly = args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Program.dll");
+            new Host(addinAssembly, Console.Out).Run(Console.In);
+            return 0;
+        }
+    }
+}
