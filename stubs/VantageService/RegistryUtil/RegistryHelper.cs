@@ -21,7 +21,7 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
         string QueryValue(string keyPath, string valueName, bool isTvRoot = true);
         Dictionary<string, string> QueryAll(string keyPath, bool isTvRoot = true);
         string[] QuerySubKeys(string keyPath, bool isTvRoot = true);
-        bool WriteValue(string keyPath, string valueName, string value, bool isTvRoot = true, RegistryValueType type = RegistryValueType.REG_SZ);
+        bool WriteValue(string keyPath, string valueName, object value, bool isTvRoot = true, RegistryValueType type = RegistryValueType.REG_SZ);
         bool DeleteValue(string keyPath, string valueName, bool isTvRoot = true);
     }
 
@@ -46,16 +46,16 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
                 return key?.GetSubKeyNames();
         }
 
-        public bool WriteValue(string keyPath, string valueName, string value, bool isTvRoot = true, RegistryValueType type = RegistryValueType.REG_SZ)
+        public bool WriteValue(string keyPath, string valueName, object value, bool isTvRoot = true, RegistryValueType type = RegistryValueType.REG_SZ)
         {
             try
             {
                 using (RegistryKey key = Open(keyPath, isTvRoot, true))
                 {
                     if (type == RegistryValueType.REG_DWORD)
-                        key.SetValue(valueName, int.Parse(value), RegistryValueKind.DWord);
+                        key.SetValue(valueName, Convert.ToInt32(value), RegistryValueKind.DWord);
                     else
-                        key.SetValue(valueName, value ?? string.Empty, RegistryValueKind.String);
+                        key.SetValue(valueName, value?.ToString() ?? string.Empty, RegistryValueKind.String);
                 }
                 return true;
             }

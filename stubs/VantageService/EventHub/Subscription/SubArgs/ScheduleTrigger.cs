@@ -6,9 +6,17 @@ using System.Globalization;
 
 namespace Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs
 {
+    /// <summary>
+    /// The other spellings come first: Mono's ToString names a value by its last member, and DaysOfWeekExtension
+    /// parses those names as System.DayOfWeek.
+    /// </summary>
     [Flags]
     public enum DaysOfWeek : short
     {
+        SUNDAY = 1,
+        MONDAY = 2,
+        monday = 2,
+        ALL = 127,
         Sunday = 1,
         Monday = 2,
         Tuesday = 4,
@@ -16,11 +24,7 @@ namespace Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs
         Thursday = 16,
         Friday = 32,
         Saturday = 64,
-        EveryDays = 127,
-        SUNDAY = Sunday,
-        MONDAY = Monday,
-        monday = Monday,
-        ALL = EveryDays
+        EveryDays = 127
     }
 
     [Flags]
