@@ -170,7 +170,7 @@ namespace Tvsu.Engine.Process
 								if (flag || flag3)
 								{
 									text4 = text5 + text3;
-									if (LocalRepositoryDatabaseManager.GetDescriptors(text4, null, null, null, null, need_reset_updatedInstall: true, bForDockFirmware).Length != 0)
+									if (LocalRepositoryDatabaseManager.GetDescriptors(text4, null, null, null, null, bValidateLocalRepository: true, bForDockFirmware, isNeedCmdFilter: true).Length != 0)
 									{
 										flag2 = true;
 										break;

@@ -765,7 +765,7 @@ namespace Rendavan.Engine.Process
                     {
                         if (updFileNotExist.GetInstallCommands.RCcancel != "")
                         {
-                            List<long> rcCancelList = StringUtilities.ExtractDataFromRCString(updFileNotExist.GetInstallCommands.RCcancel);
+                            long[] rcCancelList = StringUtilities.ExtractDataFromRCString(updFileNotExist.GetInstallCommands.RCcancel);
                             foreach (long rc in rcCancelList)
                             {
                                 if (rc == iret)

@@ -17,7 +17,7 @@ namespace Tvsu.Engine.Task
 
         private const string NAME = "DownloadUpdatesTask";
 
-        public DownloadUpdatesTask(FileDownloader.downloadingDelegate downDelegate, bool checkCRC)
+        public DownloadUpdatesTask(Telrevex.FileDownloader.downloadingDelegate downDelegate, bool checkCRC)
             : base()
         {
             this.Session.SessionState = Session.State.DOWNLOADING;

@@ -23,7 +23,7 @@ namespace Tvsu.Engine.Task
         private readonly string NAME = "InstallUpdatesTask";
         private bool installDeferred;
 
-        public InstallUpdatesTask(FileDownloader.downloadingDelegate downDelegate, bool checkCRC)
+        public InstallUpdatesTask(Telrevex.FileDownloader.downloadingDelegate downDelegate, bool checkCRC)
             : base()
         {
             ProcessList = new ArrayList();

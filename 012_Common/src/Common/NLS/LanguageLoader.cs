@@ -9,7 +9,7 @@ namespace Telrevex.Nls
     public class LanguageLoader
     {
         #region Constants
-        private const string RpoFilePath = "strings\\TranslatedResources.rpo";
+        private static readonly string RpoFilePath = Path.Combine("strings", "TranslatedResources.rpo");
         private const string EN = "EN";
         #endregion
 
@@ -323,14 +323,14 @@ namespace Telrevex.Nls
         {
             bool b = false;
 
-            var nlsLanguageDir = nlsLanguagesDir + "\\" + nlsLang;
+            var nlsLanguageDir = Path.Combine(nlsLanguagesDir, nlsLang);
 
             try
             {
                 if (Directory.Exists(nlsLanguageDir))
                 {
                     // Checking if the resource file exists
-                    b = File.Exists(nlsLanguageDir + "\\" + RpoFilePath);
+                    b = File.Exists(Path.Combine(nlsLanguageDir, RpoFilePath));
                 }
             }
             catch (Exception)

@@ -101,7 +101,7 @@ namespace Telrevex.FileDownloader
                 TotalBytes = TotalBytes + (filedescri?.Size ?? 0);
             }
             // there is no abnormal if DiskSpace cannot be calculated (UNC path set when AlwyasDownload==false)
-            if (filedescri != null && (UInt64)this.TotalBytes >= (UInt64)DiskUtilities.AvailableDiskSpaceByAPI(Path.GetPathRoot(filedescri.LocalPath).Remove(2, 1)))
+            if (filedescri != null && (UInt64)this.TotalBytes >= (UInt64)DiskUtilities.AvailableDiskSpaceByAPI(Path.GetPathRoot(filedescri.LocalPath).TrimEnd(Path.DirectorySeparatorChar)))
             {
                 if (filedescri.LocalPath.StartsWith(DOUBLE_SLASHES))
                 {

@@ -1,6 +1,4 @@
 using System;
-using Sysinternals;
-using Telrevex.Util.Diagnostics;
 using Telrevex.Util.Log;
 using System.IO;
 using Telrevex.ConnectionSettings;
@@ -47,7 +45,7 @@ namespace Telrevex.LocalRepositoryDatabase
 
         static LocalRepositoryDatabaseManager()
         {
-            appDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Evritra\Vantage\AddinData\EvritraSystemUpdateAddin\");
+            appDataFolder = Utilities.AddinDataFolder;
         }
 
         public static void SetHttpsFileDownloaderHelloSetting(int blockSize, int retryLimit, int retryWaitTime, IConnectionSettings settings)
@@ -208,16 +206,16 @@ namespace Telrevex.LocalRepositoryDatabase
                     DownloadHttpsDataBaseFile(shareTrimedName + @"\" + SCHEMA_FILE, schemaPath);
                     NormalizeFileAccess(schemaPath);
                 }
-                else if (IsFileExist(shareName + @"\" + DATABASE_FILE))
+                else if (IsFileExist(Path.Combine(shareName, DATABASE_FILE)))
                 {
                     logger.Log(Level.Info, "The database.xml file was found in " + shareName);
                     logger.Log(Level.Info, "Processing the data base xml file");
                     DeleteFile(dbPath);
-                    DownloadDataBaseFile(shareName + @"\" + DATABASE_FILE, dbPath);
+                    DownloadDataBaseFile(Path.Combine(shareName, DATABASE_FILE), dbPath);
                     NormalizeFileAccess(dbPath);
                     logger.Log(Level.Info, "Processing the data base schema file");
                     DeleteFile(schemaPath);
-                    DownloadDataBaseFile(shareName + @"\" + SCHEMA_FILE, schemaPath);
+                    DownloadDataBaseFile(Path.Combine(shareName, SCHEMA_FILE), schemaPath);
                     NormalizeFileAccess(schemaPath);
                 }
                 if (File.Exists(dbPath) && File.Exists(schemaPath))
@@ -229,6 +227,7 @@ namespace Telrevex.LocalRepositoryDatabase
                     }
                     if (!bValidateLocalRepository)
                     {
+                        DatabaseProcessor.DataEvent -= _Progress;
                         DatabaseProcessor.DataEvent += _Progress;
                         DatabaseProcessor.Logger = logger;
                         descriptors = DatabaseProcessor.getDescriptors(dbPath, mtm, os, oslang, agent, isNeedCmdFilter);

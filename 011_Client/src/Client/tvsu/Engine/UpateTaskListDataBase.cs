@@ -1000,7 +1000,7 @@ namespace Tvsu.Engine
                             {
                                 if (File.Exists(installer.LocalPath))
                                 {
-                                    if ((!Tvsu.Util.StringUtil.CheckFileCRC(installer.LocalPath, installer.CRC)) || Telrevex.Util.EnvironmentUtilities.IsCrcFailedFile(installer.LocalPath))
+                                    if ((!Telrevex.Util.StringUtil.CheckFileCRC(installer.LocalPath, installer.CRC)) || Telrevex.Util.EnvironmentUtilities.IsCrcFailedFile(installer.LocalPath))
                                     {
                                         isInstallerCrcNotMatch = true;
                                         break;

@@ -129,6 +129,7 @@ namespace Telrevex.Helpcenter.LocalRepository
         /// <param name="folder">The absolute path of the Folder</param>
         private static void FindFile(string folder, string shareName)
         {
+            CurrentSearchingFolder = folder;
             if (sfolderDelegate != null)
             {//let window show the processing folder
                 sfolderDelegate(folder);

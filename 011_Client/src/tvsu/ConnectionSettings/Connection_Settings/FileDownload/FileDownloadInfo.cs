@@ -387,7 +387,7 @@ namespace Tvsu.FileDownloader
                     {
                         if (bCheckCrc)
                         {
-                            if (!(Tvsu.Util.StringUtil.CheckFileCRC(bean.LocalPath, bean.CRC)))
+                            if (!(Telrevex.Util.StringUtil.CheckFileCRC(bean.LocalPath, bean.CRC)))
                             {
                                 string sha = CrcGenerator.GetSHA256Hash(bean.LocalPath);
 
