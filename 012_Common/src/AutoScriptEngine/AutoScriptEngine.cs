@@ -40,7 +40,7 @@ namespace Telrevex.ConnectionSettings
                 {
                     DllImportWrapper.GetURLProxyFunc(serverUrl, serverHost, pacFile, javaScript);
                 }
-                autoScript = javaScript.ToString();
+                autoScript = DllImportWrapper.GetURLProxyFunc != null ? javaScript.ToString() : null;
 			}
 			catch(System.Exception ex)
 			{

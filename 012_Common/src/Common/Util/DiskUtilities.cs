@@ -16,7 +16,7 @@ namespace Telrevex.Util
         /// </summary>
         public static ulong AvailableDiskSpaceByAPI(string path)
         {
-            string full = Path.GetFullPath(path + Path.DirectorySeparatorChar);
+            string full = Path.GetFullPath(path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
             DriveInfo drive = null;
             foreach (DriveInfo candidate in DriveInfo.GetDrives())
             {

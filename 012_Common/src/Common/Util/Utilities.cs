@@ -52,7 +52,14 @@ namespace Telrevex.Util
             security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), FileSystemRights.FullControl, inherit, PropagationFlags.None, AccessControlType.Allow));
             security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), FileSystemRights.FullControl, inherit, PropagationFlags.None, AccessControlType.Allow));
             security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), FileSystemRights.ReadAndExecute, inherit, PropagationFlags.None, AccessControlType.Allow));
-            Directory.SetAccessControl(folder, security);
+            try
+            {
+                Directory.SetAccessControl(folder, security);
+            }
+            catch (PlatformNotSupportedException)
+            {
+                // a file system without Windows access lists keeps the folder's own rights
+            }
         }
 
         /// <summary>

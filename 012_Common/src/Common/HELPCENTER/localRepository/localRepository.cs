@@ -178,7 +178,7 @@ namespace Telrevex.Helpcenter.LocalRepository
                         desc.Size = length;
                         desc.FileName = shortname;
                         desc.Url = fullname.Substring(shareLower.Length);
-                        desc.Url = desc.Url.StartsWith("\\") ? desc.Url : "\\" + desc.Url; // If there is not '\' at the beggining of the string we add it
+                        desc.Url = desc.Url.StartsWith(Path.DirectorySeparatorChar.ToString()) ? desc.Url : Path.DirectorySeparatorChar + desc.Url; // If there is not '\' at the beggining of the string we add it
                         FileList.Add(desc);
                         found = true;
                     }

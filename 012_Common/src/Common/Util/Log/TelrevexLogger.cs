@@ -65,12 +65,30 @@ namespace Telrevex.Util.Log
             string source = caller == null ? "" : caller.DeclaringType?.Name + "." + caller.Name;
             StringBuilder line = new StringBuilder();
             line.Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append(' ')
-                .Append(level.ToString().ToUpperInvariant()).Append(" [").Append(source).Append("] ").Append(message);
+                .Append(Name(level)).Append(" [").Append(source).Append("] ").Append(message);
             if (exception != null)
             {
                 line.Append(Environment.NewLine).Append(exception);
             }
             Write(line.ToString());
+        }
+
+        /// <summary>
+        /// The level's name in the log, one for all the names of a level
+        /// </summary>
+        private static string Name(Level level)
+        {
+            switch (level)
+            {
+                case Level.Finest: return "FINEST";
+                case Level.Finer: return "FINER";
+                case Level.Fine: return "FINE";
+                case Level.CONFIG: return "CONFIG";
+                case Level.Info: return "INFO";
+                case Level.Warning: return "WARNING";
+                case Level.Severe: return "SEVERE";
+                default: return level.ToString();
+            }
         }
 
         public void LogHead(string message)

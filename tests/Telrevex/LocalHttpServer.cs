@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace Program.Tests.Telrevex
+{
+    /// <summary>Serves the given files over HTTP on 127.0.0.1 and counts the requests ("GET /a.xml").</summary>
+    sealed class LocalHttpServer : IDisposable
+    {
+        readonly HttpListener listener = new HttpListener();
+        readonly IDictionary<string, byte[]> files;
+        public readonly Dictionary<string, int> Requests = new Dictionary<string, int>();
+        public readonly string Url;
+
+        public LocalHttpServer(IDictionary<string, byte[]> files)
+        {
+            this.files = files;
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        void Serve()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = listener.GetContext(); } catch (Exception) { return; }
+                string key = context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath;
+                lock (Requests) Requests[key] = Requests.TryGetValue(key, out int n) ? n + 1 : 1;
+                byte[] body;
+                if (!files.TryGetValue(context.Request.Url.AbsolutePath, out body))
+                    context.Response.StatusCode = 404;
+                else
+                {
+                    context.Response.ContentLength64 = body.Length;
+                    if (context.Request.HttpMethod == "GET")
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                }
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose()
+        {
+            listener.Close();
+        }
+    }
+}
