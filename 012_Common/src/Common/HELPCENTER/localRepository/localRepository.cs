@@ -129,6 +129,7 @@ namespace Telrevex.Helpcenter.LocalRepository
         /// <param name="folder">The absolute path of the Folder</param>
         private static void FindFile(string folder, string shareName)
         {
+            CurrentSearchingFolder = folder;
             if (sfolderDelegate != null)
             {//let window show the processing folder
                 sfolderDelegate(folder);
@@ -177,7 +178,7 @@ namespace Telrevex.Helpcenter.LocalRepository
                         desc.Size = length;
                         desc.FileName = shortname;
                         desc.Url = fullname.Substring(shareLower.Length);
-                        desc.Url = desc.Url.StartsWith("\\") ? desc.Url : "\\" + desc.Url; // If there is not '\' at the beggining of the string we add it
+                        desc.Url = desc.Url.StartsWith(Path.DirectorySeparatorChar.ToString()) ? desc.Url : Path.DirectorySeparatorChar + desc.Url; // If there is not '\' at the beggining of the string we add it
                         FileList.Add(desc);
                         found = true;
                     }
