@@ -24,7 +24,7 @@ namespace Source.Util
         private GlobalSetting()
         {
             path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-            path = path.Substring(6);
+            path = path.Substring(5).TrimStart('\\');
             Directory.SetCurrentDirectory(path);
             config = GetConfigInfo();
         }
@@ -38,7 +38,7 @@ namespace Source.Util
         }
         public string GetFullPath(string name)
         {
-            return path + "\\" + name;
+            return Path.Combine(path, name.Replace('\\', Path.DirectorySeparatorChar));
         }
         public string GetVendor()
         {

@@ -40,7 +40,7 @@ namespace Evritra.TELREVEX.IA.IA
                 Assembly.GetExecutingAssembly().GetName().CodeBase);
 
             //Trim off the leading "file:\" to change to Current
-            Directory.SetCurrentDirectory(dir.Substring(6));
+            Directory.SetCurrentDirectory(dir.Substring(5).TrimStart('\\'));
         }
 
         private static string[] GetParameters(string[] args)
@@ -386,7 +386,7 @@ namespace Evritra.TELREVEX.IA.IA
             string path = GetResultXmlPath();
             if (!Path.IsPathRooted(path))
             {
-                path = start_dir + "\\" + path;
+                path = start_dir + Path.DirectorySeparatorChar + path;
             }
             ia.Scan(5, ia, path, silent);
         }
@@ -401,7 +401,7 @@ namespace Evritra.TELREVEX.IA.IA
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
             start_dir = Path.GetDirectoryName(
-                Assembly.GetExecutingAssembly().Location) + "\\";
+                Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar;
             
             try
             {
@@ -446,7 +446,7 @@ namespace Evritra.TELREVEX.IA.IA
                     {
                         if (!Path.IsPathRooted(filename))
                         {
-                            filename = start_dir + "\\" + filename;
+                            filename = start_dir + Path.DirectorySeparatorChar + filename;
                         }
 
                         ia.Scan(5, ia, filename, silent);
@@ -469,7 +469,7 @@ namespace Evritra.TELREVEX.IA.IA
 
                 if (filename != null && !Path.IsPathRooted(filename))
                 {
-                    filename = start_dir + "\\" + filename;
+                    filename = start_dir + Path.DirectorySeparatorChar + filename;
                 }
                 base_path = filename;
                 if (param[0].ToLower() == "listsections")
@@ -551,7 +551,7 @@ namespace Evritra.TELREVEX.IA.IA
                         if (filename == null)
                         {
                             ia.Scan(level, ia,
-                                start_dir + "\\" + GetResultXmlPath(), silent);
+                                start_dir + Path.DirectorySeparatorChar + GetResultXmlPath(), silent);
                         }
                         else
                         {
@@ -566,7 +566,7 @@ namespace Evritra.TELREVEX.IA.IA
                     {
                         if (!Path.IsPathRooted(strCCDFileName))
                         {
-                            strCCDFileName = start_dir + "\\" + strCCDFileName;
+                            strCCDFileName = start_dir + Path.DirectorySeparatorChar + strCCDFileName;
                         }
                         ia.Register(strCCDFileName);
                     }
@@ -587,7 +587,7 @@ namespace Evritra.TELREVEX.IA.IA
                             {
                                 if (!Path.IsPathRooted(strCCDFileName))
                                 {
-                                    strCCDFileName = start_dir + "\\" + strCCDFileName;
+                                    strCCDFileName = start_dir + Path.DirectorySeparatorChar + strCCDFileName;
                                 }
                                 ia.Unregister(strCCDFileName);
                             }
@@ -604,7 +604,7 @@ namespace Evritra.TELREVEX.IA.IA
                             {
                                 if (!Path.IsPathRooted(strDeleteCCDPath))
                                 {
-                                    strDeleteCCDPath = start_dir + "\\" + strDeleteCCDPath;
+                                    strDeleteCCDPath = start_dir + Path.DirectorySeparatorChar + strDeleteCCDPath;
                                 }
                                 ia.Delete(strDeleteCCDPath);
                             }
@@ -708,11 +708,11 @@ namespace Evritra.TELREVEX.IA.IA
             string PATH;
             if (base_path != null)
             {
-                PATH = base_path + ".xml";
+                PATH = base_path + ".XML";
             }
             else if (start_dir != null)
             {
-                PATH = start_dir + "\\section_result.xml";
+                PATH = start_dir + Path.DirectorySeparatorChar + "section_result.xml";
             }
             else
             {
@@ -823,7 +823,7 @@ namespace Evritra.TELREVEX.IA.IA
                     {
                         strFileName = nodes.Item(i).InnerText.Trim();
                         string currentCCDFileName =
-                            Environment.CurrentDirectory + "\\" + strFileName;
+                            Environment.CurrentDirectory + Path.DirectorySeparatorChar + strFileName;
 
                         if (File.Exists(currentCCDFileName))
                         {
@@ -989,8 +989,8 @@ namespace Evritra.TELREVEX.IA.IA
 
                         //Creating current CCD file name with path.
                         string currentCCDFileName =
-                            Environment.CurrentDirectory + "\\" + ConfigurationManager.AppSettings["DirectoryCustom"]
-                            + "\\" + strCollectorName + "\\" + strFileName;
+                            Environment.CurrentDirectory + Path.DirectorySeparatorChar + ConfigurationManager.AppSettings["DirectoryCustom"]
+                            + Path.DirectorySeparatorChar + strCollectorName + Path.DirectorySeparatorChar + strFileName;
 
                         if (File.Exists(currentCCDFileName))
                         {
@@ -1004,8 +1004,8 @@ namespace Evritra.TELREVEX.IA.IA
                     }
 
                     //Second step- deleting the folder.
-                    parentFolder = Environment.CurrentDirectory + "\\" + ConfigurationManager.AppSettings["DirectoryCustom"]
-                             + "\\" + strCollectorName + "\\";
+                    parentFolder = Environment.CurrentDirectory + Path.DirectorySeparatorChar + ConfigurationManager.AppSettings["DirectoryCustom"]
+                             + Path.DirectorySeparatorChar + strCollectorName + Path.DirectorySeparatorChar;
 
                     if (Directory.Exists(parentFolder))
                     {
@@ -1035,6 +1035,10 @@ namespace Evritra.TELREVEX.IA.IA
 
         private static void PrintConsole(string message, bool silent)
         {
+            if (!silent)
+            {
+                Console.WriteLine(message);
+            }
         }
 
         private void Scan(int level, IAMain ia, string path, bool silent)
@@ -1107,10 +1111,13 @@ namespace Evritra.TELREVEX.IA.IA
 
         private void PrintHelp()
         {
+            PrintCopyrightInfo(!verbose);
+            PrintConsole(IAMain.GetResource().GetString("HELP"));
         }
 
         private void PrintHelp(string strParameter)
         {
+            PrintConsole(IAMain.GetResource().GetString("HELP_" + strParameter.Substring(1).ToUpper()));
         }
 
         private void WriteRegistry(string strRegistryName, string strRegistryKeyValue, string strRegistryDir)
@@ -1137,6 +1144,7 @@ namespace Evritra.TELREVEX.IA.IA
 
         private static void PrintCopyrightInfo(bool silent)
         {
+            PrintConsole(IAMain.GetResource().GetString("MSG_001"), silent);
         }
 
         private void UpdateMetaDataFile(string strOperationName, string strSectionName, string strCollectorName, bool bIsDotNetAssembly)
@@ -1187,8 +1195,8 @@ namespace Evritra.TELREVEX.IA.IA
         private string GetFullDestinationFileName(string strDirectoryName, string strFileName)
         {
             string customDir = Environment.CurrentDirectory;
-            customDir = customDir + "\\" + ConfigurationSettings.AppSettings["DirectoryCustom"]
-                + "\\" + strDirectoryName + "\\";
+            customDir = customDir + Path.DirectorySeparatorChar + ConfigurationSettings.AppSettings["DirectoryCustom"]
+                + Path.DirectorySeparatorChar + strDirectoryName + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(customDir);
             customDir += strFileName;
             return customDir;
