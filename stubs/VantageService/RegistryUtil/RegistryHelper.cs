@@ -21,7 +21,7 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
         string QueryValue(string keyPath, string valueName, bool isTvRoot = true);
         Dictionary<string, string> QueryAll(string keyPath, bool isTvRoot = true);
         string[] QuerySubKeys(string keyPath, bool isTvRoot = true);
-        bool WriteValue(string keyPath, string valueName, object value, bool isTvRoot = true, RegistryValueType type = RegistryValueType.REG_SZ);
+        bool WriteValue(string keyPath, string valueName, object value, bool isTvRoot = true, RegistryValueType type = RegistryValueType.REG_SZ, bool createIfNotPresent = true);
         bool DeleteValue(string keyPath, string valueName, bool isTvRoot = true);
     }
 
@@ -46,11 +46,11 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
                 return key?.GetSubKeyNames();
         }
 
-        public bool WriteValue(string keyPath, string valueName, object value, bool isTvRoot = true, RegistryValueType type = RegistryValueType.REG_SZ)
+        public bool WriteValue(string keyPath, string valueName, object value, bool isTvRoot = true, RegistryValueType type = RegistryValueType.REG_SZ, bool createIfNotPresent = true)
         {
             try
             {
-                using (RegistryKey key = Open(keyPath, isTvRoot, true))
+                using (RegistryKey key = Open(keyPath, isTvRoot, true, createIfNotPresent))
                 {
                     if (type == RegistryValueType.REG_DWORD)
                         key.SetValue(valueName, Convert.ToInt32(value), RegistryValueKind.DWord);
@@ -81,7 +81,7 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
             }
         }
 
-        private static RegistryKey Open(string keyPath, bool view64, bool writable)
+        private static RegistryKey Open(string keyPath, bool view64, bool writable, bool create = true)
         {
             int slash = keyPath.IndexOf('\\');
             string hiveName = (slash < 0 ? keyPath : keyPath.Substring(0, slash)).ToUpperInvariant();
@@ -96,7 +96,7 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
                 default: throw new ArgumentException("Unknown registry hive in " + keyPath);
             }
             RegistryKey root = RegistryKey.OpenBaseKey(hive, view64 ? RegistryView.Registry64 : RegistryView.Registry32);
-            return writable ? root.CreateSubKey(subKey) : root.OpenSubKey(subKey);
+            return !writable ? root.OpenSubKey(subKey) : create ? root.CreateSubKey(subKey) : root.OpenSubKey(subKey, true);
         }
     }
 }

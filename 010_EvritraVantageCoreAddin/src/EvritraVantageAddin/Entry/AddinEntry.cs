@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel.Composition;
 using Evritra.Vantage.Addin;
 using Evritra.VantageService.Utilities.Addin;
-using Evritra.VantageService.Utilities.Config;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
@@ -95,10 +94,10 @@ namespace Evritra.Vantage.CoreAddin.Entry
 
                     switch (status.ACLineStatus)
                     {
-                        case Kernel32.AC_STATUS.AC_LINE_OFFLINE:
+                        case Kernel32.AC_STATUS.AC_OFFLINE:
                             BleAdsFsm.Instance.Fire(PowerStateTriggers.Drain);
                             break;
-                        case Kernel32.AC_STATUS.AC_LINE_ONLINE:
+                        case Kernel32.AC_STATUS.AC_ONLINE:
                             BleAdsFsm.Instance.Fire(PowerStateTriggers.Charge);
                             break;
                     }

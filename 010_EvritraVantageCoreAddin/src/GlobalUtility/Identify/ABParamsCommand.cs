@@ -1,5 +1,3 @@
-using Evritra.Vantage.CoreAddin.ContractHandlers.Common;
-using Evritra.Vantage.CoreAddin.MachineService;
 using Evritra.Vantage.CoreAddin.PayloadTypes.ConfigInfo;
 using Evritra.VantageService.Utilities.Contract;
 using Newtonsoft.Json;

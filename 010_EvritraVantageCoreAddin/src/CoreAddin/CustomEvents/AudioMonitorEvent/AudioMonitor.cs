@@ -5,7 +5,7 @@ using Evritra.VantageService.Utilities.SerializeUtil;
 using Newtonsoft.Json;
 using System;
 using System.Runtime.InteropServices;
-using Vanara.PInvoke.CoreAudio;
+using static Vanara.PInvoke.CoreAudio;
 
 namespace Evritra.Vantage.CoreAddin.CustomEvents.AudioMonitorEvent
 {

@@ -1,6 +1,7 @@
 using System;
 using Evritra.Vantage.CoreAddin.ContractHandlers.AddinSettingContract.LocalSettings;
 using Evritra.VantageService.Utilities;
+using Evritra.VantageService.Utilities.SerializeUtil;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.Contract.LocalConfig;
 

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Evritra.Vantage.CoreAddin.ContractHandlers.AddinSettingContract.LocalSettings;
 using Evritra.VantageService.Utilities;
+using Evritra.VantageService.Utilities.SerializeUtil;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.Contract.LocalConfig;
 

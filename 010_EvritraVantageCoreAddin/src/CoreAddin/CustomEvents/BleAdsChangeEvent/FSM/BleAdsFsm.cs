@@ -204,12 +204,12 @@ namespace Evritra.Vantage.CoreAddin.CustomEvents.BleAdsChangeEvent.FSM
                 //power
                 _powerFsm = new StateMachine<PowerState, PowerStateTriggers>(PowerState.DC);
                 _btFsm = new StateMachine<BluetoothState, BtStateTriggers>(BluetoothState.Off);
-                if (Kernel32.GetSystemPowerStatus(out var status) && status.ACLineStatus == Kernel32.AC_STATUS.AC_LINE_ONLINE)
+                if (Kernel32.GetSystemPowerStatus(out var status) && status.ACLineStatus == Kernel32.AC_STATUS.AC_ONLINE)
                 {
                     _powerFsm = new StateMachine<PowerState, PowerStateTriggers>(PowerState.AC);
                 }
                 //hid device not found because of bluetooth is turned OFF, use registry key just now to get bt state.
-                if (DeviceInformation.Device.Registry.QueryValue(
+                if (VantageService.Utilities.DeviceInformation.Device.Registry.QueryValue(
                     @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\bthserv\Parameters\BluetoothControlPanelTasks", "State", true)?.Equals("1") ?? false)
                 {
                     _btFsm = new StateMachine<BluetoothState, BtStateTriggers>(BluetoothState.On);

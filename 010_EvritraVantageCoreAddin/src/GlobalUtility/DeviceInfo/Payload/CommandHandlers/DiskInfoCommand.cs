@@ -1,5 +1,3 @@
-using Evritra.Vantage.CoreAddin.ContractHandlers.Common;
-using Evritra.Vantage.CoreAddin.MachineService;
 using Evritra.Vantage.CoreAddin.PayloadTypes.DeviceInfo;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;

@@ -1,4 +1,3 @@
-using Evritra.Vantage.CoreAddin.MachineService;
 using Evritra.Vantage.CoreAddin.PayloadTypes.DeviceInfo;
 using Evritra.VantageService.Utilities;
 using System;

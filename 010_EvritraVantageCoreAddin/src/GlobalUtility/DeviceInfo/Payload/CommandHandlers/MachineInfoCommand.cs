@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using Evritra.Vantage.CoreAddin.ContractHandlers.Common;
 using Evritra.Vantage.CoreAddin.PayloadTypes.DeviceInfo;
-using Evritra.Vantage.CoreAddin.MachineService;
 using Evritra.VantageService.Utilities.Contract;
 using Newtonsoft.Json;
 using Evritra.VantageService.Utilities.DeviceInformation;

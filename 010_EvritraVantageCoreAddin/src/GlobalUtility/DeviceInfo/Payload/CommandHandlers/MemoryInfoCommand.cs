@@ -1,9 +1,7 @@
-using Evritra.Vantage.CoreAddin.ContractHandlers.Common;
 using Evritra.Vantage.CoreAddin.PayloadTypes.DeviceInfo;
 using Evritra.VantageService.Utilities.Contract;
 using Newtonsoft.Json;
 using System;
-using Evritra.Vantage.CoreAddin.MachineService;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.DeviceInformation.OS;
 using Evritra.VantageService.Utilities.DeviceInformation;

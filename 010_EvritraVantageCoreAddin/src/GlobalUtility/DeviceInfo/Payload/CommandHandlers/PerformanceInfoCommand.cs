@@ -1,4 +1,3 @@
-using Evritra.Vantage.CoreAddin.ContractHandlers.Common;
 using Evritra.Vantage.CoreAddin.ContractHandlers.DeviceInfo.Monitor;
 using Evritra.Vantage.CoreAddin.PayloadTypes.DeviceInfo;
 using Evritra.VantageService.Utilities;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading;
-using Evritra.Vantage.CoreAddin.ContractHandlers.Common;
 using Evritra.Vantage.CoreAddin.ContractHandlers.DeviceInfo.Monitor;
 using Evritra.Vantage.CoreAddin.PayloadTypes.DeviceInfo;
 using Evritra.VantageService.Utilities;

@@ -42,7 +42,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.RegContract
                                 keyChild.Name,
                                 keyChild.Value,
                                 createIfNotPresent: true,
-                                type: keyChild.Type);
+                                type: keyChild.Type == RegistryKind.DWord ? RegistryValueType.REG_DWORD : RegistryValueType.REG_SZ);
                         }
                     }
                 }

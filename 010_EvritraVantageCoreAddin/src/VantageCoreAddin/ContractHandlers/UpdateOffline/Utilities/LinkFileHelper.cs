@@ -99,7 +99,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline
                 using (var handle = Kernel32.CreateFile(linkFile, Kernel32.FileAccess.FILE_GENERIC_READ, FileShare.Read, null, FileMode.Open, FileFlagsAndAttributes.FILE_FLAG_BACKUP_SEMANTICS))
                 {
                     var b = new System.Text.StringBuilder(1024);
-                    var size = Kernel32.GetFinalPathNameByHandle(handle, b, 1024);
+                    var size = Kernel32.GetFinalPathNameByHandle(handle, b, 1024, Kernel32.FinalPathNameOptions.VOLUME_NAME_DOS);
                     var path = string.Empty;
                     if (size != 0)
                     {
