@@ -9,6 +9,8 @@
 //   device arrival|removal DeviceName  a device came or went
 //   install [previousVersion]          the add-ins are installed (over previousVersion)
 //   uninstall                          the add-ins are removed
+// The add-ins start (are constructed) at the first line that is not install or uninstall: the service installs an
+// add-in before it loads it. Each custom event an add-in fires is printed and handed to every add-in.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -29,7 +31,8 @@ namespace VantageServiceHost
     {
         public const string ClientId = "VantageServiceHost";
 
-        private readonly List<IAddin> _addins;
+        private readonly List<Lazy<IAddin>> _addinExports;
+        private List<IAddin> _addins;
         private readonly List<IAddinInstallation> _installations;
         private readonly Dictionary<string, IAddin> _owners = new Dictionary<string, IAddin>();
         private readonly TextWriter _output;
@@ -38,16 +41,34 @@ namespace VantageServiceHost
         {
             _output = output;
             var container = new CompositionContainer(new AssemblyCatalog(Assembly.LoadFrom(addinAssembly)));
-            _addins = container.GetExportedValues<IAddin>().ToList();
+            _addinExports = container.GetExports<IAddin>().ToList();
             _installations = container.GetExportedValues<IAddinInstallation>().ToList();
-            foreach (IAddin addin in _addins)
-                foreach (string contract in ContractsOf(addin))
-                    _owners[contract] = addin;
-            EventHelper.CustomEventFired += e => _addins.ForEach(a => a.OnCustomEvents(e));
+            EventHelper.CustomEventFired += e =>
+            {
+                _output.WriteLine($"event: {e.Name} {e.EventArgs}");
+                _addins?.ForEach(a => a.OnCustomEvents(e));
+            };
             Evritra.Vantage.RpcClient.RpcClient.Server = (server, request, progress) =>
                 JsonConvert.SerializeObject(Send(JsonConvert.DeserializeObject<Request>(request), r => progress?.Invoke(JsonConvert.SerializeObject(r))));
-            _output.WriteLine($"loaded {addinAssembly}: add-ins [{string.Join(", ", _addins.Select(a => a.Name))}], " +
+            _output.WriteLine($"loaded {addinAssembly}: {_addinExports.Count} add-in(s), " +
                               $"install hooks [{string.Join(", ", _installations.Select(i => i.GetType().FullName))}]");
+        }
+
+        /// <summary>The add-ins, started on first use, and the contracts they own.</summary>
+        private List<IAddin> Addins
+        {
+            get
+            {
+                if (_addins == null)
+                {
+                    _addins = _addinExports.Select(e => e.Value).ToList();
+                    foreach (IAddin addin in _addins)
+                        foreach (string contract in ContractsOf(addin))
+                            _owners[contract] = addin;
+                    _output.WriteLine($"started add-ins [{string.Join(", ", _addins.Select(a => a.Name))}]");
+                }
+                return _addins;
+            }
         }
 
         /// <summary>The contracts an add-in serves: the keys of its RequestDispatcher's contract handler maps.</summary>
@@ -61,7 +82,7 @@ namespace VantageServiceHost
 
         public Response Send(Request request, Action<Response> progress)
         {
-            if (request?.Contract == null || !_owners.TryGetValue(request.Contract, out IAddin addin))
+            if (request?.Contract == null || Addins == null || !_owners.TryGetValue(request.Contract, out IAddin addin))
                 return new Response { ErrorCode = 404, ErrorDesc = $"No add-in owns contract {request?.Contract}", Type = ResponseType.Failure };
             return addin.HandleRequest(request, progress);
         }
@@ -74,7 +95,7 @@ namespace VantageServiceHost
                 if (line.Trim().Length > 0)
                     Execute(line.Trim());
             }
-            _addins.ForEach(a => a.OnExiting());
+            _addins?.ForEach(a => a.OnExiting());
         }
 
         public void Execute(string line)
@@ -86,22 +107,22 @@ namespace VantageServiceHost
                 switch (words[0].ToLowerInvariant())
                 {
                     case "schedule":
-                        _addins.ForEach(a => a.OnSchedulerEvent(new ScheduleEventArgs { TaskName = arg }));
+                        Addins.ForEach(a => a.OnSchedulerEvent(new ScheduleEventArgs { TaskName = arg }));
                         break;
                     case "session":
                         var session = (SessionChangeTrigger)Enum.Parse(typeof(SessionChangeTrigger), "Session" + arg, true);
-                        _addins.ForEach(a => a.OnSessionChange(new SessionChangeEventArgs { Trigger = session }));
+                        Addins.ForEach(a => a.OnSessionChange(new SessionChangeEventArgs { Trigger = session }));
                         break;
                     case "power":
                         var power = (PowerTrigger)Enum.Parse(typeof(PowerTrigger), arg, true);
-                        _addins.ForEach(a => a.OnPowerEvent(new PowerEventArgs { Trigger = power }));
+                        Addins.ForEach(a => a.OnPowerEvent(new PowerEventArgs { Trigger = power }));
                         break;
                     case "registry":
-                        _addins.ForEach(a => a.OnRegistryChange(new RegistryChangeEventArgs { KeyPath = arg, ValueName = words.Length > 2 ? words[2] : string.Empty }));
+                        Addins.ForEach(a => a.OnRegistryChange(new RegistryChangeEventArgs { KeyPath = arg, ValueName = words.Length > 2 ? words[2] : string.Empty }));
                         break;
                     case "device":
                         var device = (DeviceChangeTrigger)Enum.Parse(typeof(DeviceChangeTrigger), arg, true);
-                        _addins.ForEach(a => a.OnDeviceChange(new DeviceChangeEventArgs { Trigger = device, DeviceName = words.Length > 2 ? words[2] : null }));
+                        Addins.ForEach(a => a.OnDeviceChange(new DeviceChangeEventArgs { Trigger = device, DeviceName = words.Length > 2 ? words[2] : null }));
                         break;
                     case "install":
                         _installations.ForEach(i => i.Install(arg));

@@ -20,6 +20,9 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.OOBEContract
         private static readonly int QuietPeriodMinutes;
         private static readonly int OobeTimeCountIntervalMinutes;
 
+        private static readonly object CountingLocker = new object();
+        private static Thread _countingThread;
+
         private const string OobeTimeCountKey = "OobeTimeCount";
         private const string OobeTimeCountIntervalKey = "OobeTimeCountInterval";
         private const string OobeTimeCountRegKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Evritra\OOBE";
@@ -32,10 +35,25 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.OOBEContract
 
             var thread = new Thread(CountOObeTimeThread) { Name = "OOBETimeCounter", IsBackground = true };
             thread.Start();
+            _countingThread = thread;
         }
 
+        /// <summary>
+        /// Counts the OOBE time again (a new counter thread) unless a counter thread still runs; one ends once the
+        /// count reaches the quiet period.
+        /// </summary>
         public static void StartCounting()
         {
+            lock (CountingLocker)
+            {
+                if (_countingThread != null && _countingThread.IsAlive)
+                {
+                    return;
+                }
+
+                _countingThread = new Thread(CountOObeTimeThread) { Name = "OOBETimeCounter", IsBackground = true };
+                _countingThread.Start();
+            }
         }
 
         [DllImport("Kernel32.dll")]

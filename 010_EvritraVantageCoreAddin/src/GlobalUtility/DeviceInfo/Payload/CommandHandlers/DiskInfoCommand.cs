@@ -13,7 +13,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.DeviceInfo.CommandHandlers
         public static Response Handle(string payload, Action<Response> progressCallback)
         {
             var diskinfo = GetDiskInfo();
-            if (diskinfo.Disks.Count < 1)
+            if (diskinfo?.Disks == null || diskinfo.Disks.Count < 1)
             {
                 return new Response()
                 {

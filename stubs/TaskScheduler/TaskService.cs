@@ -1,0 +1,187 @@
+// Stand-in for Microsoft.Win32.TaskScheduler (package TaskScheduler, a wrapper of the Windows Task Scheduler service).
+// No Task Scheduler service runs here: this one keeps the folders and the tasks registered in them for the life of the
+// process, and runs nothing (the example host raises the scheduled events itself).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Microsoft.Win32.TaskScheduler
+{
+    public enum TaskTriggerType
+    {
+        Idle = 6
+    }
+
+    public enum TaskActionType
+    {
+        Execute = 0
+    }
+
+    public abstract class Trigger
+    {
+        public abstract TaskTriggerType TriggerType { get; }
+    }
+
+    public class IdleTrigger : Trigger
+    {
+        public override TaskTriggerType TriggerType => TaskTriggerType.Idle;
+    }
+
+    public abstract class Action
+    {
+        public abstract TaskActionType ActionType { get; }
+    }
+
+    public class ExecAction : Action
+    {
+        public ExecAction(string path) => Path = path;
+
+        public string Path { get; set; }
+
+        public override TaskActionType ActionType => TaskActionType.Execute;
+    }
+
+    public class TaskPrincipal
+    {
+        public string UserId { get; set; }
+    }
+
+    public class TaskRegistrationInfo
+    {
+        public string Author { get; set; }
+    }
+
+    public class IdleSettings
+    {
+        public bool StopOnIdleEnd { get; set; }
+        public bool RestartOnIdle { get; set; }
+    }
+
+    public class TaskSettings
+    {
+        public bool DisallowStartIfOnBatteries { get; set; } = true;
+        public bool StopIfGoingOnBatteries { get; set; } = true;
+        public bool StartWhenAvailable { get; set; }
+        public bool RunOnlyIfNetworkAvailable { get; set; }
+        public IdleSettings IdleSettings { get; } = new IdleSettings();
+    }
+
+    public class TaskDefinition : IDisposable
+    {
+        public TaskPrincipal Principal { get; } = new TaskPrincipal();
+        public TaskRegistrationInfo RegistrationInfo { get; } = new TaskRegistrationInfo();
+        public TaskSettings Settings { get; } = new TaskSettings();
+        public List<Trigger> Triggers { get; } = new List<Trigger>();
+        public List<Action> Actions { get; } = new List<Action>();
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class Task : IDisposable
+    {
+        internal Task(string name, TaskDefinition definition)
+        {
+            Name = name;
+            Definition = definition;
+        }
+
+        public string Name { get; }
+        public TaskDefinition Definition { get; }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class TaskFolder : IDisposable
+    {
+        private readonly Dictionary<string, TaskFolder> _folders = new Dictionary<string, TaskFolder>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, Task> _tasks = new Dictionary<string, Task>(StringComparer.OrdinalIgnoreCase);
+
+        internal TaskFolder(string path) => Path = path;
+
+        public string Path { get; }
+
+        /// <summary>Creates the folder (and those above it) below this one; subFolderName may hold several levels.</summary>
+        public TaskFolder CreateFolder(string subFolderName)
+        {
+            lock (_folders)
+            {
+                TaskFolder folder = this;
+                foreach (string name in Split(subFolderName))
+                {
+                    if (!folder._folders.TryGetValue(name, out TaskFolder sub))
+                        folder._folders[name] = sub = new TaskFolder(folder.Path.TrimEnd('\\') + "\\" + name);
+                    folder = sub;
+                }
+                return folder;
+            }
+        }
+
+        public Task RegisterTaskDefinition(string path, TaskDefinition definition)
+        {
+            lock (_folders)
+                return _tasks[path] = new Task(path, definition);
+        }
+
+        public void DeleteTask(string name)
+        {
+            lock (_folders)
+            {
+                if (!_tasks.Remove(name))
+                    throw new System.IO.FileNotFoundException("The task " + name + " does not exist in " + Path);
+            }
+        }
+
+        internal TaskFolder Find(IEnumerable<string> names)
+        {
+            lock (_folders)
+            {
+                TaskFolder folder = this;
+                foreach (string name in names)
+                {
+                    if (!folder._folders.TryGetValue(name, out folder))
+                        return null;
+                }
+                return folder;
+            }
+        }
+
+        internal Task FindTask(string name)
+        {
+            lock (_folders)
+                return _tasks.TryGetValue(name, out Task task) ? task : null;
+        }
+
+        internal static string[] Split(string path) => (path ?? string.Empty).Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class TaskService : IDisposable
+    {
+        public static TaskService Instance { get; } = new TaskService();
+
+        public TaskFolder RootFolder { get; } = new TaskFolder("\\");
+
+        public TaskDefinition NewTask() => new TaskDefinition();
+
+        /// <summary>The folder at that path, or null when there is none.</summary>
+        public TaskFolder GetFolder(string folderName) => RootFolder.Find(TaskFolder.Split(folderName));
+
+        /// <summary>The task at that path (folders, then the task's name), or null when there is none.</summary>
+        public Task GetTask(string taskPath)
+        {
+            string[] names = TaskFolder.Split(taskPath);
+            return names.Length == 0 ? null : RootFolder.Find(names.Take(names.Length - 1))?.FindTask(names.Last());
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}
