@@ -8,7 +8,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 
@@ -119,7 +118,7 @@ namespace Vanara.PInvoke
                 return Win32Error.ERROR_INVALID_HANDLE;
 
             string before = Snapshot(key, bWatchSubtree, dwNotifyFilter);
-            Task watch = Task.Run(() =>
+            var watch = new Thread(() =>
             {
                 try
                 {
@@ -132,9 +131,10 @@ namespace Vanara.PInvoke
                 {
                     // the event was closed by its owner: nobody waits any more
                 }
-            });
+            }) { Name = "RegNotifyChangeKeyValue", IsBackground = true };
+            watch.Start();
             if (!fAsynchronous)
-                watch.Wait();
+                watch.Join();
             return Win32Error.ERROR_SUCCESS;
         }
 

@@ -1,0 +1,67 @@
+using System;
+using System.Linq;
+using System.Threading;
+using Evritra.Vantage.CoreAddin.Entry;
+using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Program.Tests.CoreAddin
+{
+    [Collection("CoreAddin")]
+    public class HostCallbackTests
+    {
+        readonly CoreAddinFixture _core;
+
+        public HostCallbackTests(CoreAddinFixture core) => _core = core;
+
+        static string OobeValue(string name)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(CoreAddinFixture.OobeKey))
+                return key?.GetValue(name) as string;
+        }
+
+        [Fact]
+        public void SessionLogonCountsTheOobeTimeAgainAndTellsTheAddin()
+        {
+            // the counter the OOBE agent starts when it loads has written its settings and stopped (count at its end)
+            _core.Send("VantageService.OOBE", "Calc-QuietPeriod");
+            for (int i = 0; i < 50 && OobeValue("QuietPeriodMinutes") == null; i++)
+                Thread.Sleep(100);
+            Thread.Sleep(300);
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(CoreAddinFixture.OobeKey, true))
+                key.DeleteValue("QuietPeriodMinutes");
+            int raised = 0;
+            EventHandler told = (sender, e) => raised++;
+            AddinEntry.SessionLogonUnlockEvent += told;
+            try
+            {
+                _core.Addin.OnSessionChange(new SessionChangeEventArgs { Trigger = SessionChangeTrigger.SessionLogon });
+                for (int i = 0; i < 50 && OobeValue("QuietPeriodMinutes") == null; i++)
+                    Thread.Sleep(100);
+            }
+            finally
+            {
+                AddinEntry.SessionLogonUnlockEvent -= told;
+            }
+
+            Assert.Equal("60", OobeValue("QuietPeriodMinutes"));
+            Assert.Equal(1, raised);
+        }
+
+        [Fact]
+        public void PowerEventsAreFiredToTheHost()
+        {
+            Exception statusRead = null;
+            var events = CoreAddinFixture.EventsFiredBy(() =>
+            {
+                _core.Addin.OnPowerEvent(new PowerEventArgs { Trigger = PowerTrigger.ApmResumeCritical });
+                statusRead = Record.Exception(() => _core.Addin.OnPowerEvent(new PowerEventArgs { Trigger = PowerTrigger.ApmPowerStatusChange }));
+            });
+
+            Assert.Equal("{\"Trigger\":6}", events.Single(e => e.Name == "SystemResumeEvent").EventArgs);
+            Assert.Contains(events, e => e.Name == "PowerStatusChangeEvent");
+            Assert.IsType<TypeInitializationException>(statusRead); // the AC line status (kernel32) is Windows-only
+        }
+    }
+}
