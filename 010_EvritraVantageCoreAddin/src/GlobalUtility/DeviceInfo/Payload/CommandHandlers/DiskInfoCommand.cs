@@ -1,5 +1,3 @@
-using Evritra.Vantage.CoreAddin.ContractHandlers.Common;
-using Evritra.Vantage.CoreAddin.MachineService;
 using Evritra.Vantage.CoreAddin.PayloadTypes.DeviceInfo;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;
@@ -15,7 +13,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.DeviceInfo.CommandHandlers
         public static Response Handle(string payload, Action<Response> progressCallback)
         {
             var diskinfo = GetDiskInfo();
-            if (diskinfo.Disks.Count < 1)
+            if (diskinfo?.Disks == null || diskinfo.Disks.Count < 1)
             {
                 return new Response()
                 {
