@@ -280,7 +280,7 @@ namespace Telrevex.XmlPackageProcessor
 
                 using (XmlValidatingReader reader = new XmlValidatingReader(xml, XmlNodeType.Document, null)) 
                 {
-                    reader.XmlResolver = null;
+                    reader.XmlResolver = new System.Xml.Resolvers.XmlPreloadedResolver(System.Xml.Resolvers.XmlKnownDtds.None); // resolves nothing; with a null resolver the validator skips the schemas
                     reader.Schemas.Add(schema);
                     reader.ValidationType = ValidationType.Schema;
                     reader.ValidationEventHandler += new ValidationEventHandler(ValidationHandler);
@@ -309,7 +309,7 @@ namespace Telrevex.XmlPackageProcessor
                 schema = new XmlSchemaCollection();
                 schema.Add(String.Empty, schemaReader);
                 validatingReader = new XmlValidatingReader(reader);
-                validatingReader.XmlResolver = null;
+                validatingReader.XmlResolver = new System.Xml.Resolvers.XmlPreloadedResolver(System.Xml.Resolvers.XmlKnownDtds.None); // resolves nothing; with a null resolver the validator skips the schemas
                 validatingReader.Schemas.Add(schema);
                 validatingReader.ValidationType = ValidationType.Schema;
                 validatingReader.ValidationEventHandler += new ValidationEventHandler(ValidationHandler);
