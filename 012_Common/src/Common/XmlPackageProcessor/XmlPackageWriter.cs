@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Reflection;
 using System.Xml;
 
 namespace Telrevex.XmlPackageProcessor
@@ -47,10 +48,7 @@ namespace Telrevex.XmlPackageProcessor
                     break;
                 case TitleElement title:
                     attribute(writer, "default", title.Default);
-                    foreach (DescElement desc in title.Descs ?? new DescElement[0])
-                    {
-                        writeElement(desc, writer);
-                    }
+                    writeElements(title.Descs, writer);
                     break;
                 case DescElement desc:
                     attribute(writer, "id", desc.Id);
@@ -390,8 +388,23 @@ namespace Telrevex.XmlPackageProcessor
         {
             if (value != null)
             {
-                writer.WriteAttributeString(name, Convert.ToString(value, CultureInfo.InvariantCulture));
+                writer.WriteAttributeString(name, value is Enum ? enumName((Enum)value) : Convert.ToString(value, CultureInfo.InvariantCulture));
             }
+        }
+
+        /// <summary>
+        /// The name declared first for an enum value (the names that the engine's versions use for one meaning share a value)
+        /// </summary>
+        private static string enumName(Enum value)
+        {
+            foreach (FieldInfo field in value.GetType().GetFields(BindingFlags.Public | BindingFlags.Static))
+            {
+                if (value.Equals(field.GetValue(null)))
+                {
+                    return field.Name;
+                }
+            }
+            return value.ToString("D");
         }
 
         private static string date(DateTime value)

@@ -17,7 +17,7 @@ namespace Telrevex.XmlPackageProcessor
                     FileListType t = jsonObject["fileType"].ToObject<FileListType>(serializer);
                     var elements = JsonConvert.DeserializeObject<FileElement[]>(jsonObject["list"].ToString());
 
-                    return new FileList(t, elements);
+                    return new FileList(t, elements) { Default = jsonObject["default"]?.ToObject<Language>(serializer) ?? default(Language) };
                 }
 
             }
@@ -35,6 +35,8 @@ namespace Telrevex.XmlPackageProcessor
                 writer.WriteStartObject();
                 writer.WritePropertyName("fileType");
                 writer.WriteValue(value.Type);
+                writer.WritePropertyName("default");
+                writer.WriteValue(value.Default);
                 writer.WritePropertyName("list");
                 writer.WriteStartArray();
 
