@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using Evritra.Vantage.CoreAddin.ContractHandlers.OOBEContract;
 using Evritra.Vantage.CoreAddin.Entry;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Microsoft.Win32;
@@ -26,9 +28,8 @@ namespace Program.Tests.CoreAddin
         {
             // the counter the OOBE agent starts when it loads has written its settings and stopped (count at its end)
             _core.Send("VantageService.OOBE", "Calc-QuietPeriod");
-            for (int i = 0; i < 50 && OobeValue("QuietPeriodMinutes") == null; i++)
-                Thread.Sleep(100);
-            Thread.Sleep(300);
+            var counter = (Thread)typeof(OOBETimeCountAgent).GetField("_countingThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.True(counter.Join(10000));
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(CoreAddinFixture.OobeKey, true))
                 key.DeleteValue("QuietPeriodMinutes");
             int raised = 0;
