@@ -18,7 +18,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline
             {
                 var targetVersion = UpdateManager.ComposeTargetVersion(app);
 
-                var targetFolder = $@"{UpdateManager.AppsLocation}\{clientId}\Packages\{app.Name}\{targetVersion}\";
+                var targetFolder = Path.Combine(UpdateManager.AppsLocation, clientId, "Packages", app.Name, targetVersion.ToString());
 
                 var tempFolder = targetFolder.TrimEnd(@"\/".ToCharArray()) + "_temp";
 
@@ -68,7 +68,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline
 
         public static string GetFetchServer(string clientId)
         {
-            var clientsCloudSettings = UpdateScheduler.GetClientsCloudSettings().ToDictionary(it => it.Id.ToLowerInvariant());
+            var clientsCloudSettings = UpdateScheduler.GetClientsCloudSettings()?.ToDictionary(it => it.Id.ToLowerInvariant());
             if (clientsCloudSettings?.ContainsKey(clientId) != true)
             {
                 return null;

@@ -19,7 +19,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline
 {
     public static class UpdateManager
     {
-        public static readonly string AppsLocation = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Lenovo\Vantage\WebApps\";
+        public static readonly string AppsLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Lenovo", "Vantage", "WebApps") + Path.DirectorySeparatorChar;
         private static readonly ConcurrentDictionary<string, AutoResetEvent> EventDict = new ConcurrentDictionary<string, AutoResetEvent>();
         private const string VantageCoreAddinSettings = @"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Evritra\VantageService\AddinData\VantageCoreAddin";
 
@@ -27,7 +27,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline
 
         public static void PerformWebAppUpdate(string clientId, Func<AppGroup, bool> groupFilter = null)
         {
-            if (!ShouldUpdate())
+            if (!ShouldUpdate(clientId))
             {
                 throw new Exception("Offline Update switch is set to false, no updates will be performed.");
             }
@@ -155,7 +155,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline
             {
                 try
                 {
-                    if (!CvHelper.IsXmlStringTrusted(appConfigFile, out var resultDescription))
+                    if (!CvHelper.IsXmlStringTrusted(File.ReadAllText(appConfigFile), out var resultDescription))
                     {
                         LogUtil.Logger.Debug(resultDescription);
                         continue;
@@ -241,7 +241,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline
         {
             var offlineVersion = new Version("0.0.0");
             var packageFolder = OfflineFolderHelper.GetForClient(clientId);
-            var uiVersionsFile = Path.Combine(packageFolder, "ui-Versions.json");
+            var uiVersionsFile = packageFolder == null ? null : Path.Combine(packageFolder, "ui-Versions.json");
             if (!File.Exists(uiVersionsFile))
             {
                 return offlineVersion;
@@ -256,9 +256,9 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline
             return offlineVersion;
         }
 
-        private static bool ShouldUpdate()
+        private static bool ShouldUpdate(string clientId)
         {
-            if (CvHelper.IsInternalHost() && IsUpdateDisabled())
+            if (CvHelper.IsInternalHost(AppDownloader.GetFetchServer(clientId)) && IsUpdateDisabled())
             {
                 LogUtil.Logger.Info("UpdateDisabled or InternalHost, Should not update!");
                 return false;
@@ -404,7 +404,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline
         {
             try
             {
-                var legacyFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Lenovo\Vantage\WebApps\" + clientId + @"\Packages\Legacy\";
+                var legacyFolder = Path.Combine(AppsLocation, clientId, "Packages", "Legacy");
                 if (!Directory.Exists(legacyFolder))
                 {
                     return;

@@ -11,8 +11,8 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline.Config
     public class WebAppConfigFetcher
     {
         private static readonly string CacheConfigLocation =
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) +
-            @"\Lenovo\Vantage\SystemData\UICacheConfig\";
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            "Lenovo", "Vantage", "SystemData", "UICacheConfig");
 
         private static string _configUrl = "https://content.example/enm/vantage30/service/appconfig";
 

@@ -39,7 +39,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline.Utilities
             }
 
             var trustStatus = new XMLFileValidator().GetTrustStatus(xmlDoc);
-            debugInfo = $"fileTrust status to {xmlContent.Substring(0, 50)}:{trustStatus}";
+            debugInfo = $"fileTrust status to {xmlContent.Substring(0, Math.Min(50, xmlContent.Length))}:{trustStatus}";
             return trustStatus == TrustStatus.Trusted;
         }
 
@@ -80,11 +80,11 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline.Utilities
             return null;
         }
 
-        public static bool IsInternalHost()
+        public static bool IsInternalHost(string fetchServer = null)
         {
             try
             {
-                var ipAddresses = Dns.GetHostAddresses("content.example");
+                var ipAddresses = Dns.GetHostAddresses(fetchServer == null ? "content.example" : new Uri(fetchServer).Host);
                 if (ipAddresses.Length == 0)
                     return false;
 

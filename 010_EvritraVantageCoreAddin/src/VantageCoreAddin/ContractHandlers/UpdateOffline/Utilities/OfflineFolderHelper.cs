@@ -13,7 +13,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline.Utilities
     internal class OfflineFolderHelper
     {
         private const string UninstallKeyPath = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
-        private static readonly Dictionary<string, ClientInfo> SupportedClients = UpdateScheduler.GetClientsCloudSettings().ToDictionary(it => it.Id.ToLowerInvariant());
+        private static readonly Dictionary<string, ClientInfo> SupportedClients = UpdateScheduler.GetClientsCloudSettings()?.ToDictionary(it => it.Id.ToLowerInvariant());
 
         public static string GetForClient(string clientId)
         {
@@ -45,11 +45,11 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline.Utilities
         {
             try
             {
-                var addinManifestPath = VantageConfigUtil.AddinRootFolder + @"\" + addinName + @"\AddinManifest.xml";
+                var addinManifestPath = Path.Combine(VantageConfigUtil.AddinRootFolder, addinName, "AddinManifest.xml");
                 if (File.Exists(addinManifestPath))
                 {
                     var addinManifest = AddinManifest.FromXml(File.ReadAllText(addinManifestPath));
-                    return VantageConfigUtil.AddinRootFolder + @"\" + addinName + @"\" + addinManifest.Version;
+                    return Path.Combine(VantageConfigUtil.AddinRootFolder, addinName, addinManifest.Version);
                 }
             }
             catch (Exception e)

@@ -75,7 +75,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline.Utilities
 
         public static void ValidateApp(string appPath)
         {
-            appPath = Path.GetFullPath(appPath).ToLowerInvariant();
+            appPath = Path.GetFullPath(appPath);
 
             if (!File.Exists(appPath))
                 throw new Exception("app:" + appPath + " is not exists!");
@@ -87,11 +87,11 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline.Utilities
             {
                 if (trusted)
                 {
-                    if (TrustedFiles.TryGetValue(appPath, out var existedTrustedFiles))
+                    if (TrustedFiles.TryGetValue(appPath.ToLowerInvariant(), out var existedTrustedFiles))
                         foreach (var trustedFile in existedTrustedFiles)
                             trustedFile.Dispose();
 
-                    TrustedFiles[appPath] = fList;
+                    TrustedFiles[appPath.ToLowerInvariant()] = fList;
                 }
                 else
                 {
@@ -143,7 +143,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline.Utilities
         {
             try
             {
-                var unpackedFolder = Path.GetDirectoryName(LinkFileHelper.GetSourceFile(zipFile));
+                var unpackedFolder = LinkFileHelper.GetSourceFile(zipFile) is var sourceFile && sourceFile.Length > 0 ? Path.GetDirectoryName(sourceFile) : null;
                 if (!string.IsNullOrEmpty(unpackedFolder) && Directory.Exists(unpackedFolder))
                     Directory.Delete(unpackedFolder, true);
 

@@ -17,8 +17,8 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline.Config.Algori
             try
             {
                 _candidates = new Dictionary<string, Dictionary<string, UpdateCandidate>>();
-                _cachePath = VantageConfigUtil.ConfigurationRoot + @"\SystemData\UICacheConfig\" +
-                        appId + @"\ChoiceCache.json";
+                _cachePath = Path.Combine(VantageConfigUtil.ConfigurationRoot, "SystemData", "UICacheConfig",
+                        appId, "ChoiceCache.json");
                 if (File.Exists(_cachePath))
                 {
                     _currentContent = File.ReadAllText(_cachePath);
