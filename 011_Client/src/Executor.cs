@@ -123,8 +123,8 @@ namespace Tvsu.Engine
                 }
                 else if (File.Exists(cmd))
                 {
-                    path = cmd.Substring(0, cmd.LastIndexOf(@"\"));
-                    cmd = cmd.Substring(cmd.LastIndexOf(@"\") + 1, (cmd.Length - 1) - cmd.LastIndexOf(@"\"));
+                    path = Path.GetDirectoryName(cmd);
+                    cmd = Path.GetFileName(cmd);
                     pro2.WorkingDirectory = path;
                 }
                 else if (File.Exists(path + @"\" + cmd.Substring(cmd.LastIndexOf(@"\") + 1, (cmd.Length - 1) - cmd.LastIndexOf(@"\"))))

@@ -19,9 +19,21 @@ namespace Windows.Devices.Enumeration
     public class DeviceInformation
     {
         public string Id { get; }
+        public string Name { get; }
         public IReadOnlyDictionary<string, object> Properties { get; }
 
         public static DeviceWatcher CreateWatcher(string aqsFilter, IEnumerable<string> additionalProperties, DeviceInformationKind kind) => new DeviceWatcher();
+
+        /// <summary>The devices a selector names: none here.</summary>
+        public static IAsyncOperation<DeviceInformationCollection> FindAllAsync(string aqsFilter) =>
+            new CompletedOperation<DeviceInformationCollection>(new DeviceInformationCollection());
+    }
+
+    public class DeviceInformationCollection : System.Collections.ObjectModel.ReadOnlyCollection<DeviceInformation>
+    {
+        public DeviceInformationCollection() : base(new List<DeviceInformation>())
+        {
+        }
     }
 
     public class DeviceInformationUpdate

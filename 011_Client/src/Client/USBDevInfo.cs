@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Windows.Devices.Enumeration;
 using Windows.Devices.Usb;
 using Common.telrevex_util;
-using IA.Logger;
 using Evritra.CertificateValidation;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

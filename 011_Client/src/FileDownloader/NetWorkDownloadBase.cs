@@ -11,6 +11,8 @@ namespace Tvsu.FileDownloader
 
     public abstract class NetWorkDownloadBase
     {
+        public enum DOWNLOADING_STATES { IDLE, DOWNLOADING }
+
         protected string userAgent = em.HTTPCustomHeader;
         protected string[] certificates = em.HTTPSPackageDomains;
 

@@ -146,7 +146,7 @@ namespace Tvsu.Environment
                     }
                     else
                     {
-                        settings[key] = value;
+                        settings[key] = key == "RepositoryLocation" ? new string[] { value } : (object)value;
                     }
                 }
                 else

@@ -1,8 +1,6 @@
 using Evritra.VantageService.Utilities.RegistryUtil;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using SystemUpdateAddin.Heartbeat;
-using SystemUpdateAddin.Services;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -15,12 +13,9 @@ using Tvsu.Engine;
 using Tvsu.FileDownloader;
 using Tvsu.Util;
 using Tvsu.Util.Log;
-using Telrevex.ErrorLog;
 using Telrevex.FileDownloader;
 using Telrevex.Util;
 using Telrevex.Util.Log;
-using Telrevex.Util.MetricsAgent;
-using Telrevex.Util.RegistryUtil;
 using Environment = System.Environment;
 
 namespace Tvsu.Environment
@@ -646,7 +641,7 @@ namespace Tvsu.Environment
                 return appDataFoler;
             }
             Utilities.CreateSystemAddinDataFolder();
-            appDataFoler = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), @"Evritra\Vantage\AddinData\EvritraSystemUpdateAddin\");
+            appDataFoler = Utilities.AddinDataFolder + System.IO.Path.DirectorySeparatorChar;
             return appDataFoler;
         }
 
@@ -1527,7 +1522,7 @@ namespace Tvsu.Environment
 
         public string MetricsEnabled
         {
-            get { return _metricsEnabled; }
+            get { return _appSettings.ContainsKey("MetricsEnabled") ? _appSettings["MetricsEnabled"].ToString() : _metricsEnabled; }
             set { _metricsEnabled = value; }
         }
 

@@ -5,6 +5,7 @@ using Telrevex.UNC_Authenticator;
 using Tvsu.Environment;
 using Tvsu.Util;
 using Telrevex.Util;
+using DOWNLOADING_STATES = Tvsu.FileDownloader.NetWorkDownloadBase.DOWNLOADING_STATES;
 
 namespace Tvsu.FileDownloader
 {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Diagnostics;
 using Evritra.VantageService.Utilities.RegistryUtil;
-using Tvsu.Common;
 using Common.IOWrappers;
 using Common;
 using Common.telrevex_util;

@@ -1,14 +1,14 @@
 using System;
-using Rendavan.Beans;
-using Rendavan.Engine;
-using Rendavan.Gur;
-using Rendavan.Util;
+using Tvsu.Beans;
+using Tvsu.Engine;
+using Tvsu.Gur;
+using Tvsu.Util;
 using Telrevex.Util;
 using Telrevex.XmlPackageProcessor;
 
-namespace Rendavan.GenericPackageInstaller
+namespace Tvsu.GenericPackageInstaller
 {
-    public class CmdInstaller : Rendavan.GenericPackageInstaller.GenericPackageInstaller
+    public class CmdInstaller : Tvsu.GenericPackageInstaller.GenericPackageInstaller
     {
         public CmdInstaller(Update update)
             : base(update)
@@ -32,7 +32,7 @@ namespace Rendavan.GenericPackageInstaller
 
                 string tempMsiInstaller = CheckIsMsiOrMsu(ics.InstallCommand);
                 if (!String.IsNullOrEmpty(tempMsiInstaller))
-                    { Rendavan.Environment.EnvironmentManager.Instance.InstallerName = tempMsiInstaller; }
+                    { Tvsu.Environment.EnvironmentManager.Instance.InstallerName = tempMsiInstaller; }
 
                 if (ics.ExtractCommand == null || ics.ExtractCommand.Length == 0)
                 {
@@ -42,9 +42,9 @@ namespace Rendavan.GenericPackageInstaller
                     var ts = Evritra.CertificateValidation.FileValidator.GetTrustStatus(cmd);
                     if (ts != Evritra.CertificateValidation.TrustStatus.Valid)
                     {
-                        if (!Rendavan.Environment.EnvironmentManager.UpdatesSignatureFailed.Contains(update.Id))
+                        if (!Tvsu.Environment.EnvironmentManager.UpdatesSignatureFailed.Contains(update.Id))
                         {
-                            Rendavan.Environment.EnvironmentManager.UpdatesSignatureFailed.Add(update.Id);
+                            Tvsu.Environment.EnvironmentManager.UpdatesSignatureFailed.Add(update.Id);
                         }
 
                         iReturnCode = 1000; //验签失败，与安装顺序强相关，由于cmd作为总方法，有总权重，所以不影响整体系统更新状态，所以与其他定义保持区分
@@ -94,9 +94,9 @@ namespace Rendavan.GenericPackageInstaller
                         .FileValidator.GetTrustStatus(System.IO.Path.Combine(update.LocalPath, packagePath));
                     if (ts != Evritra.CertificateValidation.TrustStatus.Valid)
                     {
-                        if (!Rendavan.Environment.EnvironmentManager.UpdatesSignatureFailed.Contains(update.Id))
+                        if (!Tvsu.Environment.EnvironmentManager.UpdatesSignatureFailed.Contains(update.Id))
                         {
-                            Rendavan.Environment.EnvironmentManager.UpdatesSignatureFailed.Add(update.Id);
+                            Tvsu.Environment.EnvironmentManager.UpdatesSignatureFailed.Add(update.Id);
                         }
 
                         iReturnCode = 1000; //验签失败，与安装顺序强相关，由于cmd作为总方法，有总权重，所以不影响整体系统更新状态，所以与其他定义保持区分
@@ -117,7 +117,7 @@ namespace Rendavan.GenericPackageInstaller
 
                 //extract files
                                 
-                if (update.RepositoryType != Rendavan.Beans.RepositoryTypes.PRELOAD)
+                if (update.RepositoryType != Tvsu.Beans.RepositoryTypes.PRELOAD)
                 {
                     ExtractFiles(ics.ExtractCommand);
                 }
@@ -133,7 +133,7 @@ namespace Rendavan.GenericPackageInstaller
 
                 string updatedPath = update.LocalPath;
 
-                if (update.RepositoryType == Rendavan.Beans.RepositoryTypes.PRELOAD)
+                if (update.RepositoryType == Tvsu.Beans.RepositoryTypes.PRELOAD)
                 {
                     updatedPath = update.ServerURL;
                 }

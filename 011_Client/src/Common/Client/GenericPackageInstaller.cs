@@ -1,16 +1,16 @@
 using System;
 using System.IO;
-using Rendavan.Beans;
-using Rendavan.Gur;
-using Rendavan.Util;
+using Tvsu.Beans;
+using Tvsu.Gur;
+using Tvsu.Util;
 using System.Collections;
 using Telrevex.Util;
 using Telrevex.XmlPackageProcessor;
-using Rendavan.Engine;
-using Rendavan.Util.Log;
-using Rendavan.Environment;
+using Tvsu.Engine;
+using Tvsu.Util.Log;
+using Tvsu.Environment;
 
-namespace Rendavan.GenericPackageInstaller
+namespace Tvsu.GenericPackageInstaller
 {
     public class GenericPackageInstallerFactory
     {
@@ -40,7 +40,7 @@ namespace Rendavan.GenericPackageInstaller
 
         protected bool isAdiminstrator;
 
-        protected Rendavan.Util.Log.RendavanLogger logger = Rendavan.Util.Log.RendavanLogger.Instance;
+        protected Tvsu.Util.Log.TvsuLogger logger = Tvsu.Util.Log.TvsuLogger.Instance;
 
         protected string cmd = "";
 

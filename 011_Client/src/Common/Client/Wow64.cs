@@ -1,9 +1,9 @@
 using System;
 using System.Runtime.InteropServices;
-using Rendavan.Environment;
-using Rendavan.Util.Log;
+using Tvsu.Environment;
+using Tvsu.Util.Log;
 
-namespace Rendavan.Gur
+namespace Tvsu.Gur
 {
     public class Wow64
     {
@@ -32,7 +32,7 @@ namespace Rendavan.Gur
 
         private static bool isWow64RedirectionEnabled = true;
 
-        private static RendavanLogger logger = RendavanLogger.Instance;
+        private static TvsuLogger logger = TvsuLogger.Instance;
 
         private static IntPtr Ptr = IntPtr.Zero;
 

@@ -1,10 +1,10 @@
 using System;
 using System.Collections;
 using System.Runtime.InteropServices;
-using Rendavan.Environment;
-using Rendavan.Util.Log;
+using Tvsu.Environment;
+using Tvsu.Util.Log;
 
-namespace Rendavan.Gur
+namespace Tvsu.Gur
 {
     public class Wow64RegistryKey
     {
@@ -24,7 +24,7 @@ namespace Rendavan.Gur
         
         private const Int32 KEY_ALL_WOW64 = KEY_QUERY_VALUE | KEY_WOW64_64KEY;
 
-        private static RendavanLogger logger = RendavanLogger.Instance;
+        private static TvsuLogger logger = TvsuLogger.Instance;
 
         //hKey is a RegistryRootValue
         /*HKEY_CLASSES_ROOT     = 0x80000000

@@ -223,7 +223,7 @@ namespace Tvsu.Engine
             if (ValidateEvritraSignature(exePath))
             {
                 ProcessStartInfo startInfo = new ProcessStartInfo(exePath, arguments);
-                Process process = Process.Start(startInfo);
+                System.Diagnostics.Process process = System.Diagnostics.Process.Start(startInfo);
                 process.WaitForExit();
                 result = process.ExitCode == 0 ? 1 : -1;
             }

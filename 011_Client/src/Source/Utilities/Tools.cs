@@ -11,18 +11,12 @@ using System.Text;
 using System.IO;
 using System.Xml;
 
-using Tvsu.Sched.Scanner;
 using Tvsu.Util.Log;
-using Tvsu.Schema;
 using Tvsu.Beans;
-using Tvsu.Installer;
-using Telrevex.Logger;
 using Tvsu.Environment;
 using Tvsu.Egather;
-using Tvsu.Security.Cert;
 
 using System.Xml.Serialization;
-using Tvsu.Util.Config;
 
 using System.Collections.Generic;
 
@@ -150,7 +144,7 @@ namespace Tvsu.Util
         public static void SUExitEnvironment()
         {
             // First disconnect from UNC with Credentials no matter if connected or not.
-            Telrevex.Util.UNCAccessWithCredentials.Disconnect();
+            new Telrevex.UNC_Authenticator.UNCAuthenticator().Disconnect();
             System.Environment.Exit(0);
         }
 

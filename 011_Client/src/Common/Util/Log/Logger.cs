@@ -3,7 +3,6 @@ using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Telrevex.Util.Log;
-using Tvsu.Common;
 using Evritra.VantageService.Utilities.RegistryUtil;
 
 namespace Tvsu.Util.Log
@@ -19,7 +18,7 @@ namespace Tvsu.Util.Log
 
         private static TvsuLogger instance = null;
 
-        private const string LOGS_FOLDER = @"logs\";
+        private static readonly string LOGS_FOLDER = "logs" + Path.DirectorySeparatorChar;
         private const string DEF_LOG_NAME = "tvsu.log";
         private const string DEF_LOG_LEVEL = "Info";
         private const string VALUE_LOG_FILENAME = "LogFileName";
@@ -101,7 +100,7 @@ namespace Tvsu.Util.Log
         {
             Telrevex.Util.Utilities.CreateSystemAddinDataFolder();
 
-            string sysUpAddInDataDir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), @"Evritra\Vantage\AddinData\EvritraSystemUpdateAddin\");
+            string sysUpAddInDataDir = Telrevex.Util.Utilities.AddinDataFolder;
 
             _suAppSettings = new Tvsu.Environment.SUAppSettings();
 
@@ -230,7 +229,7 @@ namespace Tvsu.Util.Log
 
         public void Close()
         {
-            ((TelrevexLogger)Logger).Dispose();
+            (Logger as TelrevexLogger)?.Dispose();
         }
 
         public void Info(string message)

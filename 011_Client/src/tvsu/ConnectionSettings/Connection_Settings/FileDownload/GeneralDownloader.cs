@@ -6,7 +6,6 @@ using Telrevex.UNC_Authenticator;
 using Telrevex.ConnectionSettings;
 using Telrevex.FileDownloader;
 using Tvsu.ConnectionSettings;
-using Tvsu.Util.DownLoader;
 using Tvsu.Util.Log;
 
 namespace Tvsu.FileDownloader

@@ -145,6 +145,17 @@ namespace Tvsu.FileDownloader
 
         
 
+        /// <summary>
+        /// A request to the url through this connection's proxy, with the headers added so far (DirectFileDownloader's requests)
+        /// </summary>
+        internal HttpWebRequest CreateRequest(string url)
+        {
+            webRequest = (HttpWebRequest)WebRequest.Create(url);
+            webRequest.Proxy = GetProxy(connectionBean) ?? GlobalProxySelection.GetEmptyWebProxy();
+            setRequestHeaders();
+            return webRequest;
+        }
+
         #region IFileDownloadBase Member
 
         public void Cancel()

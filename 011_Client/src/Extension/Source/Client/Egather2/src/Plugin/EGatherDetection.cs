@@ -12,6 +12,9 @@ namespace Tvsu.Gur
         BYTEARRAY = RegistryValueKind.Binary,
         INT32 = RegistryValueKind.DWord,
         STRINGARRAY = RegistryValueKind.MultiString,
+        BINARY = BYTEARRAY,
+        DWORD = INT32,
+        MULTI_SZ = STRINGARRAY,
         UNKNOWN = 1000
     }
     public enum RegistryLevel

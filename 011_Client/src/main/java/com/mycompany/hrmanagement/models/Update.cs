@@ -884,10 +884,10 @@ namespace Tvsu.Beans
             return GetFiles(Package.Files.Installers);
         }
 
-        public IList GetExternalFiles()
+        public FileToDownloadBean[] GetExternalFiles()
         {
             FileList files = MergeExtrasImagesAndExternal(Package.ExtrasImages, Package.Files.Externals);
-            return GetFiles(files);
+            return (FileToDownloadBean[])new ArrayList(GetFiles(files)).ToArray(typeof(FileToDownloadBean));
         }
 
         private FileList MergeExtrasImagesAndExternal(ExtrasImagesElement extras, FileList external)

@@ -1,0 +1,38 @@
+namespace Tvsu.Beans
+{
+    /// <summary>
+    /// The state of an update in the engine's database, from its detection to its installation.
+    /// The names the SDK's callers give the same states share their values.
+    /// </summary>
+    public enum UpdateStatus
+    {
+        CANDIDATE,
+        NOT_DETERMINED,
+        NEW,
+        Available = NEW,
+        PICK_LIST,
+        Repaired = PICK_LIST,
+        TO_INSTALL,
+        INSTALLING,
+        INSTALL_PENDING,
+        INSTALL_AFTER_REBOOT,
+        INSTALL_SUCCESSFUL,
+        INSTALLED = INSTALL_SUCCESSFUL,
+        Installed = INSTALL_SUCCESSFUL,
+        INSTALL_FAILED,
+        InstallFailed = INSTALL_FAILED,
+        INSTALL_CANCELING,
+        INSTALL_PAUSING,
+        INSTALL_PAUSE_CANCEL,
+        INSTALL_PAUSE_CANCEL_DEFERRED,
+        DOWNLOAD_PAUSING,
+        DOWNLOAD_FAILED,
+        DownloadFailed = DOWNLOAD_FAILED,
+        CANCELED,
+        Canceled = CANCELED,
+        DEFERRED,
+        DECLINED,
+        EXPIRED,
+        NOT_SUPPORTED
+    }
+}

@@ -1,0 +1,166 @@
+using System;
+using Tvsu.Beans;
+using Tvsu.Environment;
+
+namespace Tvsu.Util
+{
+    /// <summary>
+    /// The metric events of the update engine: their parameters, the names they are reported with, and the launch
+    /// mode and repository type every event of the current run carries. NewMetricCollection reports them.
+    /// </summary>
+    public class MetricEventFactory
+    {
+        /// <summary>
+        /// How the current run was started (a Constants.Trigger name)
+        /// </summary>
+        public static string LaunchMode { get; set; } = string.Empty;
+
+        /// <summary>
+        /// The kind of repository the engine searches: the support center, or the local repositories the settings name
+        /// </summary>
+        public static string RepositoryType
+        {
+            get
+            {
+                string[] repositories = EnvironmentManager.Instance.AryStrLocalRepositories;
+                foreach (string repository in repositories)
+                {
+                    if (!string.Equals(repository, RepositoryTypes.SUPPORTCENTER.ToString(), StringComparison.OrdinalIgnoreCase))
+                    {
+                        return RepositoryTypes.LOCAL.ToString();
+                    }
+                }
+                return RepositoryTypes.SUPPORTCENTER.ToString();
+            }
+        }
+
+        public static DownloadAndInstallApplicationParams CreateDownloadAndInstallApplicationParams(string code, string message, string appId, string name, string details)
+        {
+            return new DownloadAndInstallApplicationParams { Code = code, Message = message, AppId = appId, Name = name, Details = details };
+        }
+
+        public class Constants
+        {
+            public enum Trigger
+            {
+                Manual,
+                ScheduleTrigger,
+                LOGON,
+                GetStatus,
+                DockUpdate,
+                FootPrint,
+                Event_Type_Normal
+            }
+
+            public enum TaskName
+            {
+                CheckForUpdates,
+                EvaluateUpdates,
+                DownloadXml,
+                InstallUpdate
+            }
+
+            public enum TaskResult
+            {
+                Success,
+                SUCCESS = Success,
+                Failure,
+                FAILED = Failure,
+                Canceled,
+                IgnoredDueToACNotPlugged
+            }
+
+            public enum PrivLevel
+            {
+                admin,
+                user
+            }
+
+            public enum UserActionEventType
+            {
+                Started,
+                Scheduled
+            }
+
+            public enum RebootNotificationAction
+            {
+                Yes,
+                Later,
+                Cancel,
+                Close
+            }
+        }
+
+        public class CheckForUpdatesEventTaskParams
+        {
+            public string RepoType { get; set; }
+            public string IsLoggedIn { get; set; }
+            public string VantageVersion { get; set; }
+        }
+
+        public class CheckForUpdatesEventUpdateDescrption
+        {
+            public string UpdateId { get; set; }
+            public string UpdateSeverity { get; set; }
+        }
+
+        public class EvaluateUpdatesEventDescription
+        {
+            public string UpdateId { get; set; }
+            public string Duration { get; set; }
+        }
+
+        public class InstallUpdateEventTaskParams
+        {
+            public string RepoType { get; set; }
+            public string IsLoggedIn { get; set; }
+            public string UpdateId { get; set; }
+            public string UpdateName { get; set; }
+            public string UpdateSeverity { get; set; }
+            public string OldVersion { get; set; }
+            public string NewVersion { get; set; }
+            public string PrivLevel { get; set; }
+            public string InstallerExecuted { get; set; }
+            public string VantageVersion { get; set; }
+            public string IsPreloadedSystem { get; set; }
+            public string InstallDate { get; set; }
+        }
+
+        public class ChangeScheduleEventTaskParams
+        {
+        }
+
+        public class ExceptionEventTaskParams
+        {
+            public string ExceptionType { get; set; }
+            public string ExceptionInfo { get; set; }
+        }
+
+        /// <summary>
+        /// A package whose state differs from what the last run recorded of it (installed and offered again, failed and gone)
+        /// </summary>
+        public class NotMatchWithLastTimeExceptionTaskParams : ExceptionEventTaskParams
+        {
+            public string PackageID { get; set; }
+            public string PreviousVersion { get; set; }
+        }
+
+        public class ApplicabilityExceptionTaskParams
+        {
+            public string ElementName { get; set; }
+            public string DetectMethod { get; set; }
+            public string ExceptionInfo { get; set; }
+            public string UpdateId { get; set; }
+            public string UpdateName { get; set; }
+        }
+
+        public class DownloadAndInstallApplicationParams
+        {
+            public string Code { get; set; }
+            public string Message { get; set; }
+            public string AppId { get; set; }
+            public string Name { get; set; }
+            public string Details { get; set; }
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using Tvsu.Environment;
+
+namespace Tvsu.Nls
+{
+    /// <summary>
+    /// The language the engine shows its texts and picks the descriptors' localized elements in.
+    /// </summary>
+    public class NlsResources
+    {
+        private static readonly NlsResources instance = new NlsResources();
+
+        public static NlsResources Instance
+        {
+            get { return instance; }
+        }
+
+        /// <summary>
+        /// The engine's active language (EnvironmentManager's setting, EN by default)
+        /// </summary>
+        public string ActiveLanguage
+        {
+            get { return EnvironmentManager.Instance.ActiveLanguage; }
+        }
+
+        /// <summary>
+        /// The active language as a descriptor names it (the Id of its Desc and Cmdline elements)
+        /// </summary>
+        public string PluginLanguage
+        {
+            get { return ActiveLanguage.ToUpperInvariant(); }
+        }
+    }
+}
