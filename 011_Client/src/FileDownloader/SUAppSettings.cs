@@ -93,7 +93,7 @@ namespace Tvsu.Environment
         private void GetSettingsFromFileConfig(Hashtable settings)
         {
 
-            Uri u = new Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase));
+            Uri u = new Uri(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath));
             Configuration config0_old;
             ExeConfigurationFileMap fileMap = new ExeConfigurationFileMap();
             fileMap.ExeConfigFilename = Path.Combine(u.LocalPath, Assembly.GetExecutingAssembly().FullName.Split(',')[0] + ".dll.config");
@@ -177,7 +177,7 @@ namespace Tvsu.Environment
         public string GetAppSetting(string key)
         {
             string value = null;
-            Uri u = new Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase));
+            Uri u = new Uri(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath));
             Configuration config0_old;
             ExeConfigurationFileMap fileMap = new ExeConfigurationFileMap();
             fileMap.ExeConfigFilename = Path.Combine(u.LocalPath, Assembly.GetExecutingAssembly().FullName.Split(',')[0] + ".dll.config");

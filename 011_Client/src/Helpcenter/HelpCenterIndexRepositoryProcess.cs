@@ -5,7 +5,6 @@ using System.Management;
 using System.Net;
 using System.Threading;
 using Tvsu.Beans;
-using Tvsu.Config;
 using Tvsu.Egather;
 using Tvsu.Environment;
 using Tvsu.Sdk.Event;

@@ -16,12 +16,8 @@ namespace Tvsu.Engine.Process
 
 	using Telrevex.Util.Log;
 	using Telrevex.Helpcenter.Quest;
-	using Telrevex.Helpcenter.Quest.Validator;
 	using Telrevex.Util;
-	using Telrevex.Xml;
 	using Telrevex.ConnectionSettings;
-	using Tvsdk.Patch;
-	using AccessManagement;
 	using Telrevex.FileDownloader;
 	using System.Xml;
 	using System.Xml.XPath;
@@ -32,12 +28,9 @@ namespace Tvsu.Engine.Process
 	using Tvsu.FileDownloader;
 	using Tvsu.Sdk.Event;
 	using Tvsu.Egather;
-	using Tvsu.Sdk.Exception;
 	using Tvsu.Util;
 	using Tvsu.Util.Log;
 	using Tvsu.ConnectionSettings;
-	using Tvsdk.Formatter;
-	using Tvsu.Client;
 	using System.Linq;
 
     public class HelpCenterQuestProcess : AbstractProcess

@@ -6,23 +6,23 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Xml;
-using Rendavan.Beans;
-using Rendavan.Coreq;
-using Rendavan.Egather;
-using Rendavan.ETW;
-using Rendavan.Gur;
-using Rendavan.Sdk.Event;
-using Rendavan.UNC_Authenticator;
-using Rendavan.Util;
-using Rendavan.Util.Log;
+using Tvsu.Beans;
+using Tvsu.Coreq;
+using Tvsu.Egather;
+using Tvsu.ETW;
+using Tvsu.Gur;
+using Tvsu.Sdk.Event;
+using Tvsu.UNC_Authenticator;
+using Tvsu.Util;
+using Tvsu.Util.Log;
 using Telrevex.FileDownloader;
 using Telrevex.UNC_Authenticator;
 using Telrevex.Util;
 using Telrevex.Util.Log;
-using Rendavan.Environment;
+using Tvsu.Environment;
 using XmlPackageProcessor = Telrevex.XmlPackageProcessor;
 
-namespace Rendavan.Engine.Process
+namespace Tvsu.Engine.Process
 {
     /// <summary>
     /// PackageInstaller process class
@@ -37,7 +37,7 @@ namespace Rendavan.Engine.Process
         /// <summary>
         /// Logger
         /// </summary>
-        private static RendavanLogger logger = RendavanLogger.Instance;
+        private static TvsuLogger logger = TvsuLogger.Instance;
         /// <summary>
         /// Flag to know if currents process was cancelled
         /// </summary>
@@ -141,7 +141,7 @@ namespace Rendavan.Engine.Process
             }
 
             UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.installing);
-            database = Rendavan.Engine.Process.DataBase.Instance;
+            database = Tvsu.Engine.DataBase.Instance;
             updatetasklistdatabase = UpateTaskListDataBase.Instance;
             progressBeforeInstalling = progressBeforeInstalling + 2;
             if (this.session.UpdateRequest != null)
@@ -155,7 +155,7 @@ namespace Rendavan.Engine.Process
                 OrderPackage(ref  orderedList);
                 InstallUpdates = new ArrayList(orderedList);
 
-                Rendavan.UpdateHistory.UpdateHistoryManager uhm = new Rendavan.UpdateHistory.UpdateHistoryManager();
+                Tvsu.UpdateHistory.UpdateHistoryManager uhm = new Tvsu.UpdateHistory.UpdateHistoryManager();
                 foreach (Update upd in InstallUpdates)
                 {
                     uhm.SaveUpdateHistory(upd, "NotInstalled");
@@ -204,10 +204,10 @@ namespace Rendavan.Engine.Process
                     {
                         logger.Logger.Log(Level.TRACE, "status of " + upd.Id + " is " + upd.Status.ToString());
 
-                        Rendavan.UpdateHistory.UpdateHistoryManager uhm = new Rendavan.UpdateHistory.UpdateHistoryManager();
+                        Tvsu.UpdateHistory.UpdateHistoryManager uhm = new Tvsu.UpdateHistory.UpdateHistoryManager();
                         if (upd.Status == UpdateStatus.PICK_LIST)
                         {
-                            GUR2 gurDetect = Rendavan.Gur.GUR2.CreateGur(upd);
+                            GUR2 gurDetect = Tvsu.Gur.GUR2.CreateGur(upd);
 
                             string manufacturerCode = string.Empty;
                             if (gurDetect.EvaluateDetectInstall(ref manufacturerCode, false, true))
@@ -256,7 +256,7 @@ namespace Rendavan.Engine.Process
 
             if (Telrevex.Util.EnvironmentUtilities.IsVantageLEInstalled())
             {
-                Rendavan.UpdateHistory.UpdateHistoryManager uhm = new Rendavan.UpdateHistory.UpdateHistoryManager();
+                Tvsu.UpdateHistory.UpdateHistoryManager uhm = new Tvsu.UpdateHistory.UpdateHistoryManager();
                 uhm.ExportUpdateHistoryToWmi();
             }
 
@@ -387,7 +387,7 @@ namespace Rendavan.Engine.Process
 								update.InstallDate = System.DateTime.Now.Ticks;
 								database.ChangeStatus(update, UpdateStatus.DOWNLOAD_FAILED);
 								database.ChangeInstallDate(update);
-								new Rendavan.UpdateHistory.UpdateHistoryManager().SaveUpdateHistory(update, "DownloadFailed", failStatus);
+								new Tvsu.UpdateHistory.UpdateHistoryManager().SaveUpdateHistory(update, "DownloadFailed", failStatus);
 								
 								if(failStatus.Equals("InstallerFileNotExist") && EnvironmentManager.Instance.IsDownloadFailedStatusSupported)
                                 {
@@ -513,7 +513,7 @@ namespace Rendavan.Engine.Process
                         database.ChangeStatus(upd, UpdateStatus.INSTALL_FAILED);
                         upd.InstallDate = System.DateTime.Now.Ticks;
                         database.ChangeInstallDate(upd);
-                        new Rendavan.UpdateHistory.UpdateHistoryManager().SaveUpdateHistory(upd, "InstallFailed");
+                        new Tvsu.UpdateHistory.UpdateHistoryManager().SaveUpdateHistory(upd, "InstallFailed");
                         this.updatetasklistdatabase.ChangeUpdateTaskStatus(upd.Package.Id, UpdateTaskStatus.installfailed);
                         this.CancelUpdateTree(upd, upd.Detector.CoreqUpdates != null);
                     }
@@ -609,7 +609,7 @@ namespace Rendavan.Engine.Process
             bool invalidPackage = false;
             totalInstall = 0;
             progressBeforeInstalling = progressBeforeInstalling + 2;
-            Rendavan.UpdateHistory.UpdateHistoryManager uhm = new Rendavan.UpdateHistory.UpdateHistoryManager();
+            Tvsu.UpdateHistory.UpdateHistoryManager uhm = new Tvsu.UpdateHistory.UpdateHistoryManager();
 
             logger.Info("SetEnvironmentVariableTMP start...");
             Utilities.SetEnvironmentVariableTMP(true);
@@ -912,7 +912,7 @@ namespace Rendavan.Engine.Process
 
                             if (currentWorkingDirectory.StartsWith(@"\") && !Directory.Exists(currentWorkingDirectory))
                             {
-                                ((IUncAuthenticator)new RendavanUNCAuthenticator()).Connect(currentWorkingDirectory);
+                                ((IUncAuthenticator)new TvsuUNCAuthenticator()).Connect(currentWorkingDirectory);
                             }
                             System.Environment.CurrentDirectory = currentWorkingDirectory;
                             CleanFolder(updFileNotExist.LocalPath, arrPath);
@@ -977,7 +977,7 @@ namespace Rendavan.Engine.Process
                     currentInstaller = null;
                     if (currentWorkingDirectory.StartsWith(@"\") && !Directory.Exists(currentWorkingDirectory))
                     {
-                        ((IUncAuthenticator)new RendavanUNCAuthenticator()).Connect(currentWorkingDirectory);
+                        ((IUncAuthenticator)new TvsuUNCAuthenticator()).Connect(currentWorkingDirectory);
                     }
                     System.Environment.CurrentDirectory = currentWorkingDirectory;
                 }
@@ -1011,7 +1011,7 @@ namespace Rendavan.Engine.Process
         /// <param name="update">Update</param>
         public void CancelUpdate(Update update, Update originalUpdate)
         {
-            Rendavan.UpdateHistory.UpdateHistoryManager uhm = new Rendavan.UpdateHistory.UpdateHistoryManager();
+            Tvsu.UpdateHistory.UpdateHistoryManager uhm = new Tvsu.UpdateHistory.UpdateHistoryManager();
             CleanRegistry();
             update.InstallDate = System.DateTime.Now.Ticks;
             if (database != null && updatetasklistdatabase != null)
@@ -1031,7 +1031,7 @@ namespace Rendavan.Engine.Process
         /// <param name="update">Update</param>
         public void CancelUpdate(Update update)
         {
-            Rendavan.UpdateHistory.UpdateHistoryManager uhm = new Rendavan.UpdateHistory.UpdateHistoryManager();
+            Tvsu.UpdateHistory.UpdateHistoryManager uhm = new Tvsu.UpdateHistory.UpdateHistoryManager();
             CleanRegistry();
             if (update.InstallDate == 0)
             {

@@ -12,7 +12,6 @@ using Tvsu.Engine.Process;
 using Tvsu.Environment;
 using Tvsu.Sdk;
 using Tvsu.Sdk.Event;
-using Tvsu.UI;
 using Tvsu.Util;
 using Tvsu.Util.Log;
 using Telrevex.ConnectionSettings;
@@ -21,7 +20,6 @@ using Telrevex.Helpcenter;
 using Telrevex.Helpcenter.LocalRepositoryIndexProcessor;
 using Telrevex.Helpcenter.Quest;
 using Telrevex.UNC_Authenticator;
-using Telrevex.Utility;
 
 namespace Tvsu.Logic
 {

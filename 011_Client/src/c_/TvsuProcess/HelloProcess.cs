@@ -10,10 +10,8 @@ namespace Tvsu.Engine.Process
     using Tvsu.Util;
     using Tvsu.Util.Log;
     using Telrevex.Mapping;
-    using Telrevex.Util.UI;
     using Common.telrevex_util;
     using Telrevex.Util;
-    using Telrevex.TvsuCommandLineInterpreter;
     using Telrevex.XmlPackageProcessor;
     using System.Runtime.InteropServices;
     using System.Text;

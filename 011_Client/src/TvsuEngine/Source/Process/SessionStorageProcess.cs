@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Collections;
 using Telrevex.Util.Log;
 using Tvsu.Beans;
-using Tvsu.Config;
 using Tvsu.Sdk.Event;
 using Tvsu.Util;
 

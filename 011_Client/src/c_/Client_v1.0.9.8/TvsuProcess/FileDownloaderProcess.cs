@@ -3,7 +3,6 @@ namespace Tvsu.Engine.Process
     using System;
     using System.Collections;
     using Tvsu.Beans;
-    using Tvsu.Engine.State;
     using Tvsu.Environment;
     using Tvsu.Util;
     using Tvsu.Util.Log;

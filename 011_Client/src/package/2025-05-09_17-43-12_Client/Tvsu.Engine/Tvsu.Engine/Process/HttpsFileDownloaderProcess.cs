@@ -11,10 +11,7 @@ using Telrevex.FileDownloader;
 using Telrevex.XmlPackageProcessor;
 using Telrevex.UNCObject;
 using Telrevex.UNC_Authenticator;
-using Telrevex.XmlPackageProcessor.Builders;
-using Telrevex.Sdk.Event;
 using Level = Telrevex.Util.Log.Level;
-using Telrevex.Exceptions;
 using Tvsu.ConnectionSettings;
 
 namespace Tvsu.Engine.Process

@@ -12,8 +12,6 @@ using Telrevex.FileDownloader;
 using Telrevex.XmlPackageProcessor;
 using Telrevex.UNCObject;
 using Telrevex.UNC_Authenticator;
-using Telrevex.XmlPackageProcessor.Builders;
-using Telrevex.Sdk.Event;
 using Level = Telrevex.Util.Log.Level;
 using Tvsu.UNC_Authenticator;
 

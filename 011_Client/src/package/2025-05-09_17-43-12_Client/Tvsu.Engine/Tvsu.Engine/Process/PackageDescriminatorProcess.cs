@@ -8,7 +8,6 @@ using Tvsu.Sdk;
 using Tvsu.Sdk.Event;
 using Telrevex.Util;
 using Tvsu.Util.Log;
-using Telrevex.Exceptions;
 using Telrevex.XmlPackageProcessor;
 using Tvsu.Gur;
 using Tvsu.Engine.DataBaseExceptions;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Client.tvsu_engine;
 using Tvsu.Beans;
 using Tvsu.Environment;
 using Tvsu.Util.Log;

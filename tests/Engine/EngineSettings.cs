@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+using Telrevex.Util;
+
+namespace Program.Tests.Engine
+{
+    /// <summary>
+    /// The engine's setting files as the tests write them: Program.dll.config beside Program.dll (its appSettings) and
+    /// config.json in the add-in data folder. Dispose removes them again.
+    /// </summary>
+    sealed class EngineSettings : IDisposable
+    {
+        public static readonly string DllConfig = new Uri(typeof(Tvsu.Environment.SUAppSettings).Assembly.CodeBase).LocalPath + ".config";
+        public static readonly string ConfigJson = Path.Combine(Utilities.AddinDataFolder, "config.json");
+
+        public EngineSettings(string appSettings, string configJson = null)
+        {
+            File.WriteAllText(DllConfig, "<?xml version=\"1.0\"?><configuration><appSettings>" + appSettings + "</appSettings></configuration>");
+            if (configJson != null)
+            {
+                Utilities.CreateSystemAddinDataFolder();
+                File.WriteAllText(ConfigJson, configJson);
+            }
+        }
+
+        public void Dispose()
+        {
+            File.Delete(DllConfig);
+            File.Delete(ConfigJson);
+        }
+    }
+}
