@@ -64,6 +64,14 @@ namespace Tvsu.Util
             Record("UpdateCanceledInDNDMode", new { LaunchMode = LaunchMode });
         }
 
+        /// <summary>
+        /// A downloaded file whose CRC is not the one its descriptor or catalog gives
+        /// </summary>
+        public static void NotValidatedCRC(string taskResult, string reason, string expectedCrc, string actualCrc, string packageName, string detail, string taskName)
+        {
+            Record("NotValidatedCRC", new { TaskName = taskName, TaskResult = taskResult, Reason = reason, ExpectedCrc = expectedCrc, ActualCrc = actualCrc, PackageName = packageName, Detail = detail });
+        }
+
         public static void ClickRebootNotification(Constants.RebootNotificationAction action, int clickedLaterTimes)
         {
             Record("ClickRebootNotification", new { Action = action.ToString(), ClickedLaterTimes = clickedLaterTimes });

@@ -40,6 +40,7 @@ using static System.Net.Mime.MediaTypeNames;
 
 using Tvsu.Engine.Process;
 using Upd = Tvsu.Beans.Update;
+using UpdateStatus = Tvsu.Beans.UpdateStatus;
 using Tvsu.Engine;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
 
