@@ -90,6 +90,17 @@ namespace Microsoft.Win32.TaskScheduler
         public string Name { get; }
         public TaskDefinition Definition { get; }
 
+        /// <summary>Whether the task may run; kept with the registered task.</summary>
+        public bool Enabled { get; set; } = true;
+
+        /// <summary>The Task Scheduler's time for a task that has never run (30 Nov 1999): nothing runs here.</summary>
+        public DateTime LastRunTime => new DateTime(1999, 11, 30);
+
+        /// <summary>Registers the changed definition again: the registered task holds this definition already.</summary>
+        public void RegisterChanges()
+        {
+        }
+
         public void Dispose()
         {
         }
@@ -155,6 +166,12 @@ namespace Microsoft.Win32.TaskScheduler
                 return _tasks.TryGetValue(name, out Task task) ? task : null;
         }
 
+        internal Task[] AllTasks()
+        {
+            lock (_folders)
+                return _tasks.Values.ToArray();
+        }
+
         internal static string[] Split(string path) => (path ?? string.Empty).Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
 
         public void Dispose()
@@ -164,9 +181,12 @@ namespace Microsoft.Win32.TaskScheduler
 
     public class TaskService : IDisposable
     {
+        private static readonly TaskFolder Root = new TaskFolder("\\");
+
         public static TaskService Instance { get; } = new TaskService();
 
-        public TaskFolder RootFolder { get; } = new TaskFolder("\\");
+        /// <summary>The one Task Scheduler of this machine: every TaskService (and the COM view, TaskSchedulerClass) sees it.</summary>
+        public TaskFolder RootFolder => Root;
 
         public TaskDefinition NewTask() => new TaskDefinition();
 

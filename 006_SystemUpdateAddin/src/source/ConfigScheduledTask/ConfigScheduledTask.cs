@@ -15,12 +15,12 @@ namespace ConfigScheduledTask
         public const string ENABLED_RUN_ONCE_SCHEDULER_NAME = "ENABLERUNONCE";
         public const string DISABLED_RUN_ONCE_SCHEDULER_NAME = "DISABLERUNONCE";
         public const string CREATE_ONCE_TASK_NAME = "CREATEONCE";
-        public const string RUN_ONCE_SCHEDULER_PATH = @"Evritra\Vantage\Schedule\EvritraSystemUpdateAddin_TVSUUpdateTask_Once";
+        public const string RUN_ONCE_SCHEDULER_PATH = @"Evritra\Vantage\Schedule\ZenviDex_TVSUUpdateTask_Once";
         private static TvsuLogger logger = TvsuLogger.Instance;
 
-        private static string XMLPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\ConfigScheduleTemplate\TVSUUpdateTask.xml";
-        private static string XMLWeeklyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\ConfigScheduleTemplate\TVSUUpdateTask_Weekly.xml";
-        private static string XMLOncePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\ConfigScheduleTemplate\TVSUUpdateTask_Once.xml";
+        private static string XMLPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "ConfigScheduleTemplate", "TVSUUpdateTask.xml");
+        private static string XMLWeeklyPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "ConfigScheduleTemplate", "TVSUUpdateTask_Weekly.xml");
+        private static string XMLOncePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "ConfigScheduleTemplate", "TVSUUpdateTask_Once.xml");
         private static string tempXMLPath = GetAppDataFolder() + @"TVSUUpdateTask.xml";
         private static string tempWeeklyXMLPath = GetAppDataFolder() + @"TVSUUpdateTask_Weekly.xml";
         private static string tempOnceXMLPath = GetAppDataFolder() + @"TVSUUpdateTask_Once.xml";
@@ -31,8 +31,8 @@ namespace ConfigScheduledTask
         private static string strParameter = string.Empty;
         private static string appDataFoler = string.Empty;
 
-        private const string WEEKLYTASK_TASKFULLPATH = @"Evritra\Vantage\Schedule\EvritraSystemUpdateAddin_WeeklyTask";
-        private const string DEFERTASK_TASKFULLPATH = @"Evritra\Vantage\Schedule\EvritraSystemUpdateAddin_DeferTask";
+        private const string WEEKLYTASK_TASKFULLPATH = @"Evritra\Vantage\Schedule\ZenviDex_WeeklyTask";
+        private const string DEFERTASK_TASKFULLPATH = @"Evritra\Vantage\Schedule\ZenviDex_DeferTask";
 
         public static void Execute(string[] args)
         {
@@ -135,9 +135,9 @@ namespace ConfigScheduledTask
         /// </summary>
         public static void CreateOnceScheduleTask()
         {
-            runSchtask(@"/delete /tn ""Evritra\Vantage\Schedule\EvritraSystemUpdateAddin_TVSUUpdateTask_Once"" /f");
+            runSchtask(@"/delete /tn ""Evritra\Vantage\Schedule\ZenviDex_TVSUUpdateTask_Once"" /f");
             UpdateOnceXml();
-            runSchtask(@"/Create /TN ""Evritra\Vantage\Schedule\EvritraSystemUpdateAddin_TVSUUpdateTask_Once"" /XML """ + tempOnceXMLPath + @""" /F");
+            runSchtask(@"/Create /TN ""Evritra\Vantage\Schedule\ZenviDex_TVSUUpdateTask_Once"" /XML """ + tempOnceXMLPath + @""" /F");
         }
 
         /// <summary>
@@ -208,9 +208,9 @@ namespace ConfigScheduledTask
         /// <param name="enabled">true or false</param>
         public static void CreateWeeklyScheduleTask(string time, string date, string enabled)
         {
-            runSchtask(@"/delete /tn ""Evritra\Vantage\Schedule\EvritraSystemUpdateAddin_WeeklyTask"" /f");
+            runSchtask(@"/delete /tn ""Evritra\Vantage\Schedule\ZenviDex_WeeklyTask"" /f");
             UpdateWeeklyXml(time, date, enabled);
-            runSchtask(@"/Create /TN ""Evritra\Vantage\Schedule\EvritraSystemUpdateAddin_WeeklyTask"" /XML """ + tempWeeklyXMLPath + @""" /F");
+            runSchtask(@"/Create /TN ""Evritra\Vantage\Schedule\ZenviDex_WeeklyTask"" /XML """ + tempWeeklyXMLPath + @""" /F");
             //The 'disallow start if on battery' and 'stop if going on battery' settings are set to true as default for Weekly Schedule task
             UpdateScheduleTaskConditions(WEEKLYTASK_TASKFULLPATH);
         }
@@ -288,10 +288,10 @@ namespace ConfigScheduledTask
         /// <param name="parameter"></param>
         public static void CreateScheduler(string time, string date, string parameter)
         {
-            runSchtask(@"/delete /tn ""Evritra\Vantage\Schedule\EvritraSystemUpdateAddin_TVSUUpdateTask"" /f");
+            runSchtask(@"/delete /tn ""Evritra\Vantage\Schedule\ZenviDex_TVSUUpdateTask"" /f");
             UpdateXML(time, date, parameter);
             logger.Info(string.Format("UpdateXML(time, date, parameter)"));
-            runSchtask(@"/Create /TN ""Evritra\Vantage\Schedule\EvritraSystemUpdateAddin_TVSUUpdateTask"" /XML """ + tempXMLPath + @""" /F");
+            runSchtask(@"/Create /TN ""Evritra\Vantage\Schedule\ZenviDex_TVSUUpdateTask"" /XML """ + tempXMLPath + @""" /F");
         }
 
         /// <summary>
@@ -303,8 +303,8 @@ namespace ConfigScheduledTask
         public static void UpdateScheduler(string time, string date, string parameter)
         {
             UpdateXML(time, date, parameter);
-            runSchtask(@"/delete /tn ""Evritra\Vantage\Schedule\EvritraSystemUpdateAddin_TVSUUpdateTask"" /f");
-            runSchtask(@"/Create /TN ""Evritra\Vantage\Schedule\EvritraSystemUpdateAddin_TVSUUpdateTask"" /XML """ + tempXMLPath + @""" /F");
+            runSchtask(@"/delete /tn ""Evritra\Vantage\Schedule\ZenviDex_TVSUUpdateTask"" /f");
+            runSchtask(@"/Create /TN ""Evritra\Vantage\Schedule\ZenviDex_TVSUUpdateTask"" /XML """ + tempXMLPath + @""" /F");
         }
 
         public static void DeleteLegacyTasks()
@@ -469,19 +469,18 @@ namespace ConfigScheduledTask
                 return appDataFoler;
             }
 
-            appDataFoler = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                                                                @"Evritra\Vantage\AddinData\EvritraSystemUpdateAddin\session\");
+            appDataFoler = Path.Combine(Telrevex.Util.Utilities.AddinDataFolder, "session") + Path.DirectorySeparatorChar;
             return appDataFoler;
         }
 
         public static void DisableRunOnceScheduler()
         {
-            runSchtask(@"/change /disable /tn ""Evritra\Vantage\Schedule\EvritraSystemUpdateAddin_TVSUUpdateTask_Once""");
+            runSchtask(@"/change /disable /tn ""Evritra\Vantage\Schedule\ZenviDex_TVSUUpdateTask_Once""");
         }
 
         public static void EnableRunOnceScheduler()
         {
-            runSchtask(@"/change /enable /tn ""Evritra\Vantage\Schedule\EvritraSystemUpdateAddin_TVSUUpdateTask_Once""");
+            runSchtask(@"/change /enable /tn ""Evritra\Vantage\Schedule\ZenviDex_TVSUUpdateTask_Once""");
         }
 
         /// <summary>
