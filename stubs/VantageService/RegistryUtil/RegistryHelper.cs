@@ -81,7 +81,7 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
             }
         }
 
-        private static RegistryKey Open(string keyPath, bool view64, bool writable, bool create = true)
+        internal static RegistryKey Open(string keyPath, bool view64, bool writable, bool create = true)
         {
             int slash = keyPath.IndexOf('\\');
             string hiveName = (slash < 0 ? keyPath : keyPath.Substring(0, slash)).ToUpperInvariant();
@@ -97,6 +97,23 @@ namespace Evritra.VantageService.Utilities.RegistryUtil
             }
             RegistryKey root = RegistryKey.OpenBaseKey(hive, view64 ? RegistryView.Registry64 : RegistryView.Registry32);
             return !writable ? root.OpenSubKey(subKey) : create ? root.CreateSubKey(subKey) : root.OpenSubKey(subKey, true);
+        }
+    }
+
+    /// <summary>The service's reads of the logged-on user's keys from the system context: here the process's own user hive.</summary>
+    public static class SystemContextRegistrySystemManager
+    {
+        public static bool IsKeyPathExsit(string keyPath)
+        {
+            try
+            {
+                using (RegistryKey key = RegistryHelper.Open(keyPath, true, false))
+                    return key != null;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
     }
 }

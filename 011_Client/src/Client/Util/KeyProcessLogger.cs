@@ -71,6 +71,21 @@ namespace Tvsu.Util
             logger.Warning(line.Append(": ").Append(reason).ToString());
         }
 
+        /// <summary>
+        /// Logs how the current phase ended: a success, or a failure with its result and message
+        /// </summary>
+        public void LogPhaseInfo(Tvsu.Logic.ProgressThread.ResultStatus result, string message)
+        {
+            if (result == Tvsu.Logic.ProgressThread.ResultStatus.SUCCESS)
+            {
+                logger.Info("[KeyProcess] phase " + phase + "/" + subPhase + " succeeded");
+            }
+            else
+            {
+                LogFailInfo(result + (string.IsNullOrEmpty(message) ? string.Empty : ": " + message));
+            }
+        }
+
         public void LogDevCommConfighint(string hint)
         {
             logger.Info("[KeyProcess] " + hint);

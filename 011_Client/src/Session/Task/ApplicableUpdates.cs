@@ -57,15 +57,15 @@ namespace Tvsu.Engine.Task
 
             for (index = 0; index < repositoryLength; ++index)
             {
-                HelpCenter helpCenter = new FactoryHelpCenter().GetHelpCenter(index + 1, repositoryLength, aryStrRepositories[index], OnUpdateSearchingFolder, bForDockFirmware, bIsCmdNeedFilter);
+                IProcess helpCenter = new FactoryHelpCenter().GetHelpCenter(index + 1, repositoryLength, aryStrRepositories[index], OnUpdateSearchingFolder, bForDockFirmware, bIsCmdNeedFilter);
                 ProcessList.Add(helpCenter);
 
-                FileDownloader downloader = new FactoryFileDownloader(FactoryFileDownloader.Download_Type.XML).GetFileDownloader(aryStrRepositories[index]);
+                IProcess downloader = new FactoryFileDownloader(FactoryFileDownloader.Download_Type.XML).GetFileDownloader(aryStrRepositories[index]);
                 ProcessList.Add(downloader);
 
                 if (aryStrRepositories[index] != "SUPPORTCENTER")
                 {
-                    FileDownloader downloader1 = new FactoryFileDownloader(FactoryFileDownloader.Download_Type.XML).GetFileDownloader("SUPPORTCENTER");
+                    IProcess downloader1 = new FactoryFileDownloader(FactoryFileDownloader.Download_Type.XML).GetFileDownloader("SUPPORTCENTER");
                     ProcessList.Add(downloader1);
                 }
                 
@@ -85,12 +85,12 @@ namespace Tvsu.Engine.Task
 
             for (index = 0; index < repositoryLength; ++index)
             {
-                FileDownloader downloader = new FactoryFileDownloader(FactoryFileDownloader.Download_Type.None).GetFileDownloader(aryStrRepositories[index]);
+                IProcess downloader = new FactoryFileDownloader(FactoryFileDownloader.Download_Type.None).GetFileDownloader(aryStrRepositories[index]);
                 ProcessList.Add(downloader);
                 
                 if (aryStrRepositories[index] != "SUPPORTCENTER")
                 {
-                    FileDownloader downloader1 = new FactoryFileDownloader(FactoryFileDownloader.Download_Type.None).GetFileDownloader("SUPPORTCENTER");
+                    IProcess downloader1 = new FactoryFileDownloader(FactoryFileDownloader.Download_Type.None).GetFileDownloader("SUPPORTCENTER");
                     ProcessList.Add(downloader1);
                 }
             }

@@ -35,7 +35,7 @@ namespace Tvsu.Engine.Process
                     logger.Logger.Log(Level.INFO, "The current session state is-> " + base.session.SessionState.ToString());
                     switch (base.session.SessionState)
                     {
-                        case global::Tvsu.Engine.Process.Session.State.APPLICABILITY:
+                        case global::Tvsu.Engine.Session.State.APPLICABILITY:
                         {
                             foreach (Tvsu.Beans.Update update in updates)
                             {
@@ -46,7 +46,7 @@ namespace Tvsu.Engine.Process
                             }
                             break;
                         }
-                        case global::Tvsu.Engine.Process.Session.State.CANDIDATE:
+                        case global::Tvsu.Engine.Session.State.CANDIDATE:
                         {
                             foreach (Tvsu.Beans.Update update in updates)
                             {
@@ -56,8 +56,8 @@ namespace Tvsu.Engine.Process
                             }
                             break;
                         }
-                        case global::Tvsu.Engine.Process.Session.State.INSTALLATION:
-                        case global::Tvsu.Engine.Process.Session.State.DOWNLOADING:
+                        case global::Tvsu.Engine.Session.State.INSTALLATION:
+                        case global::Tvsu.Engine.Session.State.DOWNLOADING:
                         {
                             foreach (Tvsu.Beans.Update update in updates)
                             {
@@ -71,7 +71,7 @@ namespace Tvsu.Engine.Process
                             }
                             break;
                         }
-                        case global::Tvsu.Engine.Process.Session.State.VIEW_LICENSE:
+                        case global::Tvsu.Engine.Session.State.VIEW_LICENSE:
                         {
                             foreach (Tvsu.Beans.Update update in updates)
                             {
@@ -81,7 +81,7 @@ namespace Tvsu.Engine.Process
                             }
                             break;
                         }
-                        case global::Tvsu.Engine.Process.Session.State.VIEW_README:
+                        case global::Tvsu.Engine.Session.State.VIEW_README:
                         {
                             foreach (Tvsu.Beans.Update update in updates)
                             {

@@ -4,6 +4,7 @@ using Tvsu.Beans;
 using Tvsu.Util.Log;
 using Tvsu.Sdk.Event;
 using Tvsu.Gur;
+using Telrevex.Util;
 
 namespace Tvsu.Engine.Process
 {

@@ -427,9 +427,9 @@ namespace Tvsu.Engine.Task
                             if (up.Status != Tvsu.Beans.UpdateStatus.INSTALL_SUCCESSFUL)
                             {
                                 up.InstallDate = DateTime.Now.Ticks;
-                                Tvsu.DataTransport.DataBase.Instance.ChangeInstallDate(up, false);
-                                Tvsu.DataTransport.DataBase.Instance.ChangeStatus(up, Tvsu.Beans.UpdateStatus.INSTALL_FAILED);
-                                Tvsu.Logic.UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(up.Id, Tvsu.Logic.UpdateTaskStatus.installfailed, false);
+                                Tvsu.Engine.DataBase.Instance.ChangeInstallDate(up, false);
+                                Tvsu.Engine.DataBase.Instance.ChangeStatus(up, Tvsu.Beans.UpdateStatus.INSTALL_FAILED);
+                                Tvsu.Engine.UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(up.Id, Tvsu.Engine.UpdateTaskStatus.installfailed, false);
                                 upMngr.SaveUpdateHistory(up, Tvsu.Beans.UpdateStatus.INSTALL_FAILED.ToString(), "Insufficient disk space");
                             }
                         }

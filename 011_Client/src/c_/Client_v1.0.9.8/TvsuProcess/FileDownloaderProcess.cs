@@ -189,7 +189,7 @@ namespace Tvsu.Engine.Process
                             //if the repository which is downloaded from is already disconnected, skip the download
                             if (this.IsDisconnected(fileBean.RepositoryLocation))
                             {
-                                FileDownloadInfo fileDownloadInfo = new Tvsu.FileDownloader.FileDownloadInfo(fileBean);
+                                Tvsu.FileDownloader.FileDownloadInfo fileDownloadInfo = new Tvsu.FileDownloader.FileDownloadInfo(fileBean);
                                 fileDownloadInfo.DeleteLogAndTempFiles();
                                 downDelegate(fileBean.Size);
                             }

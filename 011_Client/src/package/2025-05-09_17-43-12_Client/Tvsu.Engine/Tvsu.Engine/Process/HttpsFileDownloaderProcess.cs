@@ -130,7 +130,7 @@ namespace Tvsu.Engine.Process
             }
             fileToDownloadBeanList = null;
             updateToDownloadBeanList = null;
-            GetUpdatesList(out fileToDownloadBeanList, out updateToDownloadBeanList);
+            GetUpdatesList(ref fileToDownloadBeanList, ref updateToDownloadBeanList);
             httpsFiledownloader.FileToDownloadBeanList = fileToDownloadBeanList;
             IsProcessCancelled();
             httpsFiledownloader.Logger = logger.Logger;

@@ -111,7 +111,7 @@ namespace Tvsu.Engine.Process
             }
             fileToDownloadBeanList = null;
             updateToDownloadBeanList = null;
-            GetUpdatesList(out fileToDownloadBeanList, out updateToDownloadBeanList);
+            GetUpdatesList(ref fileToDownloadBeanList, ref updateToDownloadBeanList);
             downloader.FileToDownloadBeanList = fileToDownloadBeanList;
 
             if (session.SessionState == Session.State.APPLICABILITY)

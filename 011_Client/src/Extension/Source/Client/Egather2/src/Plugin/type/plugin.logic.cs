@@ -25,6 +25,7 @@ namespace Tvsu.Logic
         SearchAgentPackage = 0,
         DownloadPackageInfo = 1,
         ProcessPackageInfo = 2,
+        PreparePackageInfoDB = 3,
     }
 
     public enum CURRENT_ACTION_TYPE
