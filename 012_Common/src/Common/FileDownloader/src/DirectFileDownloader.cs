@@ -11,15 +11,10 @@ namespace Telrevex.FileDownloader
 {
     /// <summary>
     /// Downloads a file over HTTP or HTTPS, directly or through an HTTP proxy, writing the body to the
-    /// bean's local path and reporting the bytes written.
+    /// bean's local path and reporting the bytes written. The request is the engine's (HttpsDownload.CreateRequest).
     /// </summary>
     public class DirectFileDownloader : DownloadReporter, IFileDownloader
     {
-        private const string ACCEPT = "Accept";
-        private const string CONTENT_TYPE = "Content-Type";
-        private const string CONTENT_LENGTH = "Content-Length";
-        private const string USER_AGENT = "User-Agent";
-
         private Hashtable requestHeaders = new Hashtable();
         private WebHeaderCollection responseHeaders;
         private HttpWebRequest webRequest;
@@ -87,12 +82,16 @@ namespace Telrevex.FileDownloader
             HttpWebResponse response = null;
             try
             {
-                webRequest = (HttpWebRequest)WebRequest.Create(fileToDownloadBean.ServerPath);
-                webRequest.Proxy = GetProxy();
+                // the engine's HttpsDownload makes the request: its proxy of the connection settings and its headers
+                Tvsu.FileDownloader.HttpsDownload httpsDownload = new Tvsu.FileDownloader.HttpsDownload(connectionSettingsBean);
+                foreach (DictionaryEntry header in requestHeaders)
+                {
+                    httpsDownload.AddRequestHeader((string)header.Key, (string)header.Value);
+                }
+                webRequest = httpsDownload.CreateRequest(fileToDownloadBean.ServerPath);
                 webRequest.Method = Method;
                 webRequest.AllowAutoRedirect = AllowRedirect;
                 webRequest.ServerCertificateValidationCallback = ValidateServerCertificate;
-                SetRequestHeaders();
                 try
                 {
                     response = (HttpWebResponse)webRequest.GetResponse();
@@ -146,62 +145,6 @@ namespace Telrevex.FileDownloader
                     ReturnDownloadedSize(downloadedBytes);
                 }
             }
-        }
-
-        private void SetRequestHeaders()
-        {
-            foreach (DictionaryEntry header in requestHeaders)
-            {
-                string value = (string)header.Value;
-                switch ((string)header.Key)
-                {
-                    case ACCEPT:
-                        webRequest.Accept = value;
-                        break;
-                    case CONTENT_TYPE:
-                        webRequest.ContentType = value;
-                        break;
-                    case CONTENT_LENGTH:
-                        webRequest.ContentLength = long.Parse(value);
-                        break;
-                    case USER_AGENT:
-                        webRequest.UserAgent = value;
-                        break;
-                    default:
-                        webRequest.Headers.Add((string)header.Key, value);
-                        break;
-                }
-            }
-        }
-
-        /// <summary>
-        /// The proxy of the connection settings; no proxy for a direct connection
-        /// </summary>
-        private IWebProxy GetProxy()
-        {
-            ConnectionSettingsBean bean = connectionSettingsBean;
-            if (bean == null || bean.ConnectionType == CONNECTION_TYPE.DIRECT)
-            {
-                return GlobalProxySelection.GetEmptyWebProxy();
-            }
-            if (bean.ConnectionType == CONNECTION_TYPE.SOCK || bean.ConnectionType == CONNECTION_TYPE.SOCKS)
-            {
-                throw new ConnectException("Can't use this implementation to connect with a Socks proxy");
-            }
-            if (bean.HostAddress == null)
-            {
-                throw new ConnectException("The connection type was to a proxy server but not HostAddress was provided");
-            }
-            WebProxy proxy = bean.HostPort != 0 ? new WebProxy(bean.HostAddress, bean.HostPort) : new WebProxy(bean.HostAddress);
-            if (bean.NeedsAuthentication)
-            {
-                if (bean.User == null)
-                {
-                    throw new ConnectException("Authentication required but not User was provided");
-                }
-                proxy.Credentials = bean.NetworkCredential(bean.User, bean.Password);
-            }
-            return proxy;
         }
 
         /// <summary>
