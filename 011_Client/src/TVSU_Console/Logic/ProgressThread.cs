@@ -56,7 +56,28 @@ namespace Tvsu.Logic
             CANCEL,
             CANCELING,
             DEFER,
-
+            NonFatalWhileDownloading,
+            UpdatesFailed,
+            ScheduleUpdateCanceled,
+            SearchForUpdateCanceled,
+            KEY_NOT_FOUND,
+            // the names the add-in gives the same results
+            Success = SUCCESS,
+            Succeed = SUCCESS,
+            FAILED = FAILURE,
+            NoUpdatesNeeded = UP_TO_DATE,
+            NoUpdateAvailable = UP_TO_DATE,
+            InstanceIsRunning = INSTANCE_ISRUNNING,
+            AlreadyRunning = INSTANCE_ISRUNNING,
+            USER_CANCELED = CANCEL,
+            CancelledByUser = CANCEL,
+            InCanceling = CANCELING,
+            DEFERRED = DEFER,
+            NetworkFailure = NETWORK_INTERRUPTED_EXCEPTION,
+            FatalWhileDownloading = DOWNLOAD_EXCEPTION,
+            SystemExceptionOccurred = UNKNOWN_EXCEPTION,
+            EXCEPTION_IN_APPLICATION = UNKNOWN_EXCEPTION,
+            InternalProblem = UNKNOWN_EXCEPTION,
         };
 
 
@@ -74,6 +95,12 @@ namespace Tvsu.Logic
             CancelingCriticalProcess,
             CancelSuccessful,
             ProcessFinishedAlready,
+            Uninitialized,
+            Isolated,
+            Failure,
+            // the names the add-in gives the same states
+            SUCCESS = ProcessFinishedAlready,
+            CANCELED = CancelSuccessful,
         };
 
 
