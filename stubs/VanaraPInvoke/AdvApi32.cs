@@ -40,6 +40,7 @@ namespace Vanara.PInvoke
 
         private const int PollMilliseconds = 250;
         private static readonly ConcurrentDictionary<IntPtr, OpenKey> OpenKeys = new ConcurrentDictionary<IntPtr, OpenKey>();
+        private static readonly ConcurrentDictionary<string, object> KeyLocks = new ConcurrentDictionary<string, object>();
         private static int _lastHandle = 0x1000;
 
         private sealed class OpenKey
@@ -168,8 +169,21 @@ namespace Vanara.PInvoke
 
         private static string Snapshot(OpenKey key, bool subtree, RegNotifyChangeFilter filter)
         {
-            using (RegistryKey k = Open(key))
-                return k == null ? "<deleted>" : Snapshot(k, subtree, filter);
+            // Mono's registry drops a key's shared handler when any handle to that key is closed, so that another
+            // handle still reading it fails (IOException "marked for deletion", NullReferenceException): the watches
+            // of one key read it one at a time, and a key taken away under a reading watch reads as changed.
+            lock (KeyLocks.GetOrAdd(key.Hive + "\\" + key.Path.ToUpperInvariant(), _ => new object()))
+            {
+                try
+                {
+                    using (RegistryKey k = Open(key))
+                        return k == null ? "<deleted>" : Snapshot(k, subtree, filter);
+                }
+                catch (Exception e) when (e is System.IO.IOException || e is NullReferenceException)
+                {
+                    return "<being changed>";
+                }
+            }
         }
 
         private static string Snapshot(RegistryKey k, bool subtree, RegNotifyChangeFilter filter)

@@ -1,10 +1,19 @@
 // Stand-in for Vanara.PInvoke.CoreAudio and the function-discovery keys of Vanara.PInvoke.FunDisc (packages
 // Vanara.PInvoke.CoreAudio / Vanara.PInvoke.FunDisc, not served): the Windows audio endpoint API (MMDevice, device
-// topology, jack descriptions). This machine has no Windows audio endpoints: the enumerator finds no device and a
-// registered notification client is never called.
+// topology, jack descriptions). The audio endpoints are a JSON file that the environment variable AUDIO_ENDPOINTS names
+// (without it, or without the file, there is none: the enumerator finds no device):
+//   [ { "Id": "{0.0.0.00000000}.{...}", "State": 8, "EnumeratorName": "HDAUDIO", "ContainerId": "...",
+//       "Jacks": [ { "ConnectionType": 1, "IsConnected": false } ] } ]
+// (State: DEVICE_STATE, ConnectionType: EPcxConnectionType). While a notification client is registered the file is
+// read a few times a second, and the client is told of each endpoint added, removed or changed in state.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using static Vanara.PInvoke.FunDisc;
 using static Vanara.PInvoke.Ole32;
 
 namespace Vanara.PInvoke
@@ -91,16 +100,115 @@ namespace Vanara.PInvoke
             KSJACK_DESCRIPTION GetJackDescription(uint nJack);
         }
 
-        /// <summary>The endpoint enumerator: no audio endpoint exists here.</summary>
+        /// <summary>The endpoint enumerator: the endpoints of the file.</summary>
         public class MMDeviceEnumerator : IMMDeviceEnumerator
         {
             private readonly List<IMMNotificationClient> _clients = new List<IMMNotificationClient>();
 
-            public IMMDevice GetDevice(string pwstrId) => throw new COMException("Element not found: " + pwstrId, E_NOTFOUND);
+            private static JArray Endpoints()
+            {
+                string path = Environment.GetEnvironmentVariable("AUDIO_ENDPOINTS");
+                try
+                {
+                    return string.IsNullOrEmpty(path) || !File.Exists(path) ? new JArray() : JArray.Parse(File.ReadAllText(path));
+                }
+                catch (Exception e) when (e is IOException || e is Newtonsoft.Json.JsonReaderException)
+                {
+                    return null; // being written: read again next time
+                }
+            }
 
-            public void RegisterEndpointNotificationCallback(IMMNotificationClient pClient) => _clients.Add(pClient);
+            public IMMDevice GetDevice(string pwstrId)
+            {
+                JToken endpoint = Endpoints()?.FirstOrDefault(e => (string)e["Id"] == pwstrId);
+                if (endpoint == null)
+                    throw new COMException("Element not found: " + pwstrId, E_NOTFOUND);
+                return new Endpoint(endpoint);
+            }
 
-            public void UnregisterEndpointNotificationCallback(IMMNotificationClient pClient) => _clients.Remove(pClient);
+            public void RegisterEndpointNotificationCallback(IMMNotificationClient pClient)
+            {
+                lock (_clients)
+                {
+                    _clients.Add(pClient);
+                    if (_clients.Count == 1)
+                        new Thread(Watch) { Name = "MMDeviceEnumerator", IsBackground = true }.Start();
+                }
+            }
+
+            public void UnregisterEndpointNotificationCallback(IMMNotificationClient pClient)
+            {
+                lock (_clients)
+                    _clients.Remove(pClient);
+            }
+
+            private static Dictionary<string, DEVICE_STATE> States(JArray endpoints) =>
+                endpoints?.ToDictionary(e => (string)e["Id"], e => (DEVICE_STATE)(uint)e["State"]);
+
+            private void Watch()
+            {
+                Dictionary<string, DEVICE_STATE> known = States(Endpoints()) ?? new Dictionary<string, DEVICE_STATE>();
+                for (;;)
+                {
+                    Thread.Sleep(250);
+                    Dictionary<string, DEVICE_STATE> now = States(Endpoints()) ?? known;
+                    IMMNotificationClient[] clients;
+                    lock (_clients)
+                    {
+                        if (_clients.Count == 0)
+                            return;
+                        clients = _clients.ToArray();
+                    }
+                    foreach (IMMNotificationClient client in clients)
+                    {
+                        foreach (var endpoint in now)
+                        {
+                            if (!known.TryGetValue(endpoint.Key, out DEVICE_STATE state))
+                                client.OnDeviceAdded(endpoint.Key);
+                            else if (state != endpoint.Value)
+                                client.OnDeviceStateChanged(endpoint.Key, endpoint.Value);
+                        }
+                        foreach (string gone in known.Keys.Where(id => !now.ContainsKey(id)))
+                            client.OnDeviceRemoved(gone);
+                    }
+                    known = now;
+                }
+            }
+        }
+
+        /// <summary>An endpoint with its property store and its topology: one connector, one jack part.</summary>
+        private sealed class Endpoint : IMMDevice, IPropertyStore, IDeviceTopology, IConnector, IPart, IKsJackDescription
+        {
+            private readonly JToken _endpoint;
+
+            public Endpoint(JToken endpoint) => _endpoint = endpoint;
+
+            public void Activate(Guid iid, CLSCTX dwClsCtx, object pActivationParams, out object ppInterface) => ppInterface = this;
+
+            public IPropertyStore OpenPropertyStore(STGM stgmAccess) => this;
+
+            public object GetValue(PROPERTYKEY key)
+            {
+                if (key.Equals(PKEY_Device_EnumeratorName))
+                    return (string)_endpoint["EnumeratorName"];
+                if (key.Equals(PKEY_Device_ContainerId))
+                    return Guid.Parse((string)_endpoint["ContainerId"] ?? Guid.Empty.ToString());
+                return null;
+            }
+
+            public IConnector GetConnector(uint nIndex) => this;
+
+            public IConnector GetConnectedTo() => this;
+
+            public object Activate(CLSCTX dwClsContext, Guid refiid) => this;
+
+            public uint GetJackCount() => (uint)(_endpoint["Jacks"]?.Count() ?? 0);
+
+            public KSJACK_DESCRIPTION GetJackDescription(uint nJack) => new KSJACK_DESCRIPTION
+            {
+                ConnectionType = (EPcxConnectionType)(int)_endpoint["Jacks"][(int)nJack]["ConnectionType"],
+                IsConnected = (bool)_endpoint["Jacks"][(int)nJack]["IsConnected"]
+            };
         }
     }
 

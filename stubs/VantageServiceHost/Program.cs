@@ -9,8 +9,9 @@
 //   device arrival|removal DeviceName  a device came or went
 //   install [previousVersion]          the add-ins are installed (over previousVersion)
 //   uninstall                          the add-ins are removed
-// The add-ins start (are constructed) at the first line that is not install or uninstall: the service installs an
-// add-in before it loads it. Each custom event an add-in fires is printed and handed to every add-in.
+//   cloud Name Value                   the cloud setting Name of the add-ins is Value (AddinEnvironment.CloudSettings)
+// The add-ins start (are constructed) at the first line that is not install, uninstall or cloud: the service installs an
+// add-in, and fetches its cloud settings, before it loads it. Each custom event an add-in fires is printed and handed to every add-in.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -20,6 +21,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Evritra.Vantage.Addin;
+using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
@@ -129,6 +131,9 @@ namespace VantageServiceHost
                         break;
                     case "uninstall":
                         _installations.ForEach(i => i.Uninstall());
+                        break;
+                    case "cloud":
+                        AddinEnvironment.CloudSettings[arg] = words[2];
                         break;
                     default:
                         var request = new Request

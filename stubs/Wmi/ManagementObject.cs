@@ -141,10 +141,13 @@ namespace System.Management
             return new ManagementBaseObject();
         }
 
-        /// <summary>Methods are the providers' code (firmware, drivers): the repository has none.</summary>
+        /// <summary>
+        /// Methods are the providers' code (firmware, drivers): a method answers the out parameters that its class's entry
+        /// in "__Classes" holds under "Methods" (e.g. "Methods": { "GetDataValue": { "Data": 1 } }); others throw.
+        /// </summary>
         public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, InvokeMethodOptions options)
         {
-            throw new ManagementException("Method " + ClassName + "." + methodName + " has no provider here");
+            return WmiRepository.Invoke(Namespace, ClassName, methodName);
         }
     }
 

@@ -54,6 +54,8 @@ namespace System.Management
             this.path = path;
         }
 
+        internal string Path => path;
+
         /// <summary>Throws ManagementException when the namespace is not in the repository.</summary>
         public void Connect()
         {

@@ -1,7 +1,8 @@
 // Stand-in for the WMI service's repository (System.Management, which Mono does not implement).
 // One JSON file, named by the environment variable WMI_REPOSITORY: namespace -> class -> list of
 // instances (property maps). A class defined through ManagementClass.Put() also gets an entry in its
-// namespace's "__Classes" list: { "Class": name, "Keys": [key properties], "Types": { property: CimType } }.
+// namespace's "__Classes" list: { "Class": name, "Keys": [key properties], "Types": { property: CimType } }; an entry's
+// "Methods": { method: { out parameter: value } } answers the class's methods (the providers' code).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -296,6 +297,17 @@ namespace System.Management
         {
             lock (Gate)
                 Instances(Namespace(Load(), ns), className);
+        }
+
+        /// <summary>The out parameters the class definition holds for the method.</summary>
+        public static ManagementBaseObject Invoke(string ns, string className, string methodName)
+        {
+            JObject space;
+            lock (Gate)
+                space = Namespace(Load(), ns);
+            if (!(Find(Definition(space, className)?["Methods"] as JObject, methodName) is JObject answer))
+                throw new ManagementException("Method " + className + "." + methodName + " has no provider here");
+            return (ManagementBaseObject)FromJson(answer);
         }
 
         public static ManagementObject CreateInstance(string ns, string className)

@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Evritra.Vantage.CoreAddin.Entry;
 using Evritra.Vantage.Installer;
+using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
@@ -18,16 +20,45 @@ namespace Program.Tests.CoreAddin
     /// The Core add-in started once, as the service starts it: 007's install hook first migrates a Vantage 3
     /// LocalSettings.db (its settings store is process-wide). The OOBE count is at its end before the add-in's OOBE
     /// agent loads, so each OOBE counter thread stops after writing its settings; the key goes at the end.
+    /// The device stand-ins read files of the fixture's folder that tests write (none yet: no device), the WMI
+    /// repository holds the super-resolution provider; the keys the add-in watches exist, Bluetooth off; the cloud
+    /// settings name the BLE device to scan for and turn the audio monitor on. All that holds for the collection.
     /// </summary>
     public sealed class CoreAddinFixture : IDisposable
     {
         public const string OobeKey = @"SOFTWARE\WOW6432Node\Evritra\OOBE";
+        public const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+        public const string BluetoothKey = @"SYSTEM\CurrentControlSet\Services\bthserv\Parameters\BluetoothControlPanelTasks";
+        static readonly string[] Feeds = { "BLUETOOTH_RADIO", "WLAN_INTERFACES", "AUDIO_ENDPOINTS", "WMI_REPOSITORY" };
+        readonly List<string> _createdKeys = new List<string>();
 
         public CoreAddinFixture()
         {
-            Root = Path.Combine(ProgramStart.NewFolder(), "Vantage");
+            string folder = ProgramStart.NewFolder();
+            Root = Path.Combine(folder, "Vantage");
             using (RegistryKey oobe = Registry.LocalMachine.CreateSubKey(OobeKey))
                 oobe.SetValue("OobeTimeCount", "60");
+            foreach (string key in new[] { UninstallKey, BluetoothKey })
+            {
+                string[] names = key.Split('\\');
+                string missing = Enumerable.Range(1, names.Length).Select(n => string.Join("\\", names.Take(n))).FirstOrDefault(path =>
+                {
+                    using (RegistryKey existing = Registry.LocalMachine.OpenSubKey(path))
+                        return existing == null;
+                });
+                if (missing == null)
+                    continue;
+                Registry.LocalMachine.CreateSubKey(key).Dispose();
+                _createdKeys.Add(missing);
+            }
+            using (RegistryKey bluetooth = Registry.LocalMachine.OpenSubKey(BluetoothKey, true))
+                bluetooth.SetValue("State", "0");
+            foreach (string feed in Feeds)
+                Environment.SetEnvironmentVariable(feed, Path.Combine(folder, feed + ".json"));
+            File.WriteAllText(Environment.GetEnvironmentVariable("WMI_REPOSITORY"), SuperResolutionProvider(0));
+            AddinEnvironment.CloudSettings["BleMonitorConfig"] = "{\"ActiveTimeSpan\":\"60\",\"BleScanSwitchMinimumInterval\":\"100\"," +
+                "\"BleAdsSamplingInterval\":\"200\",\"BluetoothDevices\":[{\"DataType\":\"FF\",\"VendorId\":\"17EF\",\"ProductId\":\"60E0\"}]}";
+            AddinEnvironment.CloudSettings["AudioMonitorConfig"] = "{}";
             Environment.SetEnvironmentVariable("VANTAGE_CONFIG_ROOT", Root);
             try
             {
@@ -50,6 +81,12 @@ namespace Program.Tests.CoreAddin
         public string Root { get; }
 
         public AddinEntry Addin { get; }
+
+        /// <summary>A WMI repository with the super-resolution firmware (its status) and the events waiting in it.</summary>
+        public static string SuperResolutionProvider(int status, int events = 0) =>
+            "{\"root\\\\wmi\":{\"__Classes\":[{\"Class\":\"EVRITRA_SR_DATA\",\"Methods\":{\"StartECMonitor\":{\"ret\":1}," +
+            "\"StopECMonitor\":{\"ret\":1},\"GetDataValue\":{\"Data\":" + status + "}}}],\"EVRITRA_SR_DATA\":[{\"Active\":true}]," +
+            "\"EVRITRA_SR_EVENT\":[" + string.Join(",", Enumerable.Repeat("{}", events)) + "]}}";
 
         /// <summary>A request as the example host builds it.</summary>
         public Response Send(string contract, string command, string payload = null) =>
@@ -95,7 +132,14 @@ namespace Program.Tests.CoreAddin
             return events;
         }
 
-        public void Dispose() => Registry.LocalMachine.DeleteSubKeyTree(OobeKey, false);
+        public void Dispose()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(OobeKey, false);
+            _createdKeys.ForEach(key => Registry.LocalMachine.DeleteSubKeyTree(key, false));
+            foreach (string feed in Feeds)
+                Environment.SetEnvironmentVariable(feed, null);
+            AddinEnvironment.CloudSettings.Clear();
+        }
     }
 
     [CollectionDefinition("CoreAddin")]

@@ -75,6 +75,7 @@ namespace Program.Tests.CoreAddin
                 var changed = CoreAddinFixture.EventsFiredBy(() =>
                 {
                     Assert.Equal(0, _core.Send(contract, "SubscribeRegChange", payload).ErrorCode);
+                    Thread.Sleep(500); // the monitor thread reads the value, then watches the key: a write in between is not seen
                     using (RegistryKey key = Registry.LocalMachine.OpenSubKey(TestKey, true))
                         key.SetValue("State", "1");
                 }, "RegistryChange");
