@@ -11,7 +11,8 @@
 //   uninstall                          the add-ins are removed
 //   cloud Name Value                   the cloud setting Name of the add-ins is Value (AddinEnvironment.CloudSettings)
 // The add-ins start (are constructed) at the first line that is not install, uninstall or cloud: the service installs an
-// add-in, and fetches its cloud settings, before it loads it. Each custom event an add-in fires is printed and handed to every add-in.
+// add-in, and fetches its cloud settings, before it loads it. Each custom event an add-in fires is printed and handed
+// to every add-in.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -132,10 +132,30 @@ namespace Program.Tests.CoreAddin
             return events;
         }
 
+        /// <summary>
+        /// Deletes a machine key the add-in may be reading: Mono's registry can fail a delete while another thread opens
+        /// or closes a handle to a key in that tree ("marked for deletion", a folder not yet empty); it is tried again.
+        /// </summary>
+        public static void DeleteKey(string key)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    Registry.LocalMachine.DeleteSubKeyTree(key, false);
+                    return;
+                }
+                catch (Exception e) when (attempt < 10 && (e is IOException || e is NullReferenceException))
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+
         public void Dispose()
         {
-            Registry.LocalMachine.DeleteSubKeyTree(OobeKey, false);
-            _createdKeys.ForEach(key => Registry.LocalMachine.DeleteSubKeyTree(key, false));
+            DeleteKey(OobeKey);
+            _createdKeys.ForEach(DeleteKey);
             foreach (string feed in Feeds)
                 Environment.SetEnvironmentVariable(feed, null);
             AddinEnvironment.CloudSettings.Clear();

@@ -91,7 +91,7 @@ namespace Program.Tests.CoreDevices
             }
             finally
             {
-                Registry.LocalMachine.DeleteSubKeyTree(app, false);
+                CoreAddinFixture.DeleteKey(app);
             }
         }
 
