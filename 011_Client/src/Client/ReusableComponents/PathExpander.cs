@@ -200,6 +200,7 @@ namespace Tvsu.Gur
                         path = path.Replace(@"\\", @"\");
                     }
                     while (path.IndexOf(@"\\") != -1);
+                    path = path.Replace('\\', Path.DirectorySeparatorChar);
                 }
                 Console.WriteLine("Return Path: \"" + path + "\"");
             }

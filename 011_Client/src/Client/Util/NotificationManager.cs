@@ -261,7 +261,7 @@ namespace Tvsu.Util
                         locale = "en";
                         logger.Info(string.Format("overwrite locale to:[{0}]", locale));
                     }
-                    string filePath = Tvsu.Environment.EnvironmentManager.InstallDirectory + "resources\\translated\\" + locale + "\\strings\\TranslatedResources.rpo";
+                    string filePath = Path.Combine(Tvsu.Environment.EnvironmentManager.InstallDirectory, "resources", "translated", locale, "strings", "TranslatedResources.rpo");
                     logger.Info(string.Format("resource file path should be:[{0}]", filePath));
                     if (File.Exists(filePath))
                     {
@@ -269,7 +269,7 @@ namespace Tvsu.Util
                     }
                     else
                     {
-                        filePath = Tvsu.Environment.EnvironmentManager.InstallDirectory + "resources\\translated\\en\\strings\\TranslatedResources.rpo";
+                        filePath = Path.Combine(Tvsu.Environment.EnvironmentManager.InstallDirectory, "resources", "translated", "en", "strings", "TranslatedResources.rpo");
                         if (File.Exists(filePath))
                             stringRepository = new StringRepository(filePath);
                     }
