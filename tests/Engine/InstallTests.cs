@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Telrevex.XmlPackageProcessor;
 using Tvsu.Beans;
 using Tvsu.GenericPackageInstaller;
 using Xunit;
@@ -17,16 +16,8 @@ namespace Program.Tests.Engine
             /// <summary>Installs the package of the folder as PackageInstallerProcess does: from its folder, by the factory's installer.</summary>
             public int[] Install(string folder, string installAttributes, string cmdline)
             {
-                string descriptor = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><?pcdDescriptor version=\"0230\"?><Package id=\"tst1inst\" name=\"TEST\" version=\"1.0\">"
-                    + "<Title default=\"EN\"><Desc id=\"EN\">Test package</Desc></Title><Severity type=\"Critical\"/><Reboot type=\"NONE\"/>"
-                    + "<Install type=\"CMD\" default=\"EN\" " + installAttributes + "><Cmdline id=\"EN\">" + cmdline + "</Cmdline></Install></Package>";
-                File.WriteAllText(Path.Combine(folder, "tst1inst.xml"), descriptor);
-                PackageProcessor processor = new PackageProcessor { File = Path.Combine(folder, "tst1inst.xml") };
-                using (Stream stream = File.OpenRead(processor.File))
-                {
-                    processor.LoadFromFile(stream);
-                }
-                Update update = new Update { Package = processor.Package, LocalPath = folder };
+                Update update = TestPackage.Load(folder, "tst1inst", "Test package", "NONE",
+                    "<Install type=\"CMD\" default=\"EN\" " + installAttributes + "><Cmdline id=\"EN\">" + cmdline + "</Cmdline></Install>");
                 string before = Environment.CurrentDirectory;
                 Environment.CurrentDirectory = folder;
                 try
