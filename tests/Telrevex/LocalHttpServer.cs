@@ -6,7 +6,10 @@ using System.Threading;
 
 namespace Program.Tests.Telrevex
 {
-    /// <summary>Serves the given files over HTTP on 127.0.0.1 and counts the requests ("GET /a.xml").</summary>
+    /// <summary>
+    /// Serves the given files over HTTP on 127.0.0.1 and counts the requests ("GET /a.xml"); a request for the rest of a
+    /// file from a byte on ("Range: bytes=N-", N &gt; 0) gets that part (206).
+    /// </summary>
     sealed class LocalHttpServer : IDisposable
     {
         readonly HttpListener listener = new HttpListener();
@@ -39,9 +42,16 @@ namespace Program.Tests.Telrevex
                     context.Response.StatusCode = 404;
                 else
                 {
-                    context.Response.ContentLength64 = body.Length;
+                    int from = 0;
+                    string range = context.Request.Headers["Range"];
+                    if (range != null && range.StartsWith("bytes=") && range.EndsWith("-") && int.TryParse(range.Substring(6, range.Length - 7), out from) && from > 0)
+                    {
+                        context.Response.StatusCode = 206;
+                        context.Response.AddHeader("Content-Range", "bytes " + from + "-" + (body.Length - 1) + "/" + body.Length);
+                    }
+                    context.Response.ContentLength64 = body.Length - from;
                     if (context.Request.HttpMethod == "GET")
-                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.OutputStream.Write(body, from, body.Length - from);
                 }
                 context.Response.Close();
             }
