@@ -6,7 +6,7 @@ namespace Program.Tests.Engine
 {
     public class Wow64RegistryKeyTests
     {
-        const string Key = @"SOFTWARE\Program.Tests\Wow64RegistryKey";
+        const string Key = @"SOFTWARE\ProgramTestsWow64RegistryKey";
 
         [Fact]
         public void FindsAValueNameInAnyCase()
@@ -23,7 +23,7 @@ namespace Program.Tests.Engine
             }
             finally
             {
-                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Program.Tests\Wow64RegistryKey");
+                Registry.LocalMachine.DeleteSubKeyTree(Key);
             }
         }
     }
