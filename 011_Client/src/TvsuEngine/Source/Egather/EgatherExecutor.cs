@@ -15,7 +15,7 @@ namespace Tvsu.Egather
         private static string installDirectory = EnvironmentManager.InstallDirectory;
         
        
-        public static string egatherPath = EnvironmentManager.GetAppDataFolder() + "session\\egather\\";
+        public static string egatherPath = Path.Combine(EnvironmentManager.GetAppDataFolder(), "session", "egather") + Path.DirectorySeparatorChar;
 
         private const string EGATHERFILECOMPLETE = "sysreco";
         private const string EGATHERFILEMIN = "sysrecomin";

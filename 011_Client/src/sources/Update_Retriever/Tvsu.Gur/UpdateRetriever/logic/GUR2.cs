@@ -319,7 +319,7 @@ namespace Tvsu.Gur
                     if (detectinstall.Rule.RuleType != RuleType.Or || detectinstall.Rule.Rules.Count > 0)
                     {
                         string matchedHardwareId = string.Empty;
-                        result = evaluator.EvaluateRule(detectinstall, true, ref isInboxDriver, ref matchedHardwareId, logFailReason);
+                        result = evaluator.EvaluateRule(detectinstall, true, ref isInboxDriver, ref matchedHardwareId, false, logFailReason);
                     }
                 }
             }

@@ -94,9 +94,9 @@ namespace Tvsu.Beans
             packageProcessor.LoadFromFile(fsXmlFile);
             Status = UpdateStatus.CANDIDATE;
             Package = packageProcessor.Package;
-            LocalPath = path.Substring(0, path.LastIndexOf(@"\") + 1);
-            FileName = path.Substring(path.LastIndexOf(@"\") + 1,
-                path.Length - path.Substring(0, path.LastIndexOf(@"\")).Length - 1);
+            LocalPath = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar) + 1);
+            FileName = path.Substring(path.LastIndexOf(Path.DirectorySeparatorChar) + 1,
+                path.Length - path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar)).Length - 1);
         }
 
         public Update(SerializationInfo info, StreamingContext context)
