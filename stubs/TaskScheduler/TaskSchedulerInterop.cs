@@ -14,6 +14,8 @@ namespace TaskScheduler
     public interface IRegisteredTask
     {
         string Name { get; }
+        System.DateTime LastRunTime { get; }
+        System.DateTime NextRunTime { get; }
     }
 
     /// <summary>The tasks of a folder; the index runs from 1 to Count, as in COM.</summary>
@@ -74,5 +76,9 @@ namespace TaskScheduler
         internal RegisteredTask(Task task) => this.task = task;
 
         public string Name => task.Name;
+
+        public System.DateTime LastRunTime => task.LastRunTime;
+
+        public System.DateTime NextRunTime => task.NextRunTime;
     }
 }

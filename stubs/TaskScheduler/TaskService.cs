@@ -4,11 +4,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
 
 namespace Microsoft.Win32.TaskScheduler
 {
     public enum TaskTriggerType
     {
+        Weekly = 3,
+        Monthly = 4,
+        MonthlyDOW = 5,
         Idle = 6
     }
 
@@ -25,6 +29,36 @@ namespace Microsoft.Win32.TaskScheduler
     public class IdleTrigger : Trigger
     {
         public override TaskTriggerType TriggerType => TaskTriggerType.Idle;
+    }
+
+    /// <summary>Runs on the days of the week (the add-in's schedule reads them back as the SDK's DaysOfWeek).</summary>
+    public class WeeklyTrigger : Trigger
+    {
+        public override TaskTriggerType TriggerType => TaskTriggerType.Weekly;
+
+        public DaysOfWeek DaysOfWeek { get; set; }
+    }
+
+    /// <summary>Runs on the days of the months.</summary>
+    public class MonthlyTrigger : Trigger
+    {
+        public override TaskTriggerType TriggerType => TaskTriggerType.Monthly;
+
+        public MonthsOfYear MonthsOfYear { get; set; }
+
+        public int[] DaysOfMonth { get; set; }
+    }
+
+    /// <summary>Runs on the days of the weeks of the months.</summary>
+    public class MonthlyDOWTrigger : Trigger
+    {
+        public override TaskTriggerType TriggerType => TaskTriggerType.MonthlyDOW;
+
+        public MonthsOfYear MonthsOfYear { get; set; }
+
+        public DaysOfWeek DaysOfWeek { get; set; }
+
+        public WeeksOfMonth WeeksOfMonth { get; set; }
     }
 
     public abstract class Action
@@ -96,6 +130,9 @@ namespace Microsoft.Win32.TaskScheduler
         /// <summary>The Task Scheduler's time for a task that has never run (30 Nov 1999): nothing runs here.</summary>
         public DateTime LastRunTime => new DateTime(1999, 11, 30);
 
+        /// <summary>No run is scheduled: the stand-in runs nothing (DateTime.MinValue, the package's value for no next run).</summary>
+        public DateTime NextRunTime => DateTime.MinValue;
+
         /// <summary>Registers the changed definition again: the registered task holds this definition already.</summary>
         public void RegisterChanges()
         {
@@ -114,6 +151,9 @@ namespace Microsoft.Win32.TaskScheduler
         internal TaskFolder(string path) => Path = path;
 
         public string Path { get; }
+
+        /// <summary>The tasks registered in this folder, by name.</summary>
+        public TaskCollection Tasks => new TaskCollection(this);
 
         /// <summary>Creates the folder (and those above it) below this one; subFolderName may hold several levels.</summary>
         public TaskFolder CreateFolder(string subFolderName)
@@ -177,6 +217,16 @@ namespace Microsoft.Win32.TaskScheduler
         public void Dispose()
         {
         }
+    }
+
+    public class TaskCollection
+    {
+        private readonly TaskFolder folder;
+
+        internal TaskCollection(TaskFolder folder) => this.folder = folder;
+
+        /// <summary>The task of that name; a missing one throws ArgumentOutOfRangeException, as the package does.</summary>
+        public Task this[string name] => folder.FindTask(name) ?? throw new ArgumentOutOfRangeException(nameof(name), name);
     }
 
     public class TaskService : IDisposable

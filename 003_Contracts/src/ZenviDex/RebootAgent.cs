@@ -35,7 +35,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
 {
     public partial class SystemUpdateAgent
     {
-        private async Task<ThreadStatus> DownloadAndInstallUpdatesByList(string[] updatelist, ConfirmOptions confirmOptions)
+        private async Task<ThreadStatus> DownloadAndInstallUpdatesByList(string[] updatelist, ConfirmOptions confirmOptions = null)
         {
             ThreadStatus threadStatusToReturn = default(ThreadStatus);
             try
@@ -92,7 +92,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                     }
                     else
                     {
-                        UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.None);
+                        UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.idle);
                         return;
                     }
                 }
@@ -239,7 +239,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                     DeferralContext.Instance().Clear();
                     await DownloadAndInstallUpdatesAndHandleResult(downloadAndInstallRequest, 0, CLIENTID_LDM, null, true, null);
                 }
-                else if (UpateTaskListDataBase.Instance.GetUpdateTaskStage() == UpdateTaskStage.None.ToString() &&
+                else if (UpateTaskListDataBase.Instance.GetUpdateTaskStage() == UpdateTaskStage.idle.ToString() &&
                          scheduleEventName.ToLowerInvariant() != ConfigScheduleTaskSubscription.PendingUpdateOnceTaskName.ToLowerInvariant())
                 {
                     bool supportDefer = IsDeferSupported(scheduleEventName);

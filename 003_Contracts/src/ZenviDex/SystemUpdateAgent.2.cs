@@ -14,48 +14,26 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.XPath;
-using Common.Exceptions;
 using Evritra.CertificateValidation;
-using Evritra.Modern.Contracts.BatteryGaugeControl;
-using Evritra.Modern.Contracts.Services;
-using Evritra.Modern.Contracts.SystemOptimization.HardwareInformation;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
 using Evritra.Modern.SystemOptimizationTypes.Contracts.SystemUpdate;
-using Evritra.Vantage.ServiceAgent;
-using Evritra.Vantage.SystemUpdateAddin.BatteryUtilities;
-using Evritra.Vantage.SystemUpdateAddin.CommandHandler;
 using Evritra.Vantage.SystemUpdateAddin.Config;
-using Evritra.Vantage.SystemUpdateAddin.ContractHandler;
-using Evritra.Vantage.SystemUpdateAddin.ContractHandler.impl;
-using Evritra.Vantage.SystemUpdateAddin.Helpers;
-using Evritra.Vantage.SystemUpdateAddin.LogUploaderLogic;
-using Evritra.Vantage.SystemUpdateAddin.Params;
-using Evritra.Vantage.SystemUpdateAddin.Test;
 using Evritra.Vantage.SystemUpdateAddin.Utilities;
-using Evritra.Vantage.SystemUpdateAddin.Utilities.ConfigUtilities;
 using Evritra.Vantage.SystemUpdateAddin.Utilities.RpcClients;
-using Evritra.Vantage.SystemUpdateAddin.VersionMigrationHandler;
-using Evritra.Vantage.TVSU_Utility;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.ProcessUtil;
 using Newtonsoft.Json;
 using Tvsu.Beans;
 using Tvsu.Engine;
 using Tvsu.Environment;
-using Tvsu.EventLogger.Event;
-using Tvsu.Logic.DownloadProgress;
-using Tvsu.Logic.ProgressThread;
+using static Tvsu.Logic.ProgressThread;
 using Tvsu.UpdateHistory;
 using Tvsu.Util;
-using Tvsu.Util.Enum;
 using Tvsu.Util.Log;
 using Telrevex.XmlPackageProcessor;
 using Update = Tvsu.Beans.Update;
-using Evritra.Modern.utilities.ServerShare;
-using Evritra.Modern.utilities.ServerShare.Enum;
-using Evritra.Vantage.DmSettingsAddin.Utils;
-using Evritra.Vantage.OptimizationContracts;
-using Evritra.Vantage.VantageUtility;
+using UpdateStatus = Tvsu.Beans.UpdateStatus;
+using ProcessLauncher = Evritra.VantageService.Utilities.ProcessUtil.ProcessLauncher;
 #endregion
 
 namespace Evritra.Vantage.SystemUpdateAddin
@@ -302,14 +280,14 @@ namespace Evritra.Vantage.SystemUpdateAddin
 
         internal async Task<Tuple<Modern.Contracts.SystemOptimization.SystemUpdate.DownloadAndInstallResponse, ThreadStatus>> DownloadAndInstallUpdatesAndHandleResult(
                    Modern.Contracts.SystemOptimization.SystemUpdate.DownloadAndInstallRequest requestXml, uint sessionId, string clientId,
-                   Action<Response> intermediateResponseFunction, ConfirmOptions confirmOptions, bool isForContract = false)
+                   Action<Response> intermediateResponseFunction, bool isForContract = false, ConfirmOptions confirmOptions = null)
         {
             Tuple<Modern.Contracts.SystemOptimization.SystemUpdate.DownloadAndInstallResponse, ThreadStatus> result = null;
             var innerIsRestartSuccess = false;
             try
             {
                 IsCheckingOrInstalling = true;
-                result = await SystemUpdate_DownloadAndInstallUpdates(requestXml, sessionId, clientId, intermediateResponseFunction, confirmOptions);
+                result = await DownloadAndInstallUpdates(intermediateResponseFunction, requestXml, clientId, sessionId, confirmOptions);
 
                 var response = result.Item1;
 

@@ -1,5 +1,4 @@
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
-using Evritra.Modern.SystemOptimizationTypes.Enums;
 using Evritra.VantageService.Utilities.Contract;
 using System;
 using System.Collections;
@@ -20,8 +19,6 @@ using Evritra.Vantage.RpcClient;
 using Telrevex.Util;
 using System.ComponentModel.Composition;
 using System.Xml.Serialization;
-using Evritra.Modern.SystemOptimizationTypes.Models.Settings;
-using Evritra.VantageService.Utilities.Models.Settings;
 using Evritra.Modern.SystemOptimizationTypes.Contracts.SystemUpdate;
 using Telrevex.Util.Log;
 using ConfigScheduledTask;

@@ -13,17 +13,17 @@ using Evritra.Vantage.SystemUpdateAddin.Utilities.RpcClients;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
-using Evritra.VantageService.Utilities.Definitions;
 using Evritra.VantageService.Utilities.RegistryUtil;
 using Evritra.VantageService.Utilities.SerializeUtil;
 using Microsoft.Win32.TaskScheduler;
 using Newtonsoft.Json;
 using Task = System.Threading.Tasks.Task;
+using System.Threading.Tasks;
 using Tvsu.Beans;
 using Tvsu.Engine;
 using Tvsu.Environment;
 using Tvsu.Logic;
-using Tvsu.Logic.ProgressThread;
+using static Tvsu.Logic.ProgressThread;
 using Tvsu.Nls;
 using Tvsu.Util;
 using Tvsu.Util.Log;
@@ -229,7 +229,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                                 payload = Serialization<SystemUpdateStatusResponse>.FromJson(_currentStatusResponse.Payload);
                                 if (payload != null)
                                 {
-                                    if (payload.status == UpdateTaskStage.detecting.ToString())
+                                    if (payload.status == UpdateTaskStage.checking.ToString())
                                     {
                                         payload.StatusCode = Convert.ToUInt32(ResultStatus.InCanceling).ToString();
                                         _currentStatusResponse.Payload = payload.ToJson();

@@ -16,8 +16,6 @@ using Tvsu.Environment;
 using Tvsu.Util;
 using Telrevex.DataTypes;
 using Evritra.Vantage.SystemUpdateAddin.GeneralService.DataType;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
-using SerializeUtil = Evritra.VantageService.Utilities.SerializeUtil;
 
 namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
 {

@@ -43,7 +43,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                         packageItem.PackageItemIndex = i.ToString();
                         packageItem.PackageID = updateStatusItem.PackageID;
                         packageItem.PackageState = UpateTaskListDataBase.GetStatusStringForResponse(updateStatusItem.Status);
-                        if (updateStatusItem.Status == UpdateTaskStatus.Installing.ToString())
+                        if (updateStatusItem.Status == UpdateTaskStatus.installing.ToString())
                         {
                             if (Tvsu.Util.SystemStateManager.IsSystemRestarted())
                             {
@@ -443,7 +443,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                     {
                         case "CancelSearch":
                             String bufferUpdateTaskStage = Tvsu.Engine.UpateTaskListDataBase.Instance.GetUpdateTaskStage();
-                            if (bufferUpdateTaskStage == UpdateTaskStage.Checking.ToString())
+                            if (bufferUpdateTaskStage == UpdateTaskStage.checking.ToString())
                             {
                                 IsCancelingWhenChecking = true;
                                 logger.Info(string.Format("IsCancelingWhenChecking set true!"));
@@ -507,7 +507,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
 
                             if (pauseVBSFlag == true)
                             {
-                                UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.None);
+                                UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.idle);
                                 UpateTaskListDataBase.Instance.ClearUpdateStatusList();
                             }
 
@@ -575,17 +575,17 @@ namespace Evritra.Vantage.SystemUpdateAddin
                 EnvironmentManager.Instance.IsSystemSuspend = true;
                 EnvironmentManager.Instance.IsSystemResume = false; 
 
-                if (UpdateTaskStage.Downloading.ToString() == state)
+                if (UpdateTaskStage.downloading.ToString() == state)
                 {
                     PluginController.Instance.Cancel("Download");
                     Set_IsInstancesRunning(false);
                 }
-                else if (UpdateTaskStage.Checking.ToString() == state)
+                else if (UpdateTaskStage.checking.ToString() == state)
                 {
                     PluginController.Instance.Cancel("Search");
                     Set_IsInstancesRunning(false);
                 }
-                else if (UpdateTaskStage.Installing.ToString() == state)
+                else if (UpdateTaskStage.installing.ToString() == state)
                 {
                     EnvironmentManager.Instance.IsSuspendWhenInstall = true;
                 }

@@ -7,13 +7,8 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Web;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
-using Evritra.Vantage.SystemUpdateAddin.AddIn;
 using Evritra.Vantage.SystemUpdateAddin.Config;
 using Evritra.Vantage.SystemUpdateAddin.Defer;
-using Evritra.Vantage.SystemUpdateAddin.Helpers;
-using Evritra.Vantage.SystemUpdateAddin.Module;
-using Evritra.Vantage.SystemUpdateAddin.Notification;
-using Evritra.Vantage.SystemUpdateAddin.Setting;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.Vantage.SystemUpdateAddin;
@@ -21,12 +16,10 @@ using Microsoft.Win32.TaskScheduler;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Tvsu.Beans;
-using Tvsu.Common.Helpers;
 using Tvsu.Engine;
 using Tvsu.Engine.Process;
 using Tvsu.Environment;
 using Tvsu.Logic;
-using Tvsu.Module;
 using Telrevex.XmlPackageProcessor;
 using Environment = Tvsu.Environment.EnvironmentManager;
 using ThreadStatus = Tvsu.Logic.ProgressThread.ThreadStatus;
@@ -117,6 +110,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
         }
 
 
+        /* Left out of the build: addin.ZenviDex/SystemUpdateAgent.cs holds the StartDownLoadAndInstall with four parameters that DownloadAndInstallUpdates calls.
         public async Task<Tuple<Update[], ThreadStatus, bool>> StartDownLoadAndInstall(
             Update[] DownloadAndInstallList,
             Update[] DownloadOnlyList,
@@ -173,6 +167,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
             }
             return Tuple.Create(updateDetails, threadStatus, isUpdateConfirmed);
         }
+        */
 
         public async Task<Tuple<DownloadAndInstallResponse, ThreadStatus>> DownloadAndInstallUpdates(Action<Response> intermediateResponseFunction, DownloadAndInstallRequest requestXml, string clientId, uint sessionId, ConfirmOptions confirmOptions)
         {
@@ -180,7 +175,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
             var threadStatus = ThreadStatus.SUCCESS;
             UpateTaskListDataBase.Instance.SetCachedInstallPercent(0);
             bool downloadOnly = false;
-            EnvironmentManager.CurrentUapVersion = GetCurrentVantageVersion(out downloadOnly);
+            EnvironmentManager.CurrentUapVersion = GetCurrentVantageVersion(ref downloadOnly);
             EnvironmentManager.IsPreloadSystem = File.Exists(@"C:\Windows\modules.log") ? "yes" : "no";
             try
             {
@@ -201,7 +196,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                     Update[] downloadAndInstallUpdateList = null;
                     Dictionary<string, Update> AvailableUpdateList = new Dictionary<string, Update>();
                     Dictionary<Update, string> InstallUpdateList = new Dictionary<Update, string>();
-                    Tvsu.Engine.PluginDataBase.Instance.GetPluginDataBase(out AvailableUpdateList, out InstallUpdateList);
+                    Tvsu.Engine.PluginDataBase.Instance.GetPluginDataBase(ref AvailableUpdateList, ref InstallUpdateList);
                     int length = requestXml.UpdateItem.Length;
 
                     for (int i = 0; i < length; i++)
@@ -280,9 +275,9 @@ namespace Evritra.Vantage.SystemUpdateAddin
                                 SUMessageBox.Win32DialogResult continue_update = SUMessageBox.Win32DialogResult.UnExpected;
                                 string[] updateLists = downloadAndInstallUpdateList.Select(u => u.Package.Id).ToArray();
                                 string[] normalupdatelist = new string[0];
-                                bool isForceUpdate, isForceUpdateOnlyInstaller,isForceUpdateWithPopUp;
+                                bool isForceUpdate = false, isForceUpdateOnlyInstaller = false,isForceUpdateWithPopUp = false;
 
-                                var messageToShow = SeparateListByRebootType(updateLists, out normalupdatelist, out isForceUpdate, out isForceUpdateOnlyInstaller,out isForceUpdateWithPopUp);
+                                var messageToShow = SeparateListByRebootType(updateLists, ref normalupdatelist, ref isForceUpdate, ref isForceUpdateOnlyInstaller,ref isForceUpdateWithPopUp);
                                 string[] forceUpdates = updateLists.Where((string updateId) => { return !normalupdatelist.Contains(updateId); }).ToArray();
 
                                 if (isForceUpdate)
@@ -365,7 +360,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                                         if(curUpdate.Length > 0){
                                             Dictionary<string, Tvsu.Beans.Update> availableUpdates = new Dictionary<string, Tvsu.Beans.Update>();
                                             Dictionary<Tvsu.Beans.Update, string> installUpdates = new Dictionary<Tvsu.Beans.Update, string>();
-                                            Tvsu.Engine.PluginDataBase.Instance.GetPluginDataBase(out availableUpdates, out installUpdates);
+                                            Tvsu.Engine.PluginDataBase.Instance.GetPluginDataBase(ref availableUpdates, ref installUpdates);
                                             Tvsu.Beans.Update curAvailableUpdate = null;
                                             if (availableUpdates.ContainsKey(updt.PackageID))
                                             {
@@ -397,31 +392,31 @@ namespace Evritra.Vantage.SystemUpdateAddin
 
                                     switch (result)
                                     {
-                                        case UpdateTaskStatus.Done:
+                                        case UpdateTaskStatus.installed:
                                             resItem.actionResult = DownloadInstallResult.Success.ToString();
                                             break;
 
-                                        case UpdateTaskStatus.DownloadFailed:
+                                        case UpdateTaskStatus.downloadfailed:
                                             resItem.actionResult = DownloadInstallResult.DownloadFailed.ToString();
                                             hasUpdateFailed = true;
                                             break;
 
-                                        case UpdateTaskStatus.InstallFailed:
+                                        case UpdateTaskStatus.installfailed:
                                             resItem.actionResult = DownloadInstallResult.InstallFailed.ToString();
                                             hasUpdateFailed = true;
                                             break;
 
-                                        case UpdateTaskStatus.UserCanceled:
+                                        case UpdateTaskStatus.canceled:
                                             resItem.actionResult = DownloadInstallResult.Canceled.ToString();
                                             hasUpdateFailed = true;
                                             break;
 
-                                        case UpdateTaskStatus.Installing:
-                                            resItem.actionResult = UpateTaskListDataBase.GetStatusStringForResponse(UpdateTaskStatus.Installing.ToString());
+                                        case UpdateTaskStatus.installing:
+                                            resItem.actionResult = UpateTaskListDataBase.GetStatusStringForResponse(UpdateTaskStatus.installing.ToString());
                                             break;
 
-                                        case UpdateTaskStatus.Downloading:
-                                            resItem.actionResult = UpateTaskListDataBase.GetStatusStringForResponse(UpdateTaskStatus.Downloading.ToString());
+                                        case UpdateTaskStatus.downloading:
+                                            resItem.actionResult = UpateTaskListDataBase.GetStatusStringForResponse(UpdateTaskStatus.downloading.ToString());
                                             break;
 
                                         default:
@@ -460,7 +455,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                             {
                                 response.Status = Convert.ToUInt32((ResultStatus)ResultStatus.EXCEPTION_IN_APPLICATION).ToString();
                                 logger.Info("Exception StartDownLoadAndInstall");
-                                UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.SUStageNone);
+                                UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.idle);
                             }
 
                             if (updates?.Count(u => (u.Package.Reboot.Type == RebootType.REBOOT || u.Package.Reboot.Type == RebootType.REBOOTDELAYED) && u.Status == UpdateStatus.INSTALLED) > 0)

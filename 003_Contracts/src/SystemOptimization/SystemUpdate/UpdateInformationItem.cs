@@ -1,6 +1,8 @@
 namespace Evritra.Modern.Contracts.SystemOptimization.SystemUpdate
 {
     using Newtonsoft.Json;
+    using System;
+    using System.Linq;
     using System.Xml.Serialization;
 
     /// <summary>
@@ -140,5 +142,39 @@ namespace Evritra.Modern.Contracts.SystemOptimization.SystemUpdate
         [JsonProperty("category")]
         [XmlElement(ElementName = "Category")]
         public string Category { get; set; }
+    
+        /// <summary>
+        /// Whether an automatic update run asked for this update: its package ID is among those included (when the
+        /// request names any) and not among those excluded, and its reboot type and package type (by their values) are
+        /// among the requested ones (when the request names any)
+        /// </summary>
+        public bool IsRequestedPackage(AutoUpdateRequest request)
+        {
+            if (request == null)
+            {
+                return true;
+            }
+            if (request.Include?.Length > 0 && !request.Include.Contains(PackageID, StringComparer.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+            if (request.Exclude?.Length > 0 && request.Exclude.Contains(PackageID, StringComparer.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+            Telrevex.XmlPackageProcessor.RebootType rebootType;
+            if (request.RebootType?.Length > 0 &&
+                !(Enum.TryParse(PackageRebootType, out rebootType) && request.RebootType.Contains((int)rebootType)))
+            {
+                return false;
+            }
+            Telrevex.XmlPackageProcessor.PackageType packageType;
+            if (request.PackageType?.Length > 0 &&
+                !(Enum.TryParse(PackageType, out packageType) && request.PackageType.Contains((int)packageType)))
+            {
+                return false;
+            }
+            return true;
+        }
     }
 }

@@ -105,7 +105,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.Dock
                 MetricEventFactory.LaunchMode = updateTrigger.ToString();
                 await _SystemUpdateAgentWrapper.CheckUpdateTasklist();
                 if (UpateTaskListDataBase.Instance.GetUpdateTaskStage() ==
-                    UpdateTaskStage.Null.ToString() && DockAutoUpdate.IsDockAvailable(dockInfoResponse))
+                    UpdateTaskStage.idle.ToString() && DockAutoUpdate.IsDockAvailable(dockInfoResponse))
                 {
                     await _SystemUpdateAgentWrapper.SearchAndDownloadInstallUpdates(Telrevex.Util.Enum.ExecuteType.Auto, dockIdResult);
                 }

@@ -2,7 +2,6 @@ using Common;
 using Common.telrevex_util;
 using Evritra.CertificateValidation;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
-using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.V2_1;
 using Evritra.Modern.SystemOptimizationTypes.Contracts.SystemUpdate;
 using Evritra.Vantage.RpcClient;
 using Evritra.Vantage.SystemUpdateAddin.Config;
@@ -26,12 +25,9 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Tvsu.Beans;
 using Tvsu.Coreq;
-using Tvsu.DAL;
-using Tvsu.DAL.SUInfo;
-using Tvsu.Drv;
 using Tvsu.Engine;
 using Tvsu.Environment;
-using Tvsu.Logic.ProgressThread;
+using static Tvsu.Logic.ProgressThread;
 using Tvsu.Sdk;
 using Tvsu.UpdateHistory;
 using Tvsu.Util;
@@ -169,7 +165,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                 string[] normalupdatelist = null;
                 string[] forcedupdatelist = null;
 
-                Dictionary<string, Update> AvailableupdateList = SeparateListByRebootType(updatelist, out normalupdatelist, out hasRebootDelayed, out noRebootPackagesExist, out packagesCanBeDeferredExist);
+                Dictionary<string, Update> AvailableupdateList = SeparateListByRebootType(updatelist, ref normalupdatelist, ref hasRebootDelayed, ref noRebootPackagesExist, ref packagesCanBeDeferredExist);
 
                 if (downloadBeforeConfirm)
                 {
@@ -412,8 +408,8 @@ namespace Evritra.Vantage.SystemUpdateAddin
         // If user selected "continue later", no RebootDelayed packages can be installed until AC adapter plugged in
         private string[] FilterRebootDelayedPackageIfNoACadapter(string[] forcedupdatelist, Dictionary<string, Update> availableupdateList)
         {
-            KeyProcessLogger.Instance.SetCurrentUpdatePhase(UpdatePhase.Install);
-            KeyProcessLogger.Instance.SetCurrentUpdateSubPhase(UpdateSubPhase.PrepareInstall);
+            KeyProcessLogger.Instance.SetCurrentUpdatePhase(UpdatePhase.BeforeInstall);
+            KeyProcessLogger.Instance.SetCurrentUpdateSubPhase(UpdateSubPhase.IgnoreRebootDelayPackagesDueToUnpluggedPower);
             List<string> filteredupdatelist = forcedupdatelist.ToList();
             if (SystemInformation.PowerStatus.PowerLineStatus != PowerLineStatus.Online)
             {
@@ -465,7 +461,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
             new UpdateHistoryManager().SaveUpdateHistory(updt, "Canceled", "");
             DataBase.Instance.ChangeInstallDate(updt);
             DataBase.Instance.ChangeStatus(updt, UpdateStatus.CancelAvailable);
-            UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(updt.Id, UpdateTaskStatus.UpdatesNotAttempted, true);
+            UpateTaskListDataBase.Instance.ChangeUpdateTaskStatus(updt.Id, UpdateTaskStatus.IgnoredDueToACNotPlugged, true);
 
             // key process log
             KeyProcessLogger.Instance.SetCurrentInstallingPackageInfo(updt.Id, updt.Source, updt.Package.Reboot.Type, updt.Package.Version, updt.Title);
@@ -692,6 +688,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
         }
         #endregion
 
+        /* Left out of the build: ZenviDex/RebootAgent.cs holds the DownloadAndInstallUpdatesByList and ZenviDex/SystemUpdateAgent.2.cs the DownloadAndInstallUpdatesAndHandleResult the add-in uses.
         #region download and install updates by list
         public async Task<ThreadStatus> DownloadAndInstallUpdatesByList(string[] updatelist, ConfirmOptions confirmOptions = null)
         {
@@ -810,6 +807,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
         }
 
         #endregion
+        */
 
         #region Event handler for dialog.
         public Win32DialogResult IsContinueAfterPopNotifyMessageBox(string[] updatelist, Dictionary<string, Update> AvailableupdateList,

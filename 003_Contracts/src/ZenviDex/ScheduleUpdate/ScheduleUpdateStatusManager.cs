@@ -1,4 +1,5 @@
 using Telrevex.Util.Enum;
+using Tvsu.Environment;
 
 namespace Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate
 {
@@ -48,6 +49,15 @@ namespace Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate
         public void OnDownloadAndInstallCancelled()
         {
             _status = ScheduleUpdateStatus.DownloadAndInstallCanceled;
+        }
+
+        /// <summary>
+        /// Whether a run started outside the app (the schedule, a plugin migration) may cancel the session still
+        /// open before it checks: the app in use supports cancelling an automatic update
+        /// </summary>
+        public static bool IsCancelingPrevSessionSupported()
+        {
+            return EnvironmentManager.Instance.IsAutoUdpateCancelSupported;
         }
 
         public void OnMannualSearchStarted()

@@ -1,19 +1,14 @@
 using Common.telrevex_util;
 using Evritra.CertificateValidation;
 using Evritra.Modern.Contracts;
-using Evritra.Modern.Contracts.Addins;
 using Evritra.Modern.Contracts.SystemOptimization;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
 using Evritra.Modern.SystemOptimizationTypes.Contracts.SystemUpdate;
-using Evritra.Vantage.AddinInterface;
-using Evritra.Vantage.RpcLib;
 using Evritra.Vantage.SystemUpdateAddin.Defer;
 using Evritra.Vantage.SystemUpdateAddin.PayloadTypes;
 using Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate;
 using Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
-using Evritra.VantageService.AllowListManager;
 using Evritra.VantageService.Utilities.Impersonate;
-using Evritra.VantageService.Utilities.Security;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -26,15 +21,12 @@ using Tvsu;
 using Tvsu.Beans;
 using Tvsu.Engine;
 using Tvsu.Environment;
-using Tvsu.EventLog;
-using Tvsu.Interface;
 using Tvsu.UpdateHistory;
 using Tvsu.Util;
 using Tvsu.Util.Log;
-using Telrevex.CommandLine;
 using Telrevex.DataTypes;
-using Telrevex.EventLog;
 using Telrevex.Util;
+using UpdateHistory = Evritra.Modern.Contracts.SystemOptimization.SystemUpdate.UpdateHistory;
 
 namespace Evritra.Vantage.SystemUpdateAddin
 {
@@ -45,6 +37,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
             return _triggerType;
         }
 
+        /* Left out of the build: ManagedAddins/ZenviDex/SystemUpdateAgent.cs holds the Result, MetricsSwitch and TriggerType the add-in uses.
         #region Enums        
 
         public enum Result
@@ -74,6 +67,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
         }
 
         #endregion // Enums
+        */
 
         #region Win32
 

@@ -1,5 +1,4 @@
 using Evritra.Vantage.RpcClient;
-using TelrevexRpcClient.Util;
 
 namespace Evritra.Vantage.SystemUpdateAddin.Utilities.RpcClients
 {

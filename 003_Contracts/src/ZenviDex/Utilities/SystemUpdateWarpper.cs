@@ -3,7 +3,7 @@ using Evritra.VantageService.Utilities.Contract;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Tvsu.Logic.ProgressThread;
+using static Tvsu.Logic.ProgressThread;
 using Telrevex.Util.Enum;
 using static Evritra.Vantage.SystemUpdateAddin.SystemUpdateAgent;
 
@@ -29,7 +29,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
 
         public Task<Tuple<DownloadAndInstallResponse, ThreadStatus>> SystemUpdate_DownloadAndInstallUpdates(DownloadAndInstallRequest requestXml, uint sessionId, string clientId, Action<Response> intermediateResponseFunction)
         {
-            return _systemUpdateAgent.SystemUpdate_DownloadAndInstallUpdates(requestXml, sessionId, clientId, intermediateResponseFunction, null);
+            return _systemUpdateAgent.DownloadAndInstallUpdates(intermediateResponseFunction, requestXml, clientId, sessionId, null);
         }
 
         public Task<UpdateInformationResponse> SystemUpdate_GetAvailableUpdates(UpdateInformationRequest requestXml, Action<Response> intermediateResponseFunction, bool forDockFirmware = false)

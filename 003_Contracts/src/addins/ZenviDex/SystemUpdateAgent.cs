@@ -1,7 +1,6 @@
 using Common;
 using Common.telrevex_util;
 using Evritra.CertificateValidation;
-using Evritra.CertificateValidation.CertVerifier;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
 using Evritra.Modern.SystemOptimizationTypes.Contracts.SystemUpdate;
 using Evritra.Vantage.RpcClient;
@@ -24,20 +23,16 @@ using Tvsu.Beans;
 using Tvsu.Egather;
 using Tvsu.Engine;
 using Tvsu.Environment;
-using Tvsu.Environment.restriction;
 using Tvsu.Logic;
 using Tvsu.Util;
 using Tvsu.Util.Log;
-using Tvsu.Util.my.Utility;
-using Telrevex.Common.Http;
 using Telrevex.FileDownloader;
-using Telrevex.FileDownloader.Depot;
 using Telrevex.Mapping;
 using Telrevex.Util;
 using Telrevex.Util.Enum;
-using Telrevex.VantageLog;
 using Telrevex.XmlPackageProcessor;
 using static Tvsu.Util.MetricEventFactory;
+using Language = Telrevex.Mapping.Language;
 
 namespace Evritra.Vantage.SystemUpdateAddin
 {

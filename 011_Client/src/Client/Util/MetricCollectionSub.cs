@@ -72,6 +72,14 @@ namespace Tvsu.Util
             Record("NotValidatedCRC", new { TaskName = taskName, TaskResult = taskResult, Reason = reason, ExpectedCrc = expectedCrc, ActualCrc = actualCrc, PackageName = packageName, Detail = detail });
         }
 
+        /// <summary>
+        /// The user's answer to the restart dialog: restart now or not
+        /// </summary>
+        public static void ClickRebootDialog(bool rebootNow)
+        {
+            Record("ClickRebootDialog", new { RebootNow = rebootNow });
+        }
+
         public static void ClickRebootNotification(Constants.RebootNotificationAction action, int clickedLaterTimes)
         {
             Record("ClickRebootNotification", new { Action = action.ToString(), ClickedLaterTimes = clickedLaterTimes });

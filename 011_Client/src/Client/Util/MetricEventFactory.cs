@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using Evritra.VantageService.Utilities.Addin;
 using Tvsu.Beans;
 using Tvsu.Environment;
 
@@ -34,6 +37,50 @@ namespace Tvsu.Util
             }
         }
 
+        private static List<string> appMetricsList;
+        private static List<string> freAppList;
+
+        /// <summary>
+        /// Drops the app lists read so far: the next use reads them again from the cloud settings the service fetched
+        /// </summary>
+        public static void HandleAppMetricsDynamicList()
+        {
+            appMetricsList = null;
+            freAppList = null;
+        }
+
+        /// <summary>
+        /// Whether the download and install of an app component is reported: metrics are on and the app is one of the
+        /// cloud's list of reported apps (cloud setting AppMetricsList, app ids separated by commas)
+        /// </summary>
+        public static bool ShouldSendDownloadAndInstallMetrics(string appId)
+        {
+            if (appMetricsList == null)
+            {
+                appMetricsList = CloudAppList("AppMetricsList");
+            }
+            return appId != null && EnvironmentManager.IsMetricsEnabled() && appMetricsList.Contains(appId, StringComparer.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// The app components of the first-run experience, whose failed download is tried once more (cloud setting FREAppList)
+        /// </summary>
+        public static List<string> GetFREAppList()
+        {
+            if (freAppList == null)
+            {
+                freAppList = CloudAppList("FREAppList");
+            }
+            return freAppList;
+        }
+
+        private static List<string> CloudAppList(string settingName)
+        {
+            string value;
+            AddinEnvironment.CloudSettings.TryGetValue(settingName, out value);
+            return (value ?? string.Empty).Split(',').Select(id => id.Trim()).Where(id => id.Length > 0).ToList();
+        }
+
         public static DownloadAndInstallApplicationParams CreateDownloadAndInstallApplicationParams(string code, string message, string appId, string name, string details)
         {
             return new DownloadAndInstallApplicationParams { Code = code, Message = message, AppId = appId, Name = name, Details = details };
@@ -49,7 +96,8 @@ namespace Tvsu.Util
                 GetStatus,
                 DockUpdate,
                 FootPrint,
-                Event_Type_Normal
+                Event_Type_Normal,
+                NONE
             }
 
             public enum TaskName
@@ -67,7 +115,8 @@ namespace Tvsu.Util
                 Failure,
                 FAILED = Failure,
                 Canceled,
-                IgnoredDueToACNotPlugged
+                IgnoredDueToACNotPlugged,
+                Fail
             }
 
             public enum PrivLevel

@@ -8,7 +8,7 @@ namespace Tvsu.Util
 {
     public class NewMetricCollection
     {
-        public static void CheckForUpdates(string launchMode, int updateCount, MetricEventFactory.CheckForUpdatesEventTaskParams taskParams, string taskDuration, string checkResult, List<CheckForUpdatesEventUpdateDescrption> resultDescList)
+        public static void CheckForUpdates(string launchMode, int updateCount, MetricEventFactory.CheckForUpdatesEventTaskParams taskParams, string taskDuration, string checkResult, List<CheckForUpdatesEventUpdateDescrption> resultDescList = null)
         {
             try
             {

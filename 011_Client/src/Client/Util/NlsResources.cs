@@ -8,6 +8,7 @@ namespace Tvsu.Nls
     public class NlsResources
     {
         private static readonly NlsResources instance = new NlsResources();
+        private string pluginLanguage;
 
         public static NlsResources Instance
         {
@@ -23,11 +24,13 @@ namespace Tvsu.Nls
         }
 
         /// <summary>
-        /// The active language as a descriptor names it (the Id of its Desc and Cmdline elements)
+        /// The language as a descriptor names it (the Id of its Desc and Cmdline elements): the active language, or
+        /// the user's that the System Update add-in sets
         /// </summary>
         public string PluginLanguage
         {
-            get { return ActiveLanguage.ToUpperInvariant(); }
+            get { return pluginLanguage ?? ActiveLanguage.ToUpperInvariant(); }
+            set { pluginLanguage = value; }
         }
     }
 }

@@ -1,15 +1,11 @@
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
 using Evritra.Vantage.RpcClient;
-using Evritra.Vantage.SystemUpdateAddin.Beans;
-using Evritra.Vantage.SystemUpdateAddin.Cmd;
 using Evritra.Vantage.SystemUpdateAddin.Config;
 using Evritra.Vantage.SystemUpdateAddin.Defer;
 using Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate;
 using Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Contract;
-using Evritra.VantageService.Utilities.ADPolicy;
-using Evritra.VantageService.Utilities.ACPGeneral;
 using Evritra.VantageService.Utilities.RegistryUtil;
 using Newtonsoft.Json;
 using System;
@@ -25,16 +21,15 @@ using System.Xml.Linq;
 using Tvsu.Beans;
 using Tvsu.Engine;
 using Tvsu.Environment;
-using Tvsu.SystemUpdateAddin;
 using Tvsu.UpdateHistory;
 using Tvsu.Util;
 using Tvsu.Util.Log;
-using Tvsu.Util.MetricEventFactory;
+using static Tvsu.Util.MetricEventFactory;
 using Tvsu.WMI.Dock;
 using Telrevex.Util.Enum;
 using Telrevex.Util.Log;
 using Telrevex.XmlPackageProcessor;
-using static Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
+using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
 using static Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs.ScheduleTriggerExtension;
 
 namespace Evritra.Vantage.SystemUpdateAddin
@@ -240,6 +235,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
             return runOnceTaskDisabled;
         }
 
+        /* Left out of the build: ZenviDex/RebootAgent.cs holds the full OnScheduleEvent(string).
         /// <summary>
         /// this method is called when the process startup is finished
         /// </summary>
@@ -247,6 +243,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
         {
             AddInHostAdapter.Instance.RunTaskOnce(async (token) => await SearchAndDownloadInstallUpdates(ExecuteType.TVUpdateRequest, DockId: DockManager.TargetHardDisk.DockId, supportDefer: IsDeferSupported(scheduleEventName), systemUpdateOptions: GetScheduleUpdateOptions(), triggerType: TriggerType.ConfigSchedule), OnScheduleEventFinished);
         }
+        */
         private void OnScheduleEventFinished()
         {
             Set_IsInstancesRunning(false);
@@ -277,7 +274,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
         {
             Action<SystemUpdateOptions>[] systemUpdateOptions = null;
             bool incompatibleVantageEolMode = false;
-            EnvironmentManager.CurrentUapVersion = GetCurrentVantageVersion(out incompatibleVantageEolMode);
+            EnvironmentManager.CurrentUapVersion = GetCurrentVantageVersion(ref incompatibleVantageEolMode);
             if (EnvironmentManager.Instance.IsAutoUdpateCancelSupported)
             {
                 systemUpdateOptions = new Action<SystemUpdateOptions>[] { SystemUpdateOptions.WithCancelScheduledDownloadAndInstallHandler(() => { ScheduleUpdateStatusManager.Instance.OnDownloadAndInstallCancelled(); }) };
@@ -285,6 +282,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
             return systemUpdateOptions;
         }
 
+        /* Left out of the build: ZenviDex/RebootAgent.cs holds the SearchAndDownloadInstallUpdates the add-in uses.
         public async Task SearchAndDownloadInstallUpdates(
             ExecuteType executeType,
             string DockId = null,
@@ -302,6 +300,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
 
             await DownloadAndInstallByParam(executeType, supportDefer, result, systemUpdateOptions, autoUpdateRequest, supportLater, autoClose, downloadBeforeConfirm);
         }
+        */
         public async Task DownloadAndInstallByParam(
             ExecuteType executeType,
             bool supportDefer,
@@ -367,7 +366,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                         UpdateInfo = result.UpdateInfo
                     };
                     UpateTaskListDataBase.Instance.SetCheckForUpdatesResult(checkResult);
-                    UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.Idle);
+                    UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.idle);
                 }
                 else
                 {

@@ -1,6 +1,5 @@
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
 using Evritra.Modern.SystemOptimizationTypes.Contracts.SystemUpdate;
-using Evritra.Vantage.ConfigScheduleTask;
 using Evritra.Vantage.SystemUpdateAddin;
 using Evritra.Vantage.SystemUpdateAddin.Dock;
 using Evritra.Vantage.SystemUpdateAddin.GeneralService;
@@ -22,12 +21,12 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Tvsu.Engine;
-using Tvsu.Logic.ProgressThread;
-using Tvsu.Logical.Enum;
+using static Tvsu.Logic.ProgressThread;
 using Tvsu.Util;
 using Telrevex.Util.Enum;
 using Tvsu.Util.Log;
-using Tvsu.Util.MetricEventFactory;
+using static Tvsu.Util.MetricEventFactory;
+using ScheduleUpdateXML = Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
 
 namespace Evritra.Vantage.SystemUpdateAddin
 {
@@ -941,7 +940,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                     _systemUpdateAgent.SendProgressMsgIfInstanceIsRunning(progressCallback, SystemUpdateAgent.MSG_TYPE.GetAvailableUpdate);
 
                     //Metric Task Informed:Update checking process already started
-                    var HKResult = Constants.TaskResult.Fail + "-rc=" + ResultStatus.InstanceIsRunning.ToString().ToLower();
+                    var HKResult = MetricEventFactory.Constants.TaskResult.Fail + "-rc=" + ResultStatus.InstanceIsRunning.ToString().ToLower();
                     NewMetricCollection.Exception(new ExceptionEventTaskParams()
                     {
                         ExceptionInfo = "Manual check for updates exception:" + HKResult,
@@ -949,12 +948,12 @@ namespace Evritra.Vantage.SystemUpdateAddin
                 }
                 else
                 {
-                    MetricEventFactory.LaunchMode = Constants.Trigger.FootPrint.ToString();
+                    MetricEventFactory.LaunchMode = MetricEventFactory.Constants.Trigger.FootPrint.ToString();
                     UpateTaskListDataBase.Instance.CreatUpateTaskListBeforeManualSearch(sessionId);
                     ScheduleUpdateStatusManager.Instance.OnMannualSearchStarted();
                     result = await _systemUpdateAgent.SystemUpdate_GetAvailableUpdates(request, progressCallback, executeType);
                     UpateTaskListDataBase.Instance.SetCheckForUpdatesResult(TranslateToCheckForUpdatesResult(result));
-                    UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.CheckForUpdateSucceed);
+                    UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.idle);
                     _systemUpdateAgent.SendSystemUpdateStatusResponse(SystemUpdateAgent.PROGRESS_TYPE.None, string.Empty, null, null, null);
                     _systemUpdateAgent.Set_IsInstancesRunning(false);
                 }                    
@@ -1012,7 +1011,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                 }
                 else
                 {
-                    MetricEventFactory.LaunchMode = Constants.Trigger.FootPrint.ToString();
+                    MetricEventFactory.LaunchMode = MetricEventFactory.Constants.Trigger.FootPrint.ToString();
                     var resultThreadStatus = await _systemUpdateAgent.DownloadAndInstallUpdatesAndHandleResult(request, sessionId, clientId, progressCallback, true);
                     result = resultThreadStatus?.Item1;
                 }                

@@ -4,7 +4,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
     using Microsoft.Win32;
     using Tvsu.Util.Log;
     using Tvsu.Util;
-    using Tvsu.Util.MetricEventFactory;
+    using static Tvsu.Util.MetricEventFactory;
     using Telrevex.Util;
 
     internal class ADPolicyAgent

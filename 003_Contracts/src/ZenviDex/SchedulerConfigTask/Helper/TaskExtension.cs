@@ -2,7 +2,7 @@ using Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate;
 using Evritra.VantageService.Utilities.EventHub.Subscription;
 using Microsoft.Win32.TaskScheduler;
 using System.Globalization;
-using static Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
+using Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
 using DaysOfWeek = Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs.DaysOfWeek;
 
 namespace Microsoft.Win32.TaskScheduler

@@ -17,6 +17,7 @@ namespace Tvsu.Engine
         private static readonly object instanceLock = new object();
         private static PluginDataBase instance;
         private readonly string dbFile = Path.Combine(EnvironmentManager.GetAppDataFolder() + "session", "PluginDataBase.json");
+        private readonly string checkHistoryFile = Path.Combine(EnvironmentManager.GetAppDataFolder() + "session", "CheckUpdateHistory.txt");
         private TvsuLogger tvsuLogger = TvsuLogger.Instance;
 
         public static PluginDataBase Instance
@@ -81,6 +82,48 @@ namespace Tvsu.Engine
                 {
                     tvsuLogger.Severe("Error loading the plugin database", ex);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Records now as the time of the last check for updates.
+        /// </summary>
+        public void SaveCheckUpdateHistoy()
+        {
+            lock (instanceLock)
+            {
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(checkHistoryFile));
+                    File.WriteAllText(checkHistoryFile, DateTime.Now.ToBinary().ToString());
+                }
+                catch (Exception ex)
+                {
+                    tvsuLogger.Severe("Error saving the check history", ex);
+                }
+            }
+        }
+
+        /// <summary>
+        /// The time of the last check for updates (DateTime.ToBinary), 0 when there was none.
+        /// </summary>
+        public long GetCheckUpdateHistoys()
+        {
+            lock (instanceLock)
+            {
+                long time = 0;
+                try
+                {
+                    if (File.Exists(checkHistoryFile))
+                    {
+                        long.TryParse(File.ReadAllText(checkHistoryFile), out time);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    tvsuLogger.Severe("Error loading the check history", ex);
+                }
+                return time;
             }
         }
     }

@@ -19,7 +19,14 @@ namespace Tvsu.Engine
         manualchecking,
         cmdchecking,
         downloading,
-        installing
+        installing,
+        // the stages the add-in (003) keeps: a task the SU helper handed over, work pending an install or a reboot
+        Task_Received,
+        TaskPendingInstall,
+        TaskPendingReboot,
+        TaskUpdatePaused,
+        TaskCanceling,
+        TaskPostPonePending
     }
 
     /// <summary>
@@ -38,7 +45,10 @@ namespace Tvsu.Engine
         installfailed,
         canceled,
         manuallyCancelled,
-        IgnoredDueToACNotPlugged
+        IgnoredDueToACNotPlugged,
+        // the add-in's (003): chosen but left out of the install order; no update to install
+        Selected,
+        UPDATE_TASK_STATUS_NO_UPDATE
     }
 
     /// <summary>

@@ -1,6 +1,5 @@
 using Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
 using Evritra.Vantage.SystemUpdateAddin.PayloadTypes;
-using Evritra.Vantage.SystemUpdateAddin.Resources;
 using Evritra.Vantage.SystemUpdateAddin.Wrappers;
 using Evritra.VantageService.Utilities.EventHub;
 using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;

@@ -1,17 +1,14 @@
 using ConfigScheduledTask;
 using Evritra.CertificateValidation;
-using Evritra.Modern.Contracts.Addin;
 using Evritra.Modern.Contracts.SystemOptimization.SystemUpdate;
-using Evritra.Vantage.SystemUpdateAddin.ContractModel;
 using Evritra.Vantage.SystemUpdateAddin.Defer;
 using Evritra.Vantage.SystemUpdateAddin.Hypothesis;
 using Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Addin;
-using Evritra.VantageService.Utilities.FileUtil;
 using Evritra.VantageService.Utilities.Impersonate;
 using Evritra.VantageService.Utilities.ProcessUtil;
-using Evritra.VantageService.Vansysdiagnostics.Wrapper;
+using ProcessLauncher = Evritra.VantageService.Utilities.ProcessUtil.ProcessLauncher;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
@@ -31,16 +28,11 @@ using Tvsu.Engine;
 using Tvsu.Environment;
 using Tvsu.Logic;
 using Tvsu.Util;
-using Tvsu.Util.Win32Util;
 using Telrevex.Util;
 using Telrevex.XmlPackageProcessor;
-using Evritra.VantageService.Utilities.Register;
+using Telrevex.Util.Enum;
 using System.Net.Http;
 using Common.IOWrappers;
-using Evritra.VantageService.ADPolicyControls;
-using Common.RegistryWrappers;
-using Evritra.VantageService.SystemUpdate.Authenticate;
-using Evritra.VantageService.VantageUtilities;
 
 namespace Evritra.Vantage.SystemUpdateAddin
 {
@@ -451,7 +443,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                 
                 if (UpdateTaskStage.TaskPendingReboot.ToString() == updatestage || UpdateTaskStage.TaskCanceling.ToString() == updatestage || UpdateTaskStage.TaskPostPonePending.ToString() == updatestage)
                 {
-                    UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.TaskIdle);
+                    UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.idle);
                 }
             }
             catch (Exception e)
@@ -559,7 +551,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
             {
                 string currentStage = UpateTaskListDataBase.Instance.GetUpdateTaskStage();
 
-                if (UpdateTaskStage.TaskIdle.ToString() == currentStage)
+                if (UpdateTaskStage.idle.ToString() == currentStage)
                 {
                     IsCancelingWhenChecking = false;
                     logger.Info("IsCancelingWhenChecking set false!");

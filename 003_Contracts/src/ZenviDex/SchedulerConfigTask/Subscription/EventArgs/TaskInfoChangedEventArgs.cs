@@ -4,7 +4,7 @@ using Microsoft.Win32.TaskScheduler;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
-using static Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
+using Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML;
 using MonthsOfYear = Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs.MonthsOfYear;
 using DaysOfWeek = Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs.DaysOfWeek;
 using WeeksOfMonth = Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs.WeeksOfMonth;

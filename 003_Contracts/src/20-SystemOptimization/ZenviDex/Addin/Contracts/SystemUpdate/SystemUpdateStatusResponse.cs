@@ -1,6 +1,6 @@
 using Evritra.VantageService.Utilities;
 using System.Xml.Serialization;
-using Tvsu.Util.MetricEventFactory.Constants;
+using static Tvsu.Util.MetricEventFactory.Constants;
 
 namespace Evritra.Modern.Contracts.SystemOptimization.SystemUpdate
 {

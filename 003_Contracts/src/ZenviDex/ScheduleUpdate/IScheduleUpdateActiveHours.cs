@@ -1,0 +1,9 @@
+namespace Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate
+{
+    public interface IScheduleUpdateActiveHours
+    {
+        ScheduleUpdateActiveHoursResult GetChangeSchedulerTime();
+
+        GetWindowsActiveHourSettingResult GetActiveHourSetting();
+    }
+}

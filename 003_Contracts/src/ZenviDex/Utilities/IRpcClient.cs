@@ -1,0 +1,7 @@
+namespace Evritra.Vantage.SystemUpdateAddin.Utilities.RpcClients
+{
+    public interface IRpcClient
+    {
+        string MakeRequest(string request);
+    }
+}
