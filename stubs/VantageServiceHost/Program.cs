@@ -12,7 +12,9 @@
 //   cloud Name Value                   the cloud setting Name of the add-ins (AddinEnvironment.CloudSettings) is Value
 // The add-ins start (are constructed) at the first line that is not install, uninstall or cloud: the service installs
 // an add-in and fetches its cloud settings before it loads it. Each custom event an add-in fires is printed and handed
-// to every add-in.
+// to every add-in. An add-in's RPC request goes to the add-in owning its contract, but the service's own device filter
+// (contract Utilities.DeviceFilter, command calc) answers the variable its payload names ({"var": name}) with the
+// cloud setting of that name (JSON).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -27,12 +29,14 @@ using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace VantageServiceHost
 {
     public class Host
     {
         public const string ClientId = "VantageServiceHost";
+        public const string DeviceFilterContract = "Utilities.DeviceFilter";
 
         private readonly List<Lazy<IAddin>> _addinExports;
         private List<IAddin> _addins;
@@ -52,7 +56,11 @@ namespace VantageServiceHost
                 _addins?.ForEach(a => a.OnCustomEvents(e));
             };
             Evritra.Vantage.RpcClient.RpcClient.Server = (server, request, progress) =>
-                JsonConvert.SerializeObject(Send(JsonConvert.DeserializeObject<Request>(request), r => progress?.Invoke(JsonConvert.SerializeObject(r))));
+            {
+                Request rpc = JsonConvert.DeserializeObject<Request>(request);
+                return JsonConvert.SerializeObject(rpc?.Contract == DeviceFilterContract && rpc.Command == "calc"
+                    ? Calc(rpc.Payload) : Send(rpc, r => progress?.Invoke(JsonConvert.SerializeObject(r))));
+            };
             _output.WriteLine($"loaded {addinAssembly}: {_addinExports.Count} add-in(s), " +
                               $"install hooks [{string.Join(", ", _installations.Select(i => i.GetType().FullName))}]");
         }
@@ -64,10 +72,15 @@ namespace VantageServiceHost
             {
                 if (_addins == null)
                 {
-                    _addins = _addinExports.Select(e => e.Value).ToList();
-                    foreach (IAddin addin in _addins)
+                    // an add-in starting may ask the others already (RPC): they are the ones started so far
+                    _addins = new List<IAddin>();
+                    foreach (Lazy<IAddin> export in _addinExports)
+                    {
+                        IAddin addin = export.Value;
+                        _addins.Add(addin);
                         foreach (string contract in ContractsOf(addin))
                             _owners[contract] = addin;
+                    }
                     _output.WriteLine($"started add-ins [{string.Join(", ", _addins.Select(a => a.Name))}]");
                 }
                 return _addins;
@@ -81,6 +94,19 @@ namespace VantageServiceHost
             return (dispatcher?.GetFields(BindingFlags.Public | BindingFlags.Static) ?? new FieldInfo[0])
                 .Where(f => f.Name.EndsWith("ContractHandlerMap") && f.GetValue(null) is IDictionary)
                 .SelectMany(f => ((IDictionary)f.GetValue(null)).Keys.Cast<string>());
+        }
+
+        /// <summary>The service's device filter: the variable the payload names, from the cloud settings.</summary>
+        private static Response Calc(string payload)
+        {
+            string name = JObject.Parse(payload ?? "{}")["var"]?.ToString() ?? string.Empty;
+            AddinEnvironment.CloudSettings.TryGetValue(name, out string value);
+            return new Response
+            {
+                ErrorDesc = "Succeed",
+                Payload = new JObject { ["result"] = value == null ? null : JToken.Parse(value) }.ToString(Formatting.None),
+                Type = ResponseType.RESPONSE
+            };
         }
 
         public Response Send(Request request, Action<Response> progress)

@@ -11,7 +11,19 @@ namespace Evritra.VantageService.Utilities.SerializeUtil
     /// <summary>Base of the contract types: reads them from and writes them to JSON or XML.</summary>
     public class Serialization<T>
     {
-        public static T FromJson(string json) => JsonConvert.DeserializeObject<T>(json);
+        /// <summary>The object the JSON holds; null (default) when there is no JSON or it does not parse, which the
+        /// add-ins answer as an invalid parameter.</summary>
+        public static T FromJson(string json)
+        {
+            try
+            {
+                return json == null ? default(T) : JsonConvert.DeserializeObject<T>(json);
+            }
+            catch (JsonException)
+            {
+                return default(T);
+            }
+        }
 
         public static T FromXml(string xml)
         {

@@ -628,7 +628,7 @@ namespace Tvsu.Engine
 
         public void WriteHistoryAfterRestart()
         {
-            if (_UpdateTaskListInfo.Stage == UpdateTaskStage.idle.ToString() && _UpdateTaskListInfo.UpdateStatusList != null && !_UpdateTaskListInfo.HistoryUpdated)
+            if (_UpdateTaskListInfo?.Stage == UpdateTaskStage.idle.ToString() && _UpdateTaskListInfo.UpdateStatusList != null && !_UpdateTaskListInfo.HistoryUpdated)
             {
                 OnSessionFinished();
             }
