@@ -14,7 +14,7 @@
 // an add-in and fetches its cloud settings before it loads it. Each custom event an add-in fires is printed and handed
 // to every add-in. An add-in's RPC request goes to the add-in owning its contract, but the service's own device filter
 // (contract Utilities.DeviceFilter, command calc) answers the variable its payload names ({"var": name}) with the
-// cloud setting of that name (JSON).
+// cloud setting of that name (JSON). An add-in asking the service to unload it (AddinEnvironment.Exit) is printed.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -55,6 +55,7 @@ namespace VantageServiceHost
                 _output.WriteLine($"event: {e.Name} {e.EventArgs}");
                 _addins?.ForEach(a => a.OnCustomEvents(e));
             };
+            AddinEnvironment.ExitRequested += (sender, e) => _output.WriteLine("exit: an add-in asks to be unloaded");
             Evritra.Vantage.RpcClient.RpcClient.Server = (server, request, progress) =>
             {
                 Request rpc = JsonConvert.DeserializeObject<Request>(request);
