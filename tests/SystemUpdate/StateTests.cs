@@ -114,9 +114,11 @@ namespace Program.Tests.SystemUpdate
         public void AutoUpdateIsControlledByGroupPolicyWhenThePolicySetsIt()
         {
             const string request = "{\"InfoType\":\"IsAutoUpdateControlByGP\"}";
-            bool existed = Registry.LocalMachine.OpenSubKey(CommercialPolicy) != null;
-            Assert.False(existed, "the machine has a commercial policy of its own");
+            Assert.Null(Registry.LocalMachine.OpenSubKey(CommercialPolicy));
             Assert.Equal("Failure", (string)_su.Answer("Get-GroupPolicyInfo", request)["status"]);
+            // the topmost key the test creates goes again
+            string created = new[] { @"Software\Policies", @"Software\Policies\Evritra", CommercialPolicy }
+                .First(key => Registry.LocalMachine.OpenSubKey(key) == null);
 
             using (RegistryKey policy = Registry.LocalMachine.CreateSubKey(CommercialPolicy))
                 policy.SetValue("AutoUpdateEnabled", "0");
@@ -129,7 +131,7 @@ namespace Program.Tests.SystemUpdate
             }
             finally
             {
-                Registry.LocalMachine.DeleteSubKeyTree(CommercialPolicy, false);
+                Registry.LocalMachine.DeleteSubKeyTree(created, false);
             }
         }
     }
