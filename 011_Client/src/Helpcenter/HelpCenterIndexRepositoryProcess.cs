@@ -29,7 +29,7 @@ namespace Tvsu.Engine.Process
 
 		private static TvsuLogger logger = TvsuLogger.Instance;
 
-		private static string TEMP_FOLDER = string.Concat(EnvironmentManager.GetAppDataFolder(), "session\\Repository\\");
+		private static string TEMP_FOLDER = string.Concat(EnvironmentManager.GetAppDataFolder(), Path.Combine("session", "Repository"), Path.DirectorySeparatorChar);
 
 		private IUncAuthenticator unc = new TvsuUNCAuthenticator();
 
@@ -224,6 +224,7 @@ namespace Tvsu.Engine.Process
 				Descriptor descriptor = descriptors[i];
 				try
 				{
+					descriptor.Url = descriptor.Url.Replace('\\', Path.DirectorySeparatorChar);
 					string text = ((!shareName.EndsWith("\\") && !shareName.EndsWith("/")) ? shareName : shareName.Substring(0, shareName.Length - 1));
 					if (!string.IsNullOrWhiteSpace(descriptor.ServerUrl))
 					{
@@ -231,14 +232,14 @@ namespace Tvsu.Engine.Process
 					}
 					else
 					{
-						update.ServerURL = text + descriptor.Url.Substring(0, descriptor.Url.LastIndexOf("\\") + 1);
+						update.ServerURL = text + descriptor.Url.Substring(0, descriptor.Url.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 					}
 					update.FileName = descriptor.FileName;
 					update.RepositoryLocation = strRepLocation;
 					update.Source = strRepLocation;
-					string[] array = descriptor.Url.Split('\\');
+					string[] array = descriptor.Url.Split(Path.DirectorySeparatorChar);
 					int num = array.Length;
-					update.LocalPath = TEMP_FOLDER + array[num - 2] + "\\";
+					update.LocalPath = TEMP_FOLDER + array[num - 2] + Path.DirectorySeparatorChar;
 					logger.Logger.Log(Level.VERBOSE, "Update info-> Url:" + update.ServerURL + ", File name: " + update.FileName + " ,Local path: " + update.LocalPath);
 					if (StringUtilities.Compare("NotDisplay", descriptor.DisplayLicense, ignoreCase: true))
 					{

@@ -2,13 +2,14 @@ namespace Tvsu.Beans
 {
     /// <summary>
     /// The state of an update in the engine's database, from its detection to its installation.
-    /// The names the SDK's callers give the same states share their values.
+    /// The names the SDK's callers give the same states share their values. An update read from a descriptor (CANDIDATE)
+    /// is added to the database as NEW and stays NOT_DETERMINED until its rules put it on the pick list.
     /// </summary>
     public enum UpdateStatus
     {
         CANDIDATE,
-        NOT_DETERMINED,
-        NEW,
+        NOT_DETERMINED = CANDIDATE,
+        NEW = CANDIDATE,
         Available = NEW,
         PICK_LIST,
         Repaired = PICK_LIST,

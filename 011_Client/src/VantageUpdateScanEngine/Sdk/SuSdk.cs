@@ -237,7 +237,9 @@ namespace Tvsu.Sdk
 
         private void CheckServerURL()
         {
-            if (!EnvironmentManager.Instance.SelectionServer.ToLower().StartsWith("https://download.vendor.example/"))
+            Uri server;
+            if (!Uri.TryCreate(EnvironmentManager.Instance.SelectionServer, UriKind.Absolute, out server) || server.Scheme != Uri.UriSchemeHttps
+                || !EnvironmentManager.Instance.Domains.Any(domain => server.Host.Equals(domain, StringComparison.OrdinalIgnoreCase) || (domain.StartsWith(".") && server.Host.EndsWith(domain, StringComparison.OrdinalIgnoreCase))))
             {
                 tvsuLogger.Severe("The server URL is invalid, pls check the configuration and try again!:" + EnvironmentManager.Instance.SelectionServer);
                 throw new HelpCenterInvalidServerException();

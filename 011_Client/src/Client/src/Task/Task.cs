@@ -30,6 +30,7 @@ namespace Tvsu.Engine.Task
             get
             {
                 Tvsu.Sdk.Event.TaskEvent taskEvent = new Tvsu.Sdk.Event.TaskEvent();
+                if (CurrentProcess == null) return taskEvent;
                 if (this.Name == "ApplicableUpdatesTask")
                 {
                     taskEvent.Progress = (processRunning - 1) * 70 / ProcessList.Count;
@@ -461,7 +462,7 @@ namespace Tvsu.Engine.Task
                         tvsuLogger.Severe("Failed to download update from local repository", ex);
                     }
 
-                    if (IsContinued(process))
+                    if (!(ex is HostedRepositoryException) && IsContinued(process))
                     {
                         if (seDelegate != null && !(ex is HostedRepositoryException))
                         {
@@ -478,7 +479,7 @@ namespace Tvsu.Engine.Task
                 }
             }
 
-            Response = new System.Collections.ArrayList(CurrentProcess.session.UpdateResponse);
+            Response = new System.Collections.ArrayList(this.Session.UpdateResponse);
         }
     }
 }

@@ -844,7 +844,7 @@ namespace Tvsu.Beans
         public IList GetXmlDescriptorFile()
         {
             FileToDownloadBean file = new FileToDownloadBean();
-            file.LocalPath = LocalPath + @"\" + FileName;
+            file.LocalPath = Path.Combine(LocalPath, FileName);
             file.ServerPath = ServerURL + FileName;
             file.Size = XMLFileSize;
             file.CRC = XMLSHA256;

@@ -86,7 +86,7 @@ namespace Tvsu.Engine.Process
                 List<string> paths = DeviceUpdateCacheManager.Instance.GetAllUpdateLocalPaths();
 
 
-                foreach (string folder in Directory.GetDirectories(sessionFolder + "\\Repository"))
+                foreach (string folder in Directory.GetDirectories(Path.Combine(sessionFolder, "Repository")))
                 {
                     bool hasExisted = false;
                     foreach (string path in paths)
