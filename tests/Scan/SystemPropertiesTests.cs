@@ -1,44 +1,52 @@
 using System;
-using System.IO;
-using Telrevex.Util;
-using Tvsu.Beans;
-using Tvsu.Sdk;
+using Program.Tests.Engine;
+using Tvsu.Engine.Task;
 using Xunit;
 
-namespace Program.Tests.Engine
+namespace Program.Tests.Scan
 {
-    public class SuSdkTests
+    public class SystemPropertiesTests
     {
-        static readonly string PropertiesFile = Path.Combine(Utilities.AddinDataFolder, "test.properties");
-
-        /// <summary>The engine in an application domain of its own: SuSdk and its environment are made once per domain.</summary>
-        public class Engine : MarshalByRefObject
+        /// <summary>A task run in the engine's own domain.</summary>
+        public class TaskEngine : MarshalByRefObject
         {
-            public string[] GetSystemProperties()
+            /// <summary>A task's progress before its first process, and its updates when cancelled before that.</summary>
+            public string CancelBeforeTheFirstProcess()
             {
-                SystemProperties properties = SuSdk.Instance.GetSystemProperties();
-                return new[] { properties.Mtm, properties.Os, properties.OsLanguage };
+                HelloTask task = new HelloTask();
+                int progress = task.Progress.Progress;
+                task.Cancel();
+                task.StartExecution();
+                return progress + " " + task.Response.Count;
             }
         }
 
         [Fact]
         public void GetSystemPropertiesRunsTheHelloTaskOnTheMachinesTestProperties()
         {
-            using (new EngineSettings("<add key=\"SelectionServer\" value=\"https://download.vendor.example/catalog/\"/>"))
+            using (new ScanMachine())
+            using (var engine = new EngineDomain<ScanEngine>())
             {
-                File.WriteAllText(PropertiesFile, "# the machine as the test gives it\nMTM=20XWCTO1WW\nQOS=Windows 10\nQOSLang=EN\n");
-                AppDomain domain = AppDomain.CreateDomain("engine", null, AppDomain.CurrentDomain.SetupInformation);
-                try
-                {
-                    string[] properties = ((Engine)domain.CreateInstanceAndUnwrap(typeof(Engine).Assembly.FullName, typeof(Engine).FullName)).GetSystemProperties();
+                Assert.Equal(new[] { "20XWCTO1WW", "Windows 10", "EN" }, engine.Engine.GetSystemProperties());
+            }
+        }
 
-                    Assert.Equal(new[] { "20XWCTO1WW", "Windows 10", "EN" }, properties);
-                }
-                finally
-                {
-                    AppDomain.Unload(domain);
-                    File.Delete(PropertiesFile);
-                }
+        [Fact]
+        public void ASelectionServerOutsideTheDomainsIsRefused()
+        {
+            using (new ScanMachine("<add key=\"SelectionServer\" value=\"https://catalog.example.org/\"/><add key=\"Domain\" value=\".evritra.com\"/>"))
+            using (var engine = new EngineDomain<ScanEngine>())
+            {
+                Assert.StartsWith("HelpCenterInvalidServerException", Assert.Throws<InvalidOperationException>(() => engine.Engine.GetSystemProperties()).Message);
+            }
+        }
+
+        [Fact]
+        public void ATaskCancelledBeforeItsFirstProcessHasNoProgressAndNoUpdates()
+        {
+            using (var engine = new EngineDomain<TaskEngine>())
+            {
+                Assert.Equal("0 0", engine.Engine.CancelBeforeTheFirstProcess());
             }
         }
     }

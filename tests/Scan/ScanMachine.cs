@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using Microsoft.Win32;
+using Program.Tests.Engine;
+using Telrevex.Util;
+
+namespace Program.Tests.Scan
+{
+    /// <summary>
+    /// The machine a scan runs on: test.properties in the add-in data folder (MTM 20XWCTO1WW, Windows 10, English), the
+    /// registry key the descriptors' rules look at, the engine's settings and a repository. Dispose removes them and what
+    /// the scans left in the engine's session (its database, history, update cache and package folders).
+    /// </summary>
+    sealed class ScanMachine : IDisposable
+    {
+        public const string Key = @"SOFTWARE\ProgramTests\Scan";
+        public const string HklmKey = @"HKLM\" + Key;
+        static readonly string PropertiesFile = Path.Combine(Utilities.AddinDataFolder, "test.properties");
+        // the engine names its database and history files in the session folder with "\": one file name each here
+        public static readonly string UpdatesJson = Path.Combine(Utilities.AddinDataFolder, @"session\updates.json");
+        public static readonly string HistoryDb = Path.Combine(Utilities.AddinDataFolder, @"session\update_history.db");
+        static readonly string Session = Path.Combine(Utilities.AddinDataFolder, "session");
+
+        public readonly Repository Repository = new Repository();
+        readonly EngineSettings settings;
+
+        /// <summary>The machine with the engine's appSettings (the repository's folder is {0}).</summary>
+        public ScanMachine(string appSettings = "<add key=\"RepositoryLocation\" value=\"{0}\"/>")
+        {
+            CleanSession();
+            Utilities.CreateSystemAddinDataFolder();
+            File.WriteAllText(PropertiesFile, "MTM=20XWCTO1WW\nQOS=Windows 10\nQOSLang=EN\n");
+            Registry.LocalMachine.CreateSubKey(Key).Dispose();
+            settings = new EngineSettings(string.Format(appSettings, Repository.Folder));
+        }
+
+        static void CleanSession()
+        {
+            foreach (string file in new[] { UpdatesJson, HistoryDb, Path.Combine(Session, "DeviceUpdateCache.json") })
+                File.Delete(file);
+            if (Directory.Exists(Path.Combine(Session, "Repository")))
+                Directory.Delete(Path.Combine(Session, "Repository"), true);
+        }
+
+        public void Dispose()
+        {
+            settings.Dispose();
+            Repository.Dispose();
+            File.Delete(PropertiesFile);
+            Registry.LocalMachine.DeleteSubKeyTree(Key, false);
+            CleanSession();
+        }
+    }
+}
