@@ -19,6 +19,8 @@ namespace Program.Tests.Scan
         // the engine names its database and history files in the session folder with "\": one file name each here
         public static readonly string UpdatesJson = Path.Combine(Utilities.AddinDataFolder, @"session\updates.json");
         public static readonly string HistoryDb = Path.Combine(Utilities.AddinDataFolder, @"session\update_history.db");
+        /// <summary>The vendor's catalog for 20XW on Windows 10 where a scan keeps it.</summary>
+        public static readonly string Catalog = Path.Combine(Utilities.AddinDataFolder, @"session\20XW_Win10.xml");
         static readonly string Session = Path.Combine(Utilities.AddinDataFolder, "session");
 
         public readonly Repository Repository = new Repository();
@@ -38,6 +40,9 @@ namespace Program.Tests.Scan
         {
             foreach (string file in new[] { UpdatesJson, HistoryDb, Path.Combine(Session, "DeviceUpdateCache.json") })
                 File.Delete(file);
+            foreach (string folder in new[] { Utilities.AddinDataFolder, Session })
+                foreach (string file in Directory.Exists(folder) ? Directory.GetFiles(folder, "*20XW_Win10*") : new string[0])
+                    File.Delete(file);
             if (Directory.Exists(Path.Combine(Session, "Repository")))
                 Directory.Delete(Path.Combine(Session, "Repository"), true);
         }

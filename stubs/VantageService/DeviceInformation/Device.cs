@@ -1,6 +1,6 @@
 // Stand-in for the Vantage service SDK's device information (Evritra.VantageService.Utilities.DeviceInformation):
 // this machine's firmware, processor, OS and memory, read from what Mono can see (the kernel's DMI and
-// /proc files, Environment, the registry).
+// /proc files, Environment, the registry). The environment variable DMI_FOLDER names another folder of DMI files.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -37,12 +37,13 @@ namespace Evritra.VantageService.Utilities.DeviceInformation
         public static IDeviceTag Tag { get; } = new DeviceTag();
 
         private const string DmiFolder = "/sys/class/dmi/id/";
+        private const string DmiFolderVariable = "DMI_FOLDER";
 
         internal static string Dmi(string name)
         {
             try
             {
-                return File.ReadAllText(DmiFolder + name).Trim();
+                return File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable(DmiFolderVariable) ?? DmiFolder, name)).Trim();
             }
             catch (Exception)
             {

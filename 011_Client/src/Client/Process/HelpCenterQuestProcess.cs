@@ -849,10 +849,10 @@ namespace Tvsu.Engine.Process
                         else
                         {
                             string tempFile = this.sessionTemp + uriPath.AbsolutePath.Replace("/", @"\");
-                            item.FileName = Path.GetFileName(tempFile);
+                            item.FileName = Path.GetFileName(uriPath.AbsolutePath);
                             packageFolder = tempFile.Substring(tempFile.LastIndexOf(@"\") + 1);
                             packageFolder = packageFolder.Replace("_2_.xml", "");
-                            packageFolder = EnvironmentManager.GetAppDataFolder() + @"session\Repository\" + packageFolder + @"\";
+                            packageFolder = Path.Combine(EnvironmentManager.GetAppDataFolder(), "session", "Repository", packageFolder) + Path.DirectorySeparatorChar;
                             packageFolder = packageFolder.Replace(@"\\", @"\");
                             item.LocalPath = packageFolder;
                             item.ServerURL = uriPath.ToString().Substring(0, uriPath.ToString().LastIndexOf("/") + 1);

@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Program.Tests.Engine;
+using Telrevex.Util;
+using Xunit;
+
+namespace Program.Tests.Scan
+{
+    /// <summary>
+    /// SuSdk's scan of the vendor's catalog (RepositoryLocation SUPPORTCENTER, the default) from a server on 127.0.0.1 that
+    /// SelectionServer names, on a machine whose firmware names the vendor.
+    /// </summary>
+    public class VendorCatalogTests : IDisposable
+    {
+        static readonly string Applies = "<Dependencies><_RegistryKey>" + ScanMachine.HklmKey + "</_RegistryKey></Dependencies>";
+        readonly LocalHttpsServer server = new LocalHttpsServer();
+        readonly ScanMachine machine;
+        readonly string dmi = ProgramStart.NewFolder();
+
+        public VendorCatalogTests()
+        {
+            machine = new ScanMachine("<add key=\"SelectionServer\" value=\"" + server.Url + "catalog\"/><add key=\"Domain\" value=\"127.0.0.1\"/>"
+                + "<add key=\"HTTPSPackageServerName\" value=\"" + server.Url + "\"/>");
+            File.WriteAllText(Path.Combine(dmi, "sys_vendor"), "EVRITRA");
+            Environment.SetEnvironmentVariable("DMI_FOLDER", dmi);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("DMI_FOLDER", null);
+            machine.Dispose();
+            server.Dispose();
+        }
+
+        /// <summary>
+        /// Serves the packages' descriptors (scnbio01's with a wrong SHA-256 in the catalog), the catalog listing them and the
+        /// catalog's descriptor for 20XW on Windows 10; gives the catalog.
+        /// </summary>
+        byte[] Serve(params string[] ids)
+        {
+            string packages = "";
+            foreach (string id in ids)
+            {
+                byte[] descriptor = Encoding.UTF8.GetBytes(machine.Repository.Descriptor(Path.Combine(machine.Repository.Folder, id), id, Applies));
+                server.Files["/pccbbs/" + id + "_2_.xml"] = descriptor;
+                packages += "<package><location>" + server.Url + "pccbbs/" + id + "_2_.xml</location><category>Audio</category><oslangs><oslang>EN</oslang>"
+                    + "</oslangs><checksum>" + (id == "scnbio01" ? new string('0', 64) : Repository.Sha256(descriptor)) + "</checksum></package>";
+            }
+            byte[] catalog = Encoding.UTF8.GetBytes("<packages count=\"" + ids.Length + "\">" + packages + "</packages>");
+            server.Files["/catalog/20XW_Win10.xml"] = catalog;
+            server.Files["/catalog/20XW_Win10_DESC.xml"] = Encoding.UTF8.GetBytes("<catalog><location>" + server.Url + "catalog/20XW_Win10.xml</location>"
+                + "<checksum>" + Repository.Sha256(catalog) + "</checksum></catalog>");
+            return catalog;
+        }
+
+        [Fact]
+        public void ACatalogOfAnEarlierScanGivesTheApplicableUpdatesFromTheServer()
+        {
+            File.WriteAllBytes(ScanMachine.Catalog, Serve("scnaud01", "scnvid01", "scnbio01"));
+
+            using (var engine = new EngineDomain<ScanEngine>())
+            {
+                Assert.Equal(new[] { "scnaud01", "scnvid01" }, engine.Engine.Scan());
+            }
+
+            Assert.Equal(1, server.Requests["GET /catalog/20XW_Win10_DESC.xml"]);
+            Assert.False(server.Requests.ContainsKey("GET /catalog/20XW_Win10.xml"));
+            Assert.Equal(1, server.Requests["GET /pccbbs/scnbio01_2_.xml"]);
+        }
+
+        [Fact]
+        public void TheCatalogIsDownloadedAgainWhenItsChecksumDiffersAndStopsAtTheRenameOfItsPart()
+        {
+            File.WriteAllText(ScanMachine.Catalog, "<packages count=\"0\"/>");
+            byte[] catalog = Serve("scnaud01");
+
+            using (var engine = new EngineDomain<ScanEngine>())
+            {
+                Assert.StartsWith("FileNotFoundException", Assert.Throws<InvalidOperationException>(() => engine.Engine.Scan()).Message);
+            }
+
+            // kernel32's MoveFileEx renames the part (Windows-only): HttpsDownload wrote it at the path with "/"
+            Assert.Equal(catalog, File.ReadAllBytes(Path.Combine(Utilities.AddinDataFolder, "session", "20XW_Win10.xml.$tmp")));
+            Assert.Equal(1, server.Requests["GET /catalog/20XW_Win10.xml"]);
+        }
+    }
+}
