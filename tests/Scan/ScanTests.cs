@@ -130,4 +130,20 @@ namespace Program.Tests.Scan
             }
         }
     }
+
+    /// <summary>A scan of several repositories (RepositoryLocation1, 2, ...).</summary>
+    public class RepositoryLocationsTests
+    {
+        [Fact]
+        public void ARepositoryThatCannotBeReadIsPassedOver()
+        {
+            using (var machine = new ScanMachine("<add key=\"RepositoryLocation1\" value=\"{0}\"/><add key=\"RepositoryLocation2\" value=\"/nonexistent/repository\"/>"))
+            using (var engine = new EngineDomain<ScanEngine>())
+            {
+                machine.Repository.Add("scnaud01", "<Dependencies><_RegistryKey>" + ScanMachine.HklmKey + "</_RegistryKey></Dependencies>");
+
+                Assert.Equal(new[] { "scnaud01" }, engine.Engine.Scan());
+            }
+        }
+    }
 }
