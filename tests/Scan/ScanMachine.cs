@@ -15,6 +15,9 @@ namespace Program.Tests.Scan
     {
         public const string Key = @"SOFTWARE\ProgramTests\Scan";
         public const string HklmKey = @"HKLM\" + Key;
+        /// <summary>Descriptor rules that hold on the machine, and rules that fail.</summary>
+        public const string Applies = "<Dependencies><_RegistryKey>" + HklmKey + "</_RegistryKey></Dependencies>";
+        public const string DoesNotApply = "<Dependencies><_RegistryKey>" + HklmKey + @"\Missing</_RegistryKey></Dependencies>";
         static readonly string PropertiesFile = Path.Combine(Utilities.AddinDataFolder, "test.properties");
         // the engine names its database and history files in the session folder with "\": one file name each here
         public static readonly string UpdatesJson = Path.Combine(Utilities.AddinDataFolder, @"session\updates.json");

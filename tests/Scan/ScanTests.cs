@@ -14,8 +14,7 @@ namespace Program.Tests.Scan
     public class ScanTests : IDisposable
     {
         readonly ScanMachine machine = new ScanMachine();
-        static readonly string Applies = "<Dependencies><_RegistryKey>" + ScanMachine.HklmKey + "</_RegistryKey></Dependencies>";
-        static readonly string DoesNotApply = "<Dependencies><_RegistryKey>" + ScanMachine.HklmKey + @"\Missing</_RegistryKey></Dependencies>";
+        const string Applies = ScanMachine.Applies, DoesNotApply = ScanMachine.DoesNotApply;
 
         public void Dispose()
         {
@@ -140,7 +139,7 @@ namespace Program.Tests.Scan
             using (var machine = new ScanMachine("<add key=\"RepositoryLocation1\" value=\"{0}\"/><add key=\"RepositoryLocation2\" value=\"/nonexistent/repository\"/>"))
             using (var engine = new EngineDomain<ScanEngine>())
             {
-                machine.Repository.Add("scnaud01", "<Dependencies><_RegistryKey>" + ScanMachine.HklmKey + "</_RegistryKey></Dependencies>");
+                machine.Repository.Add("scnaud01", ScanMachine.Applies);
 
                 Assert.Equal(new[] { "scnaud01" }, engine.Engine.Scan());
             }

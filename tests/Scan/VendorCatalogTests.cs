@@ -15,7 +15,6 @@ namespace Program.Tests.Scan
     /// </summary>
     public class VendorCatalogTests : IDisposable
     {
-        static readonly string Applies = "<Dependencies><_RegistryKey>" + ScanMachine.HklmKey + "</_RegistryKey></Dependencies>";
         readonly LocalHttpsServer server = new LocalHttpsServer();
         readonly ScanMachine machine;
         readonly string dmi = ProgramStart.NewFolder();
@@ -44,7 +43,7 @@ namespace Program.Tests.Scan
             string packages = "";
             foreach (string id in ids)
             {
-                byte[] descriptor = Encoding.UTF8.GetBytes(machine.Repository.Descriptor(Path.Combine(machine.Repository.Folder, id), id, Applies));
+                byte[] descriptor = Encoding.UTF8.GetBytes(machine.Repository.Descriptor(Path.Combine(machine.Repository.Folder, id), id, ScanMachine.Applies));
                 server.Files["/pccbbs/" + id + "_2_.xml"] = descriptor;
                 packages += "<package><location>" + server.Url + "pccbbs/" + id + "_2_.xml</location><category>Audio</category><oslangs><oslang>EN</oslang>"
                     + "</oslangs><checksum>" + (id == "scnbio01" ? new string('0', 64) : Repository.Sha256(descriptor)) + "</checksum></package>";
