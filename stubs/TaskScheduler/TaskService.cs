@@ -1,6 +1,7 @@
 // Stand-in for Microsoft.Win32.TaskScheduler (package TaskScheduler, a wrapper of the Windows Task Scheduler service).
 // No Task Scheduler service runs here: this one keeps the folders and the tasks registered in them for the life of the
-// process, and runs nothing (the example host raises the scheduled events itself).
+// process, works out when a task's triggers next fire, and runs nothing by itself (the example host runs a task, Run, and
+// raises its scheduled event).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,6 +11,7 @@ namespace Microsoft.Win32.TaskScheduler
 {
     public enum TaskTriggerType
     {
+        Daily = 2,
         Weekly = 3,
         Monthly = 4,
         MonthlyDOW = 5,
@@ -24,6 +26,26 @@ namespace Microsoft.Win32.TaskScheduler
     public abstract class Trigger
     {
         public abstract TaskTriggerType TriggerType { get; }
+
+        /// <summary>When the trigger starts: its first day and the time of day it fires at.</summary>
+        public DateTime StartBoundary { get; set; } = DateTime.Now;
+
+        public TimeSpan RandomDelay { get; set; }
+
+        /// <summary>Whether the trigger fires on that day (at StartBoundary's time of day).</summary>
+        internal virtual bool FiresOn(DateTime day) => false;
+    }
+
+    /// <summary>Runs every DaysInterval days from its start.</summary>
+    public class DailyTrigger : Trigger
+    {
+        public DailyTrigger(short daysInterval = 1) => DaysInterval = daysInterval;
+
+        public override TaskTriggerType TriggerType => TaskTriggerType.Daily;
+
+        public short DaysInterval { get; set; }
+
+        internal override bool FiresOn(DateTime day) => (day - StartBoundary.Date).Days % Math.Max((short)1, DaysInterval) == 0;
     }
 
     public class IdleTrigger : Trigger
@@ -37,6 +59,13 @@ namespace Microsoft.Win32.TaskScheduler
         public override TaskTriggerType TriggerType => TaskTriggerType.Weekly;
 
         public DaysOfWeek DaysOfWeek { get; set; }
+
+        public short WeeksInterval { get; set; } = 1;
+
+        internal override bool FiresOn(DateTime day) => DaysOfWeek.HasFlag(Day(day))
+            && (day - StartBoundary.Date).Days / 7 % Math.Max((short)1, WeeksInterval) == 0;
+
+        internal static DaysOfWeek Day(DateTime day) => (DaysOfWeek)(1 << (int)day.DayOfWeek);
     }
 
     /// <summary>Runs on the days of the months.</summary>
@@ -46,7 +75,13 @@ namespace Microsoft.Win32.TaskScheduler
 
         public MonthsOfYear MonthsOfYear { get; set; }
 
+        /// <summary>The days of the month; -1 is the last day.</summary>
         public int[] DaysOfMonth { get; set; }
+
+        internal override bool FiresOn(DateTime day) => MonthsOfYear.HasFlag(Month(day)) && (DaysOfMonth ?? new int[0])
+            .Any(d => d == day.Day || d == -1 && day.Day == DateTime.DaysInMonth(day.Year, day.Month));
+
+        internal static MonthsOfYear Month(DateTime day) => (MonthsOfYear)(1 << (day.Month - 1));
     }
 
     /// <summary>Runs on the days of the weeks of the months.</summary>
@@ -59,6 +94,11 @@ namespace Microsoft.Win32.TaskScheduler
         public DaysOfWeek DaysOfWeek { get; set; }
 
         public WeeksOfMonth WeeksOfMonth { get; set; }
+
+        internal override bool FiresOn(DateTime day) => MonthsOfYear.HasFlag(MonthlyTrigger.Month(day))
+            && DaysOfWeek.HasFlag(WeeklyTrigger.Day(day))
+            && ((day.Day - 1) / 7 < 4 && WeeksOfMonth.HasFlag((WeeksOfMonth)(1 << (day.Day - 1) / 7))
+                || WeeksOfMonth.HasFlag(WeeksOfMonth.LastWeek) && day.AddDays(7).Month != day.Month);
     }
 
     public abstract class Action
@@ -127,11 +167,36 @@ namespace Microsoft.Win32.TaskScheduler
         /// <summary>Whether the task may run; kept with the registered task.</summary>
         public bool Enabled { get; set; } = true;
 
-        /// <summary>The Task Scheduler's time for a task that has never run (30 Nov 1999): nothing runs here.</summary>
-        public DateTime LastRunTime => new DateTime(1999, 11, 30);
+        /// <summary>When the task last ran; for a task that has never run the Task Scheduler's 30 Nov 1999.</summary>
+        public DateTime LastRunTime { get; private set; } = new DateTime(1999, 11, 30);
 
-        /// <summary>No run is scheduled: the stand-in runs nothing (DateTime.MinValue, the package's value for no next run).</summary>
-        public DateTime NextRunTime => DateTime.MinValue;
+        /// <summary>
+        /// The next time one of its triggers fires after now (within four years), else DateTime.MinValue, the package's
+        /// value for no next run.
+        /// </summary>
+        public DateTime NextRunTime
+        {
+            get
+            {
+                DateTime now = DateTime.Now;
+                return Definition.Triggers.Select(trigger =>
+                {
+                    for (DateTime day = (trigger.StartBoundary > now ? trigger.StartBoundary : now).Date; day < now.AddYears(4); day = day.AddDays(1))
+                    {
+                        DateTime time = day + trigger.StartBoundary.TimeOfDay;
+                        if (time > now && time >= trigger.StartBoundary && trigger.FiresOn(day))
+                            return time;
+                    }
+                    return DateTime.MaxValue;
+                }).DefaultIfEmpty(DateTime.MaxValue).Min() is DateTime next && next != DateTime.MaxValue ? next : DateTime.MinValue;
+            }
+        }
+
+        /// <summary>Runs the task now: here it only records the run, whoever asked for it runs the task's work.</summary>
+        public void Run(params string[] parameters)
+        {
+            LastRunTime = DateTime.Now;
+        }
 
         /// <summary>Registers the changed definition again: the registered task holds this definition already.</summary>
         public void RegisterChanges()
@@ -177,11 +242,11 @@ namespace Microsoft.Win32.TaskScheduler
                 return _tasks[path] = new Task(path, definition);
         }
 
-        public void DeleteTask(string name)
+        public void DeleteTask(string name, bool exceptionOnNotExists = true)
         {
             lock (_folders)
             {
-                if (!_tasks.Remove(name))
+                if (!_tasks.Remove(name) && exceptionOnNotExists)
                     throw new System.IO.FileNotFoundException("The task " + name + " does not exist in " + Path);
             }
         }

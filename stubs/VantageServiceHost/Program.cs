@@ -4,9 +4,11 @@
 //   Contract Command [payload]         a Request to the add-in owning Contract (its RequestDispatcher's maps)
 //   schedule TaskName                  the scheduled task TaskName ran
 //   session logon|unlock               a user logged on / unlocked the session
-//   power Trigger                      a power event (PowerTrigger: ApmSuspend, ApmResumeAutomatic, ...)
-//   registry KeyPath [ValueName]       a watched registry value changed
+//   power Trigger                      a power event (PowerTrigger: ApmSuspend, ApmResumeSuspend, ...), broadcast to the
+//                                      process's windows too, as Windows does
+//   registry KeyPath [ValueName]       a watched registry value changed ("KeyPath" in quotes when it holds a space)
 //   device arrival|removal DeviceName  a device came or went
+//   event Name [Args]                  another app fires the custom event Name (its arguments as JSON) through the service
 //   install [previousVersion]          the add-ins are installed (over previousVersion)
 //   uninstall                          the add-ins are removed
 //   cloud Name Value                   the cloud setting Name of the add-ins (AddinEnvironment.CloudSettings) is Value
@@ -15,6 +17,9 @@
 // to every add-in. An add-in's RPC request goes to the add-in owning its contract, but the service's own device filter
 // (contract Utilities.DeviceFilter, command calc) answers the variable its payload names ({"var": name}) with the
 // cloud setting of that name (JSON). An add-in asking the service to unload it (AddinEnvironment.Exit) is printed.
+// For each scheduled task an add-in subscribes to (EventHelper.RegisterEvent), the host keeps a task of that name in the
+// service's task folder \Evritra\Vantage\Schedule of the Task Scheduler (the stand-in's), with the subscription's
+// triggers; `schedule TaskName` runs that task before it raises the event.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -23,11 +28,15 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using Evritra.Vantage.Addin;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
+using Evritra.VantageService.Utilities.EventHub.Subscription;
+using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
+using Microsoft.Win32.TaskScheduler;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -37,6 +46,8 @@ namespace VantageServiceHost
     {
         public const string ClientId = "VantageServiceHost";
         public const string DeviceFilterContract = "Utilities.DeviceFilter";
+        /// <summary>The service's folder of the add-ins' scheduled tasks.</summary>
+        public const string ScheduleFolder = @"\Evritra\Vantage\Schedule";
 
         private readonly List<Lazy<IAddin>> _addinExports;
         private List<IAddin> _addins;
@@ -56,6 +67,8 @@ namespace VantageServiceHost
                 _addins?.ForEach(a => a.OnCustomEvents(e));
             };
             AddinEnvironment.ExitRequested += (sender, e) => _output.WriteLine("exit: an add-in asks to be unloaded");
+            EventHelper.ScheduleRegistered += RegisterTask;
+            EventHelper.ScheduleUnregistered += name => TaskService.Instance.GetFolder(ScheduleFolder)?.DeleteTask(name, false);
             Evritra.Vantage.RpcClient.RpcClient.Server = (server, request, progress) =>
             {
                 Request rpc = JsonConvert.DeserializeObject<Request>(request);
@@ -110,6 +123,64 @@ namespace VantageServiceHost
             };
         }
 
+        /// <summary>The service's scheduled task for an add-in's subscription: its triggers, run as the service.</summary>
+        private static void RegisterTask(ScheduleSubscription subscription)
+        {
+            TaskDefinition definition = TaskService.Instance.NewTask();
+            foreach (ScheduleTrigger trigger in subscription.Triggers ?? new ScheduleTrigger[0])
+            {
+                Trigger task;
+                switch (trigger.Type)
+                {
+                    case ScheduleTypes.weekly:
+                        task = new WeeklyTrigger { DaysOfWeek = trigger.DaysOfWeek ?? 0, WeeksInterval = Math.Max((short)1, trigger.WeeksInterval) };
+                        break;
+                    case ScheduleTypes.monthly:
+                        task = new MonthlyTrigger { DaysOfMonth = trigger.DaysOfMonth, MonthsOfYear = trigger.MonthsOfYear ?? MonthsOfYear.all };
+                        break;
+                    case ScheduleTypes.monthlyDayOfWeek:
+                        task = new MonthlyDOWTrigger
+                        {
+                            DaysOfWeek = trigger.DaysOfWeek ?? 0,
+                            MonthsOfYear = trigger.MonthsOfYear ?? MonthsOfYear.all,
+                            WeeksOfMonth = trigger.WeeksOfMonth ?? WeeksOfMonth.all
+                        };
+                        break;
+                    default:
+                        task = new DailyTrigger();
+                        break;
+                }
+                task.StartBoundary = trigger.TriggerTime;
+                task.RandomDelay = TimeSpan.TryParse(trigger.RandomDelay, out TimeSpan delay) ? delay : TimeSpan.Zero;
+                definition.Triggers.Add(task);
+            }
+            (TaskService.Instance.GetFolder(ScheduleFolder) ?? TaskService.Instance.RootFolder.CreateFolder(ScheduleFolder))
+                .RegisterTaskDefinition(subscription.TaskName, definition);
+        }
+
+        /// <summary>
+        /// What Windows does on a power event: WM_POWERBROADCAST, wParam the event (the PBT_ value, the trigger's), sent to
+        /// the windows of the process. Mono's WinForms keeps the windows (NativeWindow's table) and their message queues
+        /// (XplatUI) to itself, so they are reached by reflection; the message is posted to the window's queue, whose
+        /// thread handles it. A process without windows (or without a display for WinForms) has none to tell.
+        /// </summary>
+        public static void BroadcastPower(PowerTrigger trigger)
+        {
+            const int WM_POWERBROADCAST = 0x0218;
+            const BindingFlags Internal = BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+            var windows = (IDictionary)typeof(NativeWindow).GetField("window_collection", Internal)?.GetValue(null);
+            if (windows == null || windows.Count == 0)
+                return;
+            Type xplatUI = typeof(NativeWindow).Assembly.GetType("System.Windows.Forms.XplatUI");
+            Type msg = typeof(NativeWindow).Assembly.GetType("System.Windows.Forms.Msg");
+            MethodInfo post = xplatUI.GetMethod("PostMessage", Internal, null, new[] { typeof(IntPtr), msg, typeof(IntPtr), typeof(IntPtr) }, null);
+            lock (windows.SyncRoot)
+            {
+                foreach (IntPtr handle in windows.Keys.Cast<IntPtr>().ToList())
+                    post.Invoke(null, new object[] { handle, Enum.ToObject(msg, WM_POWERBROADCAST), (IntPtr)(int)trigger, IntPtr.Zero });
+            }
+        }
+
         public Response Send(Request request, Action<Response> progress)
         {
             if (request?.Contract == null || Addins == null || !_owners.TryGetValue(request.Contract, out IAddin addin))
@@ -137,6 +208,7 @@ namespace VantageServiceHost
                 switch (words[0].ToLowerInvariant())
                 {
                     case "schedule":
+                        TaskService.Instance.GetTask(ScheduleFolder + "\\" + arg)?.Run();
                         Addins.ForEach(a => a.OnSchedulerEvent(new ScheduleEventArgs { TaskName = arg }));
                         break;
                     case "session":
@@ -145,14 +217,22 @@ namespace VantageServiceHost
                         break;
                     case "power":
                         var power = (PowerTrigger)Enum.Parse(typeof(PowerTrigger), arg, true);
+                        BroadcastPower(power);
                         Addins.ForEach(a => a.OnPowerEvent(new PowerEventArgs { Trigger = power }));
                         break;
                     case "registry":
-                        Addins.ForEach(a => a.OnRegistryChange(new RegistryChangeEventArgs { KeyPath = arg, ValueName = words.Length > 2 ? words[2] : string.Empty }));
+                        string key = line.Substring(words[0].Length).Trim();
+                        int quote = key.StartsWith("\"") ? key.IndexOf('"', 1) : -1;
+                        string valueName = quote > 0 ? key.Substring(quote + 1).Trim() : words.Length > 2 ? words[2] : string.Empty;
+                        key = quote > 0 ? key.Substring(1, quote - 1) : arg;
+                        Addins.ForEach(a => a.OnRegistryChange(new RegistryChangeEventArgs { KeyPath = key, ValueName = valueName }));
                         break;
                     case "device":
-                        var device = (DeviceChangeTrigger)Enum.Parse(typeof(DeviceChangeTrigger), arg, true);
+                        var device = (DeviceNotificationTrigger)Enum.Parse(typeof(DeviceNotificationTrigger), arg, true);
                         Addins.ForEach(a => a.OnDeviceChange(new DeviceChangeEventArgs { Trigger = device, DeviceName = words.Length > 2 ? words[2] : null }));
+                        break;
+                    case "event":
+                        EventHelper.FireCustomEvent(new Event { Name = arg, EventArgs = words.Length > 2 ? words[2] : null });
                         break;
                     case "install":
                         _installations.ForEach(i => i.Install(arg));

@@ -193,8 +193,8 @@ namespace Evritra.Vantage.SystemUpdateAddin
         // Log so that we can debug
         private static TvsuLogger logger = TvsuLogger.Instance;
 
-        public static string _UpdateScheduleXmlPath = EnvironmentManager.GetAppDataFolder() +
-            "session\\" + "UpdateSchedule.xml";
+        public static string _UpdateScheduleXmlPath = Path.Combine(EnvironmentManager.GetAppDataFolder(),
+            "session", "UpdateSchedule.xml");
 
         private static string _IgnoredUpdatesXmlPath = EnvironmentManager.GetAppDataFolder() +
             "session\\" + "IgnoredUpdates.xml";

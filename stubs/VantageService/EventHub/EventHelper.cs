@@ -1,5 +1,6 @@
 // Stand-in for the Vantage service SDK's event hub (Evritra.VantageService.Utilities.EventHub): keeps the
-// add-ins' event subscriptions in this process and hands custom events to whoever hosts the add-ins.
+// add-ins' event subscriptions in this process and hands custom events and scheduled-task subscriptions to whoever
+// hosts the add-ins (the service keeps a scheduled task of its own for each subscription).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,10 +31,18 @@ namespace Evritra.VantageService.Utilities.EventHub
         /// <summary>Raised for each custom event an add-in fires; the host hands it to the add-ins.</summary>
         public static event Action<Event> CustomEventFired;
 
+        /// <summary>Raised for each scheduled task an add-in subscribes to; the host keeps the task.</summary>
+        public static event Action<ScheduleSubscription> ScheduleRegistered;
+
+        /// <summary>Raised with the name of each scheduled task an add-in unsubscribes from; the host removes the task.</summary>
+        public static event Action<string> ScheduleUnregistered;
+
         public static int RegisterEvent(ScheduleSubscription subscription)
         {
             UnRegisterScheduleEvent(subscription.TaskName);
-            return Add(KnownEvents.ScheduleEvent, new ScheduleSubArgs { Schedules = new[] { subscription } });
+            int result = Add(KnownEvents.ScheduleEvent, new ScheduleSubArgs { Schedules = new[] { subscription } });
+            ScheduleRegistered?.Invoke(subscription);
+            return result;
         }
 
         public static int UnRegisterEvent(ScheduleSubArgs args)
@@ -50,6 +59,7 @@ namespace Evritra.VantageService.Utilities.EventHub
             lock (Subscriptions)
                 Subscriptions.RemoveAll(s => s.Name == KnownEvents.ScheduleEvent.ToString() &&
                     JsonConvert.DeserializeObject<ScheduleSubArgs>(s.SubscriptionArgsJson).Schedules.Any(t => t.TaskName == taskName));
+            ScheduleUnregistered?.Invoke(taskName);
             return 0;
         }
 

@@ -625,7 +625,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                 }
             }
 
-            string path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\SUMessageBox.exe";
+            string path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "SUMessageBox.exe");
             if (FileValidator.GetTrustStatus(path) == TrustStatus.Valid)
             {
                 using (var pl = new Evritra.VantageService.Utilities.ProcessUtil.ProcessLauncher())
@@ -645,7 +645,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                     var process = pl.LaunchUserProcess(path, CovertJsonToAgrumentString(json), null, true, false);
                     var handle = process.Handle;
                     process.WaitForExit();
-                    int exitCode = process.ExitCode;
+                    int exitCode = (sbyte)process.ExitCode; // the exit code's low byte: all a process gives back outside Windows
                     if (!exitCode.Equals(-4))
                     {
                         logger.Info("Reboot Dialog Exit abnormal with ExitCode: " + exitCode.ToString());

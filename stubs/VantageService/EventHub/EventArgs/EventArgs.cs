@@ -51,24 +51,23 @@ namespace Evritra.VantageService.Utilities.EventHub.EventArgs
         public PowerTrigger Trigger { get; set; }
     }
 
-    public enum DeviceChangeTrigger
+    /// <summary>What the service's device notification says of a device: it came or went.</summary>
+    public enum DeviceNotificationTrigger
     {
         Arrival,
-        Removal,
-        AutoUpdateTrigger
+        Removal
     }
 
-    /// <summary>The device notifications among the device-change triggers.</summary>
-    public static class DeviceNotificationTrigger
+    /// <summary>What starts the add-ins' work on a device change (the dock's automatic update).</summary>
+    public enum DeviceChangeTrigger
     {
-        public const DeviceChangeTrigger Arrival = DeviceChangeTrigger.Arrival;
-        public const DeviceChangeTrigger Removal = DeviceChangeTrigger.Removal;
+        AutoUpdateTrigger
     }
 
     public class DeviceChangeEventArgs
     {
         public string DeviceName { get; set; }
-        public DeviceChangeTrigger Trigger { get; set; }
+        public DeviceNotificationTrigger Trigger { get; set; }
 
         public override string ToString() => $"{Trigger} {DeviceName}";
     }

@@ -1263,7 +1263,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
 
             logger.Info("Start Dock auto update.");
             var dockUpdateService = new DockAutoUpdate(aDPolicyAgentWrapper, logger, systemUpdateAgentWrapper);
-            Task.Run(() => dockUpdateService.RunAutoUpdateAsync(eventArgs.Trigger)).Wait();
+            Task.Run(() => dockUpdateService.RunAutoUpdateAsync()).Wait();
         }
 
         #endregion RPC Events

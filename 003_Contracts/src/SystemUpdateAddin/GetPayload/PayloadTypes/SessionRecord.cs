@@ -14,7 +14,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.PayloadTypes
     public sealed class SessionRecord : VantageService.Utilities.SerializeUtil.Serialization<SessionRecord>
     {
         static private string SessionRecordPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-    @"Evritra\Vantage\AddinData\ZenviDex\session\SessionRecord.xml");
+    "Evritra", "Vantage", "AddinData", "ZenviDex", "session", "SessionRecord.xml");
 
         private static readonly object _fileLock = new object();
 

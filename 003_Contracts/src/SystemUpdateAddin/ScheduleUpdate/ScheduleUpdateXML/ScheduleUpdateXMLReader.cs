@@ -33,7 +33,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate.ScheduleUpdateXML
             _Logger = logger;
             _AppDataFolder = _EnvironmentManager.GetAppProgramDataFolder();
 
-            _UpdateScheduleXmlPath = Path.Combine(_EnvironmentManager.GetAddinAppDataFolder(), @"session\UpdateSchedule.xml");
+            _UpdateScheduleXmlPath = Path.Combine(_EnvironmentManager.GetAddinAppDataFolder(), "session", "UpdateSchedule.xml");
         }
 
         public string UpdateScheduleXmlPath { get => _UpdateScheduleXmlPath; }     

@@ -46,7 +46,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                 return appDataFoler;
             }
 
-            appDataFoler = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Evritra\Vantage\AddinData\ZenviDex\session\");
+            appDataFoler = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "session");
             return appDataFoler;
         }
 

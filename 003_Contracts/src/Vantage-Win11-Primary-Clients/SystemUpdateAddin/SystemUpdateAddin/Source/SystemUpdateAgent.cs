@@ -98,7 +98,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                 }
             }
 
-            string execPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + "SUMessageBox.exe";
+            string execPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "SUMessageBox.exe");
             bool certValidated = FileValidator.GetTrustStatus(execPath) == TrustStatus.Valid;
             bool showDND = false;
             if (detectDND)
@@ -164,7 +164,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                         null, true, false);
                     var handle = sumsgbox.Handle;
                     sumsgbox.WaitForExit();
-                    var ret = sumsgbox.ExitCode;
+                    var ret = (int)(sbyte)sumsgbox.ExitCode; // the exit code's low byte: all a process gives back outside Windows
 
                     if (ret.Equals(-7)
                         || ret.Equals(-4)

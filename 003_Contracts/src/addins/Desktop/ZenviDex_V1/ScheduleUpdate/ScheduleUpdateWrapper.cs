@@ -28,7 +28,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate
             TaskWrapper task = null;
             try
             {
-                using (TaskFolder td = TaskService.Instance.GetFolder(@"\Lenovo\Vantage\Schedule"))
+                using (TaskFolder td = TaskService.Instance.GetFolder(@"\Evritra\Vantage\Schedule"))
                 {
                     Task regTask = null;
                     {
@@ -55,9 +55,9 @@ namespace Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate
         {
             TaskScheduler.IRegisteredTask currentTask = null;
 
-            if (IsExists("ZenviDex_WeeklyTask", @"\Lenovo\Vantage\Schedule"))
+            if (IsExists("ZenviDex_WeeklyTask", @"\Evritra\Vantage\Schedule"))
             {
-                var scheduleTaskPath = @"\Lenovo\Vantage\Schedule";
+                var scheduleTaskPath = @"\Evritra\Vantage\Schedule";
 
                 var scheduleTasks = GetAllTasks(scheduleTaskPath);
 

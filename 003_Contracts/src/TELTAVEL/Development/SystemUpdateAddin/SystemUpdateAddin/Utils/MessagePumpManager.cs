@@ -106,7 +106,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
 
             public MessageHandlerWnd()
             {
-                CreateHandle(new CreateParams());
+                CreateHandle(new CreateParams { Caption = string.Empty });
             }
 
             ~MessageHandlerWnd()
