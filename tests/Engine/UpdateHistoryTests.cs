@@ -30,6 +30,7 @@ namespace Program.Tests.Engine
         [Fact]
         public void SavesAnUpdatesHistoryIntoSqliteAndReadsItBack()
         {
+            File.Delete(Database); // a history other tests left (the add-in's inserted history items)
             try
             {
                 using (var engine = new EngineDomain<Engine>())

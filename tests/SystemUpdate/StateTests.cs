@@ -53,7 +53,7 @@ namespace Program.Tests.SystemUpdate
                 var mostRecent = _su.Answer("Get-MostRecentUpdateInfo")["mostRecentUpdateList"].ToDictionary(i => (string)i["name"], i => (string)i["value"]);
                 Assert.Equal(item["UTCInstallDate"], mostRecent["UpdatesLastInstalled"]);
                 Assert.InRange(DateTime.Parse(mostRecent["MostRecentScan"]), DateTime.Now.AddMinutes(-1), DateTime.Now);
-                Assert.Equal(string.Empty, mostRecent["NextScheduledScan"]);
+                Assert.True(DateTime.Parse(mostRecent["NextScheduledScan"]) > DateTime.Now); // the weekly task's next run
 
                 JObject deleted = _su.Answer("Do-DeleteHistoryItems", "{\"deleteHistoryItems\":[\"sutst01w\"]}");
 

@@ -35,10 +35,11 @@ namespace Program.Tests.SystemUpdate
                 using (RegistryKey existing = Registry.LocalMachine.OpenSubKey(key))
                     return existing == null;
             }).ToList();
-            // the engine reads its mapping interface beside Program.dll: beside the test run's shadow copy too
+            // the engine reads its mapping interface and the schedule's schema beside Program.dll: beside the test run's shadow copy too
             string shipped = Path.GetDirectoryName(new Uri(typeof(AddinEntry).Assembly.CodeBase).LocalPath);
             string running = Path.GetDirectoryName(typeof(AddinEntry).Assembly.Location);
-            File.Copy(Path.Combine(shipped, "MappingInterface.xml"), Path.Combine(running, "MappingInterface.xml"), true);
+            foreach (string file in new[] { "MappingInterface.xml", "UpdateScheduleSchema.xsd" })
+                File.Copy(Path.Combine(shipped, file), Path.Combine(running, file), true);
             Host = new VantageServiceHost.Host(typeof(AddinEntry).Assembly.Location, TextWriter.Null);
             AddinEnvironment.CloudSettings["HypothesisGroups"] =
                 new JObject { ["SupportSystemUpdateProcList"] = Process.GetCurrentProcess().ProcessName }.ToString();
