@@ -33,12 +33,18 @@ namespace Program.Tests.Scan
         /// <summary>
         /// The package's signed descriptor (its rules as XML) naming its installer and the given external files, the files
         /// written into folder; crc, when given, is the external files' CRC in the descriptor in place of their own.
+        /// installerName names an installer the test put into folder (else "id.cmd" is written); reboot is the package's
+        /// reboot type, docs its Readmes and Licenses elements.
         /// </summary>
-        public string Descriptor(string folder, string id, string rules, IDictionary<string, string> externals = null, string crc = null)
+        public string Descriptor(string folder, string id, string rules, IDictionary<string, string> externals = null, string crc = null,
+            string installerName = null, string reboot = "NONE", string docs = "")
         {
             Directory.CreateDirectory(folder);
             byte[] installer = Encoding.UTF8.GetBytes("echo " + id);
-            File.WriteAllBytes(Path.Combine(folder, id + ".cmd"), installer);
+            if (installerName == null)
+                File.WriteAllBytes(Path.Combine(folder, installerName = id + ".cmd"), installer);
+            else
+                installer = File.ReadAllBytes(Path.Combine(folder, installerName));
             string files = "";
             foreach (KeyValuePair<string, string> file in externals ?? new Dictionary<string, string>())
             {
@@ -48,15 +54,16 @@ namespace Program.Tests.Scan
             }
             return signer.Sign("<?xml version=\"1.0\" encoding=\"UTF-8\"?><Package id=\"" + id + "\" name=\"" + id.ToUpperInvariant()
                 + "\" version=\"1.0.0.0\"><Title default=\"EN\"><Desc id=\"EN\">" + id + " update</Desc></Title><Severity type=\"Critical\"/>"
-                + "<Reboot type=\"NONE\"/><PackageType type=\"DRIVER\"/>" + rules + "<Files><Installers><File name=\"" + id + ".cmd\" crc=\""
-                + Sha256(installer) + "\" size=\"" + installer.Length + "\"/></Installers>"
+                + "<Reboot type=\"" + reboot + "\"/><PackageType type=\"DRIVER\"/>" + rules + "<Files><Installers><File name=\"" + installerName + "\" crc=\""
+                + Sha256(installer) + "\" size=\"" + installer.Length + "\"/></Installers>" + docs
                 + (files.Length > 0 ? "<Externals>" + files + "</Externals>" : "") + "</Files></Package>");
         }
 
         /// <summary>Adds the package to the repository's folder and database.</summary>
-        public void Add(string id, string rules, IDictionary<string, string> externals = null, string crc = null)
+        public void Add(string id, string rules, IDictionary<string, string> externals = null, string crc = null,
+            string installerName = null, string reboot = "NONE", string docs = "")
         {
-            File.WriteAllText(Path.Combine(Folder, id, id + ".xml"), Descriptor(Path.Combine(Folder, id), id, rules, externals, crc));
+            File.WriteAllText(Path.Combine(Folder, id, id + ".xml"), Descriptor(Path.Combine(Folder, id), id, rules, externals, crc, installerName, reboot, docs));
             packages[id] = "<Package name='" + id + "' description='" + id + " update'><Version>1.0.0.0</Version><Size>1024</Size>"
                 + "<LocalPath>\\" + id + "\\" + id + ".xml</LocalPath><FileName>" + id + ".xml</FileName><Status>Active</Status>"
                 + "<SystemCompatibility><System mtm='20XW' os='Windows 10' oslang='EN'/></SystemCompatibility></Package>";

@@ -458,6 +458,7 @@ namespace Tvsu.Engine.Process
             System.Environment.CurrentDirectory = EnvironmentManager.InstallDirectory;
 
             logger.Info("Writing in the registry the key necessary for start ContinueAfterReboot module");
+            Microsoft.Win32.Registry.SetValue(RUN_ONCE, CONTINUE_AFTER_REBOOT, "\"" + EnvironmentManager.InstallDirectory + RENDAVAN);
             if (Tools.IsWin8())
             {
                 fileName = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), @"Microsoft\Windows\Start Menu\Programs\Startup\" + "ShowDesktop.scf");

@@ -78,6 +78,7 @@ namespace Tvsu.Engine.Process
                                 ArrayList files = new ArrayList();
                                 files.AddRange(update.GetLicenseFiles());
                                 updatesToDownload.AddRange(files);
+                                packageToDownload.Add(new UpdateToDownloadBean { packageid = update.Package.Id, lstFileToDownloadBean = files.ToArray(typeof(FileToDownloadBean)) as FileToDownloadBean[] });
                             }
                             break;
                         }
@@ -88,6 +89,7 @@ namespace Tvsu.Engine.Process
                                 ArrayList files = new ArrayList();
                                 files.AddRange(update.GetReadmeFiles());
                                 updatesToDownload.AddRange(files);
+                                packageToDownload.Add(new UpdateToDownloadBean { packageid = update.Package.Id, lstFileToDownloadBean = files.ToArray(typeof(FileToDownloadBean)) as FileToDownloadBean[] });
                             }
                             break;
                         }

@@ -1,0 +1,112 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Program.Tests.Engine;
+using Program.Tests.Scan;
+using Xunit;
+
+namespace Program.Tests.Install
+{
+    /// <summary>
+    /// SuSdk's download of the selected updates' installers into their folders of the session, from a local repository.
+    /// The download stops at kernel32's MoveFileEx (Windows-only), which renames the finished ".$tmp" part into place.
+    /// </summary>
+    public class DownloadTests
+    {
+        static string Part(string id)
+        {
+            return Path.Combine(InstallMachine.SessionFolder(id), "setup.exe.$tmp");
+        }
+
+        [Fact]
+        public void InstallersDownloadIntoTheSessionWithTheirCrcChecked()
+        {
+            using (var machine = new InstallMachine())
+            {
+                foreach (string id in new[] { "insaud01", "insvid01", "insbio01" })
+                    machine.Add(id, 0);
+                machine.Downloaded("insvid01");
+                Directory.CreateDirectory(InstallMachine.SessionFolder("insbio01"));
+                File.WriteAllText(Path.Combine(InstallMachine.SessionFolder("insbio01"), "setup.exe"), "a corrupt installer");
+                string installer = Path.Combine(machine.Scan.Repository.Folder, "insaud01", "setup.exe");
+
+                using (var engine = new EngineDomain<InstallEngine>())
+                {
+                    engine.Engine.Scan();
+                    string[] downloaded = engine.Engine.Download("insaud01", "insvid01", "insbio01");
+
+                    // the installer there with its CRC is kept; the others, the corrupt one deleted, stop in their .$tmp part
+                    Assert.Equal(new[] { "insvid01" }, downloaded.Select(u => u.Split(' ')[0]));
+                    Assert.Equal(new[] { "downloading", "insaud01=downloadfailed", "insbio01=downloadfailed", "insvid01=downloaded" }, InstallMachine.Tasks());
+                }
+                foreach (string id in new[] { "insaud01", "insbio01" })
+                {
+                    Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(Part(id)));
+                    Assert.Equal(new FileInfo(installer).Length + ";" + Repository.Sha256(File.ReadAllBytes(installer)), File.ReadAllText(Part(id) + ".cfg"));
+                    Assert.False(File.Exists(Path.Combine(InstallMachine.SessionFolder(id), "setup.exe")));
+                }
+            }
+        }
+
+        /// <summary>A package whose installer is data of the given size (more than one block of the download).</summary>
+        static byte[] AddLargePackage(InstallMachine machine, string id, int size)
+        {
+            byte[] installer = new byte[size];
+            new Random(size).NextBytes(installer);
+            Directory.CreateDirectory(Path.Combine(machine.Scan.Repository.Folder, id));
+            File.WriteAllBytes(Path.Combine(machine.Scan.Repository.Folder, id, "setup.exe"), installer);
+            machine.Scan.Repository.Add(id, ScanMachine.Applies, installerName: "setup.exe");
+            return installer;
+        }
+
+        [Fact]
+        public void ARunningDownloadPausesAndResumesFromItsPart()
+        {
+            using (var machine = new InstallMachine())
+            {
+                byte[] installer = AddLargePackage(machine, "insaud01", 40000);
+                string record = Part("insaud01") + ".cfg", crc = ";" + Repository.Sha256(installer);
+
+                using (var engine = new EngineDomain<InstallEngine>())
+                {
+                    engine.Engine.Scan();
+                    engine.Engine.StartDownload("insaud01");
+
+                    Assert.True(engine.Engine.Pause());
+                    // paused after its first block (8192 bytes), the part recorded
+                    Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(record) == "8192" + crc, 5000));
+                    Assert.True(engine.Engine.IsTaskRunning());
+                    Assert.Equal(installer.Take(8192), File.ReadAllBytes(Part("insaud01")));
+
+                    engine.Engine.Resume();
+                    Assert.Empty(engine.Engine.Finish());
+                }
+                Assert.Equal(installer, File.ReadAllBytes(Part("insaud01")));
+                Assert.Equal(installer.Length + crc, File.ReadAllText(record));
+            }
+        }
+
+        [Fact]
+        public void ARunningDownloadIsCancelled()
+        {
+            using (var machine = new InstallMachine())
+            {
+                AddLargePackage(machine, "insaud01", 40000);
+                AddLargePackage(machine, "insvid01", 30000);
+
+                using (var engine = new EngineDomain<InstallEngine>())
+                {
+                    engine.Engine.Scan();
+                    engine.Engine.StartDownload("insaud01", "insvid01");
+                    engine.Engine.Cancel();
+
+                    Assert.Null(engine.Engine.Finish());
+                    Assert.Equal(new[] { "idle", "insaud01=manuallyCancelled", "insvid01=manuallyCancelled" }, InstallMachine.Tasks());
+                }
+                // the first installer stopped after its first block, the other not begun
+                Assert.Equal(new long[] { 0, 8192 }, new[] { "insaud01", "insvid01" }.Select(id => File.Exists(Part(id)) ? new FileInfo(Part(id)).Length : 0).OrderBy(n => n));
+            }
+        }
+    }
+}
