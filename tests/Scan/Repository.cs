@@ -53,7 +53,7 @@ namespace Program.Tests.Scan
                 files += "<File name=\"" + file.Key + "\" crc=\"" + (crc ?? Sha256(content)) + "\" size=\"" + content.Length + "\"/>";
             }
             return signer.Sign("<?xml version=\"1.0\" encoding=\"UTF-8\"?><Package id=\"" + id + "\" name=\"" + id.ToUpperInvariant()
-                + "\" version=\"1.0.0.0\"><Title default=\"EN\"><Desc id=\"EN\">" + id + " update</Desc></Title><Severity type=\"Critical\"/>"
+                + "\" version=\"1.0.0.0\"><Title default=\"EN\"><Desc id=\"EN\">" + id + " update</Desc></Title><ReleaseDate>2026-11-02</ReleaseDate><Vendor>Evritra</Vendor><DiskSpaceNeeded>40</DiskSpaceNeeded><Severity type=\"Critical\"/>"
                 + "<Reboot type=\"" + reboot + "\"/><PackageType type=\"DRIVER\"/>" + rules + "<Files><Installers><File name=\"" + installerName + "\" crc=\""
                 + Sha256(installer) + "\" size=\"" + installer.Length + "\"/></Installers>" + docs
                 + (files.Length > 0 ? "<Externals>" + files + "</Externals>" : "") + "</Files></Package>");

@@ -119,7 +119,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
         {
             DownloadAndInstallThread downloadandinstallthread = new DownloadAndInstallThread(0, DownloadOnlyList, InstallOnlyList, DownloadAndInstallList);
             downloadandinstallthread.Ongetresult += new DownloadAndInstallThread.getResultDelegate(this.SystemUpdate_DownloaderAndInstallCallBack);
-            downloadandinstallthread.OnGetConfirmRebootCallback += GetConfirmCallback(confirmOptions);
+            if (confirmOptions != null) downloadandinstallthread.OnGetConfirmRebootCallback += GetConfirmCallback(confirmOptions);
 
             Task<Tuple<Update[], ThreadStatus, bool>> result = Task.Run(
                 () =>

@@ -13,9 +13,9 @@ namespace Evritra.Vantage.SystemUpdateAddin
     public class SystemUpdateAgentWrapper : ISystemUpdateAgentWrapper
     {
         private readonly SystemUpdateAgent _systemUpdateAgent;
-        public SystemUpdateAgentWrapper()
+        public SystemUpdateAgentWrapper(SystemUpdateAgent systemUpdateAgent)
         {
-            _systemUpdateAgent = new SystemUpdateAgent();
+            _systemUpdateAgent = systemUpdateAgent;
         }
         public PayloadTypes.DockInfoResponse GetDockInfo(string payload = "")
         {

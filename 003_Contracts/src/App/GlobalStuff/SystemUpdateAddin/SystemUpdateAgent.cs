@@ -317,11 +317,11 @@ namespace Evritra.Vantage.SystemUpdateAddin
                 ArrayList packageIds = new ArrayList();
                 foreach (UpdateInformation item in result.UpdateInfo)
                 {
-                    if (executeType == ExecuteType.TVUpdateRequest)
+                    if (executeType == ExecuteType.TVUpdateRequest || executeType == ExecuteType.ClickDockAutoUpdate)
                     {
                         packageIds.Add(item.PackageID);
                     }
-                    else if (executeType == ExecuteType.ScheduleCritical)
+                    else if (executeType == ExecuteType.ScheduleCritical || executeType == ExecuteType.Scheduler)
                     {
                         var packageType = SchedulePackageType.Critical.ToString();
                         var RecommendedAutoUpdates = RecommendedSwitch.ON.ToString();
@@ -332,7 +332,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                         }
 
                     }
-                    else if (executeType == ExecuteType.RequestAutoClient)
+                    else if (executeType == ExecuteType.RequestAutoClient || executeType == ExecuteType.CMDAutoUpdate || executeType == ExecuteType.SearchAndDownload)
                     {
                         if (item.IsRequestedPackage(autoUpdateRequest))
                         {

@@ -430,8 +430,9 @@ namespace Evritra.Vantage.SystemUpdateAddin
                     {
                         if (progressQueue.TryDequeue(out var progress))
                         {
-                            progressCallback(progress);
+                            progressCallback?.Invoke(progress);
                         }
+                        else Thread.Sleep(50);
                     }
                 }
                 catch (Exception) { }
@@ -1231,7 +1232,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
         public void OnDeviceChangeEventForDockConnection(DeviceChangeEventArgs eventArgs)
         {
             var aDPolicyAgentWrapper = new ADPolicyAgentWrapper(new RegistryHelper());
-            var systemUpdateAgentWrapper = new SystemUpdateAgentWrapper();
+            var systemUpdateAgentWrapper = new SystemUpdateAgentWrapper(_systemUpdateAgent);
             GetDockUpdatesIfConnected(aDPolicyAgentWrapper, systemUpdateAgentWrapper, eventArgs);
         }
 

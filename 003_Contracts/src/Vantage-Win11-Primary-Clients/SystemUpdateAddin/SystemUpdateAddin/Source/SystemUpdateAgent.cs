@@ -179,7 +179,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                     else
                     {
                         logger.Info("Popup Dialog Exit abnormal with ExitCode: " + ret.ToString());
-                        System.Environment.Exit(1);
+                        result = SUMessageBox.Win32DialogResult.UnExpected; // no answer (Environment.Exit(1) would end the service's process)
                     }
                 }
             }
