@@ -65,6 +65,9 @@ namespace Program.Tests.SystemUpdateSchedule
             Answer(-4);
             Assert.Equal(-4, (int)agent.IsContinueAfterPopNotifyMessageBox(new[] { update.Id }, updates, appName: "Evritra Vantage"));
             Assert.Equal(new[] { "Install now", "Cancel", "" }, new[] { "primaryButton", "secondaryButton", "thirdButton" }.Select(b => (string)Request()[b]));
+
+            Answer(3); // a code the dialog does not give: no answer (UnExpected), and the service's process goes on
+            Assert.Equal(-6, (int)agent.IsContinueAfterPopNotifyMessageBox(new[] { update.Id }, updates, appName: "Evritra Vantage"));
         }
 
         [Fact]

@@ -68,7 +68,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                     return response;
                 }
                 
-                var rollbackProgram = Path.Combine(Path.GetDirectoryName(Assembly.GetAssembly(this.GetType())?.Location), "resources\\DiRollbackDriver64\\DiRollbackDriver64.exe");
+                var rollbackProgram = Path.Combine(Path.GetDirectoryName(Assembly.GetAssembly(this.GetType())?.Location), "resources", "DiRollbackDriver64", "DiRollbackDriver64.exe");
                 if (!File.Exists(rollbackProgram))
                 {
                     response.ErrorInfo = $"Cannot find the rollback program - {rollbackProgram}";

@@ -1,6 +1,6 @@
 // Stand-in for the Vantage service SDK's process helpers (Evritra.VantageService.Utilities.ProcessUtil).
 // The service runs as SYSTEM and starts processes in the user's session; the example host runs as the user,
-// so the processes are started as its own children (System.Diagnostics.Process).
+// so the processes are started as its own children (System.Diagnostics.Process), their command line read as Windows reads it.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -13,7 +13,7 @@ namespace Evritra.VantageService.Utilities.ProcessUtil
 
         public Process LaunchProcess(string fileName, string arguments, bool visible)
         {
-            var process = Process.Start(new ProcessStartInfo(fileName, arguments ?? string.Empty)
+            var process = Process.Start(new ProcessStartInfo(fileName, WindowsArguments(arguments))
             {
                 UseShellExecute = false,
                 CreateNoWindow = !visible
@@ -25,7 +25,7 @@ namespace Evritra.VantageService.Utilities.ProcessUtil
         /// <summary>Starts a process in the user's session; elevated asks for the user's full (admin) token.</summary>
         public Process LaunchUserProcess(string fileName, string arguments, string workingDirectory, bool visible, bool elevated)
         {
-            var process = Process.Start(new ProcessStartInfo(fileName, arguments ?? string.Empty)
+            var process = Process.Start(new ProcessStartInfo(fileName, WindowsArguments(arguments))
             {
                 UseShellExecute = false,
                 CreateNoWindow = !visible,
@@ -34,6 +34,13 @@ namespace Evritra.VantageService.Utilities.ProcessUtil
             _launched.Add(process);
             return process;
         }
+
+        /// <summary>
+        /// The command line as Windows hands it to the program: Mono splits it as a shell does, where a backslash escapes
+        /// the next character, so each backslash that does not escape a quote is doubled (a hardware id keeps its "\").
+        /// </summary>
+        private static string WindowsArguments(string arguments) =>
+            System.Text.RegularExpressions.Regex.Replace(arguments ?? string.Empty, @"\\(?!"")", @"\\");
 
         public void Dispose()
         {

@@ -1,0 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Evritra.Vantage.SystemUpdateAddin.Entry;
+using Evritra.VantageService.Utilities.Addin;
+using Evritra.VantageService.Utilities.Contract;
+using Newtonsoft.Json.Linq;
+
+namespace Program.Tests.SystemUpdateUpdate
+{
+    /// <summary>
+    /// The System Update add-in started in the engine's own application domain (EngineDomain: the add-in and the engine
+    /// start once per domain, on the machine the test set up), as the service starts it, with this test process among its
+    /// trusted callers; requests go in as the example host sends them and their progress responses are kept.
+    /// </summary>
+    public class UpdateAddin : MarshalByRefObject
+    {
+        readonly List<string> progress = new List<string>();
+        AddinEntry addin;
+        Thread sending;
+        string sent;
+
+        /// <summary>Where Program.dll is installed (the engine's install folder).</summary>
+        public string Installed() => Path.GetDirectoryName(typeof(AddinEntry).Assembly.Location);
+
+        public void Start()
+        {
+            new VantageServiceHost.Host(typeof(AddinEntry).Assembly.Location, TextWriter.Null);
+            AddinEnvironment.CloudSettings["HypothesisGroups"] = new JObject { ["SupportSystemUpdateProcList"] = Process.GetCurrentProcess().ProcessName }.ToString();
+            addin = new AddinEntry();
+        }
+
+        /// <summary>The payload of the response to the command (its error code before it when not 0).</summary>
+        public string Send(string command, string payload = "{}")
+        {
+            Response response = addin.HandleRequest(new Request
+            {
+                Contract = "SystemOptimization.SystemUpdate", Command = command, Payload = payload,
+                CallerPid = (uint)Process.GetCurrentProcess().Id, ClientId = VantageServiceHost.Host.ClientId
+            }, p => { lock (progress) progress.Add(p.Payload); });
+            return response.ErrorCode == 0 ? response.Payload : response.ErrorCode + " " + response.Payload;
+        }
+
+        /// <summary>Sends the command on a thread of its own; Sent waits for its answer.</summary>
+        public void SendAsync(string command, string payload)
+        {
+            sending = new Thread(() => sent = Send(command, payload));
+            sending.Start();
+        }
+
+        public string Sent()
+        {
+            sending.Join();
+            return sent;
+        }
+
+        public string[] Progress()
+        {
+            lock (progress)
+                return progress.ToArray();
+        }
+
+        /// <summary>Waits for a progress response that holds the text.</summary>
+        public void WaitForProgress(string text)
+        {
+            while (Array.FindIndex(Progress(), p => p != null && p.Contains(text)) < 0)
+                Thread.Sleep(10);
+        }
+
+        /// <summary>The block size of a download from a local repository (the engine's setting; 8192 bytes by default).</summary>
+        public void LocalRepositoryBlockSize(string bytes) => Tvsu.Environment.EnvironmentManager.Instance.LocalRepositoryBlockSize = bytes;
+    }
+}

@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Serialization;
+using Newtonsoft.Json.Linq;
+using Program.Tests.Engine;
+using Program.Tests.Install;
+using Program.Tests.Scan;
+using Tvsu.UpdateHistory;
+using Xunit;
+
+namespace Program.Tests.SystemUpdateUpdate
+{
+    /// <summary>
+    /// The add-in's search, download and install commands through AddinEntry.HandleRequest, on the machine of a local
+    /// repository (InstallMachine) whose packages' installers are where a finished download leaves them (the download
+    /// itself stops at kernel32's MoveFileEx): insaud01's installer succeeds, insvid01's exits with 5.
+    /// </summary>
+    public class UpdateTests
+    {
+        static string Item(string id) => "{\"packageID\":\"" + id + "\",\"action\":\"DownloadAndInstall\"}";
+
+        static string Install(params string[] ids) => "{\"updateList\":[" + string.Join(",", ids.Select(Item)) + "]}";
+
+        static T OnMachine<T>(Func<InstallMachine, UpdateAddin, T> run, Action<InstallMachine> setUp = null)
+        {
+            using (var machine = new InstallMachine())
+            {
+                machine.Add("insaud01", 0);
+                machine.Add("insvid01", 5);
+                machine.Downloaded("insaud01");
+                machine.Downloaded("insvid01");
+                setUp?.Invoke(machine);
+                using (var domain = new EngineDomain<UpdateAddin>())
+                {
+                    domain.Engine.Start();
+                    return run(machine, domain.Engine);
+                }
+            }
+        }
+
+        [Fact]
+        public void TheAvailableUpdatesAndFirmwareAreTheRepositorysApplicableUpdatesWithTheirDetails()
+        {
+            var (updates, firmware) = OnMachine((machine, addin) =>
+                (JObject.Parse(addin.Send("Get-AvailableUpdates", "{\"language\":\"en\"}")), JObject.Parse(addin.Send("Get-AvailableFirmware", "{\"language\":\"en\"}"))));
+
+            Assert.Equal("0", (string)updates["status"]);
+            JToken audio = updates["updateList"].Single(u => (string)u["packageID"] == "insaud01");
+            Assert.Equal(new[] { "INSAUD01", "insaud01 update", "1.0.0.0", "2026-11-02", "Evritra", "Driver", "CRITICAL", "40" },
+                new[] { "packageName", "packageDesc", "packageVersion", "packageReleaseDate", "packageVendor", "packageType", "packageSeverity", "diskSpaceRequired" }.Select(n => (string)audio[n]));
+            // the engine has no filter of its own for firmware: the same updates
+            Assert.Equal(updates["updateList"].Select(u => (string)u["packageID"]).OrderBy(i => i), firmware["updateList"].Select(u => (string)u["packageID"]).OrderBy(i => i));
+        }
+
+        [Fact]
+        public void TheUpdatesAreDownloadedAndInstalledWithProgressThenTheStatusTellsTheirStates()
+        {
+            var (answer, progress, status) = OnMachine((machine, addin) =>
+            {
+                addin.Send("Get-AvailableUpdates", "{\"language\":\"en\"}");
+                return (JObject.Parse(addin.Send("Do-DownloadAndInstallUpdates", Install("insaud01", "insvid01"))), addin.Progress(),
+                    JObject.Parse(addin.Send("Get-UpdateStatus", "{\"reportProgress\":\"true\"}")));
+            });
+
+            Assert.Equal("1", (string)answer["status"]); // one failed
+            Assert.Equal(new[] { "insaud01 Success", "insvid01 InstallFailed" }, answer["updateResultList"].Select(r => r["packageID"] + " " + r["actionResult"]));
+            Assert.Contains(progress, p => p.Contains("\"downloadNumber\""));
+            Assert.Equal("idle", (string)status["status"]);
+            Assert.Equal(new[] { "insaud01 installed", "insvid01 install-failed" }, status["updateTaskList"].Select(p => p["packageID"] + " " + p["packageState"]));
+        }
+
+        [Fact]
+        public void DownloadAndInstallOfAnIdNotAvailableChangesNothing()
+        {
+            var (answer, tasks, marked) = OnMachine((machine, addin) =>
+            {
+                addin.Send("Get-AvailableUpdates", "{\"language\":\"en\"}");
+                return (JObject.Parse(addin.Send("Do-DownloadAndInstallUpdates", Install("nosuch01"))), InstallMachine.Tasks(), File.Exists(machine.Mark("insaud01")));
+            });
+
+            Assert.Equal("20", (string)answer["status"]); // no update status to report: EXCEPTION_IN_APPLICATION
+            Assert.Equal(new[] { "idle" }, tasks);
+            Assert.False(marked);
+        }
+
+        [Fact]
+        public void ARunningDownloadIsPausedResumedAndCancelled()
+        {
+            var (controls, answer, stage) = OnMachine((machine, addin) =>
+            {
+                // one byte at a time, so the 16 MB installer's download runs for seconds
+                addin.LocalRepositoryBlockSize("1");
+                addin.Send("Get-AvailableUpdates", "{\"language\":\"en\"}");
+                addin.SendAsync("Do-DownloadAndInstallUpdates", Install("insbig01"));
+                addin.WaitForProgress("\"downloadSize\"");
+                string[] done = new[] { "PauseDownload", "ResumeDownload", "CancelDownload" }
+                    .Select(c => (string)JObject.Parse(addin.Send("Do-ControlUpdateProgress", "{\"control\":{\"type\":\"" + c + "\"}}"))["control"]["status"]).ToArray();
+                return (done, JObject.Parse(addin.Sent()), InstallMachine.Tasks());
+            }, machine =>
+            {
+                string folder = Path.Combine(machine.Scan.Repository.Folder, "insbig01");
+                Directory.CreateDirectory(folder);
+                File.WriteAllBytes(Path.Combine(folder, "setup.exe"), new byte[16 << 20]);
+                machine.Scan.Repository.Add("insbig01", ScanMachine.Applies, installerName: "setup.exe");
+            });
+
+            Assert.Equal(new[] { "Success", "Success", "Success" }, controls);
+            Assert.Equal("20", (string)answer["status"]); // the cancel cleared the task's packages
+            Assert.Equal(new[] { "idle" }, stage);
+        }
+
+        [Fact]
+        public void TheAutoUpdateTheHelperHandedOverInstallsTheRequestedUpdates()
+        {
+            var (answer, tasks, audio, video) = OnMachine((machine, addin) =>
+            {
+                string answered = addin.Send("Do-AutoUpdate", "{\"include\":[\"insaud01\"]}");
+                for (int wait = 0; wait < 300 && !File.Exists(machine.Mark("insaud01")); wait++)
+                    Thread.Sleep(100);
+                addin.Send("Get-UpdateStatus", "{\"reportProgress\":\"true\"}"); // waits for the run's end
+                return (answered, InstallMachine.Tasks(), File.Exists(machine.Mark("insaud01")), File.Exists(machine.Mark("insvid01")));
+            }, machine => File.WriteAllText(InstallMachine.TaskList, "<UpdateTaskList><Stage>Task_Received</Stage></UpdateTaskList>"));
+
+            Assert.Equal("{\"status\":\"0\"}", answer);
+            Assert.Equal(new[] { "idle", "insaud01=installed" }, tasks);
+            Assert.True(audio);
+            Assert.False(video);
+        }
+
+        [Fact]
+        public void TheRollbackRunsTheRollbackProgramForEachHardwareIdOfTheUpdate()
+        {
+            string folder = ProgramStart.NewFolder();
+            using (var signer = new AuthenticodeSigner())
+            {
+                var (answer, rolledBack) = OnMachine((machine, addin) =>
+                {
+                    string program = Path.Combine(addin.Installed(), "resources", "DiRollbackDriver64", "DiRollbackDriver64.exe");
+                    Directory.CreateDirectory(Path.GetDirectoryName(program));
+                    AuthenticodeSigner.Compile(program, "System.IO.File.AppendAllText(@\"" + folder + "/ids\", args[0] + \";\"); return 0;");
+                    signer.Sign(program);
+                    try
+                    {
+                        return (JObject.Parse(addin.Send("Do-RollbackUpdate", "{\"packageId\":\"insvid01\"}")), File.ReadAllText(Path.Combine(folder, "ids")));
+                    }
+                    finally
+                    {
+                        Directory.Delete(Path.GetDirectoryName(program), true);
+                    }
+                }, machine =>
+                {
+                    // an earlier install of the driver on the devices it matched
+                    using (Stream history = File.Create(Path.Combine(global::Telrevex.Util.Utilities.AddinDataFolder, @"session\UpdateHistory.xml")))
+                        new XmlSerializer(typeof(List<DetailedUpdateHistory>)).Serialize(history, new List<DetailedUpdateHistory>
+                        {
+                            new DetailedUpdateHistory { Id = "insvid01", Status = "Installed", HardwareId = @"PCI\VEN_8086&DEV_A0C8,USB\VID_17EF&PID_3083," }
+                        });
+                });
+
+                Assert.Equal("Success", (string)answer["status"]);
+                Assert.Equal(@"PCI\VEN_8086&DEV_A0C8;USB\VID_17EF&PID_3083;", rolledBack);
+            }
+        }
+    }
+}
