@@ -43,6 +43,12 @@ namespace Program.Tests.SystemUpdateUpdate
             return response.ErrorCode == 0 ? response.Payload : response.ErrorCode + " " + response.Payload;
         }
 
+        /// <summary>The service tells the add-in of a device's arrival.</summary>
+        public void DeviceArrived(string deviceName) => addin.OnDeviceChange(new Evritra.VantageService.Utilities.EventHub.EventArgs.DeviceChangeEventArgs
+        {
+            Trigger = Evritra.VantageService.Utilities.EventHub.EventArgs.DeviceNotificationTrigger.Arrival, DeviceName = deviceName
+        });
+
         /// <summary>Sends the command on a thread of its own; Sent waits for its answer.</summary>
         public void SendAsync(string command, string payload)
         {
