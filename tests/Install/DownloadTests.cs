@@ -75,7 +75,8 @@ namespace Program.Tests.Install
 
                     Assert.True(engine.Engine.Pause());
                     // paused after its first block (8192 bytes), the part recorded
-                    Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(record) == "8192" + crc, 5000));
+                    // (read while the engine may be writing it: a sharing violation is an IOException)
+                    Assert.True(SpinWait.SpinUntil(() => { try { return File.ReadAllText(record) == "8192" + crc; } catch (IOException) { return false; } }, 5000));
                     Assert.True(engine.Engine.IsTaskRunning());
                     Assert.Equal(installer.Take(8192), File.ReadAllBytes(Part("insaud01")));
 
