@@ -44,7 +44,8 @@ namespace Tvsu.Environment
                               "UncPassword",
                             "SimulatedUapVersion",
                             "SupportedDocksURL",
-                            "CommercialSupportedDocksURL"
+                            "CommercialSupportedDocksURL",
+                            "ApplicationListURL"
         };
 
         /// <summary>

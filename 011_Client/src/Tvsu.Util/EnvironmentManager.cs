@@ -62,6 +62,7 @@ namespace Tvsu.Environment
         private const string VALUE_CONNECTION_MAX_ATTEMPTS = "ConnectionMaxAttempts";
         private const string VALUE_SUPPORTED_DOCKS_URL = "SupportedDocksURL";
         private const string VALUE_COMMERCIAL_SUPPORTED_DOCKS_URL = "CommercialSupportedDocksURL";
+        private const string VALUE_APPLICATION_LIST_URL = "ApplicationListURL";
         
         public const string VALUE_PACKAGE_SIGNATURE = "packageSignature";
         private const string strADPolicyRegistryKey = @"Software\Policies\Evritra\E046963F.EvritraCompanion_k1h2ywk1493x8";
@@ -1451,6 +1452,15 @@ namespace Tvsu.Environment
             set
             {
                 _appSettings[VALUE_COMMERCIAL_SUPPORTED_DOCKS_URL] = value;
+            }
+        }
+
+        // The app components' catalog (ApplicationList.xml), where it is not the default's
+        public string ApplicationListURL
+        {
+            get
+            {
+                return _appSettings.ContainsKey(VALUE_APPLICATION_LIST_URL) ? _appSettings[VALUE_APPLICATION_LIST_URL].ToString() : null;
             }
         }
 

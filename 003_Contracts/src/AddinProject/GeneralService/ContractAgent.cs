@@ -1502,7 +1502,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
 
             string catalog = "ApplicationList.xml";
             string catalogPath = Path.Combine(commonDownloadFolder, catalog);
-            string catalogServerUrl = "https://filedownload.example/apps/ApplicationList.xml";
+            string catalogServerUrl = EnvironmentManager.Instance.ApplicationListURL ?? "https://filedownload.example/apps/ApplicationList.xml";
             // validate the url
             Uri uri = new Uri(catalogServerUrl);
 
