@@ -22,7 +22,11 @@ namespace Evritra.CertificateValidation
             XmlDocument document = new XmlDocument { PreserveWhitespace = true, XmlResolver = null };
             try
             {
-                document.Load(path);
+                // the file itself: Load(string) reads a URI, where "\" of a Windows-named path would turn into "/"
+                using (FileStream stream = File.OpenRead(path))
+                {
+                    document.Load(stream);
+                }
             }
             catch (UnauthorizedAccessException)
             {
