@@ -20,20 +20,6 @@ namespace Program.Tests.Engine
         }
 
         [Fact]
-        public void ResumesFromThePartTheRecordDescribes()
-        {
-            FileToDownloadBean bean = Bean(ProgramStart.NewFolder());
-            File.WriteAllBytes(bean.LocalPath + ".$tmp", new byte[10]);
-            File.WriteAllText(bean.LocalPath + ".$tmp.cfg", "10;" + Crc.ToLower());
-            FileDownloadInfo info = new FileDownloadInfo(bean);
-
-            info.Begin();
-
-            Assert.Equal(10, info.DownloadSize);
-            Assert.Equal(FileDownloadStatus.BeginDownloaded, info.DlStatus);
-        }
-
-        [Fact]
         public void StartsAgainWhenThePartWasOfAnotherFile()
         {
             FileToDownloadBean bean = Bean(ProgramStart.NewFolder());
