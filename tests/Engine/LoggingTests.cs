@@ -32,15 +32,14 @@ namespace Program.Tests.Engine
                 key.SetValue("EnableLogs", enableLogs);
                 key.Flush();
             }
-            AppDomain domain = AppDomain.CreateDomain("engine", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
-                ((Engine)domain.CreateInstanceAndUnwrap(typeof(Engine).Assembly.FullName, typeof(Engine).FullName)).Log();
+                using (var engine = new EngineDomain<Engine>())
+                    engine.Engine.Log();
                 return Directory.Exists(LogsFolder) ? Directory.GetFiles(LogsFolder, "enginetest_*.log") : new string[0];
             }
             finally
             {
-                AppDomain.Unload(domain);
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(LogsKey, true))
                 {
                     key.DeleteValue("EnableLogs", false);
