@@ -40,26 +40,33 @@ namespace Program.Tests.SystemUpdate
             string running = Path.GetDirectoryName(typeof(AddinEntry).Assembly.Location);
             foreach (string file in new[] { "MappingInterface.xml", "UpdateScheduleSchema.xsd" })
                 File.Copy(Path.Combine(shipped, file), Path.Combine(running, file), true);
-            Host = new VantageServiceHost.Host(typeof(AddinEntry).Assembly.Location, TextWriter.Null);
-            AddinEnvironment.CloudSettings["HypothesisGroups"] =
-                new JObject { ["SupportSystemUpdateProcList"] = Process.GetCurrentProcess().ProcessName }.ToString();
-            Addin = new AddinEntry();
+            Addin = StartAddin();
         }
-
-        public VantageServiceHost.Host Host { get; }
 
         public AddinEntry Addin { get; }
 
+        /// <summary>The add-in started under the example host, with this test process among its trusted callers.</summary>
+        public static AddinEntry StartAddin()
+        {
+            new VantageServiceHost.Host(typeof(AddinEntry).Assembly.Location, TextWriter.Null);
+            AddinEnvironment.CloudSettings["HypothesisGroups"] =
+                new JObject { ["SupportSystemUpdateProcList"] = Process.GetCurrentProcess().ProcessName }.ToString();
+            return new AddinEntry();
+        }
+
         /// <summary>A request of the add-in's contract as the example host builds it, from the process callerPid.</summary>
-        public Response Send(string command, string payload = null, int? callerPid = null) =>
-            Addin.HandleRequest(new Request
+        public static Request Request(string command, string payload = null, int? callerPid = null) =>
+            new Request
             {
                 Contract = "SystemOptimization.SystemUpdate",
                 Command = command,
                 Payload = payload,
                 CallerPid = (uint)(callerPid ?? Process.GetCurrentProcess().Id),
                 ClientId = VantageServiceHost.Host.ClientId
-            }, null);
+            };
+
+        public Response Send(string command, string payload = null, int? callerPid = null) =>
+            Addin.HandleRequest(Request(command, payload, callerPid), null);
 
         /// <summary>
         /// An update of the engine, read from a package descriptor the test writes (in a folder of the repository style,

@@ -1,15 +1,13 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using Evritra.Vantage.SystemUpdateAddin.Entry;
-using Evritra.VantageService.Utilities.Addin;
-using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Program.Tests.SystemUpdate;
 using Program.Tests.Engine;
 using Tvsu.Environment;
 using Xunit;
@@ -36,13 +34,11 @@ namespace Program.Tests.SystemUpdateSchedule
             {
                 vantage = new MachineKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Appx\AppxAllUserStore\Applications\E046963F.EvritraSettingsforEnterprise_10.2401.29.0_x64__k1h2ywk1493x8");
                 policy = new MachineKey(Policy, policyValues.Select(v => (v.Split('=')[0], (object)v.Split('=')[1])).ToArray());
-                new VantageServiceHost.Host(typeof(AddinEntry).Assembly.Location, TextWriter.Null);
-                AddinEnvironment.CloudSettings["HypothesisGroups"] = new JObject { ["SupportSystemUpdateProcList"] = Process.GetCurrentProcess().ProcessName }.ToString();
-                addin = new AddinEntry();
+                addin = SystemUpdateFixture.StartAddin();
             }
 
             public string Answer(string command) =>
-                addin.HandleRequest(new Request { Contract = "SystemOptimization.SystemUpdate", Command = command, CallerPid = (uint)Process.GetCurrentProcess().Id }, null).Payload;
+                addin.HandleRequest(SystemUpdateFixture.Request(command), null).Payload;
 
             public string Registered(string task) => JsonConvert.SerializeObject(Schedule.Registered(task));
 

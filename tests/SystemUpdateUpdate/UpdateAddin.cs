@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Evritra.Vantage.SystemUpdateAddin.Entry;
-using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
-using Newtonsoft.Json.Linq;
+using Program.Tests.SystemUpdate;
 
 namespace Program.Tests.SystemUpdateUpdate
 {
@@ -27,19 +25,13 @@ namespace Program.Tests.SystemUpdateUpdate
 
         public void Start()
         {
-            new VantageServiceHost.Host(typeof(AddinEntry).Assembly.Location, TextWriter.Null);
-            AddinEnvironment.CloudSettings["HypothesisGroups"] = new JObject { ["SupportSystemUpdateProcList"] = Process.GetCurrentProcess().ProcessName }.ToString();
-            addin = new AddinEntry();
+            addin = SystemUpdateFixture.StartAddin();
         }
 
         /// <summary>The payload of the response to the command (its error code before it when not 0).</summary>
         public string Send(string command, string payload = "{}")
         {
-            Response response = addin.HandleRequest(new Request
-            {
-                Contract = "SystemOptimization.SystemUpdate", Command = command, Payload = payload,
-                CallerPid = (uint)Process.GetCurrentProcess().Id, ClientId = VantageServiceHost.Host.ClientId
-            }, p => { lock (progress) progress.Add(p.Payload); });
+            Response response = addin.HandleRequest(SystemUpdateFixture.Request(command, payload), p => { lock (progress) progress.Add(p.Payload); });
             return response.ErrorCode == 0 ? response.Payload : response.ErrorCode + " " + response.Payload;
         }
 
