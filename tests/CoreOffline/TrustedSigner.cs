@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
@@ -8,6 +9,7 @@ using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 
@@ -26,25 +28,41 @@ namespace Program.Tests.CoreOffline
         public TrustedSigner(bool trusted = true)
         {
             this.trusted = trusted;
-            var keys = new RsaKeyPairGenerator();
-            keys.Init(new RsaKeyGenerationParameters(BigInteger.ValueOf(65537), new SecureRandom(), 2048, 25));
-            var pair = keys.GenerateKeyPair();
-            var name = new X509Name("CN=Program.Tests web apps");
-            var generator = new X509V3CertificateGenerator();
-            generator.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
-            generator.SetIssuerDN(name);
-            generator.SetSubjectDN(name);
-            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
-            generator.SetPublicKey(pair.Public);
-            certificate = new X509Certificate2(generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private)).GetEncoded());
-            key = DotNetUtilities.ToRSA((RsaPrivateCrtKeyParameters)pair.Private);
+            certificate = SelfSigned("Program.Tests web apps");
+            key = (RSA)certificate.PrivateKey;
             if (trusted)
                 using (var store = new X509Store(StoreName.TrustedPublisher, StoreLocation.CurrentUser))
                 {
                     store.Open(OpenFlags.ReadWrite);
                     store.Add(certificate);
                 }
+        }
+
+        /// <summary>A self-signed certificate of the name, with its private key; a host's (the name its IP address) names it as its alternative name too.</summary>
+        public static X509Certificate2 SelfSigned(string name, bool host = false)
+        {
+            var keys = new RsaKeyPairGenerator();
+            keys.Init(new RsaKeyGenerationParameters(BigInteger.ValueOf(65537), new SecureRandom(), 2048, 25));
+            var pair = keys.GenerateKeyPair();
+            var subject = new X509Name("CN=" + name);
+            var generator = new X509V3CertificateGenerator();
+            generator.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
+            generator.SetIssuerDN(subject);
+            generator.SetSubjectDN(subject);
+            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
+            generator.SetPublicKey(pair.Public);
+            if (host)
+                generator.AddExtension(X509Extensions.SubjectAlternativeName, false,
+                    new GeneralNames(new[] { new GeneralName(GeneralName.IPAddress, name), new GeneralName(GeneralName.DnsName, name) }));
+            var issued = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private));
+            var store = new Pkcs12StoreBuilder().Build();
+            store.SetKeyEntry(name, new AsymmetricKeyEntry(pair.Private), new[] { new X509CertificateEntry(issued) });
+            using (var pfx = new MemoryStream())
+            {
+                store.Save(pfx, "test".ToCharArray(), new SecureRandom());
+                return new X509Certificate2(pfx.ToArray(), "test", X509KeyStorageFlags.Exportable);
+            }
         }
 
         /// <summary>The document with one enveloped signature over the whole of it, carrying the certificate.</summary>

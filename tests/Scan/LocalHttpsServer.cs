@@ -8,13 +8,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
-using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Pkcs;
-using Org.BouncyCastle.Security;
+using Program.Tests.CoreOffline;
 
 namespace Program.Tests.Scan
 {
@@ -33,7 +27,7 @@ namespace Program.Tests.Scan
 
         public LocalHttpsServer()
         {
-            certificate = SelfSigned("127.0.0.1");
+            certificate = TrustedSigner.SelfSigned("127.0.0.1", host: true);
             TrustedRoots("Import");
             listener.Start();
             Url = "https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
@@ -48,31 +42,6 @@ namespace Program.Tests.Scan
             object roots = stores.GetType().GetProperty("TrustedRoot").GetValue(stores);
             object root = Activator.CreateInstance(Type.GetType("Mono.Security.X509.X509Certificate" + monoSecurity, true), certificate.RawData);
             roots.GetType().GetMethod(method, new[] { root.GetType() }).Invoke(roots, new[] { root });
-        }
-
-        static X509Certificate2 SelfSigned(string host)
-        {
-            var keys = new RsaKeyPairGenerator();
-            keys.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-            AsymmetricCipherKeyPair pair = keys.GenerateKeyPair();
-            var name = new X509Name("CN=" + host);
-            var generator = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
-            generator.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
-            generator.SetIssuerDN(name);
-            generator.SetSubjectDN(name);
-            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
-            generator.SetPublicKey(pair.Public);
-            generator.AddExtension(X509Extensions.SubjectAlternativeName, false,
-                new GeneralNames(new[] { new GeneralName(GeneralName.IPAddress, host), new GeneralName(GeneralName.DnsName, host) }));
-            var issued = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private));
-            var store = new Pkcs12StoreBuilder().Build();
-            store.SetKeyEntry(host, new AsymmetricKeyEntry(pair.Private), new[] { new X509CertificateEntry(issued) });
-            using (var pfx = new MemoryStream())
-            {
-                store.Save(pfx, "test".ToCharArray(), new SecureRandom());
-                return new X509Certificate2(pfx.ToArray(), "test", X509KeyStorageFlags.Exportable);
-            }
         }
 
         void Serve()
