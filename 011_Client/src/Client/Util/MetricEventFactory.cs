@@ -102,9 +102,6 @@ namespace Tvsu.Util
 
             public enum TaskName
             {
-                CheckForUpdates,
-                EvaluateUpdates,
-                DownloadXml,
                 InstallUpdate
             }
 
