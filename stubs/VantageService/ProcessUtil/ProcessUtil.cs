@@ -11,16 +11,8 @@ namespace Evritra.VantageService.Utilities.ProcessUtil
     {
         private readonly List<Process> _launched = new List<Process>();
 
-        public Process LaunchProcess(string fileName, string arguments, bool visible)
-        {
-            var process = Process.Start(new ProcessStartInfo(fileName, WindowsArguments(arguments))
-            {
-                UseShellExecute = false,
-                CreateNoWindow = !visible
-            });
-            _launched.Add(process);
-            return process;
-        }
+        public Process LaunchProcess(string fileName, string arguments, bool visible) =>
+            LaunchUserProcess(fileName, arguments, null, visible, false);
 
         /// <summary>Starts a process in the user's session; elevated asks for the user's full (admin) token.</summary>
         public Process LaunchUserProcess(string fileName, string arguments, string workingDirectory, bool visible, bool elevated)
