@@ -36,16 +36,12 @@ namespace Microsoft.Win32.TaskScheduler
         internal virtual bool FiresOn(DateTime day) => false;
     }
 
-    /// <summary>Runs every DaysInterval days from its start.</summary>
+    /// <summary>Runs every day from its start.</summary>
     public class DailyTrigger : Trigger
     {
-        public DailyTrigger(short daysInterval = 1) => DaysInterval = daysInterval;
-
         public override TaskTriggerType TriggerType => TaskTriggerType.Daily;
 
-        public short DaysInterval { get; set; }
-
-        internal override bool FiresOn(DateTime day) => (day - StartBoundary.Date).Days % Math.Max((short)1, DaysInterval) == 0;
+        internal override bool FiresOn(DateTime day) => true;
     }
 
     public class IdleTrigger : Trigger
