@@ -14,8 +14,7 @@ namespace Evritra.VantageService.Utilities.EventHub
     public enum KnownEvents
     {
         ScheduleEvent,
-        RegistryChange,
-        NetworkEvent
+        RegistryChange
     }
 
     public class EventSubscription
@@ -52,7 +51,8 @@ namespace Evritra.VantageService.Utilities.EventHub
             return 0;
         }
 
-        public static int UnRegisterEvent(NetworkEventSubArgs args) => Remove(KnownEvents.NetworkEvent, JsonConvert.SerializeObject(args));
+        /// <summary>Nothing to remove: no network event is ever subscribed to here (RegisterEvent takes schedules only).</summary>
+        public static int UnRegisterEvent(NetworkEventSubArgs args) => 0;
 
         public static int UnRegisterScheduleEvent(string taskName)
         {
@@ -75,13 +75,6 @@ namespace Evritra.VantageService.Utilities.EventHub
         {
             lock (Subscriptions)
                 Subscriptions.Add(new EventSubscription { Name = name.ToString(), SubscriptionArgsJson = JsonConvert.SerializeObject(args) });
-            return 0;
-        }
-
-        private static int Remove(KnownEvents name, string argsJson)
-        {
-            lock (Subscriptions)
-                Subscriptions.RemoveAll(s => s.Name == name.ToString() && s.SubscriptionArgsJson == argsJson);
             return 0;
         }
     }
