@@ -17,7 +17,7 @@ namespace Evritra.CertificateValidation
         /// <summary>
         /// Environment variable naming the URL of the third-party thumbprint list (one thumbprint a line)
         /// </summary>
-        public const string THUMBPRINT_LIST_URL = "EVRITRA_THUMBPRINT_LIST_URL";
+        private const string THUMBPRINT_LIST_URL = "EVRITRA_THUMBPRINT_LIST_URL";
 
         private const uint PE_SIGNATURE = 0x4550;
         private const ushort PE32_PLUS = 0x20B;

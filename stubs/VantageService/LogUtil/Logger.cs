@@ -20,7 +20,7 @@ namespace Evritra.VantageService.Utilities.LogUtil
 
         private static readonly object Locker = new object();
 
-        public static string LogFile => Path.Combine(VantageConfigUtil.ServiceConfigRoot, "Logs", "VantageService.log");
+        private static string LogFile => Path.Combine(VantageConfigUtil.ServiceConfigRoot, "Logs", "VantageService.log");
 
         public static void Log(Level level, string message)
         {
