@@ -89,7 +89,7 @@ namespace Telrevex.XmlPackageProcessor
                     writer.WriteString(extract.Command);
                     break;
                 case ReleaseDateElement releaseDate:
-                    writer.WriteString(releaseDate.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+                    writer.WriteString(date(releaseDate.Date));
                     break;
                 case DiskSpaceNeededElement diskSpace:
                     writer.WriteString(diskSpace.Space.ToString(CultureInfo.InvariantCulture));
