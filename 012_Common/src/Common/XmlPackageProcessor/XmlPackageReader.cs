@@ -8,8 +8,8 @@ namespace Telrevex.XmlPackageProcessor
     /// <summary>
     /// Reads an XML package descriptor into a PackageElement. Values are attributes (lower camel case) and texts,
     /// lists are child elements; see XmlPackageWriter for the layout. Elements the model does not hold are skipped;
-    /// a descriptor that is not well-formed, has no Package root or holds an unknown rule or a value of the wrong
-    /// type raises InvalidPackageException.
+    /// a descriptor that has no Package root or holds an unknown rule raises InvalidPackageException, and
+    /// PackageProcessor.LoadFromFile turns the parser's errors and values of the wrong type into it.
     /// </summary>
     public class XmlPackageReader
     {
@@ -17,27 +17,13 @@ namespace Telrevex.XmlPackageProcessor
         {
             XmlDocument document = new XmlDocument();
             document.XmlResolver = null;
-            try
-            {
-                document.Load(reader);
-            }
-            catch (XmlException ex)
-            {
-                throw new InvalidPackageException("The descriptor is not well-formed: " + ex.Message, ex);
-            }
+            document.Load(reader);
             XmlElement root = document.DocumentElement;
-            if (root == null || root.Name != "Package")
+            if (root.Name != "Package")
             {
                 throw new InvalidPackageException("The descriptor has no Package element");
             }
-            try
-            {
-                return readPackage(root);
-            }
-            catch (Exception ex) when (ex is FormatException || ex is OverflowException || ex is ArgumentException)
-            {
-                throw new InvalidPackageException("The descriptor holds an invalid value: " + ex.Message, ex);
-            }
+            return readPackage(root);
         }
 
         private static PackageElement readPackage(XmlElement element)
