@@ -196,7 +196,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
         public void CheckDirectoryPermission()
         {
             Telrevex.Util.Utilities.SetDirectoryPermission();
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Evritra\Vantage\AddinData\ZenviDex\GeneralDownload");
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload");
             Telrevex.Util.Utilities.CheckDirectoryPermission(folder);
         }
 

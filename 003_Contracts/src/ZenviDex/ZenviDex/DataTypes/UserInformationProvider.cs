@@ -1,3 +1,4 @@
+using System;
 using System.Security.Principal;
 using Telrevex.Util.Impersonate;
 
@@ -9,13 +10,14 @@ namespace Common.telrevex_util
     public static class UserInformationProvider
     {
         /// <summary>
-        /// The SID of the user logged on (the account of the block impersonating that user)
+        /// The SID of the user logged on (the account of the block impersonating that user); null on a platform whose
+        /// accounts have no SID (Mono elsewhere than on Windows)
         /// </summary>
         public static string GetLoggedInUserSID()
         {
             using (new ImpersonateHelper())
             {
-                return WindowsIdentity.GetCurrent().User.Value;
+                return Environment.OSVersion.Platform == PlatformID.Win32NT ? WindowsIdentity.GetCurrent().User.Value : null;
             }
         }
     }
