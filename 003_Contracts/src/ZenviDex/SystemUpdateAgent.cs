@@ -223,8 +223,11 @@ namespace Evritra.Vantage.SystemUpdateAddin
             sysupdt.PackageSize = updt.DownloadSize.ToString();
             sysupdt.DiskSpaceRequired = updt.DiskSpaceNeeded.ToString();
             sysupdt.PackageTips = updt.Summary;
-            FileToDownloadBean readme = (FileToDownloadBean)updt.GetReadmeFiles()[0];
-            sysupdt.ReadmeUrl = readme.ServerPath;
+            IList readmes = updt.GetReadmeFiles();
+            if (readmes.Count > 0)
+            {
+                sysupdt.ReadmeUrl = ((FileToDownloadBean)readmes[0]).ServerPath;
+            }
             return sysupdt;
 
         }
