@@ -12,7 +12,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
         public const string ErrorApplicationNotFound = "Cannot find the desired application in catalog file.";
         public const string ErrorFormattingUrl = "Invalid url.";
         public const string CommonDownloadedFileLocation = @"Evritra\Vantage\AddinData\ZenviDex\GeneralDownload";
-        public static string AddinDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Evritra\Vantage\AddinData\ZenviDex\");
+        public static string AddinDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex");
         public static string GeneralDownloadFolder = Path.Combine(AddinDataDir, "GeneralDownload");
         public const string LSUServer = "https://downloads.example/enm/lsu/";
         public const string CatalogFileOnServer = "ApplicationList.xml";
