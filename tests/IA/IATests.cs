@@ -29,7 +29,12 @@ namespace Program.Tests.IA
             string wmi = Path.Combine(folder, "wmi.json");
             File.WriteAllText(wmi, @"{ ""root\\cimv2"": {
                 ""Win32_ComputerSystem"": [ { ""Name"": ""PC-7"", ""Manufacturer"": ""Maker"", ""Model"": ""M 20"", ""UserName"": ""DOM\\ann"" } ],
-                ""Win32_BIOS"": [ { ""SerialNumber"": ""SN42"", ""Caption"": ""N1ET"" } ] } }");
+                ""Win32_BIOS"": [ { ""SerialNumber"": ""SN42"", ""Caption"": ""N1ET"", ""SMBIOSBIOSVersion"": ""N1ET70WW"" } ],
+                ""Win32_PnPEntity"": [ { ""DeviceID"": ""PCI\\VEN_8086&DEV_A0C8\\3&1"", ""Service"": ""IntcAudioBus"", ""HardwareID"": [ ""PCI\\VEN_8086&DEV_A0C8"" ] },
+                    { ""DeviceID"": ""UEFI\\RES_{DA606454}\\0"", ""PNPClass"": ""Firmware"", ""HardwareID"": [ ""UEFI\\RES_{DA606454}"" ] } ],
+                ""Win32_PnPSignedDriver"": [ { ""DeviceID"": ""PCI\\VEN_8086&DEV_A0C8\\3&1"", ""DriverVersion"": ""10.29.0.5152"", ""DriverDate"": ""20210312000000.******+000"" },
+                    { ""DeviceID"": ""UEFI\\RES_{DA606454}\\0"", ""DriverVersion"": ""1.45"" } ],
+                ""Win32_SystemDriver"": [ { ""Name"": ""IntcAudioBus"", ""PathName"": ""C:\\Windows\\system32\\drivers\\IntcAudioBus.sys"" } ] } }");
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", wmi);
             Environment.SetEnvironmentVariable("VANTAGE_CONFIG_ROOT", folder);
         }
@@ -61,23 +66,46 @@ namespace Program.Tests.IA
             return output.ToString();
         }
 
-        static string[] Row(XElement gathered, string table)
+        static string[] Row(XElement gathered, string table, int row = 0)
         {
-            return gathered.Element("SECTION").Elements("TABLE").Single(t => (string)t.Attribute("ID") == table)
-                .Element("ROW").Elements().Select(e => (string)e.Attribute("ID") + "=" + e.Value).ToArray();
+            return gathered.Elements("SECTION").Elements("TABLE").Single(t => (string)t.Attribute("ID") == table)
+                .Elements("ROW").ElementAt(row).Elements().Select(e => (string)e.Attribute("ID") + "=" + e.Value).ToArray();
         }
 
         [Fact]
-        public void SectionWritesTheGaltaNoSectionThroughItsCollector()
+        public void SectionWritesTheSectionsThroughTheirCollectors()
         {
-            string output = Ia("-filename" + Path.Combine(folder, "out"), "-section", "GALTANO");
+            using (RegistryKey app = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{7A3C1E55-0D1B-4C2A}"))
+            {
+                app.SetValue("DisplayName", "Test app");
+            }
+            string output;
+            try
+            {
+                output = Ia("-filename" + Path.Combine(folder, "out"), "-section", "GALTANO", "Installed_Software", "Firmware_Information",
+                    "DEVICE_DRIVERS_AND_SERVICES", "DEVICE_MANAGER_SETTINGS");
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{7A3C1E55-0D1B-4C2A}");
+            }
 
             XElement gathered = XElement.Load(Path.Combine(folder, "out.XML"));
             Assert.Equal("1.00.0000.0", (string)gathered.Element("GATHERER_VERSION"));
-            Assert.Equal("GALTANO", (string)gathered.Element("SECTION").Attribute("ID"));
+            Assert.Equal(new[] { "GALTANO", "Installed Software", "Firmware Information", "DEVICE DRIVERS AND SERVICES", "DEVICE MANAGER SETTINGS" },
+                gathered.Elements("SECTION").Select(s => (string)s.Attribute("ID")));
             Assert.Contains("Computer Name=PC-7", Row(gathered, "GaltaNo"));
             Assert.Contains("System Serial Number=SN42", Row(gathered, "GaltaNo"));
+            // Mono's registry keeps a key's name in lower case
+            Assert.Contains("Product Code={7A3C1E55-0D1B-4C2A}", Row(gathered, "Software shown by Add/Remove Programs"), StringComparer.OrdinalIgnoreCase);
+            Assert.Equal(new[] { "Version=N1ET70WW" }, Row(gathered, "Firmware Information"));
+            Assert.Equal(new[] { "Description=", @"HardwareIDs=UEFI\RES_{DA606454}", "FirmwareVersion=1.45" }, Row(gathered, "Firmware Information", 1));
+            Assert.Equal(new[] { "Service=IntcAudioBus", "Version=10.29.0.5152", @"Path=C:\Windows\system32\drivers\IntcAudioBus.sys", "Timestamp=03/12/2021 00:00:00" },
+                Row(gathered, "Device Drivers"));
+            Assert.Equal(new[] { @"HardwareID=PCI\VEN_8086&DEV_A0C8", "CompatibleIDs=", "ProviderName=", "DriverDate=2021-03-12", "DriverVersion=10.29.0.5152" },
+                Row(gathered, "Device Manager Hardware IDs"));
             Assert.Contains("GALTANO " + new string('.', 32) + "OK", output);
+            Assert.Contains("DEVICE_MANAGER_SETTINGS " + new string('.', 16) + "OK", output);
         }
 
         [Fact]
@@ -95,7 +123,7 @@ namespace Program.Tests.IA
         public void LevelListsItsSectionsAndTables()
         {
             Assert.EndsWith("GALTANO", Ia("-level", "1", "-listsections").Trim());
-            Assert.EndsWith("GALTANO\n    GaltaNo\n    Operating_System", Ia("-listtables").Trim().Replace("\r", ""));
+            Assert.EndsWith("DEVICE_MANAGER_SETTINGS\n    Device_Manager_Hardware_IDs", Ia("-listtables").Trim().Replace("\r", ""));
         }
 
         [Fact]
@@ -113,7 +141,7 @@ namespace Program.Tests.IA
                     .Single(s => (string)s.Attribute("ID") == "PROBE");
                 Assert.Equal("Probe 2", (string)probe.Attribute("CLTNAME") + " " + (string)probe.Attribute("CLTTYPE"));
                 Assert.True(File.Exists(Path.Combine(ProgramFolder, "custom", "Probe", "Probe.dll")));
-                Assert.EndsWith("GALTANO\nPROBE", Ia("-listsections").Trim().Replace("\r", ""));
+                Assert.EndsWith("DEVICE_MANAGER_SETTINGS\nPROBE", Ia("-listsections").Trim().Replace("\r", ""));
                 Assert.Contains("already in the metafile", Ia("-register", manifest));
 
                 Ia("-unregister", manifest, "-delete", manifest);

@@ -55,14 +55,14 @@ namespace Program.Tests.Install
         }
 
         /// <summary>
-        /// Adds a package whose installer exits with exitCode, successful by the return codes rc; it is installed (its
-        /// DetectInstall) when the installer left its mark.
+        /// Adds a package whose installer exits with exitCode, successful by the return codes rc, applicable by its rules; it
+        /// is installed (its DetectInstall) when the installer left its mark.
         /// </summary>
-        public void Add(string id, int exitCode, string rc = "0", string reboot = "NONE", string docs = "")
+        public void Add(string id, int exitCode, string rc = "0", string reboot = "NONE", string docs = "", string rules = ScanMachine.Applies)
         {
             Directory.CreateDirectory(Path.Combine(Scan.Repository.Folder, id));
             File.Copy(installer, Path.Combine(Scan.Repository.Folder, id, "setup.exe"));
-            Scan.Repository.Add(id, ScanMachine.Applies + "<DetectInstall><_FileExists>" + Mark(id) + "</_FileExists></DetectInstall>"
+            Scan.Repository.Add(id, rules + "<DetectInstall><_FileExists>" + Mark(id) + "</_FileExists></DetectInstall>"
                 + "<Install type=\"CMD\" rc=\"" + rc + "\" default=\"EN\"><Cmdline id=\"EN\">%PACKAGEPATH%\\setup.exe " + exitCode + " " + Mark(id)
                 + "</Cmdline></Install>", null, null, "setup.exe", reboot, docs);
         }

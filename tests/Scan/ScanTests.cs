@@ -37,7 +37,8 @@ namespace Program.Tests.Scan
         [Fact]
         public void AScanGivesTheApplicableUpdatesAndRecordsTheOthers()
         {
-            machine.Repository.Add("scnaud01", Applies, new Dictionary<string, string> { { "notes.txt", "audio notes" } });
+            // scnaud01 applies by the PnP id of the machine's audio device
+            machine.Repository.Add("scnaud01", ScanMachine.OnAudioDevice, new Dictionary<string, string> { { "notes.txt", "audio notes" } });
             machine.Repository.Add("scnvid01", DoesNotApply);
             machine.Repository.Add("scnbio01", Applies, new Dictionary<string, string> { { "bios.txt", "bios notes" } }, new string('0', 64));
 

@@ -11,25 +11,21 @@ namespace Program.Tests.Scan
 {
     /// <summary>
     /// SuSdk's scan of the vendor's catalog (RepositoryLocation SUPPORTCENTER, the default) from a server on 127.0.0.1 that
-    /// SelectionServer names, on a machine whose firmware names the vendor.
+    /// SelectionServer names, on the machine of ScanMachine, whose firmware names the vendor.
     /// </summary>
     public class VendorCatalogTests : IDisposable
     {
         readonly LocalHttpsServer server = new LocalHttpsServer();
         readonly ScanMachine machine;
-        readonly string dmi = ProgramStart.NewFolder();
 
         public VendorCatalogTests()
         {
             machine = new ScanMachine("<add key=\"SelectionServer\" value=\"" + server.Url + "catalog\"/><add key=\"Domain\" value=\"127.0.0.1\"/>"
                 + "<add key=\"HTTPSPackageServerName\" value=\"" + server.Url + "\"/>");
-            File.WriteAllText(Path.Combine(dmi, "sys_vendor"), "EVRITRA");
-            Environment.SetEnvironmentVariable("DMI_FOLDER", dmi);
         }
 
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable("DMI_FOLDER", null);
             machine.Dispose();
             server.Dispose();
         }

@@ -1,10 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
-using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Program.Tests.CoreOffline;
 using Program.Tests.Engine;
@@ -16,46 +14,36 @@ namespace Program.Tests.SystemUpdateUpdate
     /// <summary>
     /// Do-DownloadAndInstallAppComponent (GeneralService's ContractAgent) from a server on 127.0.0.1 that the engine's
     /// setting ApplicationListURL names: the catalog lists the app's description, which names its installer (a small
-    /// signed program that marks the app installed in the registry, where the description detects it) with its checksum;
-    /// catalog and description are signed XML. (A FileExists detection stops at WindowsIdentity.User, which Mono lacks.)
-    /// The add-in keeps its downloads in the folder it names "Evritra\Vantage\...\GeneralDownload", one folder on Windows
-    /// and one name here; Mono starts a program by its path with each "\" turned into "/", so while the test runs that path
-    /// links to the folder, as on Windows.
+    /// signed program that marks the app installed in a file, where the description's FileExists detects it) with its
+    /// checksum; catalog and description are signed XML. The add-in keeps its downloads in
+    /// CommonApplicationData/Evritra/Vantage/AddinData/ZenviDex/GeneralDownload.
     /// </summary>
     public class AppComponentTests
     {
-        const string Key = @"HKEY_LOCAL_MACHINE\SOFTWARE\ProgramTests\AppComponent";
         static readonly string GeneralDownload = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            @"Evritra\Vantage\AddinData\ZenviDex\GeneralDownload");
-        static readonly string Linked = GeneralDownload.Replace('\\', '/');
-
-        [DllImport("libc")]
-        static extern int symlink(string target, string link);
+            "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload");
 
         /// <summary>The answer to the app's download and install, whether the installer ran, and the server's requests.</summary>
         static (JObject answer, bool installed, string[] requests) DownloadAndInstall(bool catalogTrusted = true, string checkSum = null)
         {
             string id = Guid.NewGuid().ToString().ToUpper(), folder = ProgramStart.NewFolder();
-            string installer = Path.Combine(folder, "setup.exe");
+            string installer = Path.Combine(folder, "setup.exe"), mark = Path.Combine(folder, "installed");
             using (var server = new LocalHttpsServer())
             using (var signer = new TrustedSigner())
             using (var untrusted = new TrustedSigner(false))
             using (var publisher = new AuthenticodeSigner())
             using (new EngineSettings("<add key=\"ApplicationListURL\" value=\"" + server.Url + "ApplicationList.xml\"/>"))
             {
-                AuthenticodeSigner.Compile(installer, "Microsoft.Win32.Registry.SetValue(@\"" + Key + "\", args[0], \"installed\"); return 0;");
+                AuthenticodeSigner.Compile(installer, "System.IO.File.WriteAllText(args[0], \"installed\"); return 0;");
                 publisher.Sign(installer);
                 server.Files["/setup.exe"] = File.ReadAllBytes(installer);
                 checkSum = checkSum ?? BitConverter.ToString(SHA256.Create().ComputeHash(server.Files["/setup.exe"])).Replace("-", "");
                 server.Files["/" + id + ".xml"] = Encoding.UTF8.GetBytes(signer.Sign("<AppInformation><AppID>" + id + "</AppID><Name>Test app</Name>"
                     + "<Location Urltype=\"Fixed\">" + server.Url + "setup.exe</Location><CheckSum>" + checkSum + "</CheckSum>"
-                    + "<Install><CmdParameter Context=\"User\">" + id + "</CmdParameter><Result><ReturnCode Value=\"0\" Type=\"Success\"/></Result></Install>"
-                    + "<InstallerName>setup.exe</InstallerName><DetectInstall><Registry Key=\"" + Key + "\" ValueName=\"" + id + "\" Value=\"installed\"/></DetectInstall></AppInformation>"));
+                    + "<Install><CmdParameter Context=\"User\">" + mark + "</CmdParameter><Result><ReturnCode Value=\"0\" Type=\"Success\"/></Result></Install>"
+                    + "<InstallerName>setup.exe</InstallerName><DetectInstall><FileExists FileName=\"" + mark + "\"/></DetectInstall></AppInformation>"));
                 server.Files["/ApplicationList.xml"] = Encoding.UTF8.GetBytes((catalogTrusted ? signer : untrusted).Sign("<ApplicationList><Application><ID>" + id
                     + "</ID><DescriptionFileLocation>" + server.Url + id + ".xml</DescriptionFileLocation></Application></ApplicationList>"));
-                Directory.CreateDirectory(GeneralDownload);
-                Directory.CreateDirectory(Path.GetDirectoryName(Linked));
-                symlink(GeneralDownload, Linked);
                 try
                 {
                     using (var domain = new EngineDomain<UpdateAddin>())
@@ -63,15 +51,13 @@ namespace Program.Tests.SystemUpdateUpdate
                         domain.Engine.Start();
                         JObject answer = JObject.Parse(domain.Engine.Send("Do-DownloadAndInstallAppComponent", "{\"action\":\"DownloadAndInstall\",\"appID\":\"" + id + "\"}"));
                         lock (server.Requests)
-                            return (answer, Registry.GetValue(Key, id, null) != null, new[] { "GET /ApplicationList.xml", "GET /" + id + ".xml", "GET /setup.exe" }.Where(server.Requests.ContainsKey).ToArray());
+                            return (answer, File.Exists(mark), new[] { "GET /ApplicationList.xml", "GET /" + id + ".xml", "GET /setup.exe" }.Where(server.Requests.ContainsKey).ToArray());
                     }
                 }
                 finally
                 {
-                    File.Delete(Linked);
                     Directory.Delete(Path.Combine(GeneralDownload, id), true);
                     File.Delete(Path.Combine(GeneralDownload, "ApplicationList.xml"));
-                    Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\ProgramTests\AppComponent", false);
                 }
             }
         }

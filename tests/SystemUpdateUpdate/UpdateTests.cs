@@ -16,7 +16,8 @@ namespace Program.Tests.SystemUpdateUpdate
     /// <summary>
     /// The add-in's search, download and install commands through AddinEntry.HandleRequest, on the machine of a local
     /// repository (InstallMachine) whose packages' installers are where a finished download leaves them (the download
-    /// itself stops at kernel32's MoveFileEx): insaud01's installer succeeds, insvid01's exits with 5.
+    /// itself stops at kernel32's MoveFileEx): insaud01 (applicable by the PnP id of the machine's audio device) whose
+    /// installer succeeds, insvid01 whose installer exits with 5.
     /// </summary>
     public class UpdateTests
     {
@@ -28,7 +29,7 @@ namespace Program.Tests.SystemUpdateUpdate
         {
             using (var machine = new InstallMachine())
             {
-                machine.Add("insaud01", 0);
+                machine.Add("insaud01", 0, rules: ScanMachine.OnAudioDevice);
                 machine.Add("insvid01", 5);
                 machine.Downloaded("insaud01");
                 machine.Downloaded("insvid01");
@@ -44,15 +45,22 @@ namespace Program.Tests.SystemUpdateUpdate
         [Fact]
         public void TheAvailableUpdatesAndFirmwareAreTheRepositorysApplicableUpdatesWithTheirDetails()
         {
-            var (updates, firmware) = OnMachine((machine, addin) =>
-                (JObject.Parse(addin.Send("Get-AvailableUpdates", "{\"language\":\"en\"}")), JObject.Parse(addin.Send("Get-AvailableFirmware", "{\"language\":\"en\"}"))));
+            var (updates, firmware, critical) = OnMachine((machine, addin) =>
+                (JObject.Parse(addin.Send("Get-AvailableUpdates", "{\"language\":\"en\"}")), JObject.Parse(addin.Send("Get-AvailableFirmware", "{\"language\":\"en\"}")),
+                JObject.Parse(addin.Send("Get-CriticalUpdateNumber", "{\"retrievalMethod\":\"UseCache\",\"language\":\"en\"}"))),
+                // a firmware update by the hardware id of the machine's firmware
+                machine => machine.Add("insbio01", 0, rules: ScanMachine.OnFirmware));
 
             Assert.Equal("0", (string)updates["status"]);
             JToken audio = updates["updateList"].Single(u => (string)u["packageID"] == "insaud01");
             Assert.Equal(new[] { "INSAUD01", "insaud01 update", "1.0.0.0", "2026-11-02", "Evritra", "Driver", "CRITICAL", "40" },
                 new[] { "packageName", "packageDesc", "packageVersion", "packageReleaseDate", "packageVendor", "packageType", "packageSeverity", "diskSpaceRequired" }.Select(n => (string)audio[n]));
+            Assert.Equal(new[] { "insaud01", "insbio01", "insvid01" }, updates["updateList"].Select(u => (string)u["packageID"]).OrderBy(i => i));
             // the engine has no filter of its own for firmware: the same updates
             Assert.Equal(updates["updateList"].Select(u => (string)u["packageID"]).OrderBy(i => i), firmware["updateList"].Select(u => (string)u["packageID"]).OrderBy(i => i));
+            // the critical ones of the search just made
+            Assert.Equal("Success", (string)critical["status"]);
+            Assert.Equal("3", (string)critical["criticalUpdateNumber"]);
         }
 
         [Fact]
