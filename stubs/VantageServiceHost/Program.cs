@@ -1,7 +1,10 @@
 // The example host: stands in for the Vantage service, which loads the add-ins and hands them requests and
 // events. It composes the add-ins (IAddin) and install hooks (IAddinInstallation) exported from Program.dll
 // through MEF, reads lines from stdin and prints what comes back:
-//   Contract Command [payload]         a Request to the add-in owning Contract (its RequestDispatcher's maps)
+//   Contract Command [payload]         a Request to the add-in owning Contract (its RequestDispatcher's maps), started
+//                                      while the host reads on, as the service does; its progress and Response are
+//                                      printed as they come, tagged "[Contract Command] "
+//   wait                               waits until the requests started so far have answered
 //   schedule TaskName                  the scheduled task TaskName ran
 //   session logon|unlock               a user logged on / unlocked the session
 //   power Trigger                      a power event (PowerTrigger: ApmSuspend, ApmResumeSuspend, ...), broadcast to the
@@ -19,7 +22,9 @@
 // cloud setting of that name (JSON). An add-in asking the service to unload it (AddinEnvironment.Exit) is printed.
 // For each scheduled task an add-in subscribes to (EventHelper.RegisterEvent), the host keeps a task of that name in the
 // service's task folder \Evritra\Vantage\Schedule of the Task Scheduler (the stand-in's), with the subscription's
-// triggers; `schedule TaskName` runs that task before it raises the event.
+// triggers; `schedule TaskName` runs that task before it raises the event. At the end of input the client is gone: a
+// request's progress callback throws from then on (a streaming request ends there), the host waits for the requests'
+// answers and each add-in gets OnExiting.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -28,6 +33,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Task = System.Threading.Tasks.Task;
 using System.Windows.Forms;
 using Evritra.Vantage.Addin;
 using Evritra.VantageService.Utilities.Addin;
@@ -54,10 +60,12 @@ namespace VantageServiceHost
         private readonly List<IAddinInstallation> _installations;
         private readonly Dictionary<string, IAddin> _owners = new Dictionary<string, IAddin>();
         private readonly TextWriter _output;
+        private readonly List<Task> _requests = new List<Task>();
+        private volatile bool _clientGone;
 
         public Host(string addinAssembly, TextWriter output)
         {
-            _output = output;
+            _output = TextWriter.Synchronized(output);
             var container = new CompositionContainer(new AssemblyCatalog(Assembly.LoadFrom(addinAssembly)));
             _addinExports = container.GetExports<IAddin>().ToList();
             _installations = container.GetExportedValues<IAddinInstallation>().ToList();
@@ -196,10 +204,13 @@ namespace VantageServiceHost
                 if (line.Trim().Length > 0)
                     Execute(line.Trim());
             }
+            _clientGone = true;
+            Task.WaitAll(_requests.ToArray());
             _addins?.ForEach(a => a.OnExiting());
         }
 
-        public void Execute(string line)
+        /// <summary>Runs the line; a request line starts its request (a second call, started, sends it) and returns.</summary>
+        public void Execute(string line, bool started = false)
         {
             string[] words = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
             string arg = words.Length > 1 ? words[1] : null;
@@ -243,7 +254,16 @@ namespace VantageServiceHost
                     case "cloud":
                         AddinEnvironment.CloudSettings[arg] = words.Length > 2 ? words[2] : null;
                         break;
+                    case "wait":
+                        Task.WaitAll(_requests.ToArray());
+                        break;
                     default:
+                        if (!started && Addins != null) // the add-ins start on the host's thread
+                        {
+                            _requests.Add(Task.Run(() => Execute(line, true)));
+                            return;
+                        }
+                        string tag = $"[{words[0]} {arg}] ";
                         var request = new Request
                         {
                             Contract = words[0],
@@ -252,8 +272,9 @@ namespace VantageServiceHost
                             CallerPid = (uint)Process.GetCurrentProcess().Id,
                             ClientId = ClientId
                         };
-                        Response response = Send(request, r => _output.WriteLine("progress: " + JsonConvert.SerializeObject(r)));
-                        _output.WriteLine(JsonConvert.SerializeObject(response));
+                        Response response = Send(request, r => _output.WriteLine(_clientGone
+                            ? throw new IOException("The client has gone") : tag + "progress: " + JsonConvert.SerializeObject(r)));
+                        _output.WriteLine(tag + JsonConvert.SerializeObject(response));
                         return;
                 }
                 _output.WriteLine("done: " + line);

@@ -1,7 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using Evritra.Vantage.Addin;
+using Evritra.VantageService.Utilities.Contract;
+using Evritra.VantageService.Utilities.EventHub;
+using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Xunit;
 
 namespace Program.Tests.Host
@@ -9,7 +16,7 @@ namespace Program.Tests.Host
     public class HostTests
     {
         /// <summary>Runs the example host from its Main with the given stdin lines; returns what it printed.</summary>
-        static string RunHost(string configRoot, string input)
+        static string RunHost(string configRoot, string input, params string[] args)
         {
             TextReader stdin = Console.In;
             TextWriter stdout = Console.Out;
@@ -19,7 +26,7 @@ namespace Program.Tests.Host
             {
                 Console.SetIn(new StringReader(input));
                 Console.SetOut(output);
-                ProgramStart.Run("VantageServiceHost", ProgramStart.NewFolder());
+                ProgramStart.Run("VantageServiceHost", ProgramStart.NewFolder(), args);
             }
             finally
             {
@@ -58,6 +65,15 @@ namespace Program.Tests.Host
         }
 
         [Fact]
+        public void ARunningRequestHoldsUpNoLineAndWaitWaitsForIt()
+        {
+            string output = RunHost(ProgramStart.NewFolder(), "Test.Hold Now\nevent Release\nwait\n", typeof(HoldingAddin).Assembly.Location);
+
+            int answer = output.IndexOf("[Test.Hold Now] {\"ErrorCode\":0,\"ErrorDesc\":\"Released\"");
+            Assert.InRange(answer, output.IndexOf("event: Release"), output.IndexOf("done: wait"));
+        }
+
+        [Fact]
         public void UninstallRemovesOnlyTheLinkedFoldersOfPreload()
         {
             string preload = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Lenovo\Vantage\Preload";
@@ -80,5 +96,32 @@ namespace Program.Tests.Host
                 Directory.Delete(preload, true);
             }
         }
+    }
+
+    /// <summary>An add-in whose request answers (a moment later) once another app has fired the custom event Release.</summary>
+    [Export(typeof(IAddin))]
+    public class HoldingAddin : IAddin
+    {
+        static readonly ManualResetEventSlim Released = new ManualResetEventSlim();
+        public string Name => "HoldingAddin";
+        public Response HandleRequest(Request req, Action<Response> progressCallback)
+        {
+            bool released = Released.Wait(TimeSpan.FromSeconds(10));
+            Thread.Sleep(200);
+            return new Response { ErrorDesc = released ? "Released" : "Timed out" };
+        }
+        public void OnCustomEvents(Event e) => Released.Set();
+        public void OnSchedulerEvent(ScheduleEventArgs eventArgs) { }
+        public void OnRegistryChange(RegistryChangeEventArgs eventArgs) { }
+        public void OnSessionChange(SessionChangeEventArgs eventArgs) { }
+        public void OnPowerEvent(PowerEventArgs eventArgs) { }
+        public void OnDeviceChange(DeviceChangeEventArgs eventArgs) { }
+        public void OnExiting() { }
+    }
+
+    /// <summary>The contract HoldingAddin owns, as the host finds an add-in's contracts.</summary>
+    public static class RequestDispatcher
+    {
+        public static readonly Dictionary<string, object> ContractHandlerMap = new Dictionary<string, object> { ["Test.Hold"] = null };
     }
 }
