@@ -658,12 +658,12 @@ namespace Tvsu.Engine.Process
                         string filePath = urlOfCatalogFile.TrimStart("file://".ToCharArray());
                         string localFileName = Path.GetFileName(filePath.Replace("/", @"\"));
                         catalogInfo.UrlOfCatalogFile = new Uri(new Uri(environment.SelectionServer + "/"), filePath).ToString();
-                        catalogInfo.LocalCatalogFile = Path.Combine(EnvironmentManager.GetAppDataFolder(), @"session\" + localFileName);
+                        catalogInfo.LocalCatalogFile = Path.Combine(EnvironmentManager.GetAppDataFolder(), "session", localFileName);
                     }
                     else
                     {
                         catalogInfo.UrlOfCatalogFile = urlOfCatalogFile;
-                        catalogInfo.LocalCatalogFile = Path.Combine(EnvironmentManager.GetAppDataFolder(), @"session\" + Path.GetFileName(urlOfCatalogFile));
+                        catalogInfo.LocalCatalogFile = Path.Combine(EnvironmentManager.GetAppDataFolder(), "session", Path.GetFileName(urlOfCatalogFile));
                     }
                 }
                 else
@@ -673,7 +673,7 @@ namespace Tvsu.Engine.Process
                         urlOfCatalogFile = urlOfCatalogFile.TrimStart('/');
                     }
                     catalogInfo.UrlOfCatalogFile = new Uri(new Uri(environment.SelectionServer + "/"), urlOfCatalogFile).ToString();
-                    catalogInfo.LocalCatalogFile = Path.Combine(EnvironmentManager.GetAppDataFolder(), @"session\" + Path.GetFileName(urlOfCatalogFile));
+                    catalogInfo.LocalCatalogFile = Path.Combine(EnvironmentManager.GetAppDataFolder(), "session", Path.GetFileName(urlOfCatalogFile));
                 }
                 this.tvsuLogger.Info(string.Format("Catalog file server path = {0}, local path = {1}, CRC = {2}", catalogInfo.UrlOfCatalogFile, catalogInfo.LocalCatalogFile, this.crcOfCatalogFile));
                 return true;
