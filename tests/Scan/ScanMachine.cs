@@ -39,7 +39,7 @@ namespace Program.Tests.Scan
         public static readonly string UpdatesJson = Path.Combine(Utilities.AddinDataFolder, @"session\updates.json");
         public static readonly string HistoryDb = Path.Combine(Utilities.AddinDataFolder, @"session\update_history.db");
         /// <summary>The vendor's catalog for 20XW on Windows 10 where a scan keeps it.</summary>
-        public static readonly string Catalog = Path.Combine(Utilities.AddinDataFolder, @"session\20XW_Win10.xml");
+        public static readonly string Catalog = Path.Combine(Utilities.AddinDataFolder, "session", "20XW_Win10.xml");
         static readonly string Session = Path.Combine(Utilities.AddinDataFolder, "session");
 
         public readonly Repository Repository = new Repository();

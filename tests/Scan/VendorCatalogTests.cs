@@ -31,15 +31,17 @@ namespace Program.Tests.Scan
         }
 
         /// <summary>
-        /// Serves the packages' descriptors (scnbio01's with a wrong SHA-256 in the catalog), the catalog listing them and the
-        /// catalog's descriptor for 20XW on Windows 10; gives the catalog.
+        /// Serves the packages' descriptors (scnaud01's applicable by the PnP id of the machine's audio device, scnbio01's with
+        /// a wrong SHA-256 in the catalog), the catalog listing them and the catalog's descriptor for 20XW on Windows 10; gives
+        /// the catalog.
         /// </summary>
         byte[] Serve(params string[] ids)
         {
             string packages = "";
             foreach (string id in ids)
             {
-                byte[] descriptor = Encoding.UTF8.GetBytes(machine.Repository.Descriptor(Path.Combine(machine.Repository.Folder, id), id, ScanMachine.Applies));
+                byte[] descriptor = Encoding.UTF8.GetBytes(machine.Repository.Descriptor(Path.Combine(machine.Repository.Folder, id), id,
+                    id == "scnaud01" ? ScanMachine.OnAudioDevice : ScanMachine.Applies));
                 server.Files["/pccbbs/" + id + "_2_.xml"] = descriptor;
                 packages += "<package><location>" + server.Url + "pccbbs/" + id + "_2_.xml</location><category>Audio</category><oslangs><oslang>EN</oslang>"
                     + "</oslangs><checksum>" + (id == "scnbio01" ? new string('0', 64) : Repository.Sha256(descriptor)) + "</checksum></package>";
@@ -67,18 +69,17 @@ namespace Program.Tests.Scan
         }
 
         [Fact]
-        public void TheCatalogIsDownloadedAgainWhenItsChecksumDiffersAndStopsAtTheRenameOfItsPart()
+        public void TheCatalogIsDownloadedAgainWhenItsChecksumDiffers()
         {
             File.WriteAllText(ScanMachine.Catalog, "<packages count=\"0\"/>");
             byte[] catalog = Serve("scnaud01");
 
             using (var engine = new EngineDomain<ScanEngine>())
             {
-                Assert.StartsWith("FileNotFoundException", Assert.Throws<InvalidOperationException>(() => engine.Engine.Scan()).Message);
+                Assert.Equal(new[] { "scnaud01" }, engine.Engine.Scan());
             }
 
-            // kernel32's MoveFileEx renames the part (Windows-only): HttpsDownload wrote it at the path with "/"
-            Assert.Equal(catalog, File.ReadAllBytes(Path.Combine(Utilities.AddinDataFolder, "session", "20XW_Win10.xml.$tmp")));
+            Assert.Equal(catalog, File.ReadAllBytes(ScanMachine.Catalog));
             Assert.Equal(1, server.Requests["GET /catalog/20XW_Win10.xml"]);
         }
     }
