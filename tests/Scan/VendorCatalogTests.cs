@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Program.Tests.Engine;
-using Telrevex.Util;
 using Xunit;
 
 namespace Program.Tests.Scan
