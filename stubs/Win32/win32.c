@@ -168,3 +168,160 @@ unsigned int NtPowerInformation(int level, void *input, int input_length, DWORD 
     }
     return STATUS_SUCCESS;
 }
+
+/* ---- dxgi: CreateDXGIFactory1, a factory of the machine's display adapters (/sys/class/drm cardN, by their PCI vendor
+ * and device ids) and, as Windows always has, the software adapter. Of its COM methods those that SharpDX.DXGI calls
+ * to list them are done (IUnknown, IDXGIFactory1::EnumAdapters1, IDXGIAdapter1::GetDesc1); the others answer
+ * E_NOTIMPL. An adapter's LUID is its card number + 1 (the software adapter's: high part 1, low part 0), as the PDH
+ * stand-in names them. ---- */
+typedef int HRESULT;
+typedef HRESULT (*com_method)(void);
+typedef struct { uint32_t Data1; uint16_t Data2, Data3; uint8_t Data4[8]; } GUID;
+
+#define S_OK 0
+#define E_NOTIMPL ((HRESULT)0x80004001)
+#define E_NOINTERFACE ((HRESULT)0x80004002)
+#define E_INVALIDARG ((HRESULT)0x80070057)
+#define E_OUTOFMEMORY ((HRESULT)0x8007000E)
+#define DXGI_ERROR_NOT_FOUND ((HRESULT)0x887A0002)
+#define DXGI_ADAPTER_FLAG_SOFTWARE 2
+#define MAX_ADAPTERS 16
+
+typedef struct
+{
+    uint16_t Description[128];
+    uint32_t VendorId, DeviceId, SubSysId, Revision;
+    size_t DedicatedVideoMemory, DedicatedSystemMemory, SharedSystemMemory;
+    uint32_t AdapterLuidLowPart;
+    int32_t AdapterLuidHighPart;
+    uint32_t Flags;
+} DXGI_ADAPTER_DESC1;
+
+/* A factory (the adapters it lists) or an adapter (its own description). */
+typedef struct
+{
+    com_method *vtable;
+    int references;
+    const GUID *iids; /* the object's IDXGIFactory/IDXGIFactory1 or IDXGIAdapter/IDXGIAdapter1 */
+    unsigned int count;
+    DXGI_ADAPTER_DESC1 adapters[MAX_ADAPTERS];
+} dxgi_object;
+
+static const GUID iid_unknown = { 0x00000000, 0x0000, 0x0000, { 0xc0, 0, 0, 0, 0, 0, 0, 0x46 } };
+static const GUID iid_object = { 0xaec22fb8, 0x76f3, 0x4639, { 0x9b, 0xe0, 0x28, 0xeb, 0x43, 0xa6, 0x7a, 0x2e } };
+static const GUID iid_factory[2] = { { 0x7b7166ec, 0x21c7, 0x44ae, { 0xb2, 0x1a, 0xc9, 0xae, 0x32, 0x1a, 0xe3, 0x69 } },
+                                     { 0x770aae78, 0xf26f, 0x4dba, { 0xa8, 0x29, 0x25, 0x3c, 0x83, 0xd1, 0xb3, 0x87 } } };
+static const GUID iid_adapter[2] = { { 0x2411e7e1, 0x12ac, 0x4ccf, { 0xbd, 0x14, 0x97, 0x98, 0xe8, 0x53, 0x4d, 0xc0 } },
+                                     { 0x29038f61, 0x3839, 0x4626, { 0x91, 0xfd, 0x08, 0x68, 0x79, 0x01, 0x1a, 0x05 } } };
+
+static HRESULT dxgi_not_implemented(void)
+{
+    return E_NOTIMPL;
+}
+
+static unsigned int dxgi_add_ref(dxgi_object *self)
+{
+    return __sync_add_and_fetch(&self->references, 1);
+}
+
+static unsigned int dxgi_release(dxgi_object *self)
+{
+    int references = __sync_sub_and_fetch(&self->references, 1);
+    if (references == 0)
+        free(self);
+    return references;
+}
+
+static HRESULT dxgi_query_interface(dxgi_object *self, const GUID *iid, void **out)
+{
+    if (!memcmp(iid, &iid_unknown, sizeof *iid) || !memcmp(iid, &iid_object, sizeof *iid) ||
+        !memcmp(iid, &self->iids[0], sizeof *iid) || !memcmp(iid, &self->iids[1], sizeof *iid))
+    {
+        dxgi_add_ref(self);
+        *out = self;
+        return S_OK;
+    }
+    *out = NULL;
+    return E_NOINTERFACE;
+}
+
+static HRESULT dxgi_get_desc1(dxgi_object *self, DXGI_ADAPTER_DESC1 *desc)
+{
+    if (!desc)
+        return E_INVALIDARG;
+    *desc = self->adapters[0];
+    return S_OK;
+}
+
+/* IUnknown 0-2, IDXGIObject 3-6, IDXGIAdapter 7-9 (EnumOutputs, GetDesc, CheckInterfaceSupport), IDXGIAdapter1 10 */
+static com_method adapter_vtable[11] = { [0 ... 10] = dxgi_not_implemented, [0] = (com_method)dxgi_query_interface,
+                                         [1] = (com_method)dxgi_add_ref, [2] = (com_method)dxgi_release,
+                                         [10] = (com_method)dxgi_get_desc1 };
+
+static dxgi_object *dxgi_new(com_method *vtable, const GUID *iids)
+{
+    dxgi_object *object = calloc(1, sizeof *object);
+    if (object)
+    {
+        object->vtable = vtable;
+        object->references = 1;
+        object->iids = iids;
+    }
+    return object;
+}
+
+static HRESULT dxgi_enum_adapters1(dxgi_object *self, unsigned int index, dxgi_object **adapter)
+{
+    if (!adapter)
+        return E_INVALIDARG;
+    *adapter = index < self->count ? dxgi_new(adapter_vtable, iid_adapter) : NULL;
+    if (!*adapter)
+        return index < self->count ? E_OUTOFMEMORY : DXGI_ERROR_NOT_FOUND;
+    (*adapter)->count = 1;
+    (*adapter)->adapters[0] = self->adapters[index];
+    return S_OK;
+}
+
+/* IUnknown 0-2, IDXGIObject 3-6, IDXGIFactory 7-11 (EnumAdapters, ..., CreateSoftwareAdapter), IDXGIFactory1 12-13 */
+static com_method factory_vtable[14] = { [0 ... 13] = dxgi_not_implemented, [0] = (com_method)dxgi_query_interface,
+                                         [1] = (com_method)dxgi_add_ref, [2] = (com_method)dxgi_release,
+                                         [7] = (com_method)dxgi_enum_adapters1, [12] = (com_method)dxgi_enum_adapters1 };
+
+static void dxgi_describe(DXGI_ADAPTER_DESC1 *desc, const char *name, uint32_t vendor, uint32_t device, uint32_t luid_low,
+                          int32_t luid_high)
+{
+    for (int i = 0; name[i] && i < 127; i++)
+        desc->Description[i] = (unsigned char)name[i];
+    desc->VendorId = vendor;
+    desc->DeviceId = device;
+    desc->AdapterLuidLowPart = luid_low;
+    desc->AdapterLuidHighPart = luid_high;
+}
+
+/* dxgi CreateDXGIFactory1 */
+HRESULT CreateDXGIFactory1(const GUID *iid, void **factory)
+{
+    char path[128], name[128];
+    dxgi_object *self;
+    *factory = NULL;
+    if (memcmp(iid, &iid_factory[0], sizeof *iid) && memcmp(iid, &iid_factory[1], sizeof *iid))
+        return E_NOINTERFACE;
+    if (!(self = dxgi_new(factory_vtable, iid_factory)))
+        return E_OUTOFMEMORY;
+    for (int card = 0; card < 64 && self->count < MAX_ADAPTERS - 1; card++)
+    {
+        snprintf(path, sizeof path, "/sys/class/drm/card%d/device/vendor", card);
+        long long vendor = read_number(path);
+        snprintf(path, sizeof path, "/sys/class/drm/card%d/device/device", card);
+        long long device = read_number(path);
+        if (vendor < 0 || device < 0)
+            continue;
+        snprintf(name, sizeof name, "%sPCI\\VEN_%04llX&DEV_%04llX", vendor == 0x10de ? "NVIDIA " : vendor == 0x1002 ?
+                 "AMD " : vendor == 0x8086 ? "Intel " : "", vendor, device);
+        dxgi_describe(&self->adapters[self->count++], name, vendor, device, card + 1, 0);
+    }
+    dxgi_describe(&self->adapters[self->count], "Microsoft Basic Render Driver", 0x1414, 0x8c, 0x0, 0x1);
+    self->adapters[self->count++].Flags = DXGI_ADAPTER_FLAG_SOFTWARE;
+    *factory = self;
+    return S_OK;
+}
