@@ -60,8 +60,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.DeviceInfo.Monitor
 
             foreach (var adapter in NetworkInterface.GetAllNetworkInterfaces())
             {
-                var key = new Guid(adapter.Id);
-                if (!networkDictionary.ContainsKey(key))
+                if (!Guid.TryParse(adapter.Id, out var key) || !networkDictionary.ContainsKey(key))
                     continue;
                 if (!profileDictionary.ContainsKey(key))
                     continue;
