@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Evritra.VantageService.Utilities.Contract;
 using Newtonsoft.Json.Linq;
 using Program.Tests.CoreAddin;
@@ -57,23 +58,51 @@ namespace Program.Tests.CoreDevices
         }
 
         [Fact]
-        public void PerformanceStreamsStopAtTheProcessorFrequencyWhichIsWindowsOnly()
+        public void SystemPerformanceStreamsThisMachinesFiguresUntilTheCallbackFails()
         {
-            foreach (string command in new[] { "Monitor-SystemPerformance", "Monitor-PerformanceInfo" })
+            // the Win32 stand-in beside the test run's shadow copies of the assemblies that import from it
+            foreach (Assembly assembly in new[] { _core.Addin.GetType().Assembly, typeof(SharpDX.DXGI.Factory1).Assembly })
             {
-                var progress = new List<Response>();
-                Response response = _core.Addin.HandleRequest(new Request
-                {
-                    Contract = "VantageService.DeviceInfo",
-                    Command = command,
-                    Payload = "{\"intervalMs\":1000}",
-                    CallerPid = (uint)Process.GetCurrentProcess().Id,
-                    ClientId = "VantageServiceHost"
-                }, progress.Add);
+                string running = Path.Combine(Path.GetDirectoryName(assembly.Location), "libwin32.so");
+                if (!File.Exists(running)) // a library in use is not written over
+                    File.Copy(Path.Combine(Path.GetDirectoryName(new Uri(assembly.CodeBase).LocalPath), "libwin32.so"), running);
+            }
+            var progress = new List<JObject>();
+            Response response = _core.Addin.HandleRequest(new Request
+            {
+                Contract = "VantageService.DeviceInfo",
+                Command = "Monitor-SystemPerformance",
+                Payload = "{\"intervalMs\":1000}",
+                CallerPid = (uint)Process.GetCurrentProcess().Id,
+                ClientId = "VantageServiceHost"
+            }, p =>
+            {
+                progress.Add(JObject.Parse(p.Payload));
+                if (progress.Count == 2)
+                    throw new IOException("the client is gone");
+            });
 
-                Assert.Equal(new DllNotFoundException().HResult, response.ErrorCode); // NtQuerySystemInformation (ntdll.dll)
-                Assert.Contains("ntdll.dll", response.ErrorDesc);
-                Assert.Empty(progress);
+            // the highest MHz of this machine's processors: cpufreq's, else /proc/cpuinfo's
+            double[] cpufreq = Directory.GetDirectories("/sys/devices/system/cpu", "cpu*")
+                .Select(cpu => Path.Combine(cpu, "cpufreq/cpuinfo_max_freq")).Where(File.Exists).Select(f => double.Parse(File.ReadAllText(f)) / 1000).ToArray();
+            double maxMhz = cpufreq.Any() ? cpufreq.Max() : File.ReadLines("/proc/cpuinfo").Where(l => l.StartsWith("cpu MHz"))
+                .Select(l => double.Parse(l.Split(':')[1])).DefaultIfEmpty().Max();
+            bool displayAdapters = Directory.Exists("/sys/class/drm") && Directory.GetDirectories("/sys/class/drm", "card*")
+                .Any(card => File.Exists(Path.Combine(card, "device/vendor")));
+            long memTotal = File.ReadLines("/proc/meminfo").Where(l => l.StartsWith("MemTotal:"))
+                .Select(l => long.Parse(l.Split(':')[1].Replace("kB", "").Trim()) * 1024).Single();
+            Assert.Equal(0, response.ErrorCode);
+            Assert.Equal(2, progress.Count);
+            foreach (JObject metrics in progress)
+            {
+                Assert.InRange((double)metrics["cpuGhz"], maxMhz > 0 ? 0.01 : 0, maxMhz / 1000 + 0.01);
+                Assert.InRange((double)metrics["cpuLoad"], 0, 100);
+                if (displayAdapters)
+                    Assert.Contains("PCI\\VEN_", (string)metrics["gpu"]["name"]);
+                else
+                    Assert.Equal("Microsoft Basic Render Driver", (string)metrics["gpu"]["name"]);
+                Assert.Equal(memTotal, (long)metrics["memoryUsage"]["totalSizeInBytes"]);
+                Assert.InRange((long)metrics["memoryUsage"]["avaliableSize"], 1, memTotal);
             }
         }
     }
