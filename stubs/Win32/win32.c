@@ -43,3 +43,365 @@ BOOL MoveFileEx(const char *existing, const char *target, DWORD flags)
     }
     return 1;
 }
+
+/* ---- The Core add-in (010) and its install hook (007): Vanara.PInvoke.Kernel32's functions. A drive is a file system
+ * mounted from a block device: C: the first in /proc/mounts, D: the next device, ...; disk N (\\.\PhysicalDriveN) the
+ * N-th device of /sys/block by name; a handle is a file descriptor. ---- */
+#include <ctype.h>
+#include <dirent.h>
+#include <fcntl.h>
+#include <limits.h>
+#include <mntent.h>
+#include <stddef.h>
+#include <stdint.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/statvfs.h>
+#include <sys/sysmacros.h>
+#include <sys/utsname.h>
+#include <unistd.h>
+
+typedef intptr_t HANDLE;
+typedef unsigned char BYTE;
+
+#define ERROR_INVALID_FUNCTION 1
+#define ERROR_PATH_NOT_FOUND 3
+#define ERROR_INVALID_HANDLE 6
+#define ERROR_NOT_SUPPORTED 50
+#define ERROR_INVALID_PARAMETER 87
+#define ERROR_CALL_NOT_IMPLEMENTED 120
+#define ERROR_INSUFFICIENT_BUFFER 122
+#define FILE_FLAG_OPEN_REPARSE_POINT 0x00200000
+#ifndef O_PATH
+#define O_PATH 010000000 /* Linux's, which <fcntl.h> names with _GNU_SOURCE only */
+#endif
+#define IOCTL_DISK_GET_DRIVE_GEOMETRY 0x00070000
+#define IOCTL_DISK_GET_DRIVE_GEOMETRY_EX 0x000700a0
+#define IOCTL_STORAGE_QUERY_PROPERTY 0x002d1400
+#define IOCTL_VOLUME_GET_VOLUME_DISK_EXTENTS 0x00560000
+
+typedef struct { BYTE ACLineStatus, BatteryFlag, BatteryLifePercent, SystemStatusFlag; DWORD BatteryLifeTime, BatteryFullLifeTime; } SYSTEM_POWER_STATUS;
+typedef struct { DWORD DiskNumber; long long StartingOffset, ExtentLength; } DISK_EXTENT;
+typedef struct { DWORD NumberOfDiskExtents; DISK_EXTENT Extents[1]; } VOLUME_DISK_EXTENTS;
+typedef struct { long long Cylinders; int MediaType; DWORD TracksPerCylinder, SectorsPerTrack, BytesPerSector; } DISK_GEOMETRY;
+typedef struct { DISK_GEOMETRY Geometry; long long DiskSize; BYTE Data[1]; } DISK_GEOMETRY_EX;
+typedef struct { int PropertyId, QueryType; BYTE AdditionalParameters[1]; } STORAGE_PROPERTY_QUERY;
+typedef struct { DWORD Version, Size; BYTE DeviceType, DeviceTypeModifier, RemovableMedia, CommandQueueing;
+                 DWORD VendorIdOffset, ProductIdOffset, ProductRevisionOffset, SerialNumberOffset; int BusType;
+                 DWORD RawPropertiesLength; BYTE RawDeviceProperties[1]; } STORAGE_DEVICE_DESCRIPTOR;
+typedef struct { DWORD Version, Size; BYTE IncursSeekPenalty; } DEVICE_SEEK_PENALTY_DESCRIPTOR;
+
+/* The thread's last error, which Vanara reads through kernel32 GetLastError (and Mono through errno). */
+static __thread DWORD last_error;
+
+static int fail(DWORD error)
+{
+    errno = last_error = error;
+    return 0;
+}
+
+/* kernel32 GetLastError. */
+DWORD GetLastError(void)
+{
+    return last_error;
+}
+
+/* The first line of file (in folder dir), "" when there is none; and the number it starts with. */
+static char *sys_text(const char *dir, const char *file, char *text, int size)
+{
+    char path[PATH_MAX];
+    FILE *stream;
+    snprintf(path, sizeof path, "%s/%s", dir, file);
+    text[0] = 0;
+    if ((stream = fopen(path, "r")))
+    {
+        if (!fgets(text, size, stream))
+            text[0] = 0;
+        fclose(stream);
+    }
+    text[strcspn(text, "\n")] = 0;
+    return text;
+}
+
+static long long sys_number(const char *dir, const char *file)
+{
+    char text[64];
+    return atoll(sys_text(dir, file, text, sizeof text));
+}
+
+/* Drive 'C' + index: copies its mount point into dir, answers whether there is one. */
+static int drive(int index, char *dir)
+{
+    FILE *mounts = setmntent("/proc/mounts", "r");
+    struct mntent *entry;
+    struct stat info;
+    dev_t devices[24];
+    int count = 0, i;
+    while (mounts && count <= index && count < 24 && (entry = getmntent(mounts)))
+    {
+        if (strncmp(entry->mnt_fsname, "/dev/", 5) != 0 || stat(entry->mnt_dir, &info) != 0)
+            continue;
+        for (i = 0; i < count && devices[i] != info.st_dev; i++)
+            ;
+        if (i < count)
+            continue;
+        if (count == index)
+            strcpy(dir, entry->mnt_dir);
+        devices[count++] = info.st_dev;
+    }
+    if (mounts)
+        endmntent(mounts);
+    return index >= 0 && count > index;
+}
+
+static int named(const struct dirent *entry)
+{
+    return entry->d_name[0] != '.';
+}
+
+/* Disk number (number >= 0): copies its name into name; else the number of the disk name. -1 when there is none. */
+static int disk(char *name, int number)
+{
+    struct dirent **disks = NULL;
+    int count = scandir("/sys/block", &disks, named, alphasort), i, found = -1;
+    for (i = 0; i < count; free(disks[i++]))
+        if (number < 0 ? strcmp(disks[i]->d_name, name) == 0 : i == number)
+            found = i, strcpy(name, disks[i]->d_name);
+    free(disks);
+    return found;
+}
+
+/* A Windows name as a Linux path: drive X: (X:\, the volume \\.\X:) is its mount point, \\.\PhysicalDriveN the
+ * /sys/block folder of disk N, any other name the path itself. */
+static char *linux_path(const char *name, char *path)
+{
+    if (strncmp(name, "\\\\.\\PhysicalDrive", 17) == 0)
+        return disk(strcpy(path, "/sys/block/") + 11, atoi(name + 17)) >= 0 ? path : NULL;
+    if (strncmp(name, "\\\\.\\", 4) == 0)
+        name += 4;
+    if (isalpha(name[0]) && name[1] == ':' && (!name[2] || strcmp(name + 2, "\\") == 0))
+        return drive(toupper(name[0]) - 'C', path) ? path : NULL;
+    return strcpy(path, name);
+}
+
+/* Vanara kernel32 GetSystemWow64Directory: a 64-bit system's folder of 32-bit libraries (Debian's lib32); a 32-bit
+ * system has none. */
+DWORD GetSystemWow64Directory(char *buffer, DWORD size)
+{
+    static const char folder[] = "/usr/lib32";
+    struct utsname system;
+    if (uname(&system) != 0 || !strstr(system.machine, "64"))
+        return fail(ERROR_CALL_NOT_IMPLEMENTED);
+    if (size < sizeof folder)
+        return sizeof folder;
+    strcpy(buffer, folder);
+    return sizeof folder - 1;
+}
+
+/* Vanara kernel32 GetSystemPowerStatus, from /sys/class/power_supply: on AC unless a battery discharges and no supply
+ * is online (a machine without battery, 128, runs on AC). Linux has no battery saver (SystemStatusFlag 0). */
+BOOL GetSystemPowerStatus(SYSTEM_POWER_STATUS *status)
+{
+    DIR *supplies = opendir("/sys/class/power_supply");
+    struct dirent *entry;
+    char dir[PATH_MAX], text[32];
+    int online = 0, discharging = 0, charging = 0;
+    long long capacity = -1, now = 0, full = 0, rate = 0;
+    while (supplies && (entry = readdir(supplies)))
+    {
+        if (!named(entry))
+            continue;
+        snprintf(dir, sizeof dir, "/sys/class/power_supply/%s", entry->d_name);
+        if (strcmp(sys_text(dir, "type", text, sizeof text), "Battery") != 0)
+            online |= sys_number(dir, "online") > 0;
+        else if (sys_number(dir, "present") && strcmp(sys_text(dir, "scope", text, sizeof text), "Device") != 0)
+        {
+            capacity = sys_number(dir, "capacity");
+            discharging = strcmp(sys_text(dir, "status", text, sizeof text), "Discharging") == 0;
+            charging = strcmp(text, "Charging") == 0;
+            now = sys_number(dir, "energy_now") + sys_number(dir, "charge_now");
+            full = sys_number(dir, "energy_full") + sys_number(dir, "charge_full");
+            rate = sys_number(dir, "power_now") + sys_number(dir, "current_now");
+        }
+    }
+    if (supplies)
+        closedir(supplies);
+    status->ACLineStatus = online || !discharging;
+    status->BatteryFlag = capacity < 0 ? 128 : (capacity > 66) | (capacity < 33) << 1 | (capacity < 5) << 2 | charging << 3;
+    status->BatteryLifePercent = capacity < 0 ? 255 : capacity;
+    status->SystemStatusFlag = 0;
+    status->BatteryLifeTime = discharging && rate > 0 ? now * 3600 / rate : (DWORD)-1;
+    status->BatteryFullLifeTime = discharging && rate > 0 ? full * 3600 / rate : (DWORD)-1;
+    return 1;
+}
+
+/* Vanara kernel32 CreateSymbolicLink (ANSI, UTF-8): symlink. */
+BOOL CreateSymbolicLink(const char *link, const char *target, DWORD flags)
+{
+    if (symlink(target, link) != 0)
+        return fail(win32_error(errno));
+    errno = last_error = 0;
+    return 1;
+}
+
+/* Vanara kernel32 CreateFile: open (Linux has no share modes); a directory opens for reading, as a volume does. */
+HANDLE CreateFile(const char *name, DWORD access, DWORD share, void *security, DWORD disposition, DWORD flags, HANDLE template)
+{
+    static const int creation[] = { 0, O_CREAT | O_EXCL, O_CREAT | O_TRUNC, 0, O_CREAT, O_TRUNC };
+    int reads = (access & 0x90000001) != 0, writes = (access & 0x50000006) != 0; /* GENERIC_READ/ALL, FILE_READ_DATA ... */
+    int mode = (writes ? reads ? O_RDWR : O_WRONLY : O_RDONLY) | (flags & FILE_FLAG_OPEN_REPARSE_POINT ? O_PATH | O_NOFOLLOW : 0);
+    char path[PATH_MAX];
+    int file;
+    if (disposition < 1 || disposition > 5)
+        return fail(ERROR_INVALID_PARAMETER) - 1; /* INVALID_HANDLE_VALUE */
+    if (!linux_path(name, path))
+        return fail(ERROR_FILE_NOT_FOUND) - 1;
+    if ((file = open(path, mode | creation[disposition], 0666)) < 0 && errno == EISDIR)
+        file = open(path, O_RDONLY);
+    if (file < 0)
+        return fail(win32_error(errno)) - 1;
+    errno = last_error = 0;
+    return file;
+}
+
+/* Vanara kernel32 CloseHandle. */
+BOOL CloseHandle(HANDLE handle)
+{
+    return close(handle) == 0 ? 1 : fail(ERROR_INVALID_HANDLE);
+}
+
+/* Vanara kernel32 GetFinalPathNameByHandle: the path of an open file (a Linux path has no volume to name). */
+DWORD GetFinalPathNameByHandle(HANDLE file, char *path, DWORD size, DWORD flags)
+{
+    char link[64], target[PATH_MAX];
+    ssize_t length;
+    snprintf(link, sizeof link, "/proc/self/fd/%d", (int)file);
+    if ((length = readlink(link, target, sizeof target - 1)) < 0)
+        return fail(ERROR_INVALID_HANDLE);
+    if ((DWORD)length >= size)
+        return length + 1;
+    memcpy(path, target, length);
+    path[length] = 0;
+    return length;
+}
+
+/* Vanara kernel32 GetLogicalDriveStrings: "C:\", "D:\", ... each ended by a null, then a null. */
+DWORD GetLogicalDriveStrings(DWORD size, char *buffer)
+{
+    char dir[PATH_MAX];
+    DWORD count = 0, i;
+    while (drive(count, dir))
+        count++;
+    if (size < 4 * count + 1)
+        return 4 * count + 1;
+    for (i = 0; i < count; i++)
+        memcpy(buffer + 4 * i, (char[]){ 'C' + i, ':', '\\', 0 }, 4);
+    buffer[4 * count] = 0;
+    return 4 * count;
+}
+
+/* Vanara kernel32 GetDiskFreeSpaceEx: statvfs of the folder (a drive: its mount point). */
+BOOL GetDiskFreeSpaceEx(const char *name, unsigned long long *available, unsigned long long *total, unsigned long long *free)
+{
+    char path[PATH_MAX];
+    struct statvfs fs;
+    if (!linux_path(name ? name : ".", path))
+        return fail(ERROR_PATH_NOT_FOUND);
+    if (statvfs(path, &fs) != 0)
+        return fail(errno == EACCES ? ERROR_ACCESS_DENIED : ERROR_PATH_NOT_FOUND);
+    if (available)
+        *available = (unsigned long long)fs.f_bavail * fs.f_frsize;
+    if (total)
+        *total = (unsigned long long)fs.f_blocks * fs.f_frsize;
+    if (free)
+        *free = (unsigned long long)fs.f_bfree * fs.f_frsize;
+    return 1;
+}
+
+/* The bus of a disk, from its /sys/devices path. */
+static int bus_type(const char *disk)
+{
+    static const struct { const char *part; int type; } buses[] = {
+        { "/usb", 7 }, { "/nvme", 17 }, { "/ata", 11 }, { "/mmc", 13 }, { "/virtual/", 14 }, { "/host", 1 } };
+    unsigned i;
+    for (i = 0; i < sizeof buses / sizeof buses[0]; i++)
+        if (strstr(disk, buses[i].part))
+            return buses[i].type;
+    return 0;
+}
+
+/* Vanara kernel32 DeviceIoControl, for the IOCTLs of a volume's or disk's handle that DiskInfoHelper sends: from
+ * /sys/block (the device behind the handle: a disk's folder there, a device itself, else the one a file is on);
+ * a disk's geometry is what Windows reports when the disk gives none (255 heads, 63 sectors a track). */
+BOOL DeviceIoControl(HANDLE device, DWORD code, void *in, DWORD in_size, void *out, DWORD out_size, DWORD *returned, void *overlapped)
+{
+    union { VOLUME_DISK_EXTENTS extents; DISK_GEOMETRY_EX geometry; STORAGE_DEVICE_DESCRIPTOR descriptor;
+            DEVICE_SEEK_PENALTY_DESCRIPTOR penalty; char bytes[2048]; } answer = { 0 };
+    static const char *strings[][2] = { { "device/vendor" }, { "device/model" }, { "device/rev", "device/firmware_rev" }, { "device/serial", "serial" } };
+    const STORAGE_PROPERTY_QUERY *query = in;
+    char link[64], sys[PATH_MAX], disk_dir[PATH_MAX], text[256];
+    struct stat info;
+    DWORD size, least, i;
+    dev_t id;
+    snprintf(link, sizeof link, "/proc/self/fd/%d", (int)device);
+    if (fstat(device, &info) != 0 || !realpath(link, sys))
+        return fail(ERROR_INVALID_HANDLE);
+    id = S_ISBLK(info.st_mode) ? info.st_rdev : info.st_dev;
+    snprintf(link, sizeof link, "/sys/dev/block/%u:%u", major(id), minor(id));
+    if (strncmp(sys, "/sys/devices/", 13) != 0 && !realpath(link, sys))
+        return fail(ERROR_INVALID_FUNCTION);
+    strcpy(disk_dir, sys);
+    if (sys_number(sys, "partition"))
+        *strrchr(disk_dir, '/') = 0;
+    switch (code)
+    {
+    case IOCTL_VOLUME_GET_VOLUME_DISK_EXTENTS:
+        answer.extents.NumberOfDiskExtents = 1;
+        answer.extents.Extents[0].DiskNumber = disk(strrchr(disk_dir, '/') + 1, -1);
+        answer.extents.Extents[0].StartingOffset = sys_number(sys, "partition") ? sys_number(sys, "start") * 512 : 0;
+        answer.extents.Extents[0].ExtentLength = sys_number(sys, "size") * 512;
+        size = least = sizeof(VOLUME_DISK_EXTENTS);
+        break;
+    case IOCTL_DISK_GET_DRIVE_GEOMETRY:
+    case IOCTL_DISK_GET_DRIVE_GEOMETRY_EX:
+        answer.geometry.Geometry.MediaType = sys_number(disk_dir, "removable") ? 11 : 12; /* RemovableMedia : FixedMedia */
+        answer.geometry.Geometry.TracksPerCylinder = 255;
+        answer.geometry.Geometry.SectorsPerTrack = 63;
+        answer.geometry.Geometry.BytesPerSector = sys_number(disk_dir, "queue/logical_block_size");
+        answer.geometry.DiskSize = sys_number(disk_dir, "size") * 512;
+        answer.geometry.Geometry.Cylinders = answer.geometry.DiskSize / (255 * 63 * answer.geometry.Geometry.BytesPerSector);
+        size = least = code == IOCTL_DISK_GET_DRIVE_GEOMETRY ? sizeof(DISK_GEOMETRY) : offsetof(DISK_GEOMETRY_EX, Data);
+        break;
+    case IOCTL_STORAGE_QUERY_PROPERTY:
+        if (!query || in_size < offsetof(STORAGE_PROPERTY_QUERY, AdditionalParameters))
+            return fail(ERROR_INVALID_PARAMETER);
+        if (query->PropertyId == 7) /* StorageDeviceSeekPenaltyProperty */
+        {
+            answer.penalty.Version = answer.penalty.Size = size = least = sizeof(DEVICE_SEEK_PENALTY_DESCRIPTOR);
+            answer.penalty.IncursSeekPenalty = sys_number(disk_dir, "queue/rotational") != 0;
+            break;
+        }
+        if (query->PropertyId != 0) /* StorageDeviceProperty */
+            return fail(ERROR_NOT_SUPPORTED);
+        answer.descriptor.Version = size = sizeof(STORAGE_DEVICE_DESCRIPTOR);
+        answer.descriptor.DeviceType = sys_number(disk_dir, "device/type"); /* SCSI peripheral type: 0 a disk */
+        answer.descriptor.RemovableMedia = sys_number(disk_dir, "removable") != 0;
+        answer.descriptor.CommandQueueing = sys_number(disk_dir, "device/queue_depth") > 1;
+        answer.descriptor.BusType = bus_type(disk_dir);
+        for (i = 0; i < 4; i++)
+            if (*sys_text(disk_dir, strings[i][0], text, sizeof text) || (strings[i][1] && *sys_text(disk_dir, strings[i][1], text, sizeof text)))
+            {
+                (&answer.descriptor.VendorIdOffset)[i] = size; /* the four offsets, one after the other */
+                size += strlen(strcpy(answer.bytes + size, text)) + 1;
+            }
+        answer.descriptor.Size = size;
+        least = 2 * sizeof(DWORD); /* STORAGE_DESCRIPTOR_HEADER: a smaller buffer gets the start */
+        break;
+    default:
+        return fail(ERROR_INVALID_FUNCTION);
+    }
+    if (out_size < least)
+        return fail(ERROR_INSUFFICIENT_BUFFER);
+    memcpy(out, answer.bytes, *returned = size < out_size ? size : out_size);
+    return 1;
+}

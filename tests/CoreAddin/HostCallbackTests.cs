@@ -1,8 +1,10 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Evritra.Vantage.CoreAddin.ContractHandlers.OOBEContract;
+using Evritra.Vantage.CoreAddin.CustomEvents.BleAdsChangeEvent.FSM;
 using Evritra.Vantage.CoreAddin.Entry;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
 using Microsoft.Win32;
@@ -62,7 +64,12 @@ namespace Program.Tests.CoreAddin
 
             Assert.Equal("{\"Trigger\":6}", events.Single(e => e.Name == "SystemResumeEvent").EventArgs);
             Assert.Contains(events, e => e.Name == "PowerStatusChangeEvent");
-            Assert.IsType<TypeInitializationException>(statusRead); // the AC line status (kernel32) is Windows-only
+            Assert.Null(statusRead);
+            // the BLE state machine follows this machine's AC line: on AC unless one of its batteries discharges
+            bool discharging = Directory.Exists("/sys/class/power_supply") && Directory.GetDirectories("/sys/class/power_supply")
+                .Any(supply => File.Exists(Path.Combine(supply, "status")) && File.ReadAllText(Path.Combine(supply, "status")).Trim() == "Discharging");
+            object power = typeof(BleAdsFsm).GetField("_powerFsm", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.Equal(discharging ? "DC" : "AC", power.GetType().GetProperty("State").GetValue(power).ToString());
         }
     }
 }

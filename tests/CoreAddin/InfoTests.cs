@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Evritra.VantageService.Utilities.DeviceInformation;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
@@ -102,12 +103,19 @@ namespace Program.Tests.CoreAddin
         }
 
         [Fact]
-        public void DiskInfoWithoutAnyDiskReadAnswers911()
+        public void DiskInfoDescribesTheDisksOfThisMachine()
         {
             var response = _core.Send("VantageService.DeviceInfo", "Get-DiskInfo");
 
-            Assert.Equal(911, response.ErrorCode);
-            Assert.Null(response.Payload);
+            // its drives C:, D:, ... are file systems that Mono finds mounted too, each on a disk
+            JToken disks = JObject.Parse(response.Payload)["disks"];
+            var partitions = disks.SelectMany(disk => disk["partitions"]).ToList();
+            var mounted = DriveInfo.GetDrives().Where(drive => drive.IsReady).Select(drive => drive.TotalSize).ToList();
+            Assert.Equal(0, response.ErrorCode);
+            Assert.NotEmpty(disks);
+            Assert.All(disks, disk => Assert.True((long)disk["sizeInBytes"] > 0));
+            Assert.Equal(partitions.Select((_, i) => ((char)('C' + i)).ToString()), partitions.Select(p => (string)p["driveLetter"]).OrderBy(l => l));
+            Assert.All(partitions, partition => Assert.Contains((long)partition["sizeInBytes"], mounted));
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -93,6 +94,23 @@ namespace Program.Tests.CoreOffline
 
         bool Served(string client, string file) => _server.Requests.ContainsKey($"GET /enm/vantage30/packages/apps/{client}/{file}");
 
+        [DllImport("libc")]
+        static extern int readlink(string path, byte[] buffer, int size);
+
+        /// <summary>The version folder that the client folder's links of an app point at (both its zip and manifest).</summary>
+        static string Installed(string clientFolder, string app)
+        {
+            var targets = new[] { ".zip", ".xml" }.Select(extension =>
+            {
+                byte[] target = new byte[4096];
+                int length = readlink(Path.Combine(clientFolder, app + extension), target, target.Length);
+                return length < 0 ? null : Path.GetDirectoryName(Encoding.UTF8.GetString(target, 0, length));
+            }).Distinct().ToList();
+            return targets.Count == 1 ? targets[0] : string.Join(" | ", targets);
+        }
+
+        static string VersionFolder(string clientFolder, string app, string version) => Path.Combine(clientFolder, "Packages", app, version);
+
         public void Dispose()
         {
             _server.Dispose();
@@ -119,6 +137,9 @@ namespace Program.Tests.CoreOffline
             Assert.Equal(0, update.ErrorCode);
             Assert.True(Served("offlinetests", "home-app-1.1.0.zip") && Served("offlinetests", "home-app-1.1.0.xml"));
             Assert.False(Served("offlinetests", "settings-app-1.0.0.zip")); // the offline folder has it
+            Assert.Equal(VersionFolder(ClientFolder, "home", "1.1.0"), Installed(ClientFolder, "home"));
+            Assert.Equal("home 1.1.0", File.ReadAllText(Path.Combine(ClientFolder, "home.zip")));
+            Assert.Equal("1.1.0", (string)JObject.Parse(File.ReadAllText(Path.Combine(ClientFolder, "ui-Versions.json")))["home"]);
             Assert.Equal("{\"Result\":true}", Send(Client, "NeedRefresh").Payload);
             Assert.Equal(ClientFolder, Send(Client, "GetLatestFolder").Payload);
             Assert.Equal("{\"Result\":false}", Send(Client, "NeedRefresh").Payload);
@@ -129,6 +150,9 @@ namespace Program.Tests.CoreOffline
         {
             Assert.Equal(0, Send(NoFolderClient, "TriggerUpdate").ErrorCode);
             Assert.True(Served("offlinetestsnofolder", "home-app-1.1.0.zip") && Served("offlinetestsnofolder", "settings-app-1.0.0.zip"));
+            string folder = Path.Combine(UpdateManager.AppsLocation, "offlinetestsnofolder");
+            Assert.Equal(VersionFolder(folder, "home", "1.1.0"), Installed(folder, "home"));
+            Assert.Equal(VersionFolder(folder, "settings", "1.0.0"), Installed(folder, "settings"));
         }
 
         [Fact]
@@ -144,6 +168,7 @@ namespace Program.Tests.CoreOffline
             _core.Addin.OnSchedulerEvent(new ScheduleEventArgs { TaskName = "VantageCoreAddinWeekScheduleTask" });
 
             Assert.True(Served("offlinetests", "home-app-1.1.0.zip"));
+            Assert.Equal(VersionFolder(ClientFolder, "home", "1.1.0"), Installed(ClientFolder, "home"));
             Assert.DoesNotContain(_server.Requests.Keys, request => request.Contains("offlinetestsnofolder"));
         }
 
@@ -162,19 +187,23 @@ namespace Program.Tests.CoreOffline
         }
 
         [Fact]
-        public void ValidationAtStartRemovesTheAppWhosePackageIsNotTheSignedOne()
+        public void AtStartTheInstalledAppsAreLinkedAndTheOneWhosePackageIsNotTheSignedOneRemoved()
         {
-            Directory.CreateDirectory(ClientFolder);
-            File.WriteAllBytes(Path.Combine(ClientFolder, "home.zip"), Package("home", "1.1.0"));
-            File.WriteAllText(Path.Combine(ClientFolder, "home.xml"), Manifest("home", "1.1.0"));
-            File.WriteAllText(Path.Combine(ClientFolder, "settings.zip"), "altered");
-            File.WriteAllText(Path.Combine(ClientFolder, "settings.xml"), Manifest("settings", "1.0.0"));
+            string home = VersionFolder(ClientFolder, "home", "1.1.0"), settings = VersionFolder(ClientFolder, "settings", "1.0.0");
+            Directory.CreateDirectory(home);
+            Directory.CreateDirectory(settings);
+            File.WriteAllBytes(Path.Combine(home, "home.zip"), Package("home", "1.1.0"));
+            File.WriteAllText(Path.Combine(home, "home.xml"), Manifest("home", "1.1.0"));
+            File.WriteAllText(Path.Combine(settings, "settings.zip"), "altered");
+            File.WriteAllText(Path.Combine(settings, "settings.xml"), Manifest("settings", "1.0.0"));
 
             new AddinEntry();
             for (int i = 0; i < 100 && File.Exists(Path.Combine(ClientFolder, "settings.xml")); i++)
                 Thread.Sleep(100);
 
-            Assert.Equal(new[] { "home.xml", "home.zip" }, Directory.GetFiles(ClientFolder).Select(Path.GetFileName).OrderBy(f => f));
+            Assert.Equal(new[] { "home.xml", "home.zip", "ui-Versions.json" }, Directory.GetFiles(ClientFolder).Select(Path.GetFileName).OrderBy(f => f));
+            Assert.Equal(home, Installed(ClientFolder, "home"));
+            Assert.False(Directory.Exists(settings));
         }
 
         [Fact]
