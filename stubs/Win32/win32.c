@@ -44,9 +44,9 @@ BOOL MoveFileEx(const char *existing, const char *target, DWORD flags)
     return 1;
 }
 
-/* ---- The Core add-in (010) and its install hook (007): Vanara.PInvoke.Kernel32's functions. A drive is a file system
- * mounted from a block device: C: the first in /proc/mounts, D: the next device, ...; disk N (\\.\PhysicalDriveN) the
- * N-th device of /sys/block by name; a handle is a file descriptor. ---- */
+/* ---- The Core add-in (010) and its install hook (007): Vanara.PInvoke.Kernel32's functions, kernel32's firmware and
+ * OOBE calls. A drive is a file system mounted from a block device: C: the first in /proc/mounts, D: the next device,
+ * ...; disk N (\\.\PhysicalDriveN) the N-th device of /sys/block by name; a handle is a file descriptor. ---- */
 #include <ctype.h>
 #include <dirent.h>
 #include <fcntl.h>
@@ -71,6 +71,7 @@ typedef unsigned char BYTE;
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_CALL_NOT_IMPLEMENTED 120
 #define ERROR_INSUFFICIENT_BUFFER 122
+#define ERROR_ENVVAR_NOT_FOUND 203
 #define FILE_FLAG_OPEN_REPARSE_POINT 0x00200000
 #ifndef O_PATH
 #define O_PATH 010000000 /* Linux's, which <fcntl.h> names with _GNU_SOURCE only */
@@ -403,5 +404,49 @@ BOOL DeviceIoControl(HANDLE device, DWORD code, void *in, DWORD in_size, void *o
     if (out_size < least)
         return fail(ERROR_INSUFFICIENT_BUFFER);
     memcpy(out, answer.bytes, *returned = size < out_size ? size : out_size);
+    return 1;
+}
+
+/* kernel32 GetFirmwareType: FirmwareTypeUefi (2) when the kernel was booted by UEFI, else FirmwareTypeBios (1). */
+BOOL GetFirmwareType(int *type)
+{
+    *type = access("/sys/firmware/efi", F_OK) == 0 ? 2 : 1;
+    return 1;
+}
+
+/* kernel32 GetFirmwareEnvironmentVariableExW: the UEFI variable's file in efivarfs (name-guid; its first 4 bytes are the
+ * attributes). */
+DWORD GetFirmwareEnvironmentVariableExW(const unsigned short *name, const unsigned short *guid, void *buffer, DWORD size, DWORD *attributes)
+{
+    char path[PATH_MAX] = "/sys/firmware/efi/efivars/", *end = path + strlen(path);
+    FILE *file;
+    DWORD attribute, length;
+    int more;
+    if (access("/sys/firmware/efi", F_OK) != 0)
+        return fail(ERROR_INVALID_FUNCTION);
+    for (; *name && end < path + 200; name++)
+        *end++ = *name;
+    for (*end++ = '-'; *guid && end < path + 300; guid++)
+        if (*guid != '{' && *guid != '}')
+            *end++ = tolower(*guid);
+    *end = 0;
+    if (!(file = fopen(path, "rb")))
+        return fail(errno == ENOENT ? ERROR_ENVVAR_NOT_FOUND : win32_error(errno));
+    length = fread(&attribute, 1, 4, file) == 4 ? fread(buffer, 1, size, file) : 0;
+    more = fgetc(file) != EOF;
+    fclose(file);
+    if (more)
+        return fail(ERROR_INSUFFICIENT_BUFFER);
+    if (attributes)
+        *attributes = attribute;
+    return length;
+}
+
+/* kernel32 OOBEComplete: set-up is complete once the machine has its identity (systemd's first boot writes
+ * /etc/machine-id). */
+BOOL OOBEComplete(BOOL *complete)
+{
+    char id[64];
+    *complete = strlen(sys_text("/etc", "machine-id", id, sizeof id)) == 32;
     return 1;
 }
