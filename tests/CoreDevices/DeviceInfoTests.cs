@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Evritra.VantageService.Utilities.Contract;
 using Newtonsoft.Json.Linq;
 using Program.Tests.CoreAddin;
@@ -60,13 +59,6 @@ namespace Program.Tests.CoreDevices
         [Fact]
         public void SystemPerformanceStreamsThisMachinesFiguresUntilTheCallbackFails()
         {
-            // the Win32 stand-in beside the test run's shadow copies of the assemblies that import from it
-            foreach (Assembly assembly in new[] { _core.Addin.GetType().Assembly, typeof(SharpDX.DXGI.Factory1).Assembly })
-            {
-                string running = Path.Combine(Path.GetDirectoryName(assembly.Location), "libwin32.so");
-                if (!File.Exists(running)) // a library in use is not written over
-                    File.Copy(Path.Combine(Path.GetDirectoryName(new Uri(assembly.CodeBase).LocalPath), "libwin32.so"), running);
-            }
             var progress = new List<JObject>();
             Response response = _core.Addin.HandleRequest(new Request
             {
