@@ -43,3 +43,28 @@ BOOL MoveFileEx(const char *existing, const char *target, DWORD flags)
     }
     return 1;
 }
+
+/* ---- The engine's (011) and the System Update add-in's (003) calls ---- */
+#include <ifaddrs.h>
+#include <net/if.h>
+#include <sys/socket.h>
+
+#define INTERNET_CONNECTION_LAN 0x02
+
+/* wininet InternetGetConnectedState: connected through the LAN when a non-loopback interface is up and running with an
+   address. */
+BOOL InternetGetConnectedState(DWORD *flags, DWORD reserved)
+{
+    struct ifaddrs *list, *entry;
+    BOOL connected = 0;
+    if (getifaddrs(&list) == 0)
+    {
+        for (entry = list; entry; entry = entry->ifa_next)
+            if (entry->ifa_addr && (entry->ifa_addr->sa_family == AF_INET || entry->ifa_addr->sa_family == AF_INET6)
+                && (entry->ifa_flags & (IFF_UP | IFF_RUNNING | IFF_LOOPBACK)) == (IFF_UP | IFF_RUNNING))
+                connected = 1;
+        freeifaddrs(list);
+    }
+    *flags = connected ? INTERNET_CONNECTION_LAN : 0;
+    return connected;
+}
