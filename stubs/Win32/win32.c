@@ -47,6 +47,7 @@ BOOL MoveFileEx(const char *existing, const char *target, DWORD flags)
 /* ---- The engine's (011) and the System Update add-in's (003) calls ---- */
 #include <ifaddrs.h>
 #include <net/if.h>
+#include <string.h>
 #include <sys/socket.h>
 
 #define INTERNET_CONNECTION_LAN 0x02
@@ -67,4 +68,24 @@ BOOL InternetGetConnectedState(DWORD *flags, DWORD reserved)
     }
     *flags = connected ? INTERNET_CONNECTION_LAN : 0;
     return connected;
+}
+
+/* kernel32 GetShortPathName (ANSI: Mono passes UTF-8): Linux keeps no 8.3 names, so an existing path (each '\' a
+   separator, as Windows reads it) comes back as given: its length, or the size needed when the buffer is too small. */
+DWORD GetShortPathName(const char *path, char *shortPath, DWORD size)
+{
+    DWORD length = strlen(path);
+    char name[length + 1];
+    struct stat info;
+    for (DWORD i = 0; i <= length; i++)
+        name[i] = path[i] == '\\' ? '/' : path[i];
+    if (stat(name, &info) != 0)
+    {
+        errno = win32_error(errno);
+        return 0;
+    }
+    if (length >= size)
+        return length + 1;
+    memcpy(shortPath, path, length + 1);
+    return length;
 }

@@ -35,7 +35,6 @@ namespace Program.Tests.Engine
 
         static int[] Install(string folder, string installAttributes, string cmdline)
         {
-            using (new ShortNamesOff())
             using (var engine = new EngineDomain<Engine>())
             {
                 return engine.Engine.Install(folder, installAttributes, cmdline);

@@ -39,13 +39,14 @@ namespace Program.Tests.Engine
             }
             try
             {
-                using (new ShortNamesOff())
                 using (var engine = new EngineDomain<Engine>())
                 {
                     string[] expanded = engine.Engine.Expand(folder,
                         @"%PACKAGEPATH%\setup.exe -s", @"%ENGINETEST_TOOLS%\bin\tool.exe", @"%ENGINETEST_DATA%\logs", @"setup.exe /log=%PACKAGEPATH%\install.log -s");
 
-                    Assert.Equal(new[] { folder + "/setup.exe -s", "/opt/tools/bin/tool.exe", "/srv/data/logs", "setup.exe /log=\"" + folder + "/install.log\" -s" }, expanded);
+                    // each folder as kernel32's GetShortPathName gives it (this machine keeps no 8.3 names: as it is), so a
+                    // path after the command is not quoted (only when 8.3 names are disabled, NtfsDisable8dot3NameCreation)
+                    Assert.Equal(new[] { folder + "/setup.exe -s", "/opt/tools/bin/tool.exe", "/srv/data/logs", "setup.exe /log=" + folder + "/install.log -s" }, expanded);
                 }
             }
             finally

@@ -30,7 +30,6 @@ namespace Program.Tests.Install
 
         public readonly ScanMachine Scan;
         readonly AuthenticodeSigner signer = new AuthenticodeSigner();
-        readonly ShortNamesOff shortNames = new ShortNamesOff();
         readonly string installer = Path.Combine(ProgramStart.NewFolder(), "setup.exe");
         /// <summary>
         /// Where the installers mark what they installed: a path in lower case, as the engine looks for a file of a
@@ -96,7 +95,6 @@ namespace Program.Tests.Install
         public void Dispose()
         {
             Scan.Dispose();
-            shortNames.Dispose();
             signer.Dispose();
             Directory.Delete(marks, true);
             foreach (string file in SessionFiles)
