@@ -50,6 +50,7 @@ BOOL MoveFileEx(const char *existing, const char *target, DWORD flags)
 #include <string.h>
 #include <sys/socket.h>
 
+#define ERROR_INVALID_PARAMETER 87
 #define INTERNET_CONNECTION_LAN 0x02
 
 /* wininet InternetGetConnectedState: connected through the LAN when a non-loopback interface is up and running with an
@@ -88,4 +89,25 @@ DWORD GetShortPathName(const char *path, char *shortPath, DWORD size)
         return length + 1;
     memcpy(shortPath, path, length + 1);
     return length;
+}
+
+/* advapi32 EventRegister / EventWrite / EventUnregister: no trace session listens here, so a provider gets a handle of
+   its own and its events are accepted. */
+DWORD EventRegister(const void *providerId, void *callback, void *context, unsigned long long *handle)
+{
+    static unsigned long long last;
+    if (!providerId || !handle)
+        return ERROR_INVALID_PARAMETER;
+    *handle = __atomic_add_fetch(&last, 1, __ATOMIC_SEQ_CST);
+    return 0;
+}
+
+DWORD EventWrite(unsigned long long handle, const void *descriptor, DWORD count, const void *data)
+{
+    return descriptor && (data || !count) ? 0 : ERROR_INVALID_PARAMETER;
+}
+
+DWORD EventUnregister(unsigned long long handle)
+{
+    return 0;
 }

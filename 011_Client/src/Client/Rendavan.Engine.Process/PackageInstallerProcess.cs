@@ -1180,7 +1180,7 @@ namespace Tvsu.Engine.Process
         {
             if (System.Environment.OSVersion.Version.Major >= 6 && System.Environment.OSVersion.Version.Minor >= 2)
             {
-                string cxml = EnvironmentManager.GetAppDataFolder() + @"session\criticalupdates.xml";
+                string cxml = Path.Combine(EnvironmentManager.GetAppDataFolder(), "session", "criticalupdates.xml");
                 if (!File.Exists(cxml)) return;
                 try
                 {

@@ -164,7 +164,7 @@ namespace Tvsu.Util
             if ((System.Environment.OSVersion.Version.Major >= 6) && (System.Environment.OSVersion.Version.Minor >= 2))
             {
                 string appdata = EnvironmentManager.GetAppDataFolder();
-                string strCriticalUpdatesFile = appdata + @"session\criticalupdates.xml";
+                string strCriticalUpdatesFile = Path.Combine(appdata, "session", "criticalupdates.xml");
                 string lastUpdateDate = "";
 
                 if (!Directory.Exists(appdata))
