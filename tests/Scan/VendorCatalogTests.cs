@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Program.Tests.Engine;
-using Telrevex.Util;
 using Xunit;
 
 namespace Program.Tests.Scan
@@ -71,18 +70,18 @@ namespace Program.Tests.Scan
         }
 
         [Fact]
-        public void TheCatalogIsDownloadedAgainWhenItsChecksumDiffersAndStopsAtTheRenameOfItsPart()
+        public void TheCatalogIsDownloadedAgainWhenItsChecksumDiffers()
         {
             File.WriteAllText(ScanMachine.Catalog, "<packages count=\"0\"/>");
             byte[] catalog = Serve("scnaud01");
 
             using (var engine = new EngineDomain<ScanEngine>())
             {
-                Assert.StartsWith("FileNotFoundException", Assert.Throws<InvalidOperationException>(() => engine.Engine.Scan()).Message);
+                Assert.Equal(new[] { "scnaud01" }, engine.Engine.Scan());
             }
 
-            // kernel32's MoveFileEx renames the part (Windows-only): HttpsDownload wrote it at the path with "/"
-            Assert.Equal(catalog, File.ReadAllBytes(Path.Combine(Utilities.AddinDataFolder, "session", "20XW_Win10.xml.$tmp")));
+            Assert.Equal(catalog, File.ReadAllBytes(ScanMachine.Catalog));
+            Assert.False(File.Exists(ScanMachine.Catalog + ".$tmp"));
             Assert.Equal(1, server.Requests["GET /catalog/20XW_Win10.xml"]);
         }
     }

@@ -523,7 +523,7 @@ namespace Tvsu.FileDownloader
             FileStream fileStream = null;
 
             string sharpFilePath = fileInfo.TempFilePath;
-            string path = sharpFilePath.Replace("\\", "/");
+            string path = sharpFilePath;
             try
             {
                 //req clear temp file
