@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Program.Tests.Engine;
 using Program.Tests.Scan;
@@ -105,7 +106,7 @@ namespace Program.Tests.Install
         }
 
         [Fact]
-        public void TheReadmeAndLicenceDownloadIntoThePackageFolderUpToMoveFileEx()
+        public void TheReadmeAndLicenceDownloadIntoThePackageFolder()
         {
             using (var machine = new InstallMachine())
             {
@@ -116,14 +117,14 @@ namespace Program.Tests.Install
                 machine.Add("insaud01", 0, docs: "<Readmes default=\"EN\"><File id=\"EN\" name=\"readme.txt\" size=\"7\"/></Readmes>"
                     + "<Licenses default=\"EN\"><File id=\"EN\" name=\"license.txt\" size=\"7\"/></Licenses>");
 
+                string[] docs;
                 using (var engine = new EngineDomain<InstallEngine>())
                 {
                     engine.Engine.Scan();
-                    // the files are downloaded whole; their rename into place is the Windows-only MoveFileEx
-                    Assert.Equal(new string[] { null, null }, engine.Engine.Docs("insaud01"));
+                    docs = engine.Engine.Docs("insaud01");
                 }
-                Assert.Equal("read me", File.ReadAllText(Path.Combine(InstallMachine.SessionFolder("insaud01"), "readme.txt.$tmp")));
-                Assert.Equal("licence", File.ReadAllText(Path.Combine(InstallMachine.SessionFolder("insaud01"), "license.txt.$tmp")));
+                Assert.Equal(new[] { "readme.txt", "license.txt" }.Select(f => Path.Combine(InstallMachine.SessionFolder("insaud01"), f)), docs);
+                Assert.Equal(new[] { "read me", "licence" }, docs.Select(File.ReadAllText));
             }
         }
     }

@@ -92,11 +92,12 @@ namespace Telrevex.Util
     public class StringUtil
     {
         /// <summary>
-        /// True if the file exists and its hash is the expected CRC
+        /// True if the file exists and its hash is the expected CRC, if any (FileDownloaderProcess empties the CRC of a file
+        /// it downloads without a check, e.g. a readme or licence)
         /// </summary>
         public static bool CheckFileCRC(string filePath, string crc)
         {
-            return System.IO.File.Exists(filePath) && CrcGenerator.ValidateCrc(filePath, crc, true);
+            return System.IO.File.Exists(filePath) && (string.IsNullOrEmpty(crc) || CrcGenerator.ValidateCrc(filePath, crc, true));
         }
     }
 }
