@@ -13,9 +13,8 @@ using Xunit;
 namespace Program.Tests.Engine
 {
     /// <summary>
-    /// GeneralDownloader fetches a package's installer into its folder. FileDownloadInfo.End renames the finished
-    /// "setup.exe.$tmp" with kernel32's MoveFileEx (Windows-only): here every download ends with the whole installer in
-    /// the .$tmp part, its size and CRC recorded in .$tmp.cfg, and the bean's status Error.
+    /// GeneralDownloader fetches a package's installer into its folder: FileDownloadInfo.End renames the finished
+    /// "setup.exe.$tmp" into place (kernel32's MoveFileEx), and the bean's status is Downloaded.
     /// </summary>
     public class DownloadTests
     {
@@ -56,10 +55,10 @@ namespace Program.Tests.Engine
             {
                 long[] result = Download(server.Url + "pkg/", folder);
 
-                Assert.Equal(new long[] { 1, (long)DownloadStatus.Error }, result.Take(2));
+                Assert.Equal(new long[] { 1, (long)DownloadStatus.Downloaded }, result.Take(2));
                 Assert.Equal(Installer.Length - 10, result.Skip(2).Sum());
-                Assert.Equal(Installer, File.ReadAllBytes(Path.Combine(folder, "setup.exe.$tmp")));
-                Assert.Equal(Installer.Length + ";" + Crc, File.ReadAllText(Path.Combine(folder, "setup.exe.$tmp.cfg")));
+                Assert.Equal(Installer, File.ReadAllBytes(Path.Combine(folder, "setup.exe")));
+                Assert.Empty(Directory.GetFiles(folder, "setup.exe.$tmp*"));
             }
         }
 
@@ -73,8 +72,9 @@ namespace Program.Tests.Engine
 
             long[] result = Download(Path.Combine(repository, "pkg") + Path.DirectorySeparatorChar, folder);
 
-            Assert.Equal(new long[] { 1, (long)DownloadStatus.Error, Installer.Length }, result);
-            Assert.Equal(Installer, File.ReadAllBytes(Path.Combine(folder, "setup.exe.$tmp")));
+            Assert.Equal(new long[] { 1, (long)DownloadStatus.Downloaded, Installer.Length }, result);
+            Assert.Equal(Installer, File.ReadAllBytes(Path.Combine(folder, "setup.exe")));
+            Assert.Empty(Directory.GetFiles(folder, "setup.exe.$tmp*"));
         }
     }
 }

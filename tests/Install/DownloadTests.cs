@@ -9,8 +9,8 @@ using Xunit;
 namespace Program.Tests.Install
 {
     /// <summary>
-    /// SuSdk's download of the selected updates' installers into their folders of the session, from a local repository.
-    /// The download stops at kernel32's MoveFileEx (Windows-only), which renames the finished ".$tmp" part into place.
+    /// SuSdk's download of the selected updates' installers into their folders of the session, from a local repository:
+    /// each is downloaded into its ".$tmp" part, which kernel32's MoveFileEx renames into place when it is finished.
     /// </summary>
     public class DownloadTests
     {
@@ -36,15 +36,14 @@ namespace Program.Tests.Install
                     engine.Engine.Scan();
                     string[] downloaded = engine.Engine.Download("insaud01", "insvid01", "insbio01");
 
-                    // the installer there with its CRC is kept; the others, the corrupt one deleted, stop in their .$tmp part
-                    Assert.Equal(new[] { "insvid01" }, downloaded.Select(u => u.Split(' ')[0]));
-                    Assert.Equal(new[] { "downloading", "insaud01=downloadfailed", "insbio01=downloadfailed", "insvid01=downloaded" }, InstallMachine.Tasks());
+                    // the installer there with its CRC is kept; the others, the corrupt one deleted, are downloaded
+                    Assert.Equal(new[] { "insaud01", "insbio01", "insvid01" }, downloaded.Select(u => u.Split(' ')[0]).OrderBy(i => i));
+                    Assert.Equal(new[] { "downloading", "insaud01=downloaded", "insbio01=downloaded", "insvid01=downloaded" }, InstallMachine.Tasks());
                 }
                 foreach (string id in new[] { "insaud01", "insbio01" })
                 {
-                    Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(Part(id)));
-                    Assert.Equal(new FileInfo(installer).Length + ";" + Repository.Sha256(File.ReadAllBytes(installer)), File.ReadAllText(Part(id) + ".cfg"));
-                    Assert.False(File.Exists(Path.Combine(InstallMachine.SessionFolder(id), "setup.exe")));
+                    Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(Path.Combine(InstallMachine.SessionFolder(id), "setup.exe")));
+                    Assert.False(File.Exists(Part(id)) || File.Exists(Part(id) + ".cfg"));
                 }
             }
         }
@@ -81,10 +80,10 @@ namespace Program.Tests.Install
                     Assert.Equal(installer.Take(8192), File.ReadAllBytes(Part("insaud01")));
 
                     engine.Engine.Resume();
-                    Assert.Empty(engine.Engine.Finish());
+                    Assert.Equal(new[] { "insaud01" }, engine.Engine.Finish().Select(u => u.Split(' ')[0]));
                 }
-                Assert.Equal(installer, File.ReadAllBytes(Part("insaud01")));
-                Assert.Equal(installer.Length + crc, File.ReadAllText(record));
+                Assert.Equal(installer, File.ReadAllBytes(Path.Combine(InstallMachine.SessionFolder("insaud01"), "setup.exe")));
+                Assert.False(File.Exists(record));
             }
         }
 

@@ -11,8 +11,7 @@ using Xunit;
 namespace Program.Tests.Install
 {
     /// <summary>
-    /// SuSdk's install of scanned updates: each installer is found where its download leaves it (the download itself
-    /// stops at kernel32's MoveFileEx here, DownloadTests), checked and run.
+    /// SuSdk's install of scanned updates: each installer is downloaded into the session (DownloadTests), checked and run.
     /// </summary>
     public class InstallTests
     {
@@ -41,8 +40,6 @@ namespace Program.Tests.Install
             {
                 machine.Add("insaud01", 0, "0 3010");
                 machine.Add("insvid01", 5, "0 3010");
-                machine.Downloaded("insaud01");
-                machine.Downloaded("insvid01");
 
                 using (var engine = new EngineDomain<InstallEngine>())
                 {
@@ -64,8 +61,6 @@ namespace Program.Tests.Install
             {
                 machine.Add("insbio01", 0, reboot: "1");
                 machine.Add("insbio02", 0, reboot: "1");
-                machine.Downloaded("insbio01");
-                machine.Downloaded("insbio02");
 
                 using (var engine = new EngineDomain<InstallEngine>())
                 {
@@ -89,8 +84,6 @@ namespace Program.Tests.Install
             {
                 machine.Add("insaud01", 0);
                 machine.Add("insvid01", 0);
-                machine.Downloaded("insaud01");
-                machine.Downloaded("insvid01");
 
                 using (var engine = new EngineDomain<InstallEngine>())
                 {

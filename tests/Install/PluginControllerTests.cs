@@ -25,8 +25,6 @@ namespace Program.Tests.Install
             var machine = new InstallMachine();
             machine.Add("insaud01", 0);
             machine.Add("insvid01", 5);
-            machine.Downloaded("insaud01");
-            machine.Downloaded("insvid01");
             return machine;
         }
 

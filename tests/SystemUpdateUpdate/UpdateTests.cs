@@ -15,8 +15,8 @@ namespace Program.Tests.SystemUpdateUpdate
 {
     /// <summary>
     /// The add-in's search, download and install commands through AddinEntry.HandleRequest, on the machine of a local
-    /// repository (InstallMachine) whose packages' installers are where a finished download leaves them (the download
-    /// itself stops at kernel32's MoveFileEx): insaud01's installer succeeds, insvid01's exits with 5.
+    /// repository (InstallMachine), whose packages' installers are downloaded into the session: insaud01's installer
+    /// succeeds, insvid01's exits with 5.
     /// </summary>
     public class UpdateTests
     {
@@ -30,8 +30,6 @@ namespace Program.Tests.SystemUpdateUpdate
             {
                 machine.Add("insaud01", 0);
                 machine.Add("insvid01", 5);
-                machine.Downloaded("insaud01");
-                machine.Downloaded("insvid01");
                 setUp?.Invoke(machine);
                 using (var domain = new EngineDomain<UpdateAddin>())
                 {
