@@ -10,39 +10,37 @@ namespace Program.Tests.Scan
 {
     /// <summary>
     /// SuSdk's scan of the vendor's catalog (RepositoryLocation SUPPORTCENTER, the default) from a server on 127.0.0.1 that
-    /// SelectionServer names, on a machine whose firmware names the vendor.
+    /// SelectionServer names, on the machine of ScanMachine, whose firmware names the vendor.
     /// </summary>
     public class VendorCatalogTests : IDisposable
     {
         readonly LocalHttpsServer server = new LocalHttpsServer();
         readonly ScanMachine machine;
-        readonly string dmi = ProgramStart.NewFolder();
 
         public VendorCatalogTests()
         {
             machine = new ScanMachine("<add key=\"SelectionServer\" value=\"" + server.Url + "catalog\"/><add key=\"Domain\" value=\"127.0.0.1\"/>"
                 + "<add key=\"HTTPSPackageServerName\" value=\"" + server.Url + "\"/>");
-            File.WriteAllText(Path.Combine(dmi, "sys_vendor"), "EVRITRA");
-            Environment.SetEnvironmentVariable("DMI_FOLDER", dmi);
         }
 
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable("DMI_FOLDER", null);
             machine.Dispose();
             server.Dispose();
         }
 
         /// <summary>
-        /// Serves the packages' descriptors (scnbio01's with a wrong SHA-256 in the catalog), the catalog listing them and the
-        /// catalog's descriptor for 20XW on Windows 10; gives the catalog.
+        /// Serves the packages' descriptors (scnaud01's applicable by the PnP id of the machine's audio device, scnbio01's with
+        /// a wrong SHA-256 in the catalog), the catalog listing them and the catalog's descriptor for 20XW on Windows 10; gives
+        /// the catalog.
         /// </summary>
         byte[] Serve(params string[] ids)
         {
             string packages = "";
             foreach (string id in ids)
             {
-                byte[] descriptor = Encoding.UTF8.GetBytes(machine.Repository.Descriptor(Path.Combine(machine.Repository.Folder, id), id, ScanMachine.Applies));
+                byte[] descriptor = Encoding.UTF8.GetBytes(machine.Repository.Descriptor(Path.Combine(machine.Repository.Folder, id), id,
+                    id == "scnaud01" ? ScanMachine.OnAudioDevice : ScanMachine.Applies));
                 server.Files["/pccbbs/" + id + "_2_.xml"] = descriptor;
                 packages += "<package><location>" + server.Url + "pccbbs/" + id + "_2_.xml</location><category>Audio</category><oslangs><oslang>EN</oslang>"
                     + "</oslangs><checksum>" + (id == "scnbio01" ? new string('0', 64) : Repository.Sha256(descriptor)) + "</checksum></package>";
