@@ -44,6 +44,74 @@ BOOL MoveFileEx(const char *existing, const char *target, DWORD flags)
     return 1;
 }
 
+/* ---- The engine's (011) and the System Update add-in's (003) calls ---- */
+#include <ifaddrs.h>
+#include <net/if.h>
+#include <string.h>
+#include <sys/socket.h>
+
+#define ERROR_INVALID_PARAMETER 87
+#define INTERNET_CONNECTION_LAN 0x02
+
+/* wininet InternetGetConnectedState: connected through the LAN when a non-loopback interface is up and running with an
+   address. */
+BOOL InternetGetConnectedState(DWORD *flags, DWORD reserved)
+{
+    struct ifaddrs *list, *entry;
+    BOOL connected = 0;
+    if (getifaddrs(&list) == 0)
+    {
+        for (entry = list; entry; entry = entry->ifa_next)
+            if (entry->ifa_addr && (entry->ifa_addr->sa_family == AF_INET || entry->ifa_addr->sa_family == AF_INET6)
+                && (entry->ifa_flags & (IFF_UP | IFF_RUNNING | IFF_LOOPBACK)) == (IFF_UP | IFF_RUNNING))
+                connected = 1;
+        freeifaddrs(list);
+    }
+    *flags = connected ? INTERNET_CONNECTION_LAN : 0;
+    return connected;
+}
+
+/* kernel32 GetShortPathName (ANSI: Mono passes UTF-8): Linux keeps no 8.3 names, so an existing path (each '\' a
+   separator, as Windows reads it) comes back as given: its length, or the size needed when the buffer is too small. */
+DWORD GetShortPathName(const char *path, char *shortPath, DWORD size)
+{
+    DWORD length = strlen(path);
+    char name[length + 1];
+    struct stat info;
+    for (DWORD i = 0; i <= length; i++)
+        name[i] = path[i] == '\\' ? '/' : path[i];
+    if (stat(name, &info) != 0)
+    {
+        errno = win32_error(errno);
+        return 0;
+    }
+    if (length >= size)
+        return length + 1;
+    memcpy(shortPath, path, length + 1);
+    return length;
+}
+
+/* advapi32 EventRegister / EventWrite / EventUnregister: no trace session listens here, so a provider gets a handle of
+   its own and its events are accepted. */
+DWORD EventRegister(const void *providerId, void *callback, void *context, unsigned long long *handle)
+{
+    static unsigned long long last;
+    if (!providerId || !handle)
+        return ERROR_INVALID_PARAMETER;
+    *handle = __atomic_add_fetch(&last, 1, __ATOMIC_SEQ_CST);
+    return 0;
+}
+
+DWORD EventWrite(unsigned long long handle, const void *descriptor, DWORD count, const void *data)
+{
+    return descriptor && (data || !count) ? 0 : ERROR_INVALID_PARAMETER;
+}
+
+DWORD EventUnregister(unsigned long long handle)
+{
+    return 0;
+}
+
 /* ---- ntdll: the processor performance distribution and power information, from /proc/stat and the cpufreq files
  * (or /proc/cpuinfo's MHz) ---- */
 #include <stdint.h>

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Program.Tests.Engine;
 using Program.Tests.Scan;
@@ -10,8 +11,7 @@ using Xunit;
 namespace Program.Tests.Install
 {
     /// <summary>
-    /// SuSdk's install of scanned updates: each installer is found where its download leaves it (the download itself
-    /// stops at kernel32's MoveFileEx here, DownloadTests), checked and run.
+    /// SuSdk's install of scanned updates: each installer is downloaded into the session (DownloadTests), checked and run.
     /// </summary>
     public class InstallTests
     {
@@ -40,8 +40,6 @@ namespace Program.Tests.Install
             {
                 machine.Add("insaud01", 0, "0 3010");
                 machine.Add("insvid01", 5, "0 3010");
-                machine.Downloaded("insaud01");
-                machine.Downloaded("insvid01");
 
                 using (var engine = new EngineDomain<InstallEngine>())
                 {
@@ -63,8 +61,6 @@ namespace Program.Tests.Install
             {
                 machine.Add("insbio01", 0, reboot: "1");
                 machine.Add("insbio02", 0, reboot: "1");
-                machine.Downloaded("insbio01");
-                machine.Downloaded("insbio02");
 
                 using (var engine = new EngineDomain<InstallEngine>())
                 {
@@ -88,8 +84,6 @@ namespace Program.Tests.Install
             {
                 machine.Add("insaud01", 0);
                 machine.Add("insvid01", 0);
-                machine.Downloaded("insaud01");
-                machine.Downloaded("insvid01");
 
                 using (var engine = new EngineDomain<InstallEngine>())
                 {
@@ -105,7 +99,7 @@ namespace Program.Tests.Install
         }
 
         [Fact]
-        public void TheReadmeAndLicenceDownloadIntoThePackageFolderUpToMoveFileEx()
+        public void TheReadmeAndLicenceDownloadIntoThePackageFolder()
         {
             using (var machine = new InstallMachine())
             {
@@ -116,14 +110,14 @@ namespace Program.Tests.Install
                 machine.Add("insaud01", 0, docs: "<Readmes default=\"EN\"><File id=\"EN\" name=\"readme.txt\" size=\"7\"/></Readmes>"
                     + "<Licenses default=\"EN\"><File id=\"EN\" name=\"license.txt\" size=\"7\"/></Licenses>");
 
+                string[] docs;
                 using (var engine = new EngineDomain<InstallEngine>())
                 {
                     engine.Engine.Scan();
-                    // the files are downloaded whole; their rename into place is the Windows-only MoveFileEx
-                    Assert.Equal(new string[] { null, null }, engine.Engine.Docs("insaud01"));
+                    docs = engine.Engine.Docs("insaud01");
                 }
-                Assert.Equal("read me", File.ReadAllText(Path.Combine(InstallMachine.SessionFolder("insaud01"), "readme.txt.$tmp")));
-                Assert.Equal("licence", File.ReadAllText(Path.Combine(InstallMachine.SessionFolder("insaud01"), "license.txt.$tmp")));
+                Assert.Equal(new[] { "readme.txt", "license.txt" }.Select(f => Path.Combine(InstallMachine.SessionFolder("insaud01"), f)), docs);
+                Assert.Equal(new[] { "read me", "licence" }, docs.Select(File.ReadAllText));
             }
         }
     }

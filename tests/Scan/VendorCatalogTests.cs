@@ -79,6 +79,7 @@ namespace Program.Tests.Scan
             }
 
             Assert.Equal(catalog, File.ReadAllBytes(ScanMachine.Catalog));
+            Assert.False(File.Exists(ScanMachine.Catalog + ".$tmp"));
             Assert.Equal(1, server.Requests["GET /catalog/20XW_Win10.xml"]);
         }
     }
