@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Program.Tests.Engine;
 using Program.Tests.Scan;
 using Xunit;
@@ -74,13 +73,13 @@ namespace Program.Tests.Install
                     engine.Engine.StartDownload("insaud01");
 
                     Assert.True(engine.Engine.Pause());
-                    // paused after its first block (8192 bytes), the part recorded
-                    // (read while the engine may be writing it: a sharing violation is an IOException)
-                    Assert.True(SpinWait.SpinUntil(() => { try { return File.ReadAllText(record) == "8192" + crc; } catch (IOException) { return false; } }, 5000));
                     Assert.True(engine.Engine.IsTaskRunning());
-                    Assert.Equal(installer.Take(8192), File.ReadAllBytes(Part("insaud01")));
 
+                    // resumed once paused, it waits at its report of the part it resumes from, before it writes again:
+                    // the record and the part the pause left after its first block (8192 bytes)
                     engine.Engine.Resume();
+                    Assert.Equal("8192" + crc, File.ReadAllText(record));
+                    Assert.Equal(installer.Take(8192), File.ReadAllBytes(Part("insaud01")));
                     Assert.Empty(engine.Engine.Finish());
                 }
                 Assert.Equal(installer, File.ReadAllBytes(Part("insaud01")));

@@ -18,8 +18,10 @@ namespace Program.Tests.Install
     /// </summary>
     public class InstallEngine : ScanEngine
     {
-        readonly ManualResetEvent downloading = new ManualResetEvent(false);
-        readonly ManualResetEvent going = new ManualResetEvent(false);
+        /// <summary>The download reports its bytes (downloading), then waits till it may go on (going), each time until Finish.</summary>
+        readonly AutoResetEvent downloading = new AutoResetEvent(false);
+        readonly AutoResetEvent going = new AutoResetEvent(false);
+        volatile bool finishing;
         readonly List<string> reports = new List<string>();
         Thread download;
         string[] downloaded;
@@ -78,12 +80,14 @@ namespace Program.Tests.Install
             return new[] { SuSdk.Instance.GetReadme(update), SuSdk.Instance.GetLicense(update) };
         }
 
-        /// <summary>Starts downloading the updates; the download waits after its first block until Pause or Cancel.</summary>
+        /// <summary>Starts downloading the updates; the download waits at its first report (after its first block) until Pause, Cancel or Finish.</summary>
         public void StartDownload(params string[] ids)
         {
             Update[] updates = Listed(ids);
             download = new Thread(() => downloaded = Statuses(SuSdk.Instance.DownloadUpdates(updates, null, bytes =>
             {
+                if (finishing)
+                    return;
                 downloading.Set();
                 going.WaitOne();
             })));
@@ -98,11 +102,15 @@ namespace Program.Tests.Install
             return paused;
         }
 
-        /// <summary>Resumes the download once it has paused.</summary>
+        /// <summary>
+        /// Resumes the download once it has paused (the engine refuses before); the download waits again at its first
+        /// report, of the part it resumes from, until Finish.
+        /// </summary>
         public void Resume()
         {
             while (!SuSdk.Instance.PauseCurrentTask(false))
                 Thread.Sleep(10);
+            downloading.WaitOne();
         }
 
         public void Cancel()
@@ -111,9 +119,11 @@ namespace Program.Tests.Install
             going.Set();
         }
 
-        /// <summary>Waits for the download's end: its updates, null when it was cancelled.</summary>
+        /// <summary>Lets the download go on and waits for its end: its updates, null when it was cancelled.</summary>
         public string[] Finish()
         {
+            finishing = true;
+            going.Set();
             download.Join();
             return downloaded;
         }
