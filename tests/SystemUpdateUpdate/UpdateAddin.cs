@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Evritra.Vantage.SystemUpdateAddin.Entry;
 using Evritra.VantageService.Utilities.Contract;
@@ -60,10 +61,10 @@ namespace Program.Tests.SystemUpdateUpdate
                 return progress.ToArray();
         }
 
-        /// <summary>Waits for a progress response that holds the text.</summary>
-        public void WaitForProgress(string text)
+        /// <summary>Waits for a progress response that matches the pattern.</summary>
+        public void WaitForProgress(string pattern)
         {
-            while (Array.FindIndex(Progress(), p => p != null && p.Contains(text)) < 0)
+            while (Array.FindIndex(Progress(), p => p != null && Regex.IsMatch(p, pattern)) < 0)
                 Thread.Sleep(10);
         }
 

@@ -95,10 +95,14 @@ namespace Program.Tests.SystemUpdateUpdate
                 addin.LocalRepositoryBlockSize("1");
                 addin.Send("Get-AvailableUpdates", "{\"language\":\"en\"}");
                 addin.SendAsync("Do-DownloadAndInstallUpdates", Install("insbig01"));
-                addin.WaitForProgress("\"downloadSize\"");
-                string[] done = new[] { "PauseDownload", "ResumeDownload", "CancelDownload" }
-                    .Select(c => (string)JObject.Parse(addin.Send("Do-ControlUpdateProgress", "{\"control\":{\"type\":\"" + c + "\"}}"))["control"]["status"]).ToArray();
-                return (done, JObject.Parse(addin.Sent()), InstallMachine.Tasks());
+                // bytes downloaded: the installer's copy runs (a report of 0 bytes can come before it starts)
+                addin.WaitForProgress("\"downloadSize\":\"[1-9]");
+                Func<string, string> control = c => (string)JObject.Parse(addin.Send("Do-ControlUpdateProgress", "{\"control\":{\"type\":\"" + c + "\"}}"))["control"]["status"];
+                string paused = control("PauseDownload"), resumed;
+                // the engine refuses to resume until its download has stopped at the pause
+                while ((resumed = control("ResumeDownload")) == "Failure" && paused == "Success")
+                    Thread.Sleep(10);
+                return (new[] { paused, resumed, control("CancelDownload") }, JObject.Parse(addin.Sent()), InstallMachine.Tasks());
             }, machine =>
             {
                 string folder = Path.Combine(machine.Scan.Repository.Folder, "insbig01");
