@@ -112,7 +112,11 @@ namespace Program.Tests.SystemUpdateUpdate
             });
 
             Assert.Equal(new[] { "Success", "Success", "Success" }, controls);
-            Assert.Equal("20", (string)answer["status"]); // the cancel cleared the task's packages
+            // the cancel clears the task's packages, and the run, on a thread of its own, answers after that (20: no update
+            // status to report) or just before it, with the cancelled package and no result
+            JToken[] results = (answer["updateResultList"] ?? new JArray()).ToArray();
+            Assert.Equal(results.Length == 0 ? "20" : "0", (string)answer["status"]);
+            Assert.All(results, r => Assert.Equal("insbig01 ", r["packageID"] + " " + r["actionResult"]));
             Assert.Equal(new[] { "idle" }, stage);
         }
 
