@@ -4,9 +4,25 @@
  * laid out as Windows lays them out, the last error in errno, which Mono reads for SetLastError imports).
  * The build compiles it into libwin32.so; the .dll.config files beside it map just these functions to it (Mono dllmap).
  */
+#include <ctype.h>
+#include <dirent.h>
 #include <errno.h>
+#include <fcntl.h>
+#include <ifaddrs.h>
+#include <limits.h>
+#include <mntent.h>
+#include <net/if.h>
+#include <stddef.h>
+#include <stdint.h>
 #include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/socket.h>
 #include <sys/stat.h>
+#include <sys/statvfs.h>
+#include <sys/sysmacros.h>
+#include <sys/utsname.h>
+#include <unistd.h>
 
 typedef int BOOL;
 typedef unsigned int DWORD;
@@ -15,6 +31,30 @@ typedef unsigned int DWORD;
 #define ERROR_ACCESS_DENIED 5
 #define ERROR_ALREADY_EXISTS 183
 #define MOVEFILE_REPLACE_EXISTING 0x1
+
+/* The first line of file (in folder dir), "" when there is none; and the number it starts with (decimal or 0x hex), 0 when
+   there is none. */
+static char *sys_text(const char *dir, const char *file, char *text, int size)
+{
+    char path[PATH_MAX];
+    FILE *stream;
+    snprintf(path, sizeof path, "%s/%s", dir, file);
+    text[0] = 0;
+    if ((stream = fopen(path, "r")))
+    {
+        if (!fgets(text, size, stream))
+            text[0] = 0;
+        fclose(stream);
+    }
+    text[strcspn(text, "\n")] = 0;
+    return text;
+}
+
+static long long sys_number(const char *dir, const char *file)
+{
+    char text[64];
+    return strtoll(sys_text(dir, file, text, sizeof text), NULL, 0);
+}
 
 /* The Windows error of an errno. */
 static int win32_error(int error)
@@ -45,10 +85,6 @@ BOOL MoveFileEx(const char *existing, const char *target, DWORD flags)
 }
 
 /* ---- The engine's (011) and the System Update add-in's (003) calls ---- */
-#include <ifaddrs.h>
-#include <net/if.h>
-#include <string.h>
-#include <sys/socket.h>
 
 #define ERROR_INVALID_PARAMETER 87
 #define INTERNET_CONNECTION_LAN 0x02
@@ -114,9 +150,6 @@ DWORD EventUnregister(unsigned long long handle)
 
 /* ---- ntdll: the processor performance distribution and power information, from /proc/stat and the cpufreq files
  * (or /proc/cpuinfo's MHz) ---- */
-#include <stdint.h>
-#include <stdlib.h>
-#include <string.h>
 
 #define STATUS_SUCCESS 0x00000000u
 #define STATUS_INVALID_INFO_CLASS 0xC0000003u
@@ -126,17 +159,6 @@ DWORD EventUnregister(unsigned long long handle)
 #define SystemProcessorPerformanceDistribution 100
 #define ProcessorInformation 11
 #define MAX_CPUS 1024
-
-/* A number file of sysfs (decimal or 0x hex), -1 when it is missing. */
-static long long read_number(const char *path)
-{
-    char text[64];
-    FILE *file = fopen(path, "r");
-    long long value = file && fgets(text, sizeof text, file) ? strtoll(text, NULL, 0) : -1;
-    if (file)
-        fclose(file);
-    return value;
-}
 
 /* The online processors of /proc/stat: their numbers and their clock ticks so far (busy and idle); the count. */
 static int cpu_ticks(int *numbers, unsigned long long *ticks)
@@ -165,10 +187,9 @@ static void cpu_mhz(int cpu, DWORD *current, DWORD *max)
     int processor = -1;
     double mhz;
     FILE *file;
-    snprintf(path, sizeof path, "/sys/devices/system/cpu/cpu%d/cpufreq/cpuinfo_max_freq", cpu);
-    long long high = read_number(path);
-    snprintf(path, sizeof path, "/sys/devices/system/cpu/cpu%d/cpufreq/scaling_cur_freq", cpu);
-    long long now = read_number(path);
+    snprintf(path, sizeof path, "/sys/devices/system/cpu/cpu%d/cpufreq", cpu);
+    long long high = sys_number(path, "cpuinfo_max_freq");
+    long long now = sys_number(path, "scaling_cur_freq");
     *current = *max = 0;
     if (high > 0 && now > 0)
     {
@@ -378,11 +399,10 @@ HRESULT CreateDXGIFactory1(const GUID *iid, void **factory)
         return E_OUTOFMEMORY;
     for (int card = 0; card < 64 && self->count < MAX_ADAPTERS - 1; card++)
     {
-        snprintf(path, sizeof path, "/sys/class/drm/card%d/device/vendor", card);
-        long long vendor = read_number(path);
-        snprintf(path, sizeof path, "/sys/class/drm/card%d/device/device", card);
-        long long device = read_number(path);
-        if (vendor < 0 || device < 0)
+        snprintf(path, sizeof path, "/sys/class/drm/card%d/device", card);
+        long long vendor = sys_number(path, "vendor");
+        long long device = sys_number(path, "device");
+        if (vendor <= 0 || device <= 0)
             continue;
         snprintf(name, sizeof name, "%sPCI\\VEN_%04llX&DEV_%04llX", vendor == 0x10de ? "NVIDIA " : vendor == 0x1002 ?
                  "AMD " : vendor == 0x8086 ? "Intel " : "", vendor, device);
@@ -397,19 +417,6 @@ HRESULT CreateDXGIFactory1(const GUID *iid, void **factory)
 /* ---- The Core add-in (010) and its install hook (007): Vanara.PInvoke.Kernel32's functions, kernel32's firmware and
  * OOBE calls. A drive is a file system mounted from a block device: C: the first in /proc/mounts, D: the next device,
  * ...; disk N (\\.\PhysicalDriveN) the N-th device of /sys/block by name; a handle is a file descriptor. ---- */
-#include <ctype.h>
-#include <dirent.h>
-#include <fcntl.h>
-#include <limits.h>
-#include <mntent.h>
-#include <stddef.h>
-#include <stdint.h>
-#include <stdlib.h>
-#include <string.h>
-#include <sys/statvfs.h>
-#include <sys/sysmacros.h>
-#include <sys/utsname.h>
-#include <unistd.h>
 
 typedef intptr_t HANDLE;
 typedef unsigned char BYTE;
@@ -418,7 +425,6 @@ typedef unsigned char BYTE;
 #define ERROR_PATH_NOT_FOUND 3
 #define ERROR_INVALID_HANDLE 6
 #define ERROR_NOT_SUPPORTED 50
-#define ERROR_INVALID_PARAMETER 87
 #define ERROR_CALL_NOT_IMPLEMENTED 120
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_ENVVAR_NOT_FOUND 203
@@ -455,29 +461,6 @@ static int fail(DWORD error)
 DWORD GetLastError(void)
 {
     return last_error;
-}
-
-/* The first line of file (in folder dir), "" when there is none; and the number it starts with. */
-static char *sys_text(const char *dir, const char *file, char *text, int size)
-{
-    char path[PATH_MAX];
-    FILE *stream;
-    snprintf(path, sizeof path, "%s/%s", dir, file);
-    text[0] = 0;
-    if ((stream = fopen(path, "r")))
-    {
-        if (!fgets(text, size, stream))
-            text[0] = 0;
-        fclose(stream);
-    }
-    text[strcspn(text, "\n")] = 0;
-    return text;
-}
-
-static long long sys_number(const char *dir, const char *file)
-{
-    char text[64];
-    return atoll(sys_text(dir, file, text, sizeof text));
 }
 
 /* Drive 'C' + index: copies its mount point into dir, answers whether there is one. */
