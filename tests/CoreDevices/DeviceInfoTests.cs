@@ -59,30 +59,11 @@ namespace Program.Tests.CoreDevices
         [Fact]
         public void SystemPerformanceStreamsThisMachinesFiguresUntilTheCallbackFails()
         {
-            var progress = new List<JObject>();
-            Response response = _core.Addin.HandleRequest(new Request
-            {
-                Contract = "VantageService.DeviceInfo",
-                Command = "Monitor-SystemPerformance",
-                Payload = "{\"intervalMs\":1000}",
-                CallerPid = (uint)Process.GetCurrentProcess().Id,
-                ClientId = "VantageServiceHost"
-            }, p =>
-            {
-                progress.Add(JObject.Parse(p.Payload));
-                if (progress.Count == 2)
-                    throw new IOException("the client is gone");
-            });
+            List<JObject> progress = Stream("Monitor-SystemPerformance", 1000, out Response response, out _);
 
-            // the highest MHz of this machine's processors: cpufreq's, else /proc/cpuinfo's
-            double[] cpufreq = Directory.GetDirectories("/sys/devices/system/cpu", "cpu*")
-                .Select(cpu => Path.Combine(cpu, "cpufreq/cpuinfo_max_freq")).Where(File.Exists).Select(f => double.Parse(File.ReadAllText(f)) / 1000).ToArray();
-            double maxMhz = cpufreq.Any() ? cpufreq.Max() : File.ReadLines("/proc/cpuinfo").Where(l => l.StartsWith("cpu MHz"))
-                .Select(l => double.Parse(l.Split(':')[1])).DefaultIfEmpty().Max();
+            double maxMhz = MaxMhz();
             bool displayAdapters = Directory.Exists("/sys/class/drm") && Directory.GetDirectories("/sys/class/drm", "card*")
                 .Any(card => File.Exists(Path.Combine(card, "device/vendor")));
-            long memTotal = File.ReadLines("/proc/meminfo").Where(l => l.StartsWith("MemTotal:"))
-                .Select(l => long.Parse(l.Split(':')[1].Replace("kB", "").Trim()) * 1024).Single();
             Assert.Equal(0, response.ErrorCode);
             Assert.Equal(2, progress.Count);
             foreach (JObject metrics in progress)
@@ -93,9 +74,68 @@ namespace Program.Tests.CoreDevices
                     Assert.Contains("PCI\\VEN_", (string)metrics["gpu"]["name"]);
                 else
                     Assert.Equal("Microsoft Basic Render Driver", (string)metrics["gpu"]["name"]);
-                Assert.Equal(memTotal, (long)metrics["memoryUsage"]["totalSizeInBytes"]);
-                Assert.InRange((long)metrics["memoryUsage"]["avaliableSize"], 1, memTotal);
+                AssertMemory(metrics);
             }
+        }
+
+        [Fact]
+        public void PerformanceInfoStreamsThisMachinesFiguresAtTheIntervalAskedOnMainsPower()
+        {
+            List<JObject> progress = Stream("Monitor-PerformanceInfo", 1500, out Response response, out TimeSpan apart);
+
+            double maxMhz = MaxMhz();
+            Assert.Equal(0, response.ErrorCode);
+            Assert.Equal(2, progress.Count);
+            bool discharging = Directory.Exists("/sys/class/power_supply") && Directory.GetDirectories("/sys/class/power_supply")
+                .Any(supply => File.Exists(Path.Combine(supply, "status")) && File.ReadAllText(Path.Combine(supply, "status")).Trim() == "Discharging");
+            Assert.InRange(apart.TotalMilliseconds, discharging ? 9500 : 1400, discharging ? 15000 : 9000); // on battery: ten seconds apart
+            foreach (JObject metrics in progress)
+            {
+                Assert.InRange((double)metrics["cpuGhz"], maxMhz > 0 ? 0.01 : 0, maxMhz / 1000 + 0.01);
+                Assert.InRange((double)metrics["cpuLoad"], 0, 100);
+                Assert.InRange((double)metrics["gpuUtilization"], 0, 100);
+                AssertMemory(metrics);
+            }
+        }
+
+        List<JObject> Stream(string command, int intervalMs, out Response response, out TimeSpan apart)
+        {
+            var progress = new List<JObject>();
+            var times = new List<DateTime>();
+            response = _core.Addin.HandleRequest(new Request
+            {
+                Contract = "VantageService.DeviceInfo",
+                Command = command,
+                Payload = "{\"intervalMs\":" + intervalMs + "}",
+                CallerPid = (uint)Process.GetCurrentProcess().Id,
+                ClientId = "VantageServiceHost"
+            }, p =>
+            {
+                progress.Add(JObject.Parse(p.Payload));
+                times.Add(DateTime.UtcNow);
+                if (progress.Count == 2)
+                    throw new IOException("the client is gone");
+            });
+            apart = times.Count == 2 ? times[1] - times[0] : TimeSpan.Zero;
+            return progress;
+        }
+
+        static double MaxMhz()
+        {
+            // the highest MHz of this machine's processors: cpufreq's, else /proc/cpuinfo's
+            double[] cpufreq = Directory.GetDirectories("/sys/devices/system/cpu", "cpu*")
+                .Select(cpu => Path.Combine(cpu, "cpufreq/cpuinfo_max_freq")).Where(File.Exists).Select(f => double.Parse(File.ReadAllText(f)) / 1000).ToArray();
+            double maxMhz = cpufreq.Any() ? cpufreq.Max() : File.ReadLines("/proc/cpuinfo").Where(l => l.StartsWith("cpu MHz"))
+                .Select(l => double.Parse(l.Split(':')[1])).DefaultIfEmpty().Max();
+            return maxMhz;
+        }
+
+        static void AssertMemory(JObject metrics)
+        {
+            long memTotal = File.ReadLines("/proc/meminfo").Where(l => l.StartsWith("MemTotal:"))
+                .Select(l => long.Parse(l.Split(':')[1].Replace("kB", "").Trim()) * 1024).Single();
+            Assert.Equal(memTotal, (long)metrics["memoryUsage"]["totalSizeInBytes"]);
+            Assert.InRange((long)metrics["memoryUsage"]["avaliableSize"], 1, memTotal);
         }
     }
 }

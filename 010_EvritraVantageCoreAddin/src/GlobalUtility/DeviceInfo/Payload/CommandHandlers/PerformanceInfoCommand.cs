@@ -6,6 +6,7 @@ using Evritra.VantageService.Utilities.DeviceInformation;
 using System;
 using System.Linq;
 using System.Windows.Forms;
+using Vanara.PInvoke;
 
 namespace Evritra.Vantage.CoreAddin.ContractHandlers.DeviceInfo.CommandHandlers
 {
@@ -40,7 +41,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.DeviceInfo.CommandHandlers
                 {
                     while (true)
                     {
-                        System.Threading.Thread.Sleep((SystemInformation.PowerStatus.PowerLineStatus == PowerLineStatus.Online) ? interval : TenSec);
+                        System.Threading.Thread.Sleep((Kernel32.GetSystemPowerStatus(out var status) && status.ACLineStatus == Kernel32.AC_STATUS.AC_ONLINE) ? interval : TenSec);
                         var cpuGhz = cpufreqMonitor.Update();
 
                         var cpuLoad = counter.NextValue();
