@@ -1,7 +1,8 @@
 /*
  * Stand-in for the Windows API functions (kernel32, wininet, advapi32, ntdll, dxgi) that the product's jobs call and
  * that Mono lacks: each does the plain Linux equivalent under the Windows contract (BOOL/HRESULT return, structures
- * laid out as Windows lays them out, the last error in errno, which Mono reads for SetLastError imports).
+ * laid out as Windows lays them out, the last error in errno, which Mono reads for SetLastError imports, and in what
+ * GetLastError answers).
  * The build compiles it into libwin32.so; the .dll.config files beside it map just these functions to it (Mono dllmap).
  */
 #include <ctype.h>
@@ -67,20 +68,24 @@ static int win32_error(int error)
     }
 }
 
+/* The thread's last error, which Vanara reads through kernel32 GetLastError (and Mono through errno). */
+static __thread DWORD last_error;
+
+/* Sets the last error; 0 (FALSE), for the caller's failure. */
+static int fail(DWORD error)
+{
+    errno = last_error = error;
+    return 0;
+}
+
 /* kernel32 MoveFileEx (ANSI: Mono passes UTF-8): a rename, over an existing target only with MOVEFILE_REPLACE_EXISTING. */
 BOOL MoveFileEx(const char *existing, const char *target, DWORD flags)
 {
     struct stat info;
     if (!(flags & MOVEFILE_REPLACE_EXISTING) && stat(target, &info) == 0)
-    {
-        errno = ERROR_ALREADY_EXISTS;
-        return 0;
-    }
+        return fail(ERROR_ALREADY_EXISTS);
     if (rename(existing, target) != 0)
-    {
-        errno = win32_error(errno);
-        return 0;
-    }
+        return fail(win32_error(errno));
     return 1;
 }
 
@@ -117,10 +122,7 @@ DWORD GetShortPathName(const char *path, char *shortPath, DWORD size)
     for (DWORD i = 0; i <= length; i++)
         name[i] = path[i] == '\\' ? '/' : path[i];
     if (stat(name, &info) != 0)
-    {
-        errno = win32_error(errno);
-        return 0;
-    }
+        return fail(win32_error(errno));
     if (length >= size)
         return length + 1;
     memcpy(shortPath, path, length + 1);
@@ -447,15 +449,6 @@ typedef struct { DWORD Version, Size; BYTE DeviceType, DeviceTypeModifier, Remov
                  DWORD VendorIdOffset, ProductIdOffset, ProductRevisionOffset, SerialNumberOffset; int BusType;
                  DWORD RawPropertiesLength; BYTE RawDeviceProperties[1]; } STORAGE_DEVICE_DESCRIPTOR;
 typedef struct { DWORD Version, Size; BYTE IncursSeekPenalty; } DEVICE_SEEK_PENALTY_DESCRIPTOR;
-
-/* The thread's last error, which Vanara reads through kernel32 GetLastError (and Mono through errno). */
-static __thread DWORD last_error;
-
-static int fail(DWORD error)
-{
-    errno = last_error = error;
-    return 0;
-}
 
 /* kernel32 GetLastError. */
 DWORD GetLastError(void)

@@ -89,6 +89,10 @@ namespace Program.Tests.CoreAddin
             "\"EVRITRA_SR_EVENT\":[" + string.Join(",", Enumerable.Repeat("{}", events)) + "]}}";
 
         /// <summary>A request as the example host builds it.</summary>
+        /// <summary>Whether one of this machine's batteries discharges (else it runs on AC).</summary>
+        public static bool Discharging => Directory.Exists("/sys/class/power_supply") && Directory.GetDirectories("/sys/class/power_supply")
+            .Any(supply => File.Exists(Path.Combine(supply, "status")) && File.ReadAllText(Path.Combine(supply, "status")).Trim() == "Discharging");
+
         public Response Send(string contract, string command, string payload = null) =>
             Addin.HandleRequest(new Request
             {

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -66,10 +65,8 @@ namespace Program.Tests.CoreAddin
             Assert.Contains(events, e => e.Name == "PowerStatusChangeEvent");
             Assert.Null(statusRead);
             // the BLE state machine follows this machine's AC line: on AC unless one of its batteries discharges
-            bool discharging = Directory.Exists("/sys/class/power_supply") && Directory.GetDirectories("/sys/class/power_supply")
-                .Any(supply => File.Exists(Path.Combine(supply, "status")) && File.ReadAllText(Path.Combine(supply, "status")).Trim() == "Discharging");
             object power = typeof(BleAdsFsm).GetField("_powerFsm", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            Assert.Equal(discharging ? "DC" : "AC", power.GetType().GetProperty("State").GetValue(power).ToString());
+            Assert.Equal(CoreAddinFixture.Discharging ? "DC" : "AC", power.GetType().GetProperty("State").GetValue(power).ToString());
         }
     }
 }

@@ -86,9 +86,7 @@ namespace Program.Tests.CoreDevices
             double maxMhz = MaxMhz();
             Assert.Equal(0, response.ErrorCode);
             Assert.Equal(2, progress.Count);
-            bool discharging = Directory.Exists("/sys/class/power_supply") && Directory.GetDirectories("/sys/class/power_supply")
-                .Any(supply => File.Exists(Path.Combine(supply, "status")) && File.ReadAllText(Path.Combine(supply, "status")).Trim() == "Discharging");
-            Assert.InRange(apart.TotalMilliseconds, discharging ? 9500 : 1400, discharging ? 15000 : 9000); // on battery: ten seconds apart
+            Assert.InRange(apart.TotalMilliseconds, CoreAddinFixture.Discharging ? 9500 : 1400, CoreAddinFixture.Discharging ? 15000 : 9000); // on battery: ten seconds apart
             foreach (JObject metrics in progress)
             {
                 Assert.InRange((double)metrics["cpuGhz"], maxMhz > 0 ? 0.01 : 0, maxMhz / 1000 + 0.01);

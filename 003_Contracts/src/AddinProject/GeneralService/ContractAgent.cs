@@ -293,7 +293,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
             bool needDownloadDescriptorFile = true;
             if (Tvsu.Util.Tools.IsNetworkAvailable())
             {
-                string filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload", request.AppID, request.AppID + ".xml");
+                string filePath = Path.Combine(Constants.GeneralDownloadFolder, request.AppID, request.AppID + ".xml");
                 if (File.Exists(filePath))
                 {
                     FileInfo file = new FileInfo(filePath);
@@ -363,7 +363,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
         private static Telrevex.DataTypes.AppInformation GetAppInformationFromLocal(DownloadAndInstallAppComponentRequest request)
         {
             Telrevex.DataTypes.AppInformation info = null;
-            string filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload", request.AppID, request.AppID + ".xml");
+            string filePath = Path.Combine(Constants.GeneralDownloadFolder, request.AppID, request.AppID + ".xml");
             if (File.Exists(filePath))
             {
                 string xmlStr = File.ReadAllText(filePath, Encoding.UTF8);
@@ -527,8 +527,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
 
         private void CreateAppFolder(string name)
         {
-            string targetDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                                                      "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload", name);
+            string targetDir = System.IO.Path.Combine(Constants.GeneralDownloadFolder, name);
             try
             {
                 if (!Directory.Exists(targetDir))
@@ -661,7 +660,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
             {
                 bool fileTrusted = false;
                 bool bFileInPath = false;
-                string commonDownloadFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload");
+                string commonDownloadFolder = Constants.GeneralDownloadFolder;
                 string filePath = System.IO.Path.Combine(commonDownloadFolder, info.AppID, info.InstallerName);
                 bFileInPath = System.IO.Path.GetFullPath(filePath).ToLower().StartsWith(commonDownloadFolder.ToLower());
                 if (false == bFileInPath)
@@ -737,7 +736,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
         {
             //Any operations use Installer that cannot be executed at the same time need locking the block 
             InstallResetEvent.WaitOne();
-            string commonDownloadFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload");
+            string commonDownloadFolder = Constants.GeneralDownloadFolder;
             string filename = System.IO.Path.Combine(commonDownloadFolder, info.AppID, info.InstallerName);
             int rc = int.MinValue;
             try
@@ -788,7 +787,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
                 InstallResetEvent.Set();
             }
 
-            string commonFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload");
+            string commonFolder = Constants.GeneralDownloadFolder;
             string appPath = System.IO.Path.Combine(commonFolder, info.AppID, info.InstallerName);
             string dllPath = System.IO.Path.Combine(commonFolder, info.AppID, info.AppID + ".dll");
             try
@@ -876,7 +875,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
                 {
                     Directory.CreateDirectory(dir);
                 }
-                string commonDownloadFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload", info.AppID);
+                string commonDownloadFolder = System.IO.Path.Combine(Constants.GeneralDownloadFolder, info.AppID);
                 string filename = System.IO.Path.Combine(commonDownloadFolder, info.InstallerName ?? (info.Name + ".exe"));
                 string destFilename = request.MoveTo;
                 if (File.Exists(filename))
@@ -934,8 +933,8 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
             try
             {
                 string xmlStr = string.Empty;
-                string xmlPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload", request.AppID, request.AppID + ".xml");
-                if (!xmlPath.StartsWith(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload")))
+                string xmlPath = System.IO.Path.Combine(Constants.GeneralDownloadFolder, request.AppID, request.AppID + ".xml");
+                if (!xmlPath.StartsWith(Constants.GeneralDownloadFolder))
                 {
                     return null;
                 }
@@ -992,7 +991,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
             try
             {
                 string xmlStr = string.Empty;
-                string commonDownloadFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload");
+                string commonDownloadFolder = Constants.GeneralDownloadFolder;
                 string xmlPath = Path.Combine(commonDownloadFolder, request.AppID, request.AppID + ".xml");
                 CancellationTokenSource timeoutSource;
 
@@ -1186,7 +1185,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
                 {
                     installerName = info.Location.CabFileName;
                 }
-                string commonDownloadFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload", info.AppID);
+                string commonDownloadFolder = Path.Combine(Constants.GeneralDownloadFolder, info.AppID);
                 string dest = Path.Combine(commonDownloadFolder, installerName ?? (info.Name + ".exe"));
 
                 MarkState(info.AppID, GenericDownloadAndInstallStatus.Downloading);
@@ -1397,7 +1396,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
 
                 DownloadManager manager = new DownloadManager();
 
-                string commonDownloadFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload", appID);
+                string commonDownloadFolder = Path.Combine(Constants.GeneralDownloadFolder, appID);
                 if (!Directory.Exists(commonDownloadFolder))
                 {
                     var dirInfo = Directory.CreateDirectory(commonDownloadFolder);
@@ -1407,7 +1406,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
                     }
                 }
 
-                string dest = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload", appID, appID + ".xml");
+                string dest = Path.Combine(Constants.GeneralDownloadFolder, appID, appID + ".xml");
 
                 if (manager.DownloadFileParallel(url, dest, null, token))
                 {
@@ -1446,7 +1445,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
         {
             string result = string.Empty;
 
-            string catalogFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload");
+            string catalogFolder = Constants.GeneralDownloadFolder;
 
             string catalog = "ApplicationList.xml";
             string catalogPath = Path.Combine(catalogFolder, catalog);
@@ -1498,7 +1497,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
 
         private void DownloadApplicationCatalogFile(CancellationToken token, ref DownloadAndInstallAppComponentResponse response)
         {
-            string commonDownloadFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload");
+            string commonDownloadFolder = Constants.GeneralDownloadFolder;
 
             string catalog = "ApplicationList.xml";
             string catalogPath = Path.Combine(commonDownloadFolder, catalog);
@@ -1586,7 +1585,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
             LogUtil.Logger.Info("Using dynamic url: " + url);
             DownloadManager manager = new DownloadManager();
 
-            string dest = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload", info.AppID, info.AppID + ".dll");
+            string dest = Path.Combine(Constants.GeneralDownloadFolder, info.AppID, info.AppID + ".dll");
             bool dllDownloaded = false;
             try
             {
@@ -1656,7 +1655,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
         private int LaunchProcessAsUser(Telrevex.DataTypes.AppInformation info, bool visible)
         {
             //LaunchUserProcess
-            string commonDownloadFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload");
+            string commonDownloadFolder = Constants.GeneralDownloadFolder;
             string appname = Path.Combine(commonDownloadFolder, info.AppID, info.InstallerName);
             LogUtil.Logger.Info("appname: " + appname + " " + info.Install.CmdParameter.Content);
             if (IsMSIInstaller(appname))
@@ -1688,7 +1687,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
         private int LaunchProcessAsAdmin(Telrevex.DataTypes.AppInformation info, bool visible)
         {
             //LaunchProcessAsAdmin
-            string commonDownloadFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload");
+            string commonDownloadFolder = Constants.GeneralDownloadFolder;
             string appname = Path.Combine(commonDownloadFolder, info.AppID, info.InstallerName);
             string ps = "system32\\WindowsPowerShell\\v1.0\\powershell.exe";
             string powerShellFullName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), ps);
@@ -1726,7 +1725,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
 
         private int LaunchProcessAsSystem(Telrevex.DataTypes.AppInformation info, bool visible)
         {
-            string commonDownloadFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload");
+            string commonDownloadFolder = Constants.GeneralDownloadFolder;
             string appname = Path.Combine(commonDownloadFolder, info.AppID, info.InstallerName);
 
             LogUtil.Logger.Info("appname: " + appname + " " + info.Install.CmdParameter.Content);
