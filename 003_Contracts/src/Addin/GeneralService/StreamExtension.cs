@@ -15,7 +15,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
             {
                 int timeout = StreamExtension.DefaultTimeout;
                 var readTask = stream.ReadAsync(buffer, offset, count, token);
-                var timeoutTask = Task.Delay((timeout < stream.ReadTimeout ? timeout : stream.ReadTimeout) * 1000);
+                var timeoutTask = Task.Delay(stream.ReadTimeout > 0 && stream.ReadTimeout < timeout * 1000 ? stream.ReadTimeout : timeout * 1000);
 
                 if (await Task.WhenAny(readTask, timeoutTask) == readTask)
                 {
