@@ -31,7 +31,10 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
                     exception = null;
                     try
                     {
-                        response = await base.SendAsync(request, cts == null ? cancellationToken : cts.Token);
+                        using (var attemptCts = GetCancellationTokenSource(request, cancellationToken))
+                        {
+                            response = await base.SendAsync(request, attemptCts == null ? cancellationToken : attemptCts.Token);
+                        }
                         if (response.IsSuccessStatusCode)
                         {
                             return response; // no need to retry
