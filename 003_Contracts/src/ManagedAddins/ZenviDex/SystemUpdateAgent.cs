@@ -423,11 +423,11 @@ namespace Evritra.Vantage.SystemUpdateAddin
                                             logger.Info("haven't found status:" + updt.Status);
                                             break;
                                     }
-                                    if (hasUpdateFailed)
+                                    if (result == UpdateTaskStatus.downloadfailed || result == UpdateTaskStatus.installfailed || result == UpdateTaskStatus.canceled)
                                     {
                                         PackageInstallerProcess ser = new PackageInstallerProcess();
 
-                                        List<Update> updateList = updates.Where(u => u.Id == updt.PackageID).ToList();
+                                        List<Update> updateList = updates?.Where(u => u.Id == updt.PackageID).ToList();
                                         if (updateList != null && updateList.Count > 0)
                                         {
                                             Update curUpdate = updateList[0];
