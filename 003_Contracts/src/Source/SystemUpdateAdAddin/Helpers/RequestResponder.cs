@@ -924,6 +924,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
         private async Task<Response> Get_AvailableUpdates(string payload, uint sessionId, ExecuteType executeType, Action<Response> progressCallback = null)
         {
             UpdateInformationResponse result = new UpdateInformationResponse();
+            bool searchStarted = false;
 
             try
             {
@@ -950,6 +951,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                 else
                 {
                     MetricEventFactory.LaunchMode = MetricEventFactory.Constants.Trigger.FootPrint.ToString();
+                    searchStarted = true;
                     UpateTaskListDataBase.Instance.CreatUpateTaskListBeforeManualSearch(sessionId);
                     ScheduleUpdateStatusManager.Instance.OnMannualSearchStarted();
                     result = await _systemUpdateAgent.SystemUpdate_GetAvailableUpdates(request, progressCallback, executeType);
@@ -962,6 +964,11 @@ namespace Evritra.Vantage.SystemUpdateAddin
             catch (Exception ex)
             {
                 LogUtil.Logger.Error($"Got exception with ({payload}). ErrMsg: {ex.Message}");
+                if (searchStarted)
+                {
+                    _systemUpdateAgent.Set_IsInstancesRunning(false);
+                }
+                return null;
             }
             return new Response()
             {
@@ -1020,6 +1027,8 @@ namespace Evritra.Vantage.SystemUpdateAddin
             catch (Exception ex)
             {
                 logger.Info(string.Format("An unknown error occurred in DownloadAndInstallUpdates Time!{0}", ex));
+                SystemUpdateAgent.IsCheckingOrInstalling = false;
+                return null;
             }
 
             Response dw = new Response() { ErrorCode = 0, ErrorDesc = "Succeed" };
