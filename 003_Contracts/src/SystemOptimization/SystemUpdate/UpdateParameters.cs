@@ -38,7 +38,7 @@ namespace Evritra.Modern.Contracts.SystemOptimization.SystemUpdate
     /// Update Parameter Information
     /// </summary>
     [XmlRoot(ElementName = "UpdateParameters", Namespace = null)]
-    public sealed class UpdateParameters : Serialization<UpdateHistory>
+    public sealed class UpdateParameters : Serialization<UpdateParameters>
     {
         /// <summary>
         /// Gets or sets parameter information requested to be returned
