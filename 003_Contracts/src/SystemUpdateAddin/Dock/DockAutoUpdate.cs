@@ -93,6 +93,8 @@ namespace Evritra.Vantage.SystemUpdateAddin.Dock
             catch (Exception e)
             {
                 _Logger.Warning("Dock auto update WMI failed with the message " + e.Message);
+                isDockWMIRunning = false;
+                return;
             }
             finally
             {
