@@ -91,7 +91,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.Entry
 
         public static bool IsTrusted(uint pid)
         {
-            if (TrustedProc.ContainsKey(pid))
+            if (TrustedProc.TryGetValue(pid, out string startTime) && startTime != null && startTime == GetProcessStartTime(pid))
             {
                 return true;
             }
@@ -101,12 +101,24 @@ namespace Evritra.Vantage.SystemUpdateAddin.Entry
                     Tvsu.Environment.EnvironmentManager.Instance.IsControlledByLDM() ||
                     SupportedProcessList.Contains(Process.GetProcessById((int)pid).ProcessName))
                 {
-                    TrustedProc[pid] = string.Empty;
+                    TrustedProc[pid] = GetProcessStartTime(pid);
                     return true;
                 }
             }
             catch { }
             return false;
+        }
+
+        private static string GetProcessStartTime(uint pid)
+        {
+            try
+            {
+                return Process.GetProcessById((int)pid).StartTime.Ticks.ToString();
+            }
+            catch
+            {
+                return null;
+            }
         }
 
         public static void InitSupportedList()
