@@ -22,8 +22,10 @@ namespace Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs
             // 2. Parse each day individually
             foreach (string day in daysString)
             {
-                Enum.TryParse(day, out DayOfWeek dayOfWeekToAdd);
-                listDayOfWeek.Add(dayOfWeekToAdd);
+                if (Enum.TryParse(day, true, out DayOfWeek dayOfWeekToAdd))
+                {
+                    listDayOfWeek.Add(dayOfWeekToAdd);
+                }
             }
 
             return listDayOfWeek;
