@@ -10,6 +10,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
 
         private MessageHandlerWnd _messageHandlerWindow;
         private bool _messagePumpIsStarted;
+        private readonly ManualResetEvent _windowCreated = new ManualResetEvent(false);
 
         private static volatile MessagePumpManager instance = null;
         private static readonly object lockHelper = new object();
@@ -50,6 +51,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                 _systemResumeDelegate = resumeEventHandler;
                 var msgThread = new Thread(RunMessagePump) { Name = "ManualMessagePump", IsBackground = true };
                 msgThread.Start();
+                _windowCreated.WaitOne();
                 _messagePumpIsStarted = true;
             }
         }
@@ -87,11 +89,13 @@ namespace Evritra.Vantage.SystemUpdateAddin
 
                 _messageHandlerWindow.OnSystemSuspend += _systemSuspendDelegate;
                 _messageHandlerWindow.OnSystemResume += _systemResumeDelegate;
+                _windowCreated.Set();
 
                 Application.Run();
             }
             catch (System.Exception)
             {
+                _windowCreated.Set();
             }
         }
 
