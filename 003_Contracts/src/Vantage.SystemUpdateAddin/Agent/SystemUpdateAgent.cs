@@ -195,13 +195,14 @@ namespace Evritra.Vantage.SystemUpdateAddin
 
                     if (downloadStatus == ThreadStatus.Isolated)
                     {
+                        IsCheckingOrInstalling = false;
                         return;
                     }
 
                     List<string> tempList = new List<string>();
                     foreach (string temp in updatelist)
                     {
-                        if (!normalupdatelist.Contains(temp))
+                        if (normalupdatelist == null || !normalupdatelist.Contains(temp))
                         {
                             tempList.Add(temp);
                         }
@@ -417,7 +418,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                 List<string> actionlist = new List<string>();
                 foreach (var i in forcedupdatelist)
                 {
-                    Update u = availableupdateList[i];
+                    availableupdateList.TryGetValue(i, out Update u);
                     if (u != null && u.Package.Reboot.Type == RebootType.RebootDelayed)
                     {
                         ProcessACNotPluggedIgnoreUpdate(u, ignorelist, forcedupdatelist, availableupdateList);
