@@ -61,6 +61,17 @@ namespace Program.Tests.SystemUpdateUpdate
         }
 
         [Fact]
+        public void AForcedCountOfCriticalUpdatesWithNoUpdateAvailableIsZero()
+        {
+            JObject critical = OnMachine((machine, addin) =>
+                JObject.Parse(addin.Send("Get-CriticalUpdateNumber", "{\"retrievalMethod\":\"ForceRefresh\",\"language\":\"en\"}")),
+                machine => { machine.Scan.Repository.Remove("insaud01"); machine.Scan.Repository.Remove("insvid01"); });
+
+            Assert.Equal("Success", (string)critical["status"]);
+            Assert.Equal("0", (string)critical["criticalUpdateNumber"]);
+        }
+
+        [Fact]
         public void TheUpdatesAreDownloadedAndInstalledWithProgressThenTheStatusTellsTheirStates()
         {
             var (answer, progress, status) = OnMachine((machine, addin) =>

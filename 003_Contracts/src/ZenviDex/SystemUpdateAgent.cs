@@ -106,6 +106,10 @@ namespace Evritra.Vantage.SystemUpdateAddin
                             }
                         }
 
+                    }
+
+                    if (updateInformationResponse.UpdateInfo != null || updateInformationResponse.Status == Convert.ToUInt32(Tvsu.Logic.ProgressThread.ResultStatus.NoUpdatesNeeded).ToString())
+                    {
                         objResponse.Status = Result.Success.ToString();
                         objResponse.CriticalUpdateNumber = numOfCriticalPickList.ToString();
                         objResponse.UpdateInfo = listCriticalUpdates.ToArray();
@@ -422,7 +426,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                             new UpdateAttributeItem(){name = "Status", value = ParseStatus(updt.Status)},
                             new UpdateAttributeItem(){name = "PackageSize", value = updt.DownloadSize.ToString()},
                             new UpdateAttributeItem(){name = "PackageReleaseDate", value = package_date_str},
-                            new UpdateAttributeItem(){name = "RebootType", value = updt.Package.Reboot.Type.ToString()}
+                            new UpdateAttributeItem(){name = "RebootType", value = updt.Package.Reboot?.Type.ToString()}
                         }
                         };
                         updateHistoryItemList.Add(updateHistoryItem);
