@@ -25,11 +25,11 @@ namespace Telrevex.DataTypes
 
                 if (FileName.ToUpper().StartsWith("%LOCALAPPDATA%"))
                 {
-                    filePath = FileName.Replace("%LOCALAPPDATA%", localAppData);
+                    filePath = localAppData + FileName.Substring("%LOCALAPPDATA%".Length);
                 }
                 else if (FileName.ToUpper().StartsWith("%APPDATA%"))
                 {
-                    filePath = FileName.Replace("%APPDATA%", appData);
+                    filePath = appData + FileName.Substring("%APPDATA%".Length);
                 }
                 else
                 {
