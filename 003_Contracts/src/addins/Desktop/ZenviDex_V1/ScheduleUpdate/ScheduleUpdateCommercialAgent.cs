@@ -99,6 +99,10 @@ namespace Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate
                     }
                     else
                     {
+                        if (oldXMLData.DriversAndOtherSwitchState == null)
+                            oldXMLData.DriversAndOtherSwitchState = new PackageTypeSwitch() { IsSwitchActive = false };
+                        if (oldXMLData.BIOSAndFirmwareSwitchState == null)
+                            oldXMLData.BIOSAndFirmwareSwitchState = new PackageTypeSwitch() { IsSwitchActive = false };
                         oldXMLData.DriversAndOtherSwitchState.IsSwitchOn = true;
                         oldXMLData.BIOSAndFirmwareSwitchState.IsSwitchOn = true;
                     }
@@ -115,6 +119,10 @@ namespace Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate
                     }
                     else
                     {
+                        if (oldXMLData.DriversAndOtherSwitchState == null)
+                            oldXMLData.DriversAndOtherSwitchState = new PackageTypeSwitch() { IsSwitchActive = false };
+                        if (oldXMLData.BIOSAndFirmwareSwitchState == null)
+                            oldXMLData.BIOSAndFirmwareSwitchState = new PackageTypeSwitch() { IsSwitchActive = false };
                         oldXMLData.DriversAndOtherSwitchState.IsSwitchOn = false;
                         oldXMLData.BIOSAndFirmwareSwitchState.IsSwitchOn = false;
                     }
@@ -332,7 +340,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate
             IEnumerable<int> result = null;
             try
             {
-                result = _RegistryQuery.QueryValue(HKLM_SCHEDULER_PATH, DAYS_OF_MONTH_KEY_VALUE, false).Split(',').Select(day => int.Parse(day));
+                result = _RegistryQuery.QueryValue(HKLM_SCHEDULER_PATH, DAYS_OF_MONTH_KEY_VALUE, false).Split(',').Select(day => int.Parse(day)).ToList();
             }
             catch (Exception ex)
             {
@@ -382,7 +390,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate
                 }
                 else if (systemTask is Microsoft.Win32.TaskScheduler.MonthlyDOWTrigger monthlyDOWTask)
                 {
-                    Enum.TryParse(monthlyDOWTask.DaysOfWeek.ToString().Split(',').FirstOrDefault(), out result);
+                    Enum.TryParse(monthlyDOWTask.DaysOfWeek.ToString().Split(',').FirstOrDefault(), true, out result);
                 }
                 else
                 {
