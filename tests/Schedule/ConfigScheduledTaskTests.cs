@@ -126,13 +126,13 @@ namespace Program.Tests.Schedule
         }
 
         [Fact]
-        public void AnUnsignedTemplateIsLeftAsItIs()
+        public void AnUnsignedTemplateIsNotRegistered()
         {
             File.Copy(Path.Combine(Shipped, "TVSUUpdateTask_Weekly.xml"), Path.Combine(ReadFrom, "TVSUUpdateTask_Weekly.xml"), true);
 
             ConfigScheduledTask.ConfigScheduledTask.Execute(new[] { "CREATEWEEK", "2024-05-06T10:30:00", "Friday", "false" });
 
-            Assert.Equal(File.ReadAllText(Path.Combine(Shipped, "TVSUUpdateTask_Weekly.xml")), File.ReadAllText(Path.Combine(Session, "TVSUUpdateTask_Weekly.xml")));
+            Assert.False(File.Exists(Path.Combine(Session, "TVSUUpdateTask_Weekly.xml")));
         }
     }
 }

@@ -192,6 +192,10 @@ namespace ConfigScheduledTask
                         doc.Save(tempOnceXMLPath);
 
                     }
+                    else
+                    {
+                        File.Delete(tempOnceXMLPath);
+                    }
                 }
 
             }
@@ -270,6 +274,10 @@ namespace ConfigScheduledTask
                         xRoot.SelectSingleNode("//ns:Task//ns:Actions//ns:Exec//ns:Arguments", ns).InnerText = @"add hklm\SOFTWARE\Evritra\SystemUpdateAddin\scheduler  /v start /t reg_dword /d 1 /f /reg:32";
                         xRoot.SelectSingleNode("//ns:Task//ns:Settings//ns:Enabled", ns).InnerText = enabled;
                         doc.Save(tempWeeklyXMLPath);
+                    }
+                    else
+                    {
+                        File.Delete(tempWeeklyXMLPath);
                     }
                 }
             }
@@ -458,6 +466,10 @@ namespace ConfigScheduledTask
                     xRoot.SelectSingleNode("//ns:Task//ns:Actions//ns:Exec//ns:Command", ns).InnerText = @"%windir%\System32\reg.exe";
                     xRoot.SelectSingleNode("//ns:Task//ns:Actions//ns:Exec//ns:Arguments", ns).InnerText = parameter;
                     doc.Save(tempXMLPath);
+                }
+                else
+                {
+                    File.Delete(tempXMLPath);
                 }
             }
         }
