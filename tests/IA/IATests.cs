@@ -180,6 +180,14 @@ namespace Program.Tests.IA
         }
 
         [Fact]
+        public void TheFileNameMayFollowItsSwitchApart()
+        {
+            Ia("-filename", Path.Combine(folder, "apart"), "-section", "GALTANO");
+
+            Assert.Contains("Computer Name=PC-7", Row(XElement.Load(Path.Combine(folder, "apart.XML")), "GaltaNo"));
+        }
+
+        [Fact]
         public void AnUnsignedProgramCollectorIsNotRun()
         {
             string collect = Path.Combine(ProgramFolder, "IA", "local", "collect");

@@ -187,7 +187,7 @@ namespace Evritra.TELREVEX.IA.IA
             {
                 if (param[i].ToLower().StartsWith("filename"))
                 {
-                    fileName = param[i].Substring(8); //skip "-filename "
+                    fileName = param[i].Substring(8).Trim(); //skip "-filename "
                     param[i] = "";
                 }
             }
@@ -240,7 +240,7 @@ namespace Evritra.TELREVEX.IA.IA
             {
                 //removed empty lines first
                 int count = 0;
-                for (int i = 0; i < param.Length; i++)
+                for (int i = intLastParamIndex; i < param.Length; i++)
                 {
                     if (param[i] != null && param[i].Length > 0)
                     {
