@@ -67,6 +67,11 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.SelfSelectContract.SelfSele
             {
                 lock (_locker)
                 {
+                    if (_cachedConfig == null)
+                    {
+                        GetConfig();
+                    }
+
                     using (new ImpersonateHelper())
                     {
                         var mergedConfig = GetMergedConfig(configToUpdate, _cachedConfig);
