@@ -56,6 +56,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.RegEventContract.Service
 
                 if (NeedRefreshRegPath)
                 {
+                    NeedRefreshRegPath = false;
                     InitRegistryKey(Name);
                     _openKeyResult = Win32Error.ERROR_INVALID_HANDLE;
                 }
