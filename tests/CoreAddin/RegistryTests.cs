@@ -98,5 +98,33 @@ namespace Program.Tests.CoreAddin
                 Registry.LocalMachine.DeleteSubKeyTree(TestKey, false);
             }
         }
+
+        [Fact]
+        public void AChangeIsFiredWhileMoreKeysAreSubscribedThanOneWaitTakes()
+        {
+            const string contract = "Evritra.Vantage.RegistryEvent";
+            string payload = "{\"Keys\":[" + string.Join(",", Enumerable.Range(0, 70).Select(i =>
+                "{\"KeyPath\":\"HKLM\\\\SOFTWARE\\\\Evritra\\\\CoreAddinTests\\\\" + i + "\",\"ValueName\":\"State\"}")) + "]}";
+            for (int i = 0; i < 70; i++)
+                Registry.LocalMachine.CreateSubKey(TestKey + @"\" + i).Dispose();
+            try
+            {
+                var changed = CoreAddinFixture.EventsFiredBy(() =>
+                {
+                    Assert.Equal(0, _core.Send(contract, "SubscribeRegChange", payload).ErrorCode);
+                    Thread.Sleep(1000);
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(TestKey + @"\69", true))
+                        key.SetValue("State", "1");
+                }, "RegistryChange");
+                _core.Send(contract, "UnSubscribeRegChange", payload);
+
+                var args = JsonConvert.DeserializeObject<RegistryChangeEventArgs>(changed.Single(e => e.Name == "RegistryChange").EventArgs);
+                Assert.Equal(@"HKEY_LOCAL_MACHINE\SOFTWARE\EVRITRA\COREADDINTESTS\69", args.KeyPath);
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(TestKey, false);
+            }
+        }
     }
 }

@@ -78,15 +78,21 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.RegEventContract.Service
         private static void MonitorThread()
         {
             var waitHandles = new List<WaitHandle>();
+            var batchIndex = 0;
+            var busy = false;
             while (!_exit)
             {
                 MonitorNotMonitoringKeys();
 
                 waitHandles.Clear();
                 waitHandles.Add(StopEvent);
-                waitHandles.AddRange(RegistryMonitorEventMap.Keys);
+                var monitorHandles = RegistryMonitorEventMap.Keys.ToList();
+                var batchCount = Math.Max(1, (monitorHandles.Count + 62) / 63);
+                batchIndex = (batchIndex + 1) % batchCount;
+                waitHandles.AddRange(monitorHandles.Skip(batchIndex * 63).Take(63));
 
-                var signalledIndex = WaitHandle.WaitAny(waitHandles.ToArray(), TimeSpan.FromSeconds(10.0));
+                var signalledIndex = WaitHandle.WaitAny(waitHandles.ToArray(), busy ? TimeSpan.Zero : TimeSpan.FromSeconds(10.0 / batchCount));
+                busy = signalledIndex != WaitHandle.WaitTimeout;
 
                 if (signalledIndex == WaitHandle.WaitTimeout || signalledIndex == 0)
                 {
