@@ -53,6 +53,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.AddinSettingContract.LocalS
             var d = new Dictionary<string, string>();
             try
             {
+                Setup();
                 RwLock.EnterReadLock();
 
                 using var _ = new DisposeAction(() =>
@@ -96,6 +97,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.AddinSettingContract.LocalS
             string? value = null;
             try
             {
+                Setup();
                 RwLock.EnterReadLock();
 
                 using var _ = new DisposeAction(() =>
@@ -136,6 +138,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.AddinSettingContract.LocalS
         {
             try
             {
+                Setup();
                 RwLock.EnterWriteLock();
 
                 using var _ = new DisposeAction(() =>
@@ -181,6 +184,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.AddinSettingContract.LocalS
         {
             try
             {
+                Setup();
                 RwLock.EnterWriteLock();
 
                 using var _ = new DisposeAction(() =>
@@ -218,6 +222,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.AddinSettingContract.LocalS
         {
             try
             {
+                Setup();
                 RwLock.EnterWriteLock();
 
                 using var _ = new DisposeAction(() =>
@@ -280,6 +285,8 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.AddinSettingContract.LocalS
             catch (Exception e)
             {
                 LogUtil.Logger.Error(e.Message);
+                _dbConnection?.Dispose();
+                _dbConnection = null;
             }
 
         }
