@@ -17,6 +17,7 @@ namespace Evritra.Vantage.CoreAddin.CustomEvents.BleAdsChangeEvent.FSM
         private static StateMachine<BluetoothState, BtStateTriggers> _btFsm;
         private static StateMachine<ManualSwitchState, ManualSwitchStateTriggers> _manualSwitchFsm;
         private readonly System.Timers.Timer _activeTimeout;
+        private bool _timedOut;
 
         private readonly ReaderWriterLockSlim _readerWriterLockSlim = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
 
@@ -76,7 +77,7 @@ namespace Evritra.Vantage.CoreAddin.CustomEvents.BleAdsChangeEvent.FSM
                 .Permit(ManualSwitchStateTriggers.Off, ManualSwitchState.Off);
 
             _manualSwitchFsm.Configure(ManualSwitchState.Off)
-                .OnEntry(() => { _activeTimeout.Stop(); Sleep?.Invoke(null, null); })
+                .OnEntry(() => { _activeTimeout.Stop(); if (_timedOut) HandleSwitchState(); else Sleep?.Invoke(null, null); })
                 .PermitReentry(ManualSwitchStateTriggers.Off)
                 .Permit(ManualSwitchStateTriggers.On, ManualSwitchState.On);
         }
@@ -178,7 +179,12 @@ namespace Evritra.Vantage.CoreAddin.CustomEvents.BleAdsChangeEvent.FSM
         private void ActiveTimeout_Elapsed(object sender, ElapsedEventArgs e)
         {
             _activeTimeout.Stop();
-            Fire(ManualSwitchStateTriggers.Off);
+            _readerWriterLockSlim.EnterWriteLock();
+            using (new DisposeAction(() => { _timedOut = false; _readerWriterLockSlim.ExitWriteLock(); }))
+            {
+                _timedOut = true;
+                Fire(ManualSwitchStateTriggers.Off);
+            }
         }
 
         private bool AllSwitchesOn()
