@@ -57,7 +57,9 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.DeviceInfo.Monitor
             var dis = new PerformanceDistribution(array);
             for (var i = 0; i < dis.ProcessorCount; i++)
             {
-                var state = new StateDistribution(array.Skip(dis.OffSets[i]).Take(StateDistribution.Size).ToArray());
+                var stateCount = BitConverter.ToInt32(array, dis.OffSets[i] + 4);
+                var state = new StateDistribution(array.Skip(dis.OffSets[i])
+                    .Take(Math.Max(StateDistribution.Size, 8 + HitCount.Size * stateCount)).ToArray());
                 yield return state;
             }
         }
