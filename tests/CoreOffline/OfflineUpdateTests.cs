@@ -229,5 +229,23 @@ namespace Program.Tests.CoreOffline
             Assert.Equal("WebAppsUpdate: Download apps: home.zip failed.", update.ErrorDesc);
             Assert.False(Directory.Exists(Path.Combine(ClientFolder, "Packages", "home", "1.1.0")));
         }
+
+        [Fact]
+        public void AnAppWhoseManifestIsOfAnUntrustedPublisherIsNotTaken()
+        {
+            using (var stranger = new TrustedSigner(trusted: false))
+            {
+                byte[] manifest = Encoding.UTF8.GetBytes(stranger.Sign($"<App name=\"home\" version=\"1.1.0\" hash=\"{Hash(Package("home", "1.1.0"))}\" fileName=\"home.zip\" />"));
+                _files["/enm/vantage30/packages/apps/offlinetests/home-app-1.1.0.xml"] = manifest;
+                _files["/enm/vantage30/service/appconfig/offlinetests.xml"] = Encoding.UTF8.GetBytes(_signer.Sign("<WebAppConfig><DeployZone name=\"all\"><Apps level=\"0\">" +
+                    $"<App name=\"home\" version=\"1.1.0\" percent=\"100\" hash=\"{Hash(Package("home", "1.1.0"))}\" manifestHash=\"{Hash(manifest)}\" fileName=\"home.zip\" />" +
+                    "</Apps></DeployZone></WebAppConfig>"));
+            }
+
+            Response update = Send(Client, "TriggerUpdate");
+
+            Assert.Equal("WebAppsUpdate: Download apps: home.zip failed.", update.ErrorDesc);
+            Assert.False(Directory.Exists(Path.Combine(ClientFolder, "Packages", "home", "1.1.0")));
+        }
     }
 }

@@ -29,15 +29,16 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline
                 }
 
                 var server = GetFetchServer(clientId);
+                var packageBaseUrl = _packageBaseUrl;
 
                 if (server != null)
                 {
-                    _packageBaseUrl = server + "/enm/vantage30/packages/apps/";
+                    packageBaseUrl = server + "/enm/vantage30/packages/apps/";
                 }
 
 
                 var downloadFrom = Path.Combine(tempFolder, app.FileName);
-                var url = _packageBaseUrl + clientId + "/" + app.Name + "-app-" + app.Version + ".zip";
+                var url = packageBaseUrl + clientId + "/" + app.Name + "-app-" + app.Version + ".zip";
                 if (!HttpHelper.Download(url, downloadFrom, app.Hash))
                 {
                     LogUtil.Logger.Error("WebAppsUpdate: Failed to Download " + url);
@@ -55,6 +56,10 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline
                 Directory.Move(tempFolder, targetFolder);
                 CreateLink(clientId, targetFolder);
                 ValidateApp(clientId, app.FileName, targetFolder);
+                if (!Directory.Exists(targetFolder))
+                {
+                    return false;
+                }
 
                 LogUtil.Logger.Info("WebAppsUpdate: Download apps: " + app.FileName);
                 return true;
