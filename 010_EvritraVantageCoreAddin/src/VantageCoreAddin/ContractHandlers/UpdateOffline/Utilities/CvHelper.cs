@@ -89,7 +89,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline.Utilities
                     return false;
 
                 return Regex.IsMatch(string.Format("{0}", ipAddresses[0]),
-                    @"10\.\b((25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)(\.|$)){3}\b");
+                    @"^10\.\b((25[0-5]|2[0-4][0-9]|[01]?[0-9][0-9]?)(\.|$)){3}\b");
             }
             catch (Exception e)
             {
