@@ -31,7 +31,17 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline.Utilities
                 {
                     var subscriptionFile = Path.Combine(appLocation, "subscription.xml");
                     if (File.Exists(subscriptionFile))
-                        LegacyFilesConfig = GetLegacyFilesConfig(subscriptionFile);
+                    {
+                        try
+                        {
+                            LegacyFilesConfig = GetLegacyFilesConfig(subscriptionFile);
+                        }
+                        catch (Exception e)
+                        {
+                            LegacyFilesConfig = new Dictionary<string, Version>();
+                            LogUtil.Logger.Warn("Failed to load legacy files config, " + e.Message);
+                        }
+                    }
 
                     ValidateClientWebApps(appLocation);
                     LockAllLinkFiles(appLocation);
