@@ -200,7 +200,7 @@ namespace Evritra.Vantage.CoreAddin.CustomEvents.AudioMonitorEvent
                             continue;
                         }
                         var containerId = Marshal.PtrToStringAuto(str)?.TrimStart('{').TrimEnd('}');
-                        if (containerId != containerIdVarName)
+                        if (!string.Equals(containerId, containerIdVarName, StringComparison.OrdinalIgnoreCase))
                         {
                             continue;
                         }
