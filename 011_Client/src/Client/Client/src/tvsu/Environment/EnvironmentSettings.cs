@@ -336,16 +336,16 @@ namespace Tvsu.Environment
                 {
                     string section = "[" + this._settings[i]._root + "\\" + this._settings[i].KeyPath + "]";
                     if (System.Environment.Is64BitOperatingSystem)
-                        section = section.Replace(@"SOFTWARE\Evritra", @"SOFTWARE\Wow6432Node\Evritra");
+                        section = section.Replace(@"Software\Evritra", @"SOFTWARE\Wow6432Node\Evritra");
                     if (!sections.ContainsKey(section))
                     {
                         List<string> lines = new List<string>();
-                        lines.Add("\"" + this._settings[i]._field + "\"=\"" + settings[_settings[i]._name]?.ToString() + "\"");
+                        lines.Add("\"" + this._settings[i]._field + "\"=\"" + EscapeRegValue(settings[_settings[i]._name]) + "\"");
                         sections[section] = lines;
                     }
                     else
                     {
-                        sections[section].Add("\"" + this._settings[i]._field + "\"=\"" + settings[_settings[i]._name]?.ToString() + "\"");
+                        sections[section].Add("\"" + this._settings[i]._field + "\"=\"" + EscapeRegValue(settings[_settings[i]._name]) + "\"");
                     }
                 }
             }
@@ -374,6 +374,12 @@ namespace Tvsu.Environment
                 catch (System.Exception) { }
                 sw1.Close();
             }
+        }
+
+        private static string EscapeRegValue(object value)
+        {
+            string s = value?.ToString();
+            return s?.Replace("\\", "\\\\").Replace("\"", "\\\"");
         }
 
         public KeySetting GetKeySetting(EnviromentSettingName keyname)
