@@ -349,6 +349,12 @@ namespace Tvsu.FileDownloader
                 {
                     return;
                 }
+                if (!ret)
+                {
+                    logger.Info("the file did not download from the unc connector: " + fileInfo.Bean.ServerPath);
+                    fileInfo.DlStatus = FileDownloadStatus.Failed;
+                    return;
+                }
                 fileInfo.DlStatus = FileDownloadStatus.DownLoadFinished;
                 return;
             }
