@@ -329,8 +329,7 @@ namespace Tvsu.Gur
 
                         try
                         {
-                            subPath = System.Environment.GetFolderPath(specialFolder);
-                            subPath = subPath.Substring(0, subPath.LastIndexOf(@"\")) + @"\";
+                            subPath = System.Environment.GetFolderPath(specialFolder) + @"\";
                             subPath = ConvertToShortPath(subPath);
                         }
                         catch (Exception e5)
