@@ -641,9 +641,13 @@ namespace Tvsu.Util
             fileToDownload.ServerPath = _SupportedDocksURL;
             fileToDownload.LocalPath = _SupportedDocksPath;
 
+            string previousCopyPath = fileToDownload.LocalPath + ".bak";
+            bool hasPreviousCopy = false;
             if (File.Exists(fileToDownload.LocalPath))
             {
                 logger.Info("File " + fileToDownload.LocalPath + " already exists in directory. Removing file.");
+                File.Copy(fileToDownload.LocalPath, previousCopyPath, true);
+                hasPreviousCopy = true;
                 File.Delete(fileToDownload.LocalPath);
             }
 
@@ -652,6 +656,14 @@ namespace Tvsu.Util
             if (!fileDownloader.Download(fileToDownload) || fileToDownload.Status == Telrevex.FileDownloader.DownloadStatus.FAILED)
             {
                 logger.Info("Failed to download Supported docks json file, fileBean.Status:" + fileToDownload.Status.ToString());
+                if (hasPreviousCopy)
+                {
+                    File.Copy(previousCopyPath, fileToDownload.LocalPath, true);
+                }
+            }
+            if (hasPreviousCopy)
+            {
+                File.Delete(previousCopyPath);
             }
 
 
