@@ -245,11 +245,18 @@ namespace Tvsu.Util
                 {
                     DllImportWrapper.StartImpersonateLoggedOnUserFunc();
                 }
-                CultureInfo culture = new CultureInfo(PreferredLanguageUtilities.GetPreferredLanguage());
-                logger.Info("get preferred language name is " + culture.Name);
-                if (DllImportWrapper.StopImpersonateLoggedOnUserFunc != null)
+                CultureInfo culture;
+                try
                 {
-                    DllImportWrapper.StopImpersonateLoggedOnUserFunc();
+                    culture = new CultureInfo(PreferredLanguageUtilities.GetPreferredLanguage());
+                    logger.Info("get preferred language name is " + culture.Name);
+                }
+                finally
+                {
+                    if (DllImportWrapper.StopImpersonateLoggedOnUserFunc != null)
+                    {
+                        DllImportWrapper.StopImpersonateLoggedOnUserFunc();
+                    }
                 }
 
                 if (!string.IsNullOrEmpty(culture.Name))
