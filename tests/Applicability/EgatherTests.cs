@@ -65,7 +65,7 @@ namespace Program.Tests.Applicability
             EgatherParser parser = new EgatherParser(file);
             Update update = machine.Descriptor("Audio", "6.0.9600.1", "<Dependencies><And><_PnPID>HDAUDIO\\FUNC_01&amp;VEN_10EC</_PnPID>"
                 + "<_Driver serviceName=\"RTKVHD64\" version=\"^6.0.9500.1\"/><_AddRemovePrograms><Id>{7A3C1E55-0D1B-4C2A-9E0B-2F6D3E4A5B6C}</Id></_AddRemovePrograms>"
-                + "<Not><_PnPID>PCI\\VEN_8086</_PnPID></Not></And></Dependencies>");
+                + "<_PnPID>HDAUDIO\\FUNC_01,DEV_0257</_PnPID><Not><_PnPID>PCI\\VEN_8086</_PnPID></Not></And></Dependencies>");
             GUR2 gur = new GUR2();
             gur.SetXmlDescriptor(update);
             gur.EGatherParser = parser;

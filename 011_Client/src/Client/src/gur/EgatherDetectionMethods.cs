@@ -811,7 +811,7 @@ namespace Tvsu.Gur
         {
           if (pnp != string.Empty)
           {
-            multiplePnpIDRegExString += @"(?=.*?" + pnp.ToLower() + @")";
+            multiplePnpIDRegExString += @"(?=.*?" + Regex.Escape(pnp.ToLower()) + @")";
           }
         }
 
@@ -1356,7 +1356,7 @@ namespace Tvsu.Gur
         {
           if (pnp != string.Empty)
           {
-            multiplePnpIDRegExString += @"(?=.*?" + pnp.ToLower() + @")";
+            multiplePnpIDRegExString += @"(?=.*?" + Regex.Escape(pnp.ToLower()) + @")";
           }
         }
 
