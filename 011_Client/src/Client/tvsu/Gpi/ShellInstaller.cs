@@ -89,6 +89,7 @@ namespace Tvsu.GenericPackageInstaller
                         }
 
                         ic = update.GetInstallCommands;
+                        sNewInstallCommand = CheckIsMsiOrMsu(ic.InstallCommand);
 
                     }
 
@@ -152,6 +153,7 @@ namespace Tvsu.GenericPackageInstaller
             catch ( Exception )
             {
                 logger.Logger.Log(Telrevex.Util.Log.Level.Error, String.Format("An error ocurred trying to install {0} update", update.Title));
+                return false;
             }
             finally
             {
@@ -265,13 +267,13 @@ namespace Tvsu.GenericPackageInstaller
             if (Command2Lower.Contains("msiexec.exe"))
             {
                 int pos = Command2Lower.IndexOf("msiexec.exe");
-                string subCommand = Command2Lower.Substring(pos + 11);
+                string subCommand = command.Substring(pos + 11);
                 newCommand = Tvsu.Gur.PathExpander.substitute("%WINDOWS%").ToLower() + "system32\\msiexec.exe" + subCommand;
             }
             else if (Command2Lower.Contains("msiexec"))
             {
                 int pos = Command2Lower.IndexOf("msiexec");
-                string subCommand = Command2Lower.Substring(pos + 7);
+                string subCommand = command.Substring(pos + 7);
                 newCommand = Tvsu.Gur.PathExpander.substitute("%WINDOWS%").ToLower() + "system32\\msiexec.exe" + subCommand;
             }
             else if (Command2Lower.Contains(".msi"))    //UWP: InstallCommand is xxx.msi /XXX
@@ -279,7 +281,7 @@ namespace Tvsu.GenericPackageInstaller
                 int installerPathPos = Command2Lower.IndexOf(Tvsu.Gur.PathExpander.substitute("%PACKAGEPATH%").ToLower());
                 if (installerPathPos >= 0)
                 {
-                    string subCommand = Command2Lower.Substring(installerPathPos);
+                    string subCommand = command.Substring(installerPathPos);
                     newCommand = Tvsu.Gur.PathExpander.substitute("%WINDOWS%").ToLower() + "system32\\msiexec.exe" + @" /i " + subCommand;
                 }
             }
