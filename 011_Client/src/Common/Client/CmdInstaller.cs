@@ -154,6 +154,7 @@ namespace Tvsu.GenericPackageInstaller
             catch (Exception)
             {
                 logger.Logger.Log(Telrevex.Util.Log.Level.WARN, String.Format("An error ocurred trying to install {0} update", update.Title));
+                return false;
             }
             finally
             {
