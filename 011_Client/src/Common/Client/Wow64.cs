@@ -111,7 +111,7 @@ namespace Tvsu.Gur
             //If other "program files" is in the path the App has already bin converted
             else if (path.IndexOf(programFilesPath) >= 0)
             {
-                convertedPath = path.Replace(Wow64.PROGRAMFILES, Wow64.PROGRAMFILESX86);
+                convertedPath = path.IndexOf(Wow64.PROGRAMFILESX86) >= 0 ? path : path.Replace(Wow64.PROGRAMFILES, Wow64.PROGRAMFILESX86);
             }
 
             return convertedPath;
