@@ -24,6 +24,8 @@ namespace Tvsu.Gur
         
         private const Int32 KEY_ALL_WOW64 = KEY_QUERY_VALUE | KEY_WOW64_64KEY;
 
+        private const UInt32 ERROR_MORE_DATA = 234;     // Data buffer too small; type and size still returned
+
         private static TvsuLogger logger = TvsuLogger.Instance;
 
         //hKey is a RegistryRootValue
@@ -135,7 +137,8 @@ namespace Tvsu.Gur
             {
                 try
                 {
-                    if (RegQueryValueExA(hKey, valueName, 0, ref regtype, valueData, ref valuedatalen) == 0)
+                    UInt32 queryResult = RegQueryValueExA(hKey, valueName, 0, ref regtype, valueData, ref valuedatalen);
+                    if (queryResult == 0 || queryResult == ERROR_MORE_DATA)
                     {
                         return (RegType)Enum.Parse(typeof(RegType), regtype.ToString(), true);
                     }
@@ -238,7 +241,8 @@ namespace Tvsu.Gur
             {
                 try
                 {
-                    if (RegQueryValueExA(hKey, valueName, 0, ref regtype, valueData, ref valuedatalen) == 0)
+                    UInt32 queryResult = RegQueryValueExA(hKey, valueName, 0, ref regtype, valueData, ref valuedatalen);
+                    if (queryResult == 0 || queryResult == ERROR_MORE_DATA)
                     {
                         return true;
                     }
@@ -295,7 +299,13 @@ namespace Tvsu.Gur
             {
                 try
                 {
-                    if (RegQueryValueExA(hKey, valueName, 0, ref regtype, valueData, ref valuedatalen) == 0)
+                    UInt32 queryResult = RegQueryValueExA(hKey, valueName, 0, ref regtype, valueData, ref valuedatalen);
+                    if (queryResult == ERROR_MORE_DATA)
+                    {
+                        valueData = new byte[valuedatalen];
+                        queryResult = RegQueryValueExA(hKey, valueName, 0, ref regtype, valueData, ref valuedatalen);
+                    }
+                    if (queryResult == 0)
                     {
                         value = new byte[valuedatalen];
                         Array.Copy(valueData, 0, value, 0, valuedatalen);
@@ -344,7 +354,8 @@ namespace Tvsu.Gur
             {
                 try
                 {
-                    if (RegQueryValueExA(hKey, valueName, 0, ref regtype, valueData, ref valuedatalen) == 0)
+                    UInt32 queryResult = RegQueryValueExA(hKey, valueName, 0, ref regtype, valueData, ref valuedatalen);
+                    if (queryResult == 0 || queryResult == ERROR_MORE_DATA)
                     {
                         switch (regtype)
                         {
