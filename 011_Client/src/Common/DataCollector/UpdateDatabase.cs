@@ -204,13 +204,20 @@ namespace Tvsu.UpdateHistory
             SetConnection();
             sql_con.Open();
             sql_cmd = sql_con.CreateCommand();
-            sql_cmd.CommandText = txtQuery;
+            int executeResult;
+            try
+            {
+                sql_cmd.CommandText = txtQuery;
 
-            sql_cmd.Parameters.AddRange(parameters.ToArray());     // params prevent sql injection
+                sql_cmd.Parameters.AddRange(parameters.ToArray());     // params prevent sql injection
 
-            int executeResult = sql_cmd.ExecuteNonQuery();
-
-            sql_con.Close();
+                executeResult = sql_cmd.ExecuteNonQuery();
+            }
+            finally
+            {
+                sql_cmd.Dispose();
+                sql_con.Close();
+            }
             return executeResult;
         }
 
