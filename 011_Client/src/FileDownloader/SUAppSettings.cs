@@ -125,7 +125,7 @@ namespace Tvsu.Environment
                         {
                             if (node.Name.Equals("Setting") && node.Attributes.Count == 2 && node.Attributes[0].Name.Equals("name") && node.Attributes[1].Name.Equals("value"))
                             {
-                                settings.Add(node.Attributes[0].InnerText, node.Attributes[1].InnerText);
+                                settings[node.Attributes[0].InnerText] = node.Attributes[1].InnerText;
                             }
                         }
                     }
