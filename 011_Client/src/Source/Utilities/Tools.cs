@@ -161,15 +161,15 @@ namespace Tvsu.Util
 
         public static void UpdateXMLFailure(int errCode)
         {
-            if ((System.Environment.OSVersion.Version.Major >= 6) && (System.Environment.OSVersion.Version.Minor >= 2))
+            if (IsWin8())
             {
                 string appdata = EnvironmentManager.GetAppDataFolder();
                 string strCriticalUpdatesFile = Path.Combine(appdata, "session", "criticalupdates.xml");
                 string lastUpdateDate = "";
 
-                if (!Directory.Exists(appdata))
+                if (!Directory.Exists(Path.GetDirectoryName(strCriticalUpdatesFile)))
                 {
-                    Directory.CreateDirectory(appdata);
+                    Directory.CreateDirectory(Path.GetDirectoryName(strCriticalUpdatesFile));
                 }
 
                 // for error code 1, keep an existing file whose count is not negative
@@ -227,7 +227,7 @@ namespace Tvsu.Util
 
         public static bool IsWin8()
         {
-            if ((System.Environment.OSVersion.Version.Major >= 6) && (System.Environment.OSVersion.Version.Minor >= 2))
+            if ((System.Environment.OSVersion.Version.Major > 6) || ((System.Environment.OSVersion.Version.Major == 6) && (System.Environment.OSVersion.Version.Minor >= 2)))
             {
                 return true;
             }
@@ -441,7 +441,7 @@ namespace Tvsu.Util
             using (ServiceController sc = new ServiceController("winmgmt"))
             {
                 int pid = GetServiceProcessId(sc);
-                if (pid != 0)
+                if (pid > 0)
                 {
                     Process p = Process.GetProcessById(pid);
                     p.Kill();
