@@ -649,6 +649,7 @@ namespace Tvsu.Engine
                             {
                                 tvsuLogger.Logger.Log(Telrevex.Util.Log.Level.INFO, string.Format("Fail to validate {0}. Cannot process package because the xml file digital signature is invalid", xmlFile));
                                 Directory.Delete(u.LocalPath, true);
+                                toBeDeletedUpdates.Add(de);
                                 continue;
                             }
                             //Validat file before load - End
