@@ -285,11 +285,11 @@ namespace Tvsu.Logic
 
         private async Task ReportHelloProgress(CancellationToken cancellationToken)
         {
-            await Task.Run(() =>
+            await Task.Run(async () =>
             {
                 try
                 {
-                    ReportProgress(0, 0.15f, cancellationToken);
+                    await ReportProgress(0, 0.15f, cancellationToken);
                 }
                 catch
                 {
@@ -300,11 +300,11 @@ namespace Tvsu.Logic
 
         private async Task ReportSearchProgress(CancellationToken cancellationToken)
         {
-            await Task.Run(() =>
+            await Task.Run(async () =>
             {
                 try
                 {
-                    ReportProgress(hellomax, 0.85f, cancellationToken);
+                    await ReportProgress(hellomax, 0.85f, cancellationToken);
                 }
                 catch
                 {
@@ -818,6 +818,8 @@ namespace Tvsu.Logic
             catch (Exception e)
             {
                 TerminateCurrentThread();
+                if (!threadstatus.Equals(ThreadStatus.CancelSuccessful))
+                    HandleResultStatus(e);
             }
         }
 
@@ -883,6 +885,8 @@ namespace Tvsu.Logic
                 logger.Severe("Exception: " + e.Message);
 
                 TerminateCurrentThread();
+                if (!threadstatus.Equals(ThreadStatus.CancelSuccessful))
+                    HandleResultStatus(e);
             }
 
             return continueToInstall;
@@ -898,11 +902,11 @@ namespace Tvsu.Logic
 
         private async Task ReportInstallProgress(CancellationToken cancellationToken)
         {
-            await Task.Run(() =>
+            await Task.Run(async () =>
             {
                 try
                 {
-                    ReportInstallationProgress(0, 1.0f, cancellationToken);
+                    await ReportInstallationProgress(0, 1.0f, cancellationToken);
                 }
                 catch
                 {
@@ -961,7 +965,7 @@ namespace Tvsu.Logic
 
                                     if (elapsedTimeSpan.TotalSeconds < 120)
                                     {
-                                        await Task.Delay((int)(120 - elapsedTimeSpan.TotalSeconds) * 1000);
+                                        await Task.Delay((int)(120 - elapsedTimeSpan.TotalSeconds) * 1000, cancellationToken);
                                     }
 
                                     logger.Info("progrssthread: end sleep");
