@@ -156,8 +156,8 @@ namespace Tvsu.Environment
         private static List<string> updatesSignatureFailed = new List<string>();
         private static string strCurrentDirectory = string.Empty;
         private string path;
-        private Hashtable _appSettings;
-        private Hashtable _settings;
+        private Hashtable _appSettings = new Hashtable();
+        private Hashtable _settings = new Hashtable();
         private string[] level = new string[6];
         private string[] regroot = new string[6];
         private string[] type = new string[6];
@@ -1045,7 +1045,7 @@ namespace Tvsu.Environment
                             _isShowRealResultSupported = true;
                         }
                     }
-                    if (IsControlledByLDM())       // when LDM install SU, SU support showing the real result.
+                    if (_isShowRealResultSupported == true || IsControlledByLDM())       // when LDM install SU, SU support showing the real result.
                     {
                         _isShowRealResultSupported = true;
                     }
