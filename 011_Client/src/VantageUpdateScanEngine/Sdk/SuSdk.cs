@@ -861,7 +861,7 @@ namespace Tvsu.Sdk
             foreach (Update the_update in ups)
             {
                 if (!the_update.Package.Hide && the_update.Status != UpdateStatus.DECLINED && the_update.Status != UpdateStatus.DEFERRED)
-                    if (Telrevex.XmlPackageProcessor.SeverityType.Critical == the_update.Package.Severity.Type)
+                    if (the_update.Package.Severity != null && Telrevex.XmlPackageProcessor.SeverityType.Critical == the_update.Package.Severity.Type)
                     {
                         has_critical = true;
                         break;
