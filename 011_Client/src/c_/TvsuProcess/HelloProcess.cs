@@ -165,7 +165,7 @@ namespace Tvsu.Engine.Process
             int iLCID = 0;
             uint MUI_LANGUAGE_ID = 0x4;
             uint MUI_MACHINE_LANGUAGE_SETTINGS = 0x400;
-            StringBuilder sb = new StringBuilder();
+            StringBuilder sb = new StringBuilder(1024);
             ulong pulNumLanguages = 0;
             ulong pcchLanguagesBuffer = 1024;
             string sLCID = string.Empty;
