@@ -469,16 +469,22 @@ namespace Tvsu.Beans
                     if (Package.Install.Type == InstallType.INF)
                     {
                         INFCmdElement tempCommand = InfLineElement;
-                        installCommand.InfFile = PathExpander.getExpandedPath(tempCommand.INFfile);
-                        installCommand.Manufacturer = tempCommand.MFG;
-                        installCommand.DeviceDescriptors = tempCommand.DeviceDesc;
+                        if (tempCommand != null)
+                        {
+                            installCommand.InfFile = PathExpander.getExpandedPath(tempCommand.INFfile);
+                            installCommand.Manufacturer = tempCommand.MFG;
+                            installCommand.DeviceDescriptors = tempCommand.DeviceDesc;
+                        }
                     }
                     else
                     {
                         CmdlineElement tempCommand = CmdlineElement;
-                        installCommand.InstallCommand =
-                            PathExpander.getExpandedPath(tempCommand.Commad, true);
-                        installCommand.UserContext = tempCommand.UserContext;
+                        if (tempCommand != null)
+                        {
+                            installCommand.InstallCommand =
+                                PathExpander.getExpandedPath(tempCommand.Commad, true);
+                            installCommand.UserContext = tempCommand.UserContext;
+                        }
                     }
                 }
                 return installCommand;
