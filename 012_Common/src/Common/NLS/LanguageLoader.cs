@@ -175,6 +175,7 @@ namespace Telrevex.Nls
                 if (ovrLang != null && ovrLang.Length > 0 && canLoadOvrLanguage())
                 {
                     activeLanguage = ovrLang;
+                    toNLsLanguage(ovrLang);
                     langLoadedType = LanguageType.Override;
                     loaded = true;
                 }
@@ -205,6 +206,7 @@ namespace Telrevex.Nls
                 if (!loaded && defLang.Length > 0 && canLoadDefaultLanguage())
                 {
                     activeLanguage = defLang;
+                    toNLsLanguage(defLang);
                     langLoadedType = LanguageType.Default;
                     loaded = true;
                 }
@@ -220,6 +222,7 @@ namespace Telrevex.Nls
                 if (!loaded && canLoadEnglish())
                 {
                     activeLanguage = EN;
+                    toNLsLanguage(EN);
                     langLoadedType = LanguageType.English;
                     loaded = true;
                 }
