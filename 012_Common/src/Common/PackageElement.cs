@@ -354,12 +354,18 @@ namespace Telrevex.XmlPackageProcessor
 		}
 
         /// <summary>
-        /// Returns the default hash code of the object.
+        /// Returns a hash code built from elements compared by Equals.
         /// </summary>
         /// <returns>hash code of the object</returns>
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			unchecked
+			{
+				int hash = 17;
+				hash = hash * 31 + (this.Title != null ? this.Title.Default.GetHashCode() : 0);
+				hash = hash * 31 + (this.DetectVersion != null ? this.DetectVersion.Type.GetHashCode() : 0);
+				return hash;
+			}
 		}
 
 		public string ElementName
