@@ -132,7 +132,7 @@ namespace Telrevex.ConnectionSettings
 				{
 					request.Proxy.Credentials = connectionSettingsBean.NetworkCredential(user,pssword);
 					connectionSettingsBean.User = user;
-					connectionSettingsBean.Password = pssword;
+					connectionSettingsBean.Password = pssword ?? new SecureString();
 					connectionSettingsBean.NeedsAuthentication = true;
 				}				
 				request.Method = "HEAD";
