@@ -31,18 +31,21 @@ namespace Telrevex.ConnectionSettings
 
 			int divider = 0;
 
-			if(hostIP.IndexOf("https=") >= 0)
+			if(hostIP.StartsWith("https="))
 			{
 				hostIP = hostIP.Substring(6);
 			}
-			else if(hostIP.IndexOf("https") >= 0 ||
-				 hostIP.IndexOf("http=") >= 0)
+			else if(hostIP.StartsWith("https://"))
+			{
+				hostIP = hostIP.Substring(8);
+			}
+			else if(hostIP.StartsWith("http="))
 			{
 				hostIP = hostIP.Substring(5);
 			}
-			else if(hostIP.IndexOf("http") >= 0)
+			else if(hostIP.StartsWith("http://"))
 			{
-				hostIP = hostIP.Substring(4); 
+				hostIP = hostIP.Substring(7); 
 			}
 
 			try
@@ -87,13 +90,13 @@ namespace Telrevex.ConnectionSettings
 			int divider = 0;
 			
 
-			if(hostIP.IndexOf("socks=") >= 0)
+			if(hostIP.StartsWith("socks="))
 			{
 				hostIP = hostIP.Substring(6);
 			}
-			else if(hostIP.IndexOf("socks") >= 0)
+			else if(hostIP.StartsWith("socks://"))
 			{
-				hostIP = hostIP.Substring(5);
+				hostIP = hostIP.Substring(8);
 			}
 			          
 
