@@ -79,7 +79,7 @@ namespace Telrevex.XmlPackageProcessor
                             }
                             else
                             {
-                                pcd.PCDDescriptorVersion = strValue.Substring(10, (strValue.Length - 1) - 10).ToUpper();
+                                pcd.PCDDescriptorVersion = (strValue.Length > 10 ? strValue.Substring(10, (strValue.Length - 1) - 10) : strValue).ToUpper();
                                 logger.Log(Level.Severe, "version = " + pcd.PCDDescriptorVersion + ", It is not a valid version string");
                             }
                         }
