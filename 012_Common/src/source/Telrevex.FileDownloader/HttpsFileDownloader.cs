@@ -474,7 +474,14 @@ namespace Telrevex.FileDownloader
         {
             XmlDocument xmlDOc = new XmlDocument();
             xmlDOc.PreserveWhitespace = true;
-            xmlDOc.Load(fileLocation);
+            try
+            {
+                xmlDOc.Load(fileLocation);
+            }
+            catch (XmlException)
+            {
+                return Path.GetFileName(fileLocation);
+            }
             if (!ValidadeXML(xmlDOc))
             {
                 this.logger.Log(Level.Info, "Validate Package xml failed");
