@@ -41,13 +41,14 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.UpdateOffline.Config
                 var lastEtag = _cache?.ETag;
 
                 var fetchServer = AppDownloader.GetFetchServer(_clientId);
+                var configUrl = _configUrl;
 
                 if (fetchServer != null)
                 {
-                    _configUrl = fetchServer + "/enm/vantage30/service/appconfig";
+                    configUrl = fetchServer + "/enm/vantage30/service/appconfig";
                 }
 
-                var result = HttpHelper.GetXmlString(_configUrl + "/" + _clientId + ".xml", ref lastEtag);
+                var result = HttpHelper.GetXmlString(configUrl + "/" + _clientId + ".xml", ref lastEtag);
 
                 if (result != null)
                 {
