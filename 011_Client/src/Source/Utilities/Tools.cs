@@ -588,6 +588,7 @@ namespace Tvsu.Util
         private static readonly UIntPtr HKEY_CURRENT_CONFIG = new UIntPtr(0x80000005u);
         private static readonly int KEY_QUERY_VALUE = 0x0001;
         private static readonly int KEY_WOW64_64KEY = 0x0100;
+        private const uint ERROR_MORE_DATA = 234;
         private static TvsuLogger logger = TvsuLogger.Instance;
 
         #region API
@@ -662,7 +663,8 @@ namespace Tvsu.Util
             {
                 try
                 {
-                    if (RegQueryValueEx(key, valueName, 0, ref lptype, btdta, ref lpcb) == 0)
+                    uint queryResult = RegQueryValueEx(key, valueName, 0, ref lptype, btdta, ref lpcb);
+                    if (queryResult == 0 || queryResult == ERROR_MORE_DATA)
                     {
                         RegType RgType = (RegType)(Enum.Parse(typeof(RegType), lptype.ToString(), true));
                         logger.Warning("Registry value type: " + lptype.ToString());
@@ -718,7 +720,13 @@ namespace Tvsu.Util
             {
                 try
                 {
-                    if (RegQueryValueEx(key, valueName, 0, ref lptype, btdta, ref lpcb) == 0)
+                    uint queryResult = RegQueryValueEx(key, valueName, 0, ref lptype, btdta, ref lpcb);
+                    if (queryResult == ERROR_MORE_DATA)
+                    {
+                        btdta = new byte[lpcb];
+                        queryResult = RegQueryValueEx(key, valueName, 0, ref lptype, btdta, ref lpcb);
+                    }
+                    if (queryResult == 0)
                     {
                         retarr = new byte[lpcb];
 
@@ -900,7 +908,7 @@ namespace Tvsu.Util
                 {
                     if (id != string.Empty)
                     {
-                        pattern = pattern + @"(?=.*?" + id.ToLower() + ")";
+                        pattern = pattern + @"(?=.*?" + System.Text.RegularExpressions.Regex.Escape(id.ToLower()) + ")";
                     }
                 }
                 regExp = new System.Text.RegularExpressions.Regex(pattern);
