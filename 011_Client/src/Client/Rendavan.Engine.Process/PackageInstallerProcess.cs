@@ -1178,7 +1178,7 @@ namespace Tvsu.Engine.Process
         /// <param name="title"></param>
         private static void UpdateXML(string title)
         {
-            if (System.Environment.OSVersion.Version.Major >= 6 && System.Environment.OSVersion.Version.Minor >= 2)
+            if (Tools.IsWin8())
             {
                 string cxml = Path.Combine(EnvironmentManager.GetAppDataFolder(), "session", "criticalupdates.xml");
                 if (!File.Exists(cxml)) return;
