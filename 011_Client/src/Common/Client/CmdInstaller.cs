@@ -81,6 +81,7 @@ namespace Tvsu.GenericPackageInstaller
                         { update.Package.ManualInstall.Cmdline[0].Commad = update.Package.ManualInstall.Cmdline[0].Commad.Replace(cmdToBeCorrected, "%PACKAGEPATH%"); }
 
                         ics = update.GetInstallCommands;
+                        tempMsiInstaller = CheckIsMsiOrMsu(ics.InstallCommand);
                     }
 
                     if (tempMsiInstaller != null)
@@ -298,13 +299,13 @@ namespace Tvsu.GenericPackageInstaller
             if (lowercaseCommand.Contains("msiexec.exe"))
             {
                 int index = lowercaseCommand.IndexOf("msiexec.exe");
-                string msiCommandSubstring = lowercaseCommand.Substring(index+ "msiexec.exe".Length);
+                string msiCommandSubstring = command.Substring(index+ "msiexec.exe".Length);
                 result = PathExpander.substitute("%WINDOWS%").ToLower() + "system32\\msiexec.exe" + msiCommandSubstring;
             }
             else if (lowercaseCommand.Contains("msiexec"))
             {
                 int index = lowercaseCommand.IndexOf("msiexec");
-                string msiCommandSubstring = lowercaseCommand.Substring(index + "msiexec".Length);
+                string msiCommandSubstring = command.Substring(index + "msiexec".Length);
                 result = PathExpander.substitute("%WINDOWS%").ToLower() + "system32\\msiexec.exe" + msiCommandSubstring;
             }
             else if (lowercaseCommand.Contains(".msi"))
@@ -312,7 +313,7 @@ namespace Tvsu.GenericPackageInstaller
                 int packagePathIndex = lowercaseCommand.IndexOf(PathExpander.substitute("%PACKAGEPATH%").ToLower());
                 if (packagePathIndex >= 0)
                 {
-                    string msiCommandSubstring = lowercaseCommand.Substring(packagePathIndex);
+                    string msiCommandSubstring = command.Substring(packagePathIndex);
                     result = PathExpander.substitute("%WINDOWS%").ToLower() + "system32\\msiexec.exe /i " + msiCommandSubstring;
                 }
             }
