@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 
 namespace Evritra.Vantage.CoreAddin.ContractHandlers.BleDeviceContract
 {
-    public class GattChangedEventArgs : Serialization<BleAdsChangeEventArgs>
+    public class GattChangedEventArgs : Serialization<GattChangedEventArgs>
     {
         [JsonProperty("BluetoothAddress")]
         public string BluetoothAddress { get; set; }
