@@ -215,7 +215,10 @@ namespace Telrevex.FileDownloader
                 if (connector != null)
                 {
                     bool finished = false;
-                    connector.DoEventDownloadBean(bean, ref finished, null);
+                    if (!connector.DoEventDownloadBean(bean, ref finished, null))
+                    {
+                        throw new Exception("the file did not download from the unc connector");
+                    }
                     _downloadedBytesDuringDownload = (connector.Current as Telrevex.UNCObject.DownloadStatus)?.DownloadSize ?? 0L;
                 }
                 ReturnDownloadedSize(_downloadedBytesDuringDownload);
