@@ -34,10 +34,10 @@ namespace Program.Tests.Scan
         /// The package's signed descriptor (its rules as XML) naming its installer and the given external files, the files
         /// written into folder; crc, when given, is the external files' CRC in the descriptor in place of their own.
         /// installerName names an installer the test put into folder (else "id.cmd" is written); reboot is the package's
-        /// reboot type, docs its Readmes and Licenses elements.
+        /// reboot type, docs its Readmes and Licenses elements, severity its Severity type (no Severity element when null).
         /// </summary>
         public string Descriptor(string folder, string id, string rules, IDictionary<string, string> externals = null, string crc = null,
-            string installerName = null, string reboot = "NONE", string docs = "")
+            string installerName = null, string reboot = "NONE", string docs = "", string severity = "Critical")
         {
             Directory.CreateDirectory(folder);
             byte[] installer = Encoding.UTF8.GetBytes("echo " + id);
@@ -53,7 +53,7 @@ namespace Program.Tests.Scan
                 files += "<File name=\"" + file.Key + "\" crc=\"" + (crc ?? Sha256(content)) + "\" size=\"" + content.Length + "\"/>";
             }
             return signer.Sign("<?xml version=\"1.0\" encoding=\"UTF-8\"?><Package id=\"" + id + "\" name=\"" + id.ToUpperInvariant()
-                + "\" version=\"1.0.0.0\"><Title default=\"EN\"><Desc id=\"EN\">" + id + " update</Desc></Title><ReleaseDate>2026-11-02</ReleaseDate><Vendor>Evritra</Vendor><DiskSpaceNeeded>40</DiskSpaceNeeded><Severity type=\"Critical\"/>"
+                + "\" version=\"1.0.0.0\"><Title default=\"EN\"><Desc id=\"EN\">" + id + " update</Desc></Title><ReleaseDate>2026-11-02</ReleaseDate><Vendor>Evritra</Vendor><DiskSpaceNeeded>40</DiskSpaceNeeded>" + (severity == null ? "" : "<Severity type=\"" + severity + "\"/>")
                 + "<Reboot type=\"" + reboot + "\"/><PackageType type=\"DRIVER\"/>" + rules + "<Files><Installers><File name=\"" + installerName + "\" crc=\""
                 + Sha256(installer) + "\" size=\"" + installer.Length + "\"/></Installers>" + docs
                 + (files.Length > 0 ? "<Externals>" + files + "</Externals>" : "") + "</Files></Package>");
@@ -61,9 +61,9 @@ namespace Program.Tests.Scan
 
         /// <summary>Adds the package to the repository's folder and database.</summary>
         public void Add(string id, string rules, IDictionary<string, string> externals = null, string crc = null,
-            string installerName = null, string reboot = "NONE", string docs = "")
+            string installerName = null, string reboot = "NONE", string docs = "", string severity = "Critical")
         {
-            File.WriteAllText(Path.Combine(Folder, id, id + ".xml"), Descriptor(Path.Combine(Folder, id), id, rules, externals, crc, installerName, reboot, docs));
+            File.WriteAllText(Path.Combine(Folder, id, id + ".xml"), Descriptor(Path.Combine(Folder, id), id, rules, externals, crc, installerName, reboot, docs, severity));
             packages[id] = "<Package name='" + id + "' description='" + id + " update'><Version>1.0.0.0</Version><Size>1024</Size>"
                 + "<LocalPath>\\" + id + "\\" + id + ".xml</LocalPath><FileName>" + id + ".xml</FileName><Status>Active</Status>"
                 + "<SystemCompatibility><System mtm='20XW' os='Windows 10' oslang='EN'/></SystemCompatibility></Package>";

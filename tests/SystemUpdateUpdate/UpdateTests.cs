@@ -72,6 +72,16 @@ namespace Program.Tests.SystemUpdateUpdate
         }
 
         [Fact]
+        public void AnUpdateWithoutASeverityIsAvailable()
+        {
+            JObject updates = OnMachine((machine, addin) => JObject.Parse(addin.Send("Get-AvailableUpdates", "{\"language\":\"en\"}")),
+                machine => { machine.Scan.Repository.Remove("insaud01"); machine.Scan.Repository.Remove("insvid01"); machine.Scan.Repository.Add("insnos01", ScanMachine.Applies, severity: null); });
+
+            Assert.Equal("0", (string)updates["status"]);
+            Assert.Equal(new[] { "insnos01" }, updates["updateList"].Select(u => (string)u["packageID"]));
+        }
+
+        [Fact]
         public void TheUpdatesAreDownloadedAndInstalledWithProgressThenTheStatusTellsTheirStates()
         {
             var (answer, progress, status) = OnMachine((machine, addin) =>

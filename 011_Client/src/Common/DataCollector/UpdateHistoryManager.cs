@@ -31,7 +31,7 @@ namespace Tvsu.UpdateHistory
                 updHis.Title = update.Title;
                 updHis.Status = statusForWmi;
                 updHis.Version = update.Package.Version;
-                updHis.Severity = update.Package.Severity.Type.ToString();
+                updHis.Severity = update.Package.Severity?.Type.ToString();
                 updHis.AddtionalInfo = additionalInfo;
                 updHis.InstallDate = statusForWmi.Equals("InstallSuccess") || statusForWmi.Equals("InstallFailed") || statusForWmi.Equals("Canceled") ? update.InstallDate.ToString() : string.Empty;
                 updHis.HardwareId = update.HardwareId;

@@ -341,7 +341,7 @@ namespace Tvsu.Engine.Process
 
             foreach(Update packagetoInstall in tempUpdate)
             {
-                if(packagetoInstall.Package.Severity.Type == SeverityType.RECOMMENDED_ON_DEMAND)
+                if(packagetoInstall.Package.Severity != null && packagetoInstall.Package.Severity.Type == SeverityType.RECOMMENDED_ON_DEMAND)
                 {
                     bool b = false;
                     if (EnvironmentManager.BOfferEnabled == b)

@@ -225,7 +225,7 @@ namespace Tvsu.Beans
         {
             get
             {
-                return packageElement.Severity.Type.ToString();
+                return packageElement.Severity?.Type.ToString();
             }
         }
 

@@ -200,7 +200,7 @@ namespace Tvsu.Engine.Process
                         {
                             this.sfolderDelegate(updt.ServerURL);
                         }
-                        if (updt.Package.Severity.Equals(SeverityType.OPTIONAL))
+                        if (updt.Package.Severity != null && updt.Package.Severity.Equals(SeverityType.OPTIONAL))
                         {
                             updt.RepositoryType = RepositoryTypes.LOCAL;
                         }
