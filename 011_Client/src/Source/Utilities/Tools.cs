@@ -161,15 +161,15 @@ namespace Tvsu.Util
 
         public static void UpdateXMLFailure(int errCode)
         {
-            if ((System.Environment.OSVersion.Version.Major >= 6) && (System.Environment.OSVersion.Version.Minor >= 2))
+            if (IsWin8())
             {
                 string appdata = EnvironmentManager.GetAppDataFolder();
                 string strCriticalUpdatesFile = Path.Combine(appdata, "session", "criticalupdates.xml");
                 string lastUpdateDate = "";
 
-                if (!Directory.Exists(appdata))
+                if (!Directory.Exists(Path.GetDirectoryName(strCriticalUpdatesFile)))
                 {
-                    Directory.CreateDirectory(appdata);
+                    Directory.CreateDirectory(Path.GetDirectoryName(strCriticalUpdatesFile));
                 }
 
                 // for error code 1, keep an existing file whose count is not negative
@@ -227,7 +227,7 @@ namespace Tvsu.Util
 
         public static bool IsWin8()
         {
-            if ((System.Environment.OSVersion.Version.Major >= 6) && (System.Environment.OSVersion.Version.Minor >= 2))
+            if ((System.Environment.OSVersion.Version.Major > 6) || ((System.Environment.OSVersion.Version.Major == 6) && (System.Environment.OSVersion.Version.Minor >= 2)))
             {
                 return true;
             }
@@ -441,7 +441,7 @@ namespace Tvsu.Util
             using (ServiceController sc = new ServiceController("winmgmt"))
             {
                 int pid = GetServiceProcessId(sc);
-                if (pid != 0)
+                if (pid > 0)
                 {
                     Process p = Process.GetProcessById(pid);
                     p.Kill();
@@ -588,6 +588,7 @@ namespace Tvsu.Util
         private static readonly UIntPtr HKEY_CURRENT_CONFIG = new UIntPtr(0x80000005u);
         private static readonly int KEY_QUERY_VALUE = 0x0001;
         private static readonly int KEY_WOW64_64KEY = 0x0100;
+        private const uint ERROR_MORE_DATA = 234;
         private static TvsuLogger logger = TvsuLogger.Instance;
 
         #region API
@@ -662,7 +663,8 @@ namespace Tvsu.Util
             {
                 try
                 {
-                    if (RegQueryValueEx(key, valueName, 0, ref lptype, btdta, ref lpcb) == 0)
+                    uint queryResult = RegQueryValueEx(key, valueName, 0, ref lptype, btdta, ref lpcb);
+                    if (queryResult == 0 || queryResult == ERROR_MORE_DATA)
                     {
                         RegType RgType = (RegType)(Enum.Parse(typeof(RegType), lptype.ToString(), true));
                         logger.Warning("Registry value type: " + lptype.ToString());
@@ -718,7 +720,13 @@ namespace Tvsu.Util
             {
                 try
                 {
-                    if (RegQueryValueEx(key, valueName, 0, ref lptype, btdta, ref lpcb) == 0)
+                    uint queryResult = RegQueryValueEx(key, valueName, 0, ref lptype, btdta, ref lpcb);
+                    if (queryResult == ERROR_MORE_DATA)
+                    {
+                        btdta = new byte[lpcb];
+                        queryResult = RegQueryValueEx(key, valueName, 0, ref lptype, btdta, ref lpcb);
+                    }
+                    if (queryResult == 0)
                     {
                         retarr = new byte[lpcb];
 
@@ -900,7 +908,7 @@ namespace Tvsu.Util
                 {
                     if (id != string.Empty)
                     {
-                        pattern = pattern + @"(?=.*?" + id.ToLower() + ")";
+                        pattern = pattern + @"(?=.*?" + System.Text.RegularExpressions.Regex.Escape(id.ToLower()) + ")";
                     }
                 }
                 regExp = new System.Text.RegularExpressions.Regex(pattern);
