@@ -689,7 +689,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
         }
         #endregion
 
-        /* Left out of the build: ZenviDex/RebootAgent.cs holds the DownloadAndInstallUpdatesByList and ZenviDex/SystemUpdateAgent.2.cs the DownloadAndInstallUpdatesAndHandleResult the add-in uses.
+        /* Left out of the build: ZenviDex/RebootAgent.cs holds the DownloadAndInstallUpdatesByList and ZenviDex/SystemUpdateAgent.RollbackAndRestart.cs the DownloadAndInstallUpdatesAndHandleResult the add-in uses.
         #region download and install updates by list
         public async Task<ThreadStatus> DownloadAndInstallUpdatesByList(string[] updatelist, ConfirmOptions confirmOptions = null)
         {
