@@ -425,17 +425,17 @@ namespace Evritra.Vantage.SystemUpdateAddin
                                     }
                                     if (result == UpdateTaskStatus.downloadfailed || result == UpdateTaskStatus.installfailed || result == UpdateTaskStatus.canceled)
                                     {
-                                        PackageInstallerProcess ser = new PackageInstallerProcess();
+                                        PackageInstallerProcess installerProcess = new PackageInstallerProcess();
 
                                         List<Update> updateList = updates?.Where(u => u.Id == updt.PackageID).ToList();
                                         if (updateList != null && updateList.Count > 0)
                                         {
                                             Update curUpdate = updateList[0];
                                             if (curUpdate != null)
-                                                ser.CancelUpdate(curUpdate);
+                                                installerProcess.CancelUpdate(curUpdate);
                                         }
 
-                                        ser.ChangePendingStatus();
+                                        installerProcess.ChangePendingStatus();
                                     }
                                     resultitemlist[itr] = resItem;
                                     itr++;

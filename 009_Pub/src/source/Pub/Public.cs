@@ -6,7 +6,7 @@ namespace Evritra.TELREVEX.IA.Pub
     public class Public
     {
         #region	public field
-        #region	METADATA matadada.xml node name
+        #region	METADATA metadata.xml node name
         public const string METADATA_NODE_NAME_META = "META";
         public const string METADATA_NODE_NAME_SECTION = "SECTION";
         public const string METADATA_NODE_NAME_TABLE = "TABLE";

@@ -46,7 +46,7 @@ namespace Tvsu.Engine.Process
         private string[] certificates;
         private ConnectionSettingsBean connection;
         private Thread launchHCP;
-        private Thread egathr;
+        private Thread egatherThread;
         private TvsuLogger tvsuLogger = TvsuLogger.Instance;
         private Update[] updates;
         private string sessionTemp = EnvironmentManager.GetAppDataFolder() + @"session\Repository\";
@@ -126,8 +126,8 @@ namespace Tvsu.Engine.Process
 
         public override void Start()
         {
-            egathr = new Thread(LaunchEgather);
-            egathr.Start();
+            egatherThread = new Thread(LaunchEgather);
+            egatherThread.Start();
 
             launchHCP = new Thread(LaunchHelpCenterProcess);
             launchHCP.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
@@ -150,9 +150,9 @@ namespace Tvsu.Engine.Process
                 launchHCP.Abort();
             }
 
-            if (egathr != null)
+            if (egatherThread != null)
             {
-                egathr.Abort();
+                egatherThread.Abort();
             }
             tvsuLogger.Info("Threads aborted, because of a cancel command at HelpCenterQuestProcess");
             throw new UserCancelException();

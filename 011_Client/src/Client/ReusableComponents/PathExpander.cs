@@ -186,12 +186,12 @@ namespace Tvsu.Gur
                 {
                     path = "";
                     // Expand the substrings.
-                    int rpte = subPath.Length;
+                    int partCount = subPath.Length;
 
                     if (pri == true)
-                        rpte--;
+                        partCount--;
 
-                    for (int intcount = 0; intcount < rpte; intcount++)
+                    for (int intcount = 0; intcount < partCount; intcount++)
                     {
                         path += subPath[intcount];
                     }

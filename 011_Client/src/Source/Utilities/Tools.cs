@@ -645,9 +645,9 @@ namespace Tvsu.Util
         #region private methods
         private static RegType GetRegValueType(string keyName, string subKeyName, string valueName, bool wowRedirection)
         {
-            byte[] btdta = new byte[256];
+            byte[] valueData = new byte[256];
             uint lptype = 0;
-            int lpcb = btdta.Length;
+            int lpcb = valueData.Length;
 
             UIntPtr ukeyname = TransferKeyName(keyName);
 
@@ -663,7 +663,7 @@ namespace Tvsu.Util
             {
                 try
                 {
-                    uint queryResult = RegQueryValueEx(key, valueName, 0, ref lptype, btdta, ref lpcb);
+                    uint queryResult = RegQueryValueEx(key, valueName, 0, ref lptype, valueData, ref lpcb);
                     if (queryResult == 0 || queryResult == ERROR_MORE_DATA)
                     {
                         RegType RgType = (RegType)(Enum.Parse(typeof(RegType), lptype.ToString(), true));
@@ -691,8 +691,8 @@ namespace Tvsu.Util
             }
             string subKeyName = null;
             byte[] retarr = new byte[0];
-            byte[] btdta = new byte[256];
-            int lpcb = btdta.Length;
+            byte[] valueData = new byte[256];
+            int lpcb = valueData.Length;
             bool returnValue = false;
 
             string[] temp = keyName.Trim().Split(new char[] { '\\' });
@@ -720,17 +720,17 @@ namespace Tvsu.Util
             {
                 try
                 {
-                    uint queryResult = RegQueryValueEx(key, valueName, 0, ref lptype, btdta, ref lpcb);
+                    uint queryResult = RegQueryValueEx(key, valueName, 0, ref lptype, valueData, ref lpcb);
                     if (queryResult == ERROR_MORE_DATA)
                     {
-                        btdta = new byte[lpcb];
-                        queryResult = RegQueryValueEx(key, valueName, 0, ref lptype, btdta, ref lpcb);
+                        valueData = new byte[lpcb];
+                        queryResult = RegQueryValueEx(key, valueName, 0, ref lptype, valueData, ref lpcb);
                     }
                     if (queryResult == 0)
                     {
                         retarr = new byte[lpcb];
 
-                        Array.Copy(btdta, 0, retarr, 0, lpcb);
+                        Array.Copy(valueData, 0, retarr, 0, lpcb);
 
                         result.Append(Encoding.Unicode.GetString(retarr).Trim('\0'));
                         returnValue = true;

@@ -771,7 +771,7 @@ namespace Tvsu.Logic
         {
             bool pauseresult = false;
 
-            var frefpause = pausing;
+            var previousPausing = pausing;
             if (sdk.PauseCurrentTask(bPause))
             {
                 lock (this)
@@ -785,7 +785,7 @@ namespace Tvsu.Logic
             {
                 lock (this)
                 {
-                    pausing = frefpause;
+                    pausing = previousPausing;
                 }
             }
 

@@ -536,14 +536,14 @@ namespace Evritra.Vantage.SystemUpdateAddin
 
         public SystemUpdateStatusResponse ConstructSystemUpdateStatusResponse(PROGRESS_TYPE progresstype, string Percentage, SearchProgressResponse searchprogress, DownloadProgressResponse downloadprogress, InstallProgressResponse installprogress, Action<Config.SystemUpdateOptions>[] systemUpdateOptions = null)
         {
-            SystemUpdateStatusResponse gssr = new SystemUpdateStatusResponse();
-            gssr.StatusCode = Convert.ToUInt32(ProgressThread.ResultStatus.Success).ToString();
+            SystemUpdateStatusResponse statusResponse = new SystemUpdateStatusResponse();
+            statusResponse.StatusCode = Convert.ToUInt32(ProgressThread.ResultStatus.Success).ToString();
             // schedule task cancel check
             if(systemUpdateOptions != null && Config.SystemUpdateOptions.ConfigOptionsOrDefault(systemUpdateOptions).CheckScheduleUpdateStatus)
             {
                 if(ScheduleUpdateStatusManager.Instance.Status == ScheduleUpdateStatus.DownloadAndInstallCanceled)
                 {
-                    gssr.StatusCode = Convert.ToUInt32(ProgressThread.ResultStatus.ScheduleUpdateCanceled).ToString();
+                    statusResponse.StatusCode = Convert.ToUInt32(ProgressThread.ResultStatus.ScheduleUpdateCanceled).ToString();
                 }                
             }
 
@@ -559,23 +559,23 @@ namespace Evritra.Vantage.SystemUpdateAddin
 
                 if (IsCancelingWhenChecking)
                 {
-                    gssr.StatusCode = Convert.ToUInt32(ProgressThread.ResultStatus.SearchForUpdateCanceled).ToString();
+                    statusResponse.StatusCode = Convert.ToUInt32(ProgressThread.ResultStatus.SearchForUpdateCanceled).ToString();
                 }
 
                 if (UpdateTaskStage.TaskCanceling.ToString() == currentStage || UpdateTaskStage.TaskPostPonePending.ToString() == currentStage)
                 {
-                    gssr.status = UpdateTaskStage.TaskPendingReboot.ToString();
+                    statusResponse.status = UpdateTaskStage.TaskPendingReboot.ToString();
                 }
                 else
                 {
-                    gssr.status = currentStage;
+                    statusResponse.status = currentStage;
                 }
                 //Get up plugin version
                 string dllPathInfo = Path.GetDirectoryName(Assembly.GetAssembly(GetType()).Location) + "\\" + "ZenviDex.dll";
                 if (File.Exists(dllPathInfo))
                 {
                     FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(dllPathInfo);
-                    gssr.pluginVersion = fileVersionInfo.ProductMajorPart.ToString() + "." +
+                    statusResponse.pluginVersion = fileVersionInfo.ProductMajorPart.ToString() + "." +
                         fileVersionInfo.ProductMinorPart.ToString() + "." +
                         fileVersionInfo.ProductBuildPart.ToString() + "." +
                         fileVersionInfo.ProductPrivatePart.ToString();
@@ -586,12 +586,12 @@ namespace Evritra.Vantage.SystemUpdateAddin
                     case PROGRESS_TYPE.DetectInstallProgress:
                         DetectInstallProgress detectinstallprogress = new DetectInstallProgress();
                         detectinstallprogress.ProgressinPercentage = Percentage;
-                        gssr.detectInstallProgress = detectinstallprogress;
+                        statusResponse.detectInstallProgress = detectinstallprogress;
 
                         int percent = new UpateTaskListDataBase().GetCachedInstallPercent();
                         InstallProgress installprogress1 = new InstallProgress();
                         installprogress1.ProgressinPercentage = percent.ToString();
-                        gssr.installprogress = installprogress1;
+                        statusResponse.installprogress = installprogress1;
 
                         break;
 
@@ -601,7 +601,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                             SearchProgress search = new SearchProgress();
                             search.CurrentStep = searchprogress.CurrentStep.ToString();
                             search.ProgressinPercentage = Percentage;
-                            gssr.searchprogress = search;
+                            statusResponse.searchprogress = search;
                         }
                         break;
                     case PROGRESS_TYPE.DownloadProgress:
@@ -612,7 +612,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                             download.TotalSize = downloadprogress.TotalSize;
                             download.ProgressinPercentage = Percentage;
                             download.PendingDownloadPackagesNumber = downloadprogress.TotalNumber;
-                            gssr.downloadprogress = download;
+                            statusResponse.downloadprogress = download;
                         }
                         break;
                     case PROGRESS_TYPE.InstallProgress:
@@ -623,7 +623,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                             install.InstalledpackagesNumber = installprogress.DownloadNumber;
                             install.PendingInstallPackagesNumber = installprogress.TotalNumber;
                             install.ProgressinPercentage = Percentage;
-                            gssr.installprogress = install;
+                            statusResponse.installprogress = install;
                         }
                         break;
                     default:
@@ -638,14 +638,14 @@ namespace Evritra.Vantage.SystemUpdateAddin
                         PackageItem[] updatelist = GetUpdateTaskList();
                         if (updatelist != null && updatelist.Length > 0)
                         {
-                            gssr.itemlist = updatelist;
+                            statusResponse.itemlist = updatelist;
                             if (UpateTaskListDataBase.Instance.GetRebootNeeded() && !Tvsu.Util.SystemStateManager.IsSystemRestarted() && !IsCheckingOrInstalling)
                             {
-                                gssr.RebootNeeded = true;
+                                statusResponse.RebootNeeded = true;
                             }
                         }
                     }
-                    gssr.checkforupdatesresult = UpateTaskListDataBase.Instance.GetCheckForUpdatesResult();
+                    statusResponse.checkforupdatesresult = UpateTaskListDataBase.Instance.GetCheckForUpdatesResult();
                 }
                 else
                 {
@@ -654,21 +654,21 @@ namespace Evritra.Vantage.SystemUpdateAddin
                         int percent = UpateTaskListDataBase.Instance.GetCachedInstallPercent();
                         InstallProgress install = new InstallProgress();
                         install.ProgressinPercentage = percent.ToString();
-                        gssr.installprogress = install;
+                        statusResponse.installprogress = install;
                     }
                     else if (PROGRESS_TYPE.None == progresstype && (UpdateTaskStage.TaskUpdatePaused.ToString() != currentStage || !GetInstanceRunningValue()))
                     {
                         UpateTaskListDataBase.Instance.SetCachedInstallPercent(0);
                     }
                 }
-                gssr.trigger = GetTrigger();
+                statusResponse.trigger = GetTrigger();
             }
             catch (Exception e)
             {
-                gssr.StatusCode = Convert.ToUInt32(ProgressThread.ResultStatus.InternalProblem).ToString();
+                statusResponse.StatusCode = Convert.ToUInt32(ProgressThread.ResultStatus.InternalProblem).ToString();
                 logger.Info("Exception: ConstructSystemUpdateStatusResponse " + e.Message);
             }
-            return gssr;
+            return statusResponse;
         }
     }
 }

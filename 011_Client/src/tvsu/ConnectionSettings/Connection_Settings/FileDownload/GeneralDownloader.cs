@@ -162,15 +162,15 @@ namespace Tvsu.FileDownloader
                 }
                 curFileDownloader.StartDownload(fileDownloadInfo, downDelegate);
 
-                var newff = fileDownloader as NetWorkDownloadBase;
-                if (newff != null)
+                var networkDownloader = fileDownloader as NetWorkDownloadBase;
+                if (networkDownloader != null)
                 {
-                    if (newff.ResponseStatus == -1)
+                    if (networkDownloader.ResponseStatus == -1)
                     {
                         //dns检测未通过
                         dnsResolveErrorFlag = true;
                     }
-                    _exceptionMessage = newff.ExceptionMessage;
+                    _exceptionMessage = networkDownloader.ExceptionMessage;
                 }
             }
             catch (Exception e)
