@@ -43,7 +43,7 @@ namespace Tvsu.Engine.Process
 
 		private const string DOUBLE_SLASH = "\\\\";
 
-		private bool finished;
+		private bool cancelled;
 
 		private int indexRep = -1;
 
@@ -85,13 +85,13 @@ namespace Tvsu.Engine.Process
 		public override void PreProcess()
 		{
 			KeyProcessLogger.Instance.SetCurrentUpdateSubPhase(UpdateSubPhase.SearchingForPackages);
-			IsFinished();
+			ThrowIfCancelled();
 			try
 			{
 				LocalRepositoryDatabaseManager.Logger = logger.Logger;
 				shareName = SearchLocalRepository(strRepLocation);
 				logger.Logger.Log(Level.INFORMATION, "'Share name' to use: " + shareName);
-				IsFinished();
+				ThrowIfCancelled();
 				if (sfolderDelegate != null)
 				{
 					sfolderDelegate(null);
@@ -103,7 +103,7 @@ namespace Tvsu.Engine.Process
 				logger.Logger.Log(Level.SEVERE, "It wasn't possible to get the local repository share name, throwing exception...");
 				throw new LocalRepositoryDatabaseException(ex.Message, ex);
 			}
-			IsFinished();
+			ThrowIfCancelled();
 		}
 
 		protected string SearchLocalRepository(string strOriginalLocation)
@@ -210,7 +210,7 @@ namespace Tvsu.Engine.Process
 
 		public override void PostProcess()
 		{
-			IsFinished();
+			ThrowIfCancelled();
 			ArrayList arrayList = new ArrayList();
 			if (descriptors == null || descriptors.Length == 0)
 			{
@@ -219,7 +219,7 @@ namespace Tvsu.Engine.Process
 			}
 			for (int i = 0; i < descriptors.Length; i++)
 			{
-				IsFinished();
+				ThrowIfCancelled();
 				Tvsu.Beans.Update update = new Tvsu.Beans.Update();
 				Descriptor descriptor = descriptors[i];
 				try
@@ -252,7 +252,7 @@ namespace Tvsu.Engine.Process
 					logger.Logger.Log(Level.SEVERE, ex.Message.ToString());
 				}
 			}
-			IsFinished();
+			ThrowIfCancelled();
 			session.UpdateResponse = arrayList;
 			session.Sources.Add(strRepLocation);
 			session.SessionState = Session.State.CANDIDATE;
@@ -260,9 +260,9 @@ namespace Tvsu.Engine.Process
 
 		public override void Start()
 		{
-			IsFinished();
+			ThrowIfCancelled();
 			_Start();
-			IsFinished();
+			ThrowIfCancelled();
 		}
 
 		private void _Start()
@@ -272,7 +272,7 @@ namespace Tvsu.Engine.Process
 			{
 				if (shareName.Trim() != string.Empty)
 				{
-					IsFinished();
+					ThrowIfCancelled();
 					string text;
 					if (shareName.ToUpper().StartsWith("HTTPS"))
 					{
@@ -288,10 +288,10 @@ namespace Tvsu.Engine.Process
 						unc.Connect(shareName);
 					}
 					Thread thread = new Thread(LaunchEgather);
-					IsFinished();
+					ThrowIfCancelled();
 					thread.Name = "Tvsu.Engine.Process.HelpCenterIndexRepositoryProcess._Start()";
 					thread.Start();
-					IsFinished();
+					ThrowIfCancelled();
 					if (flag)
 					{
 						LocalRepositoryDatabaseManager.SetHttpsFileDownloaderHelloSetting(env.HTTPSPackageBlockSize, env.HTTPSPackageRetryLimit, env.HTTPSPackageRetryWaitTime, new Tvsu.ConnectionSettings.ConnectionSettings());
@@ -310,7 +310,7 @@ namespace Tvsu.Engine.Process
 						text = env.DockMachineType;
 					}
 					descriptors = LocalRepositoryDatabaseManager.GetDescriptors(shareName, text, env.QOS, env.QOSLang, "", bForDockFirmware, bIsNeedCmdFilter);
-					IsFinished();
+					ThrowIfCancelled();
 				}
 				else
 				{
@@ -370,12 +370,12 @@ namespace Tvsu.Engine.Process
 
 		public override void Cancel()
 		{
-			finished = true;
+			cancelled = true;
 		}
 
-		private void IsFinished()
+		private void ThrowIfCancelled()
 		{
-			if (finished)
+			if (cancelled)
 			{
 				throw new UserCancelException("HelpCenter Index Repository Process cancelled.");
 			}

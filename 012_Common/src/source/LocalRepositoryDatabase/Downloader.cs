@@ -15,7 +15,7 @@ namespace Telrevex.FileDownloader
         IList filetodownloadbeanlist;
         long downloadedbytes;
         long totalbytes;
-        bool finished = false;
+        bool cancelled = false;
         IUncAuthenticator unc;
         ILogger logger = null;
         const string DOUBLE_SLASHES = "\\\\";
@@ -32,9 +32,9 @@ namespace Telrevex.FileDownloader
             set { logger = value; }
         }
 
-        public bool Finished
+        public bool Cancelled
         {
-            get { return finished; }
+            get { return cancelled; }
         }
 
         public IList FileToDownloadBeanList
@@ -95,7 +95,7 @@ namespace Telrevex.FileDownloader
             FileToDownloadBean filedescri = null;
             for (int i = 0; i < filetodownloadbeanlist.Count; i++)
             {
-                if (Finished)
+                if (Cancelled)
                     return;
                 filedescri = (filetodownloadbeanlist[i] as FileToDownloadBean);
                 TotalBytes = TotalBytes + (filedescri?.Size ?? 0);
@@ -118,7 +118,7 @@ namespace Telrevex.FileDownloader
 
         public void CacheFiles(FileToDownloadBean bean)
         {
-            if (Finished)
+            if (Cancelled)
                 return;
             if (bean.CRC == null)
             {
@@ -153,7 +153,7 @@ namespace Telrevex.FileDownloader
             if (!needCheckCRC && !bean.ServerPath.Trim().ToUpper().StartsWith("HTTPS"))
                 return;
 
-            if (Finished)
+            if (Cancelled)
                 return;
             if (bean.CRC != null && File.Exists(bean.LocalPath) && !CrcGenerator.ValidateCrc(bean.LocalPath, bean.CRC, true))
             {
@@ -208,7 +208,7 @@ namespace Telrevex.FileDownloader
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(bean.LocalPath));
                 }
-                if (Finished)
+                if (Cancelled)
                     return;
 
                 var connector = UNCAuthenticator.UNCConnector;
@@ -266,7 +266,7 @@ namespace Telrevex.FileDownloader
                 filestreamread = new FileStream(bean.ServerPath, FileMode.Open, FileAccess.Read);
                 brreader = new BinaryReader(filestreamread);
                 buffer = brreader.ReadBytes(BlockSize);
-                if (Finished)
+                if (Cancelled)
                     return;
                 while (buffer.Length != 0)
                 {
@@ -276,7 +276,7 @@ namespace Telrevex.FileDownloader
 
                     ReturnDownloadedSize(_downloadedBytesDuringDownload);
                     buffer = brreader.ReadBytes(BlockSize);
-                    if (Finished)
+                    if (Cancelled)
                         return;
                 }
                 logger.Log(Level.Info, "the File to download is completed: " + bean.ServerPath);
@@ -306,7 +306,7 @@ namespace Telrevex.FileDownloader
 
         public void Cancel()
         {
-            finished = true;
+            cancelled = true;
             if (Logger != null)
                 Logger.Log(Level.Info, "the downloader process was cancelled for the user");
         }
@@ -335,7 +335,7 @@ namespace Telrevex.FileDownloader
 
         private void Reset()
         {
-            finished = false;
+            cancelled = false;
         }
 
         public void StartDownLoader()
@@ -345,7 +345,7 @@ namespace Telrevex.FileDownloader
             {
                 SortList();
                 SetTotalSize();
-                if (Finished)
+                if (Cancelled)
                     return;
                 for (int i = 0; i < filetodownloadbeanlist.Count; i++)
                 {
@@ -354,7 +354,7 @@ namespace Telrevex.FileDownloader
                         beanfile = (filetodownloadbeanlist[i] as FileToDownloadBean);
                         //                                  this is for CRC
                         CacheFiles(beanfile);
-                        if (Finished)
+                        if (Cancelled)
                             return;
                         if (UNCAuthenticator.ConnectFromConnector)
                             DownloadViaConnector(beanfile);
@@ -362,11 +362,11 @@ namespace Telrevex.FileDownloader
                             Download(beanfile);
                         logger.Log(Level.Info, "download file from: " + beanfile.ServerPath + "\n\rconnectFromConnector = " + UNCAuthenticator.ConnectFromConnector.ToString());
 
-                        if (Finished)
+                        if (Cancelled)
                             return;
                         //                                  this is for CRC
                         CacheAfterFiles(beanfile);
-                        if (Finished)
+                        if (Cancelled)
                             return;
                     }
                     catch (Exception ex)

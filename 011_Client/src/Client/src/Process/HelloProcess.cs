@@ -237,11 +237,11 @@ namespace Tvsu.Engine.Process
         /// </summary>
         public override void Start()
         {
-            IsProcessCancelled();
+            ThrowIfCancelled();
             milestones++;
 
             // First we ensure that the properties are updated
-            IsProcessCancelled();
+            ThrowIfCancelled();
             
             bool propertiesLoaded = false;
 
@@ -262,17 +262,17 @@ namespace Tvsu.Engine.Process
                     logger.Logger.Log(Level.INFO, "The test.properties file was not found, the normal Hello process will continue.");
                 }
 
-                IsProcessCancelled();
+                ThrowIfCancelled();
 
                 logger.Logger.Log(Level.INFO, "HelloProcess Started");
 
                 milestones++;
 
-                IsProcessCancelled();
+                ThrowIfCancelled();
 
                 milestones++;
 
-                IsProcessCancelled();
+                ThrowIfCancelled();
             }
             milestones = 7;
 
@@ -291,7 +291,7 @@ namespace Tvsu.Engine.Process
                 return;
             }
 
-            IsProcessCancelled();
+            ThrowIfCancelled();
 
             // get data from eGather
             Tvsu.Egather.EgatherParser egp = null;
@@ -300,7 +300,7 @@ namespace Tvsu.Engine.Process
             {
                 milestones ++;
                 egp = EgatherManager.EgatherMinimal;
-                IsProcessCancelled();
+                ThrowIfCancelled();
             }
             catch (Exception e)
             {
@@ -318,7 +318,7 @@ namespace Tvsu.Engine.Process
             
             try
             {
-                IsProcessCancelled();
+                ThrowIfCancelled();
 
                 MappingParser mapperp = null;
                 OSeGatherer osg;
@@ -421,7 +421,7 @@ namespace Tvsu.Engine.Process
             }
 
             milestones = 11;
-            IsProcessCancelled();
+            ThrowIfCancelled();
 
             if (USBDevInfo.Instance.Refresh())
             {
@@ -444,7 +444,7 @@ namespace Tvsu.Engine.Process
                 em.NLSOSLang = nlsOSLang;
                 em.NLSOSNLang = nlsOSNLang;
                 em.DockMachineType = USBDevInfo.Instance.MachineType;
-                IsProcessCancelled();
+                ThrowIfCancelled();
             }
             catch (Exception e)
             {
@@ -457,7 +457,7 @@ namespace Tvsu.Engine.Process
             }
 
             milestones = TOTAL_MILESTONES;
-            IsProcessCancelled();
+            ThrowIfCancelled();
         }
 
         /// <summary>
@@ -475,7 +475,7 @@ namespace Tvsu.Engine.Process
         /// <summary>
         /// Checks the process cancellation.
         /// </summary>
-        private void IsProcessCancelled()
+        private void ThrowIfCancelled()
         {
             if (cancel)
             {

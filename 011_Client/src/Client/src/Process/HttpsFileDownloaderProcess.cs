@@ -132,10 +132,10 @@ namespace Tvsu.Engine.Process
             updateToDownloadBeanList = null;
             GetUpdatesList(ref fileToDownloadBeanList, ref updateToDownloadBeanList);
             httpsFiledownloader.FileToDownloadBeanList = fileToDownloadBeanList;
-            IsProcessCancelled();
+            ThrowIfCancelled();
             httpsFiledownloader.Logger = logger.Logger;
             httpsFiledownloader.ConnectionSettingsHandler = new Tvsu.ConnectionSettings.ConnectionSettings();
-            IsProcessCancelled();
+            ThrowIfCancelled();
             try
             {
                 httpsFiledownloader.Certificates = em.HTTPSPackageDomains;
@@ -148,27 +148,27 @@ namespace Tvsu.Engine.Process
             }
             catch (Exception e) { logger.Logger.Log(Level.SEVERE, "An error ocurred while getting values from the Environment Manager. The default values will be used for the downloads", e); }
 
-            IsProcessCancelled();
+            ThrowIfCancelled();
            
         }
 
         public override void PostProcess()
         {
-            IsProcessCancelled();
+            ThrowIfCancelled();
             session.UpdateResponse = session.UpdateRequest;
-            IsProcessCancelled();
+            ThrowIfCancelled();
         }
         public override void Start()
         {
-            IsProcessCancelled();
+            ThrowIfCancelled();
             if (httpsFiledownloader.FileToDownloadBeanList != null)
             {
                 httpsFiledownloader.StartDownloadProcess();
             }
-            IsProcessCancelled();
+            ThrowIfCancelled();
         }
 
-        void IsProcessCancelled()
+        void ThrowIfCancelled()
         {
             if (cancelled)
             {

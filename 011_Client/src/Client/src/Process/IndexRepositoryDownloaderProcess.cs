@@ -183,7 +183,7 @@ namespace Tvsu.Engine.Process
                 {
                     logger.Logger.Log(Level.INFO, "Starting Process IndexRepositoryDownloader");
                     downloader.StartDownLoader();
-                    IsFinished();
+                    ThrowIfCancelled();
                 }
 
         }
@@ -193,9 +193,9 @@ namespace Tvsu.Engine.Process
             downloader.Cancel();
         }
 
-        public void IsFinished()
+        public void ThrowIfCancelled()
         {
-            if (downloader.Finished)
+            if (downloader.Cancelled)
                 throw new UserCancelException();
         }
 

@@ -19,7 +19,7 @@ namespace Tvsu.Engine.Process
         private const string PROCESS_NAME = "PackageRecognizerProcess";
         private const string GROUP_PROCESS_NAME = "RecognizerGroup";
 
-        private bool finished;
+        private bool cancelled;
 
         private System.Threading.Thread thread;
 
@@ -62,21 +62,21 @@ namespace Tvsu.Engine.Process
 
             if (this.session.UpdateRequest != null)
             {
-                IsFinished();
+                ThrowIfCancelled();
                 this.candidatesAndDeferred = new ArrayList(this.session.UpdateRequest);
-                IsFinished();
+                ThrowIfCancelled();
             }
         }
 
         public override void PostProcess()
         {
-            IsFinished();
+            ThrowIfCancelled();
             if (this.pickList != null)
             {
                 this.session.UpdateResponse = new ArrayList(this.pickList);
             }
             SendMetricsIfPackageNotMatchWithHistory(this.pickList, candidatesAndDeferred?.ToArray(typeof(Update)) as Update[]);
-            IsFinished();
+            ThrowIfCancelled();
 
         }
 
@@ -146,13 +146,13 @@ namespace Tvsu.Engine.Process
         #region implements of Process
         public override void Start()
         {
-            IsFinished();
+            ThrowIfCancelled();
             this.thread = new System.Threading.Thread(_Start);
-            IsFinished();
+            ThrowIfCancelled();
             this.thread.Start();
-            IsFinished();
+            ThrowIfCancelled();
             while (this.thread.IsAlive) System.Threading.Thread.Sleep(300);
-            IsFinished();
+            ThrowIfCancelled();
         }
 
         public void _Start()
@@ -165,7 +165,7 @@ namespace Tvsu.Engine.Process
         }
         public override void Cancel()
         {
-            this.finished = true;
+            this.cancelled = true;
             if (coreqs != null && this.thread != null)
             {
                 this.thread.Abort();
@@ -176,9 +176,9 @@ namespace Tvsu.Engine.Process
             }
 
         }
-        private void IsFinished()
+        private void ThrowIfCancelled()
         {
-            if (this.finished)
+            if (this.cancelled)
             {
                 logger.Logger.Log(Level.DEBUG, "The PackageRecognizer Process has been cancelled");
                 throw new UserCancelException("User cancelled");
