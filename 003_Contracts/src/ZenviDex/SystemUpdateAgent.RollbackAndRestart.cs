@@ -283,7 +283,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                    Action<Response> intermediateResponseFunction, bool isForContract = false, ConfirmOptions confirmOptions = null)
         {
             Tuple<Modern.Contracts.SystemOptimization.SystemUpdate.DownloadAndInstallResponse, ThreadStatus> result = null;
-            var innerIsRestartSuccess = false;
+            var startDelayedRestart = false;
             try
             {
                 IsCheckingOrInstalling = true;
@@ -332,14 +332,14 @@ namespace Evritra.Vantage.SystemUpdateAddin
                         }
                     }
 
-                    innerIsRestartSuccess = isRollbackSuccess && (!isRestartSuccess || isRestartSuccess && response.RebootNeeded);
+                    startDelayedRestart = isRollbackSuccess && (!isRestartSuccess || isRestartSuccess && response.RebootNeeded);
 
-                    var previousRebootNeeded = isRollbackSuccess || isRestartSuccess || isInstallSuccess;
-                    result.Item1.RebootNeeded = previousRebootNeeded;
-                    SetRebootNeeded(previousRebootNeeded);
+                    var rebootNeeded = isRollbackSuccess || isRestartSuccess || isInstallSuccess;
+                    result.Item1.RebootNeeded = rebootNeeded;
+                    SetRebootNeeded(rebootNeeded);
 
                     
-                    if (innerIsRestartSuccess)
+                    if (startDelayedRestart)
                     {
                         _isDelayedRestartRunning = true;
                         Task.Factory.StartNew(() =>
@@ -378,7 +378,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                 logger.Info($"DownloadAndInstallUpdatesAndHandleResult exception: {ex.ToString()}");
             } finally
             {
-                if (!innerIsRestartSuccess && isForContract) 
+                if (!startDelayedRestart && isForContract) 
                 {
                     Set_IsInstancesRunning(false);
                 }

@@ -415,7 +415,7 @@ namespace Tvsu.Environment
         {
         }
 
-        public static void GetLevel(String root, String key, String field)
+        public static void SetKeyLevel(String root, String key, String field)
         {
             try
             {
@@ -541,7 +541,7 @@ namespace Tvsu.Environment
                     if (re != null)
                     {
                         value = System.Text.Encoding.Default.GetString(re).TrimEnd('\0');
-                        MatchingTable.GetLevel(root, ke, field);
+                        MatchingTable.SetKeyLevel(root, ke, field);
                     }
                     else
                         isExist = false;
