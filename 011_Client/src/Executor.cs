@@ -116,66 +116,66 @@ namespace Tvsu.Engine
                     return 0;
                 }
                 new System.Diagnostics.Process();
-                ProcessStartInfo pro2 = new ProcessStartInfo();
+                ProcessStartInfo startInfo = new ProcessStartInfo();
                 if (File.Exists(path + @"\" + cmd))
                 {
-                    pro2.WorkingDirectory = path;
+                    startInfo.WorkingDirectory = path;
                 }
                 else if (File.Exists(cmd))
                 {
                     path = Path.GetDirectoryName(cmd);
                     cmd = Path.GetFileName(cmd);
-                    pro2.WorkingDirectory = path;
+                    startInfo.WorkingDirectory = path;
                 }
                 else if (File.Exists(path + @"\" + cmd.Substring(cmd.LastIndexOf(@"\") + 1, (cmd.Length - 1) - cmd.LastIndexOf(@"\"))))
                 {
-                    pro2.WorkingDirectory = path;
+                    startInfo.WorkingDirectory = path;
                     cmd = cmd.Substring(cmd.LastIndexOf(@"\") + 1, (cmd.Length - 1) - cmd.LastIndexOf(@"\"));
                 }
                 if (args == null || args == "")
                 {
-                    pro2.FileName = cmd;
+                    startInfo.FileName = cmd;
                 }
                 else
                 {
-                    pro2.FileName = cmd;
-                    pro2.Arguments = args;
+                    startInfo.FileName = cmd;
+                    startInfo.Arguments = args;
                 }
-                pro2.CreateNoWindow = hide;
-                pro2.WindowStyle = hide ? ProcessWindowStyle.Hidden : ProcessWindowStyle.Normal;
+                startInfo.CreateNoWindow = hide;
+                startInfo.WindowStyle = hide ? ProcessWindowStyle.Hidden : ProcessWindowStyle.Normal;
                 if (_installType == InstallType.SHELL.ToString())
                 {
-                    pro2.UseShellExecute = true;
+                    startInfo.UseShellExecute = true;
                 }
                 if (System.Environment.Is64BitOperatingSystem)
                 {
                     AddEnvironmentVariables(Path.Combine(path, cmd));
                 }
 
-                pro2.UseShellExecute = false;
-                pro2.FileName = Path.Combine(pro2.WorkingDirectory, pro2.FileName);
+                startInfo.UseShellExecute = false;
+                startInfo.FileName = Path.Combine(startInfo.WorkingDirectory, startInfo.FileName);
 
                 bool IsFound                = false;
                 string ProcessName          = string.Empty;
                 EnvironmentManager.Instance.InstallResultDesc = string.Empty;
-                res = ProcessLauncher.LaunchSystemProcessInUserSession(pro2.FileName, pro2.Arguments, pro2.WorkingDirectory, !pro2.CreateNoWindow, ref IsFound, ref ProcessName, false);
+                res = ProcessLauncher.LaunchSystemProcessInUserSession(startInfo.FileName, startInfo.Arguments, startInfo.WorkingDirectory, !startInfo.CreateNoWindow, ref IsFound, ref ProcessName, false);
                 if (1619 == res)
                 {
-                    if (pro2.WorkingDirectory != path)
+                    if (startInfo.WorkingDirectory != path)
                     {
-                        pro2.WorkingDirectory = path;
-                        res = ProcessLauncher.LaunchSystemProcessInUserSession(pro2.FileName, pro2.Arguments, pro2.WorkingDirectory, !pro2.CreateNoWindow, ref IsFound, ref ProcessName, false);
+                        startInfo.WorkingDirectory = path;
+                        res = ProcessLauncher.LaunchSystemProcessInUserSession(startInfo.FileName, startInfo.Arguments, startInfo.WorkingDirectory, !startInfo.CreateNoWindow, ref IsFound, ref ProcessName, false);
                     }
                 }
               
                 string file_name = string.Empty;
-                if(pro2.FileName.IndexOf(@"\") != -1) 
+                if(startInfo.FileName.IndexOf(@"\") != -1) 
                 {
-                    file_name = System.IO.Path.GetFileName(pro2.FileName);
+                    file_name = System.IO.Path.GetFileName(startInfo.FileName);
                 }
                 else
                 {
-                    file_name = pro2.FileName;
+                    file_name = startInfo.FileName;
                 }
 
                 if (IsFound && !String.IsNullOrEmpty(file_name) && EnvironmentManager.Instance.InstallerName.ToLower().Contains(file_name.ToLower()))
@@ -309,8 +309,8 @@ namespace Tvsu.Engine
             }
             if (!SetEnvironmentVariableNative(variable, value))
             {
-                int num = Marshal.GetLastWin32Error();
-                switch (num)
+                int lastError = Marshal.GetLastWin32Error();
+                switch (lastError)
                 {
                     case 0xcb:
                         return;
@@ -318,7 +318,7 @@ namespace Tvsu.Engine
                     case 0xce:
                         throw new ArgumentException("Argument_LongEnvVarValue");
                 }
-                throw new ArgumentException(new Win32Exception(num).Message);
+                throw new ArgumentException(new Win32Exception(lastError).Message);
             }
 
         }

@@ -109,17 +109,17 @@ namespace Tvsu.Engine.Process
 		protected string SearchLocalRepository(string strOriginalLocation)
 		{
 			string result = strOriginalLocation;
-			string text = "%XMEDIA%";
-			string text2 = "%ANYDRV%";
+			string xmediaVariable = "%XMEDIA%";
+			string anyDriveVariable = "%ANYDRV%";
 			strOriginalLocation = strOriginalLocation.ToUpper();
-			if (strOriginalLocation.StartsWith(text) || strOriginalLocation.StartsWith(text2))
+			if (strOriginalLocation.StartsWith(xmediaVariable) || strOriginalLocation.StartsWith(anyDriveVariable))
 			{
-				string text3 = strOriginalLocation;
-				string text4 = null;
-				text3 = text3.Replace(text, "");
-				text3 = text3.Replace(text2, "");
-				bool flag = strOriginalLocation.StartsWith(text2);
-				if (!flag)
+				string repositorySubPath = strOriginalLocation;
+				string candidateLocation = null;
+				repositorySubPath = repositorySubPath.Replace(xmediaVariable, "");
+				repositorySubPath = repositorySubPath.Replace(anyDriveVariable, "");
+				bool searchAllDrives = strOriginalLocation.StartsWith(anyDriveVariable);
+				if (!searchAllDrives)
 				{
 					logger.Logger.Log(Level.INFORMATION, "The XMEDIA systrem variables is used, the application will start searching the local repository from all removable drives.");
 				}
@@ -127,34 +127,34 @@ namespace Tvsu.Engine.Process
 				{
 					logger.Logger.Log(Level.INFORMATION, "The ANYDRV systrem variables is used, the application will start searching the local repository from all drives.");
 				}
-				bool flag2 = false;
-				int num = 0;
+				bool found = false;
+				int wmiRetryCount = 0;
 				while (true)
 				{
 					try
 					{
 						ManagementObjectCollection managementObjectCollection = new ManagementObjectSearcher(new SelectQuery("SELECT * FROM Win32_LogicalDisk WHERE DriveType = 2 OR DriveType=3 OR DriveType=5")).Get();
-						foreach (ManagementObject item in managementObjectCollection)
+						foreach (ManagementObject logicalDisk in managementObjectCollection)
 						{
-							string text5 = item["DeviceID"].ToString().Trim();
-							if (text5.Length == 0)
+							string driveId = logicalDisk["DeviceID"].ToString().Trim();
+							if (driveId.Length == 0)
 							{
 								continue;
 							}
-							bool flag3 = false;
-							if (item["DriveType"].ToString() == "3")
+							bool isEligibleDrive = false;
+							if (logicalDisk["DriveType"].ToString() == "3")
 							{
-								foreach (ManagementObject item2 in new ManagementObjectSearcher(string.Format("ASSOCIATORS OF {{Win32_LogicalDisk.DeviceID='{0}'}} WHERE AssocClass = Win32_LogicalDiskToPartition", item["DeviceID"])).Get())
+								foreach (ManagementObject partition in new ManagementObjectSearcher(string.Format("ASSOCIATORS OF {{Win32_LogicalDisk.DeviceID='{0}'}} WHERE AssocClass = Win32_LogicalDiskToPartition", logicalDisk["DeviceID"])).Get())
 								{
-									foreach (ManagementObject item3 in new ManagementObjectSearcher(string.Format("ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{0}'}} WHERE AssocClass = Win32_DiskDriveToDiskPartition", item2["DeviceID"])).Get())
+									foreach (ManagementObject diskDrive in new ManagementObjectSearcher(string.Format("ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{0}'}} WHERE AssocClass = Win32_DiskDriveToDiskPartition", partition["DeviceID"])).Get())
 									{
-										if (item3["InterfaceType"].ToString().ToUpper() == "USB" || item3["InterfaceType"].ToString().ToUpper() == "1394")
+										if (diskDrive["InterfaceType"].ToString().ToUpper() == "USB" || diskDrive["InterfaceType"].ToString().ToUpper() == "1394")
 										{
-											flag3 = true;
+											isEligibleDrive = true;
 											break;
 										}
 									}
-									if (flag3)
+									if (isEligibleDrive)
 									{
 										break;
 									}
@@ -162,16 +162,16 @@ namespace Tvsu.Engine.Process
 							}
 							else
 							{
-								flag3 = true;
+								isEligibleDrive = true;
 							}
 							try
 							{
-								if (flag || flag3)
+								if (searchAllDrives || isEligibleDrive)
 								{
-									text4 = text5 + text3;
-									if (LocalRepositoryDatabaseManager.GetDescriptors(text4, null, null, null, null, bValidateLocalRepository: true, bForDockFirmware, isNeedCmdFilter: true).Length != 0)
+									candidateLocation = driveId + repositorySubPath;
+									if (LocalRepositoryDatabaseManager.GetDescriptors(candidateLocation, null, null, null, null, bValidateLocalRepository: true, bForDockFirmware, isNeedCmdFilter: true).Length != 0)
 									{
-										flag2 = true;
+										found = true;
 										break;
 									}
 								}
@@ -183,9 +183,9 @@ namespace Tvsu.Engine.Process
 					}
 					catch (ManagementException ex)
 					{
-						if (num < 1)
+						if (wmiRetryCount < 1)
 						{
-							num++;
+							wmiRetryCount++;
 							Tools.RestartWMIService();
 							continue;
 						}
@@ -193,13 +193,13 @@ namespace Tvsu.Engine.Process
 					}
 					break;
 				}
-				if (flag2)
+				if (found)
 				{
-					result = text4;
+					result = candidateLocation;
 				}
 				else
 				{
-					string message = ((!strOriginalLocation.StartsWith(text)) ? "All local disks " : "All removable disks ");
+					string message = ((!strOriginalLocation.StartsWith(xmediaVariable)) ? "All local disks " : "All removable disks ");
 					message += "didn't have the valid local repository,  an exception is going to be thrown";
 					logger.Logger.Log(Level.SEVERE, message);
 					throw new LocalRepositoryDatabaseException(message);
@@ -225,21 +225,21 @@ namespace Tvsu.Engine.Process
 				try
 				{
 					descriptor.Url = descriptor.Url.Replace('\\', Path.DirectorySeparatorChar);
-					string text = ((!shareName.EndsWith("\\") && !shareName.EndsWith("/")) ? shareName : shareName.Substring(0, shareName.Length - 1));
+					string shareRoot = ((!shareName.EndsWith("\\") && !shareName.EndsWith("/")) ? shareName : shareName.Substring(0, shareName.Length - 1));
 					if (!string.IsNullOrWhiteSpace(descriptor.ServerUrl))
 					{
 						update.ServerURL = descriptor.ServerUrl;
 					}
 					else
 					{
-						update.ServerURL = text + descriptor.Url.Substring(0, descriptor.Url.LastIndexOf(Path.DirectorySeparatorChar) + 1);
+						update.ServerURL = shareRoot + descriptor.Url.Substring(0, descriptor.Url.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 					}
 					update.FileName = descriptor.FileName;
 					update.RepositoryLocation = strRepLocation;
 					update.Source = strRepLocation;
-					string[] array = descriptor.Url.Split(Path.DirectorySeparatorChar);
-					int num = array.Length;
-					update.LocalPath = TEMP_FOLDER + array[num - 2] + Path.DirectorySeparatorChar;
+					string[] urlParts = descriptor.Url.Split(Path.DirectorySeparatorChar);
+					int partCount = urlParts.Length;
+					update.LocalPath = TEMP_FOLDER + urlParts[partCount - 2] + Path.DirectorySeparatorChar;
 					logger.Logger.Log(Level.VERBOSE, "Update info-> Url:" + update.ServerURL + ", File name: " + update.FileName + " ,Local path: " + update.LocalPath);
 					if (StringUtilities.Compare("NotDisplay", descriptor.DisplayLicense, ignoreCase: true))
 					{
@@ -267,13 +267,13 @@ namespace Tvsu.Engine.Process
 
 		private void _Start()
 		{
-			bool flag = false;
+			bool isHttpsRepository = false;
 			try
 			{
 				if (shareName.Trim() != string.Empty)
 				{
 					ThrowIfCancelled();
-					string text;
+					string machineType;
 					if (shareName.ToUpper().StartsWith("HTTPS"))
 					{
 						string manufacturer = global::Evritra.VantageService.Utilities.DeviceInformation.Device.Smbios.Manufacturer;
@@ -281,9 +281,9 @@ namespace Tvsu.Engine.Process
 						{
 							throw new CatalogNotFoundException("Non-Evritra PC is detected: " + manufacturer);
 						}
-						flag = true;
+						isHttpsRepository = true;
 					}
-					if (!flag)
+					if (!isHttpsRepository)
 					{
 						unc.Connect(shareName);
 					}
@@ -292,24 +292,24 @@ namespace Tvsu.Engine.Process
 					thread.Name = "Tvsu.Engine.Process.HelpCenterIndexRepositoryProcess._Start()";
 					thread.Start();
 					ThrowIfCancelled();
-					if (flag)
+					if (isHttpsRepository)
 					{
 						LocalRepositoryDatabaseManager.SetHttpsFileDownloaderHelloSetting(env.HTTPSPackageBlockSize, env.HTTPSPackageRetryLimit, env.HTTPSPackageRetryWaitTime, new Tvsu.ConnectionSettings.ConnectionSettings());
 					}
 					LocalRepositoryDatabaseManager.Logger = logger.Logger;
-					text = env.MTM;
+					machineType = env.MTM;
 					if (!bForDockFirmware)
 					{
 						if (env.MTM.Length >= 4 && env.MTM.Length != 5)
 						{
-							text = env.MTM.Substring(0, 4);
+							machineType = env.MTM.Substring(0, 4);
 						}
 					}
 					else
 					{
-						text = env.DockMachineType;
+						machineType = env.DockMachineType;
 					}
-					descriptors = LocalRepositoryDatabaseManager.GetDescriptors(shareName, text, env.QOS, env.QOSLang, "", bForDockFirmware, bIsNeedCmdFilter);
+					descriptors = LocalRepositoryDatabaseManager.GetDescriptors(shareName, machineType, env.QOS, env.QOSLang, "", bForDockFirmware, bIsNeedCmdFilter);
 					ThrowIfCancelled();
 				}
 				else
@@ -344,7 +344,7 @@ namespace Tvsu.Engine.Process
 			}
 			finally
 			{
-				if (!flag)
+				if (!isHttpsRepository)
 				{
 					unc.Disconnect();
 				}

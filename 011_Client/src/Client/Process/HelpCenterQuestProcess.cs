@@ -243,8 +243,8 @@ namespace Tvsu.Engine.Process
                 {
                     CatalogInfo cat = new CatalogInfo();
                     bool needTryAgain = false;
-                    int num2 = 0;
-                    bool flag = false;
+                    int retryCount = 0;
+                    bool catalogParsed = false;
                     try
                     {
                         do
@@ -254,19 +254,19 @@ namespace Tvsu.Engine.Process
                             {
                                 catalogGex.Remove(str);
                             }
-                            flag = this.GetAndParseCatalogDescriptorFile(out needTryAgain, ref cat, str);
-                            if (!(!flag && needTryAgain))
+                            catalogParsed = this.GetAndParseCatalogDescriptorFile(out needTryAgain, ref cat, str);
+                            if (!(!catalogParsed && needTryAgain))
                             {
                                 break;
                             }
-                            if (++num2 > this.retryLimit)
+                            if (++retryCount > this.retryLimit)
                             {
                                 break;
                             }
-                            Logger.Info("GetAndParseCatalogDescriptorFile - Failed request in attempt #" + (num2 - 1) + ", wait for " + retryWaitTime + " seconds.");
+                            Logger.Info("GetAndParseCatalogDescriptorFile - Failed request in attempt #" + (retryCount - 1) + ", wait for " + retryWaitTime + " seconds.");
                             Thread.Sleep(retryWaitTime * 1000);
-                        } while (num2 <= this.retryLimit);
-                        if (!flag)
+                        } while (retryCount <= this.retryLimit);
+                        if (!catalogParsed)
                         {
                             continue;
                         }
@@ -332,7 +332,7 @@ namespace Tvsu.Engine.Process
         private bool GetAndParseCatalogDescriptorFile(out bool needTryAgain, ref CatalogInfo catalogInfo, string mtm)
         {
             string catalogDescriptorFileName = this.GetCatalogDescriptorFileName(mtm, this.os);
-            bool flag = false;
+            bool parsed = false;
             needTryAgain = false;
             Uri uri = new Uri(environment.SelectionServer + "/" + catalogDescriptorFileName);
             catalogInfo.UrlOfCatalogDescritorFile = uri.ToString();
@@ -340,7 +340,7 @@ namespace Tvsu.Engine.Process
             
 	        HttpWebRequest request = null;
             HttpWebResponse response = null;
-            bool flag2 = false;
+            bool isSocksProxy = false;
             Stream stream = null;
             try
             {
@@ -357,7 +357,7 @@ namespace Tvsu.Engine.Process
                     }
                     else
                     {
-                        flag2 = true;
+                        isSocksProxy = true;
                     }
                 }
                 else
@@ -370,7 +370,7 @@ namespace Tvsu.Engine.Process
                     throw new UserCancelException("Cancelled when getting catalog");
                 }
 
-                if (!flag2)
+                if (!isSocksProxy)
                 {
                     request.AllowAutoRedirect = true;
                     request.Method = "GET";
@@ -399,7 +399,7 @@ namespace Tvsu.Engine.Process
                             tvsuLogger.Logger.Log(Level.WARNING, "failed to GetCatalogFileLocation");
                             throw new Telrevex.Helpcenter.Quest.CatalogDescNotFoundException("Parse catalog descritor file failed!");
                         }
-                        flag = true;
+                        parsed = true;
                     }
 				}
 				catch (XmlException)
@@ -457,7 +457,7 @@ namespace Tvsu.Engine.Process
                     stream = null;
                 }
             }
-            return flag;
+            return parsed;
         }
 
         private WebProxy GetProxy(ConnectionSettingsBean connBean)
@@ -722,9 +722,9 @@ namespace Tvsu.Engine.Process
                 navigator.MoveToFirstChild();
                 XPathNavigator navigator2 = navigator.Clone();
                 navigator2.MoveToFirstAttribute();
-                int num = int.Parse(navigator2.Value);
-                tvsuLogger.Logger.Log(Level.INFO, "Package count: " + num.ToString());
-                if (num != 0)
+                int packageCount = int.Parse(navigator2.Value);
+                tvsuLogger.Logger.Log(Level.INFO, "Package count: " + packageCount.ToString());
+                if (packageCount != 0)
                 {
                     navigator.MoveToNext();
                     navigator.MoveToFirstChild();
@@ -760,21 +760,21 @@ namespace Tvsu.Engine.Process
                         }
                         if (navigator3.HasChildren)
                         {
-                            bool flag = false;
+                            bool languageMatched = false;
                             if (navigator3.MoveToFirstChild())
                             {
                                 do
                                 {
                                     if ((string.Compare(navigator3.Value.Trim(), osLang, true) == 0) || ((navigator3.Value.Trim().ToUpper() == "JA") && (osLang.ToUpper() == "JP")))
                                     {
-                                        flag = true;
+                                        languageMatched = true;
                                         navigator3.MoveToParent();
                                         break;
                                     }
                                 }
                                 while (navigator3.MoveToNext());
                             }
-                            if (!flag)
+                            if (!languageMatched)
                             {
                                 continue;
                             }

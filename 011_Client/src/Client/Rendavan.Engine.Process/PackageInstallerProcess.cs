@@ -295,7 +295,7 @@ namespace Tvsu.Engine.Process
             {
                 int severityIndex = 0;
                 int rebootIndex = 0;
-                bool flag = false;
+                bool hasCriticalUpdate = false;
                 Update[] arr = new Update[upds.Length];
                 for (int i = upds.Length - 1; i >= 0; i--)
                 {
@@ -303,7 +303,7 @@ namespace Tvsu.Engine.Process
                     if (XmlPackageProcessor.SeverityType.CRITICAL == upds[i].Package.Severity.Type)
                     {
                         severityIndex = i;
-                        flag = true;
+                        hasCriticalUpdate = true;
                     }
                     if (upds[i].Package.Reboot.Type == XmlPackageProcessor.RebootType.FORCED 
                         || upds[i].Package.Reboot.Type == XmlPackageProcessor.RebootType.SHUTDOWN)
@@ -312,7 +312,7 @@ namespace Tvsu.Engine.Process
                     }
 
                 }
-                if (rebootIndex == (severityIndex + 1) || severityIndex == (upds.Length - 1) || !flag) 
+                if (rebootIndex == (severityIndex + 1) || severityIndex == (upds.Length - 1) || !hasCriticalUpdate) 
                 {
                     return;
                 } 

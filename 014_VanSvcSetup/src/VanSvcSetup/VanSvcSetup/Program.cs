@@ -9,13 +9,13 @@ namespace LegionSpace.VanSvcSetup
         {
             try
             {
-                bool flag = ServiceHelper.IsInstalled();
-                if (!flag)
+                bool installed = ServiceHelper.IsInstalled();
+                if (!installed)
                 {
                     ServiceHelper.Install(AppDomain.CurrentDomain.BaseDirectory);
-                    flag = true;
+                    installed = true;
                 }
-                return (flag ? 1 : -1);
+                return (installed ? 1 : -1);
             }
             catch
             {

@@ -48,7 +48,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
         /// <returns></returns>
         internal bool SetProblematicPackages(ProblematicPackages problematicPackages)
         {
-            bool flag = true;
+            bool saved = true;
             try
             {
                 XDocument XMLDocument = XDocument.Parse(Telrevex.Util.Serializer.Serialize(problematicPackages) ?? string.Empty);
@@ -57,9 +57,9 @@ namespace Evritra.Vantage.SystemUpdateAddin
             catch (Exception)
             {
                 logger.Logger.Log(Level.Error, "Error saving the file ProblematicUpdates.xml.");
-                flag = false;
+                saved = false;
             }
-            return flag;
+            return saved;
         }
 
         #region Instances status
