@@ -622,8 +622,7 @@ namespace Tvsu.Util
                 using (StreamReader file = File.OpenText(_SupportedDocksPath))
                 using (JsonTextReader reader = new JsonTextReader(file))
                 {
-                    var o2 = (List<dynamic>)new JsonSerializer().Deserialize<List<dynamic>>(reader);
-                    return o2;
+                    return new JsonSerializer().Deserialize<List<dynamic>>(reader);
                 }
             }
             else

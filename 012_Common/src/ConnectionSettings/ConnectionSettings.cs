@@ -190,7 +190,7 @@ namespace Telrevex.ConnectionSettings
 					logger.Log(Level.Severe, "InterException is null, uri:" + uri.AbsoluteUri);
 				}
 
-				if ((int)webExcStatusCode != (int)HttpStatusCode.ProxyAuthenticationRequired
+				if (webExcStatusCode != (int)HttpStatusCode.ProxyAuthenticationRequired
 					&& exc.Response == null)
 				{
 					logger.Log(Level.Severe, "starts to throw exception code:" + webExcStatusCode.ToString());
@@ -198,7 +198,7 @@ namespace Telrevex.ConnectionSettings
 				}
 			
 				HttpStatusCode statusCode;
-				if ((int) webExcStatusCode == (int) HttpStatusCode.ProxyAuthenticationRequired)
+				if (webExcStatusCode == (int) HttpStatusCode.ProxyAuthenticationRequired)
 					statusCode = HttpStatusCode.ProxyAuthenticationRequired;
 				else
 					statusCode = ((HttpWebResponse)exc.Response).StatusCode;

@@ -315,13 +315,13 @@ namespace Evritra.Vantage.SystemUpdateAddin
                             deferralContextData.downloadAndInstallRequest = requestXml;
                             DeferralContext.Instance().Save(deferralContextData);
                             threadStatus = ThreadStatus.CANCELED;
-                            response.Status = Convert.ToUInt32((ResultStatus)ResultStatus.DEFERRED).ToString();
+                            response.Status = Convert.ToUInt32(ResultStatus.DEFERRED).ToString();
                         }
                         else
                         {
                             logger.Info("LDM: User cancel download and install updates!");
                             threadStatus = ThreadStatus.CANCELED;
-                            response.Status = Convert.ToUInt32((ResultStatus)ResultStatus.USER_CANCELED).ToString();
+                            response.Status = Convert.ToUInt32(ResultStatus.USER_CANCELED).ToString();
                         }
                     }
                     else
@@ -442,18 +442,18 @@ namespace Evritra.Vantage.SystemUpdateAddin
                                 }
                                 if (hasUpdateFailed)
                                 {
-                                    response.Status = Convert.ToUInt32((ResultStatus)ResultStatus.FAILED).ToString();
+                                    response.Status = Convert.ToUInt32(ResultStatus.FAILED).ToString();
                                 }
                                 else
                                 {
-                                    response.Status = Convert.ToUInt32((ResultStatus)ResultStatus.SUCCESS).ToString();
+                                    response.Status = Convert.ToUInt32(ResultStatus.SUCCESS).ToString();
                                 }
 
                                 response.UpdateResultItem = resultitemlist;
                             }
                             else
                             {
-                                response.Status = Convert.ToUInt32((ResultStatus)ResultStatus.EXCEPTION_IN_APPLICATION).ToString();
+                                response.Status = Convert.ToUInt32(ResultStatus.EXCEPTION_IN_APPLICATION).ToString();
                                 logger.Info("Exception StartDownLoadAndInstall");
                                 UpateTaskListDataBase.Instance.SetUpdateTaskStage(UpdateTaskStage.idle);
                             }
@@ -467,7 +467,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
                         {
                             logger.Info("User cancel install the updates");
                             threadStatus = ThreadStatus.CANCELED;
-                            response.Status = Convert.ToUInt32((ResultStatus)ResultStatus.USER_CANCELED).ToString();
+                            response.Status = Convert.ToUInt32(ResultStatus.USER_CANCELED).ToString();
                         }
                     }
                 }

@@ -86,7 +86,7 @@ namespace Tvsu.FileDownloader
                         logger.Info("Failed to connect to Repository: " + repository);
                         fileInfo.DlStatus = FileDownloadStatus.NotFoundAlready;
                         if (downDelegate != null && !cancel)
-                            downDelegate((long)fileInfo.DownloadSize);
+                            downDelegate(fileInfo.DownloadSize);
                         throw new ConnectException("Failed to connect to Local Repository.");
                     }
                 }
@@ -204,7 +204,7 @@ namespace Tvsu.FileDownloader
                 if (IsAlreadyDownload(fileInfo))
                 {
                     if (downDelegate != null && !cancel)
-                        downDelegate((long)fileInfo.DownloadSize);
+                        downDelegate(fileInfo.DownloadSize);
                     return;
                 }
 				
@@ -307,7 +307,7 @@ namespace Tvsu.FileDownloader
             if (IsAlreadyDownload(fileInfo))
             {
                 if (downDelegate != null && !cancel)
-                    downDelegate((long)fileInfo.DownloadSize);
+                    downDelegate(fileInfo.DownloadSize);
                 return;
             }
             try

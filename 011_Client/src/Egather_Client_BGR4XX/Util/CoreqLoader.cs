@@ -86,7 +86,7 @@ namespace Tvsu.Gur
 				iter.MoveNext();
 				int i=iter.CurrentPosition;
 
-    			XPathNavigator node = ((XPathNodeIterator) iter).Current.Clone();    			
+    			XPathNavigator node = iter.Current.Clone();    			
 				nodes[i-1]=node;
 			}
 			return nodes;

@@ -1010,7 +1010,7 @@ namespace Tvsu.Logic
 
                 cancellationToken.ThrowIfCancellationRequested();
 
-                int currentpercentage = (int)Math.Ceiling((double)(current * factor));
+                int currentpercentage = (int)Math.Ceiling(current * factor);
 
                 int progress = initial + currentpercentage;
 

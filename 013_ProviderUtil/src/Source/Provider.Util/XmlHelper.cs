@@ -100,7 +100,7 @@ namespace Provider.Util
 		static byte[] GetBytes(string input)
 		{
 			int i,y;
-			byte[] output = new byte[(int)input.Length*2];
+			byte[] output = new byte[input.Length*2];
 			y = 0;
 			for (i=0;i<input.Length;i++)
 			{

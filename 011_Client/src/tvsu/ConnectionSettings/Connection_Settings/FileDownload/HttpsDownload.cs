@@ -324,7 +324,7 @@ namespace Tvsu.FileDownloader
                 {
                     if (downDelegate != null)
                     {
-                        downDelegate((long)fileInfo.DownloadSize);
+                        downDelegate(fileInfo.DownloadSize);
                     }
                     return;
                 }
