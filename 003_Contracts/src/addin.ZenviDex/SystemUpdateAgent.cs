@@ -764,8 +764,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
             string payLoadContent = JsonConvert.SerializeObject(calcPayLoad);
             CalcRequest hypoReq = new CalcRequest() { Contract = "Utilities.DeviceFilter", Command = "calc", Payload = payLoadContent };
 
-            string calc_request = JsonConvert.SerializeObject(hypoReq);
-            return calc_request;
+            return JsonConvert.SerializeObject(hypoReq);
         }
 
         public GroupPolicyInfoResponse SystemUpdate_GetGroupPolicyInfo(GroupPolicyInfoRequest request)

@@ -1731,8 +1731,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
             LogUtil.Logger.Info("appname: " + appname + " " + info.Install.CmdParameter.Content);
             bool wow64State = false;
             string sid = String.Empty;
-            int rc = Tvsu.Util.ProcessLauncher.LaunchSystemProcessInUserSession(appname, info.Install.CmdParameter.Content, null, visible, ref wow64State, ref sid, true);
-            return rc;
+            return Tvsu.Util.ProcessLauncher.LaunchSystemProcessInUserSession(appname, info.Install.CmdParameter.Content, null, visible, ref wow64State, ref sid, true);
         }
 
         private bool IsMSIInstaller(string filename)

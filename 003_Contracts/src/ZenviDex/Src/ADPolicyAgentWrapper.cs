@@ -336,9 +336,7 @@ namespace Evritra.Vantage.SystemUpdateAddin
 
         private Dictionary<string, string> GetAllPolicyValues()
         {
-            var settings = _RegistryQuery.QueryAll(COMMERCIAL_AD_POLICY_REG_PATH, true);
-
-            return settings;
+            return _RegistryQuery.QueryAll(COMMERCIAL_AD_POLICY_REG_PATH, true);
         }
 
         private IEnumerable<T> GetMonthlyValues<T>(string startsWith, Func<string, T> convert)

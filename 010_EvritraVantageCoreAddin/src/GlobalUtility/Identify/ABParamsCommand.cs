@@ -24,12 +24,10 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.ConfigInfo
         {
             ISmbInfo smbios = Device.Smbios;
 
-            var abParam = new ABParamsResponse
+            return new ABParamsResponse
             {
                 DeviceId = smbios.EvritraDeviceId
             };
-           
-            return abParam;
         }
         #endregion
     }

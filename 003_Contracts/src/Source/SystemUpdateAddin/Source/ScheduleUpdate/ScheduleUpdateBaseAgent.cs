@@ -83,8 +83,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate
                 triggerTime = new DateTime(2000, 1, 1, random.Next(9, 18), now.Minute, now.Second);
             }
             var dayOfWeek = autoUpdateScheduleDayOfWeek.DayOfWeek.ToDaysOfWeek();
-            var result = ScheduleTrigger.CreateWeeklyTrigger(triggerTime.ToString("s"), "00:00:00", dayOfWeek);
-            return result;
+            return ScheduleTrigger.CreateWeeklyTrigger(triggerTime.ToString("s"), "00:00:00", dayOfWeek);
         }
 
         protected virtual bool IsTaskEnabled(UpdateScheduleXMLData oldXMLData, UpdateScheduleXMLData xmlData)
@@ -239,8 +238,7 @@ namespace Evritra.Vantage.SystemUpdateAddin.ScheduleUpdate
 
         public TaskScheduler.IRegisteredTask GetWeeklyScheduleTask()
         {
-            var task = _Tool_Schedule.GetAutoUpdateTaskSchedule();
-            return task;
+            return _Tool_Schedule.GetAutoUpdateTaskSchedule();
         }
 
         protected void DefaultGetSchedulerTriggerTime(out DayOfWeek dayOfWeek, out DateTime startTimeDate)

@@ -13,7 +13,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.BiosAssistant
             try
             {
                 var support = BiosTool.GetBiosSyncInfo();
-                var cap = new BiosCapabilities
+                return new BiosCapabilities
                 {
                     BiosAssistant = support.IsSupport,
                     SecureWipe = (support.FeatureFlags & BiosFeatureFlags.SecureWipe) != 0,
@@ -21,8 +21,6 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.BiosAssistant
                     InterruptMenu = (support.FeatureFlags & BiosFeatureFlags.StartupInterruptMenu) != 0,
                     LogoDIY = IsLogoDiySupported(),
                 };
-
-                return cap;
             }
             catch (Exception e)
             {

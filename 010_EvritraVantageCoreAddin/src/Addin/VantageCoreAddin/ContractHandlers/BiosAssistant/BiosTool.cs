@@ -102,8 +102,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.BiosAssistant
                 {
                     if (GetDataFromUefi(vcmName, vcmGuid, pBuffer, size) != 0)
                     {
-                        var data = Marshal.PtrToStructure<NativeMethods.EvritraBiosSyncInfo>(pBuffer);
-                        return data;
+                        return Marshal.PtrToStructure<NativeMethods.EvritraBiosSyncInfo>(pBuffer);
                     }
                 }
             }

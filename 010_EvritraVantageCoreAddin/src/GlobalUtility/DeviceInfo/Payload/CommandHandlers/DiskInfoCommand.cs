@@ -33,8 +33,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.DeviceInfo.CommandHandlers
             try
             {
                 List<PhysicalDisk> physicalDesks = DiskInfoHelper.GetPhysicalDisksInfo();
-                var diskInfo = new DiskInfo() { Disks = physicalDesks };
-                return diskInfo;
+                return new DiskInfo() { Disks = physicalDesks };
             }
             catch(Exception ex)
             {

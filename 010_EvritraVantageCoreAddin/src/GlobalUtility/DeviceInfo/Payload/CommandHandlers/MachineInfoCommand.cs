@@ -14,12 +14,10 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.DeviceInfo.CommandHandlers
         #region Public Methods
         public static Response Handle(string payload, System.Action<Response> progresscallback)
         {
-            var response = new Response
+            return new Response
             {
                 Payload = GetMachineInfo().ToJson()
             };
-
-            return response;
         }
 
         public static MachineInfo GetMachineInfo()
@@ -105,9 +103,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.DeviceInfo.CommandHandlers
 
         private static string GetDeviceId()
         {
-            var result = Device.Registry.QueryValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\SQMClient", "MachineId", true)?.TrimStart('{').TrimEnd('}');
-
-            return result;
+            return Device.Registry.QueryValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\SQMClient", "MachineId", true)?.TrimStart('{').TrimEnd('}');
         }
 
         private static string GetProductId()
