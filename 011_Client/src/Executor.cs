@@ -385,7 +385,7 @@ namespace Tvsu.Engine
                     bytes = new byte[readpointer];
                     fs.Seek(0, SeekOrigin.Begin);
                     fs.Read(bytes, 0, readpointer);
-                    switch (BitConverter.ToUInt16(bytes, readpointer - 2))
+                    switch (BitConverter.ToUInt16(bytes, readpointer - MACHINE_TYPE_SIZE))
                     {
                         case 0x014c: // IMAGE_FILE_MACHINE_I386:
                             return 32;

@@ -144,7 +144,7 @@ namespace Evritra.Vantage.CoreAddin.ContractHandlers.DeviceInfo.Monitor
                 StateCount = intArray[1];
                 var hitList = new List<HitCount>();
                 for (var i = 0; i < StateCount; i++)
-                    hitList.Add(new HitCount(array.Skip(8 + 16 * i).Take(HitCount.Size).ToArray()));
+                    hitList.Add(new HitCount(array.Skip(8 + HitCount.Size * i).Take(HitCount.Size).ToArray()));
                 States = hitList.ToArray();
             }
 
