@@ -76,7 +76,7 @@ namespace Tvsu.FileDownloader
                     {
                         if (unc != null)
                         {
-                            unc.Disconnect(); //SCR 678, SR005 - add within the UNC authentication
+                            unc.Disconnect();
                             logger.Info("Starting to connect to: " + repository);
                             unc.Connect(repository);//uncauthentication tool
                         }

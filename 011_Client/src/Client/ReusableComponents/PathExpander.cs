@@ -112,7 +112,7 @@ namespace Tvsu.Gur
                     //this will give the variable
                     subPath[arrayIndex] = path.Substring(posPath[periodCount], posPath[1 + periodCount] - posPath[periodCount] + 1);
 
-                    //////>>>>>ADDED 12-16-2011 for CMD Expander
+                    //for CMD Expander
                     if (EnvironmentManager.IsShortnameDisabled().GetValueOrDefault()
                         && bCMD
                         && !path.ToLower().Contains("rundll32.exe"))

@@ -290,21 +290,21 @@ namespace Tvsu.Gur
                             switch (operatorDT.ToUpper())
                             {
                                 case "EQ":
-                                    // First compare the Date and month. Bug#42396
+                                    // First compare the Date and month.
                                     if (actualDate.ToShortDateString().Equals(targetDate.ToShortDateString()))
                                     {
                                         retDate = true;
                                     }
                                     break;
                                 case "GT":
-                                    // First compare the Date and month. Bug#42396
+                                    // First compare the Date and month.
                                     if (DateTime.Compare(actualDate, targetDate) > 0)
                                     {
                                         retDate = true;
                                     }
                                     break;
                                 case "LT":
-                                    // First compare the Date and month. Bug#42396
+                                    // First compare the Date and month.
                                     if (DateTime.Compare(actualDate, targetDate) < 0)
                                     {
                                         retDate = true;

@@ -281,7 +281,7 @@ namespace Tvsu.Engine.Process
 
                 logger.Info("The FileDownloaderProcess Start End:  " + index);
 
-                //SCR task 94998 - issu 2633: The update install status shows installing. 
+                //The update install status shows installing. 
                 //If some files are failed to be downloaded, then the update should not be install,
                 //the status should be "failed to download".
                 bool bdownloadsuc = true;

@@ -245,7 +245,7 @@ namespace Tvsu.Engine.Process
             
             bool propertiesLoaded = false;
 
-            //for bugzilla #34793 : System hang with TVSU during POST phase with MC version 4.0.1.5 and TVSU version 5.3.23.26
+            //System hang with TVSU during POST phase with MC version 4.0.1.5 and TVSU version 5.3.23.26
             if (!EnvironmentManager.BOOBEUpdate)
             {
                 if (EnvironmentManager.CheckForPropertiesFile())

@@ -34,7 +34,7 @@ namespace Tvsu.Coreq
 
         /// <summary>
         /// Filter out all the updates which has Reboot Type as "Delayed" if Vantage version <= 4.13.153.0. Previous Vantage not support 
-        /// Reboot Type "Delayed", causing Vantage hanging during installation. This fix added for Vantage 03/14 release
+        /// Reboot Type "Delayed", causing Vantage hanging during installation.
         /// </summary>
         /// <param name="ups"></param>
         /// <returns></returns>
