@@ -104,6 +104,22 @@ namespace Program.Tests.SystemUpdate
         }
 
         [Fact]
+        public void AProgramOfATrustedNameWhoseSignatureIsNotTrustedIsForbidden()
+        {
+            using (Process unsigned = SystemUpdateFixture.StartCaller(null))
+            {
+                try
+                {
+                    Assert.Equal(403, _su.Send("Get-Capability", callerPid: unsigned.Id).ErrorCode);
+                }
+                finally
+                {
+                    unsigned.Kill();
+                }
+            }
+        }
+
+        [Fact]
         public void APayloadThatDoesNotParseIsAnInvalidParameter()
         {
             Response response = _su.Send("Set-IgnoredUpdates", "{\"ignoredUpdates\":[");

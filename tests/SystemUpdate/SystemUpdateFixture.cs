@@ -9,14 +9,15 @@ using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.Contract;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
+using Program.Tests.Engine;
 using Xunit;
 
 namespace Program.Tests.SystemUpdate
 {
     /// <summary>
     /// The System Update add-in (ZenviDex) started once, as the service starts it: the example host serves the add-ins'
-    /// RPC requests (the service's device filter among them), and the cloud's hypothesis settings name this test
-    /// process among the processes allowed to call the add-in (SupportSystemUpdateProcList), the way the service widens
+    /// RPC requests (the service's device filter among them), and the cloud's hypothesis settings name the test's caller
+    /// program among the processes allowed to call the add-in (SupportSystemUpdateProcList), the way the service widens
     /// the add-in's list of trusted callers.
     /// </summary>
     public sealed class SystemUpdateFixture : IDisposable
@@ -45,23 +46,49 @@ namespace Program.Tests.SystemUpdate
 
         public AddinEntry Addin { get; }
 
-        /// <summary>The add-in started under the example host, with this test process among its trusted callers.</summary>
+        /// <summary>The add-in started under the example host, with the test's caller program among its trusted callers.</summary>
         public static AddinEntry StartAddin()
         {
             new VantageServiceHost.Host(typeof(AddinEntry).Assembly.Location, TextWriter.Null);
             AddinEnvironment.CloudSettings["HypothesisGroups"] =
-                new JObject { ["SupportSystemUpdateProcList"] = Process.GetCurrentProcess().ProcessName }.ToString();
+                new JObject { ["SupportSystemUpdateProcList"] = Caller.Value.ProcessName }.ToString();
             return new AddinEntry();
         }
 
-        /// <summary>A request of the add-in's contract as the example host builds it, from the process callerPid.</summary>
+        /// <summary>The test's caller program, signed by a publisher trusted while the application domain runs.</summary>
+        static readonly Lazy<Process> Caller = new Lazy<Process>(() =>
+        {
+            var publisher = new AuthenticodeSigner();
+            Process caller = StartCaller(publisher);
+            EventHandler end = (sender, e) => { caller.StandardInput.Close(); publisher.Dispose(); };
+            AppDomain.CurrentDomain.DomainUnload += end;
+            AppDomain.CurrentDomain.ProcessExit += end;
+            return caller;
+        });
+
+        /// <summary>
+        /// A program signed by the publisher given, that Mono runs until its input closes; it has started when it writes
+        /// its first line. (Mono names another process by its runtime, mono-sgen.)
+        /// </summary>
+        internal static Process StartCaller(AuthenticodeSigner publisher)
+        {
+            string program = Path.Combine(ProgramStart.NewFolder(), "SystemUpdateCaller.exe");
+            AuthenticodeSigner.Compile(program, "System.Console.WriteLine(); System.Console.In.ReadToEnd(); return 0;");
+            publisher?.Sign(program);
+            Process caller = Process.Start(new ProcessStartInfo("mono", "\"" + program + "\"")
+                { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+            caller.StandardOutput.ReadLine();
+            return caller;
+        }
+
+        /// <summary>A request of the add-in's contract as the example host builds it, from the process callerPid (the caller program's by default).</summary>
         public static Request Request(string command, string payload = null, int? callerPid = null) =>
             new Request
             {
                 Contract = "SystemOptimization.SystemUpdate",
                 Command = command,
                 Payload = payload,
-                CallerPid = (uint)(callerPid ?? Process.GetCurrentProcess().Id),
+                CallerPid = (uint)(callerPid ?? Caller.Value.Id),
                 ClientId = VantageServiceHost.Host.ClientId
             };
 

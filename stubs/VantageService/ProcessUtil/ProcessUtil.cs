@@ -4,6 +4,8 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 
 namespace Evritra.VantageService.Utilities.ProcessUtil
 {
@@ -44,10 +46,22 @@ namespace Evritra.VantageService.Utilities.ProcessUtil
 
     public static class ProcessHelper
     {
+        /// <summary>
+        /// The program file of the process, as Windows names it. Mono runs a program as "mono [options] program.exe":
+        /// its image is mono, the program is the file of the first other argument, mapped into the process.
+        /// </summary>
         public static string GetProcessFullPath(int pid)
         {
+            string image;
             using (Process process = Process.GetProcessById(pid))
-                return process.MainModule?.FileName;
+                image = process.MainModule?.FileName;
+            if (image == null || !Path.GetFileName(image).StartsWith("mono") || !File.Exists($"/proc/{pid}/cmdline"))
+                return image;
+            string program = File.ReadAllText($"/proc/{pid}/cmdline").Split('\0').Skip(1).FirstOrDefault(a => !a.StartsWith("-"));
+            if (string.IsNullOrEmpty(program))
+                return image;
+            return File.ReadAllLines($"/proc/{pid}/maps").Where(line => line.Contains("/")).Select(line => line.Substring(line.IndexOf('/')))
+                .FirstOrDefault(file => file.EndsWith("/" + Path.GetFileName(program))) ?? image;
         }
     }
 

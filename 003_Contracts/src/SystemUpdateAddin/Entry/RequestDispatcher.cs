@@ -1,5 +1,7 @@
+using Evritra.CertificateValidation;
 using Evritra.Vantage.SystemUpdateAddin.Hypothesis;
 using Evritra.VantageService.Utilities.Contract;
+using Evritra.VantageService.Utilities.ProcessUtil;
 using Evritra.VantageService.Utilities.WinRTHelper;
 using System;
 using System.Collections.Concurrent;
@@ -99,7 +101,8 @@ namespace Evritra.Vantage.SystemUpdateAddin.Entry
             {
                 if (SupportedAppList.Contains(WinRtUtil.GetPackageFamilyName(pid)) ||
                     Tvsu.Environment.EnvironmentManager.Instance.IsControlledByLDM() ||
-                    SupportedProcessList.Contains(Process.GetProcessById((int)pid).ProcessName))
+                    (SupportedProcessList.Contains(Process.GetProcessById((int)pid).ProcessName) &&
+                     FileValidator.GetTrustStatus(ProcessHelper.GetProcessFullPath((int)pid)) == TrustStatus.Trusted))
                 {
                     TrustedProc[pid] = GetProcessStartTime(pid);
                     return true;
