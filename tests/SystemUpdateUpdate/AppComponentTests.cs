@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Program.Tests.CoreOffline;
 using Program.Tests.Engine;
@@ -24,7 +25,7 @@ namespace Program.Tests.SystemUpdateUpdate
             "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload");
 
         /// <summary>The answer to the app's download and install, whether the installer ran, and the server's requests.</summary>
-        static (JObject answer, bool installed, string[] requests) DownloadAndInstall(bool catalogTrusted = true, string checkSum = null)
+        static (JObject answer, bool installed, string[] requests) DownloadAndInstall(bool catalogTrusted = true, string checkSum = null, bool unnamedFirst = false)
         {
             string id = Guid.NewGuid().ToString().ToUpper(), folder = ProgramStart.NewFolder();
             string installer = Path.Combine(folder, "setup.exe"), mark = Path.Combine(folder, "installed");
@@ -38,10 +39,11 @@ namespace Program.Tests.SystemUpdateUpdate
                 publisher.Sign(installer);
                 server.Files["/setup.exe"] = File.ReadAllBytes(installer);
                 checkSum = checkSum ?? BitConverter.ToString(SHA256.Create().ComputeHash(server.Files["/setup.exe"])).Replace("-", "");
-                server.Files["/" + id + ".xml"] = Encoding.UTF8.GetBytes(signer.Sign("<AppInformation><AppID>" + id + "</AppID><Name>Test app</Name>"
+                Func<string, byte[]> description = installerName => Encoding.UTF8.GetBytes(signer.Sign("<AppInformation><AppID>" + id + "</AppID><Name>Test app</Name>"
                     + "<Location Urltype=\"Fixed\">" + server.Url + "setup.exe</Location><CheckSum>" + checkSum + "</CheckSum>"
                     + "<Install><CmdParameter Context=\"User\">" + mark + "</CmdParameter><Result><ReturnCode Value=\"0\" Type=\"Success\"/></Result></Install>"
-                    + "<InstallerName>setup.exe</InstallerName><DetectInstall><FileExists FileName=\"" + mark + "\"/></DetectInstall></AppInformation>"));
+                    + installerName + "<DetectInstall><FileExists FileName=\"" + mark + "\"/></DetectInstall></AppInformation>"));
+                server.Files["/" + id + ".xml"] = description("<InstallerName>setup.exe</InstallerName>");
                 server.Files["/ApplicationList.xml"] = Encoding.UTF8.GetBytes((catalogTrusted ? signer : untrusted).Sign("<ApplicationList><Application><ID>" + id
                     + "</ID><DescriptionFileLocation>" + server.Url + id + ".xml</DescriptionFileLocation></Application></ApplicationList>"));
                 try
@@ -49,7 +51,16 @@ namespace Program.Tests.SystemUpdateUpdate
                     using (var domain = new EngineDomain<UpdateAddin>())
                     {
                         domain.Engine.Start();
-                        JObject answer = JObject.Parse(domain.Engine.Send("Do-DownloadAndInstallAppComponent", "{\"action\":\"DownloadAndInstall\",\"appID\":\"" + id + "\"}"));
+                        string request = "{\"action\":\"DownloadAndInstall\",\"appID\":\"" + id + "\"}";
+                        if (unnamedFirst)
+                        {
+                            server.Files["/" + id + ".xml"] = description("");
+                            Assert.Equal("UnknownException", (string)JObject.Parse(domain.Engine.Send("Do-DownloadAndInstallAppComponent", request))["resultStatus"]);
+                            server.Files["/" + id + ".xml"] = description("<InstallerName>setup.exe</InstallerName>");
+                        }
+                        Task<string> install = Task.Run(() => domain.Engine.Send("Do-DownloadAndInstallAppComponent", request));
+                        Assert.True(install.Wait(TimeSpan.FromMinutes(2)), "the install waits for the installers' lock");
+                        JObject answer = JObject.Parse(install.Result);
                         lock (server.Requests)
                             return (answer, File.Exists(mark), new[] { "GET /ApplicationList.xml", "GET /" + id + ".xml", "GET /setup.exe" }.Where(server.Requests.ContainsKey).ToArray());
                     }
@@ -71,6 +82,15 @@ namespace Program.Tests.SystemUpdateUpdate
             Assert.Equal(0, (int)answer["exitCode"]);
             Assert.True(installed);
             Assert.Equal(3, requests.Length);
+        }
+
+        [Fact]
+        public void AnAppWithoutAnInstallerNameFailsAndLeavesTheNextInstallToRun()
+        {
+            var (answer, installed, _) = DownloadAndInstall(unnamedFirst: true);
+
+            Assert.Equal("Success", (string)answer["resultStatus"]);
+            Assert.True(installed);
         }
 
         [Fact]

@@ -734,11 +734,11 @@ namespace Evritra.Vantage.SystemUpdateAddin.GeneralService
 
         private int InstallApplication(Telrevex.DataTypes.AppInformation info, CancellationToken cancellationToken, ref DownloadAndInstallAppComponentResponse response)
         {
-            //Any operations use Installer that cannot be executed at the same time need locking the block 
-            InstallResetEvent.WaitOne();
             string commonDownloadFolder = Constants.GeneralDownloadFolder;
             string filename = System.IO.Path.Combine(commonDownloadFolder, info.AppID, info.InstallerName);
             int rc = int.MinValue;
+            //Any operations use Installer that cannot be executed at the same time need locking the block 
+            InstallResetEvent.WaitOne();
             try
             {
                 if (File.Exists(filename))
