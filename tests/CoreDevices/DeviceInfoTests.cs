@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Evritra.Vantage.CoreAddin.PayloadTypes.DeviceInfo;
 using Evritra.VantageService.Utilities.Contract;
 using Newtonsoft.Json.Linq;
 using Program.Tests.CoreAddin;
@@ -75,6 +76,8 @@ namespace Program.Tests.CoreDevices
                 else
                     Assert.Equal("Microsoft Basic Render Driver", (string)metrics["gpu"]["name"]);
                 AssertMemory(metrics);
+                // the payload reads back as the figures it was written from
+                Assert.Equal(JToken.Parse(metrics.ToString()), JToken.Parse(SystemMetrics.FromJson(metrics.ToString()).ToJson()), JToken.EqualityComparer);
             }
         }
 

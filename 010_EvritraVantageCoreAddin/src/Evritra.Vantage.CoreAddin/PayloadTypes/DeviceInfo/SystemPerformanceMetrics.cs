@@ -45,9 +45,9 @@ namespace Evritra.Vantage.CoreAddin.PayloadTypes.DeviceInfo
             set;
         }
 
-        public static SystemPerformanceMetrics FromJson(string jsonPayload)
+        public static SystemMetrics FromJson(string jsonPayload)
         {
-            return JsonConvert.DeserializeObject<SystemPerformanceMetrics>(jsonPayload);
+            return JsonConvert.DeserializeObject<SystemMetrics>(jsonPayload);
         }
 
         public override string ToString()
