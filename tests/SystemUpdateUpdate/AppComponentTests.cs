@@ -24,7 +24,10 @@ namespace Program.Tests.SystemUpdateUpdate
         static readonly string GeneralDownload = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             "Evritra", "Vantage", "AddinData", "ZenviDex", "GeneralDownload");
 
-        /// <summary>The answer to the app's download and install, whether the installer ran, and the server's requests.</summary>
+        /// <summary>
+        /// The answer to the app's download and install, whether the installer ran, and the server's requests; unnamedFirst:
+        /// after a first install whose description names no installer.
+        /// </summary>
         static (JObject answer, bool installed, string[] requests) DownloadAndInstall(bool catalogTrusted = true, string checkSum = null, bool unnamedFirst = false)
         {
             string id = Guid.NewGuid().ToString().ToUpper(), folder = ProgramStart.NewFolder();
@@ -39,10 +42,10 @@ namespace Program.Tests.SystemUpdateUpdate
                 publisher.Sign(installer);
                 server.Files["/setup.exe"] = File.ReadAllBytes(installer);
                 checkSum = checkSum ?? BitConverter.ToString(SHA256.Create().ComputeHash(server.Files["/setup.exe"])).Replace("-", "");
-                Func<string, byte[]> description = installerName => Encoding.UTF8.GetBytes(signer.Sign("<AppInformation><AppID>" + id + "</AppID><Name>Test app</Name>"
+                Func<string, byte[]> description = installerElement => Encoding.UTF8.GetBytes(signer.Sign("<AppInformation><AppID>" + id + "</AppID><Name>Test app</Name>"
                     + "<Location Urltype=\"Fixed\">" + server.Url + "setup.exe</Location><CheckSum>" + checkSum + "</CheckSum>"
                     + "<Install><CmdParameter Context=\"User\">" + mark + "</CmdParameter><Result><ReturnCode Value=\"0\" Type=\"Success\"/></Result></Install>"
-                    + installerName + "<DetectInstall><FileExists FileName=\"" + mark + "\"/></DetectInstall></AppInformation>"));
+                    + installerElement + "<DetectInstall><FileExists FileName=\"" + mark + "\"/></DetectInstall></AppInformation>"));
                 server.Files["/" + id + ".xml"] = description("<InstallerName>setup.exe</InstallerName>");
                 server.Files["/ApplicationList.xml"] = Encoding.UTF8.GetBytes((catalogTrusted ? signer : untrusted).Sign("<ApplicationList><Application><ID>" + id
                     + "</ID><DescriptionFileLocation>" + server.Url + id + ".xml</DescriptionFileLocation></Application></ApplicationList>"));
